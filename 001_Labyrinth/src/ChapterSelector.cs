@@ -10,7 +10,6 @@ using Squared.Util;
 using Squared.Util.Event;
 using Squared.Game;
 using Squared.Task;
-using Squared.Task.Data;
 using Labyrinth.Render;
 
 namespace Labyrinth {

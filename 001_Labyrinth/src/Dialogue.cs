@@ -180,8 +180,8 @@ namespace Labyrinth
             // clamped here.
             opacity = MathHelper.Clamp(opacity, 0, 1);
 
-            using (var pb = Game.BeginPrimitiveBatch(newLayer: 4000, blendState: BlendModes.Alpha))
-            using (var bb = Game.BeginBitmapBatch(newLayer: 4001, blendState: BlendModes.AlphaPremultiplied))
+            using (var pb = Game.BeginPrimitiveBatch(false, 4000, BlendModes.Alpha))
+            using (var bb = Game.BeginBitmapBatch(false, 4001, BlendModes.AlphaPremultiplied))
             using (var sb = Game.BeginStringBatch(4002)) {
                 // The bitmap batch uses premultiplied alpha, so every channel of the tint is the
                 // opacity, not only alpha.
@@ -215,7 +215,7 @@ namespace Labyrinth
                 ))
                     ActivePageText.Draw(
                         textPosition, textBounds,
-                        sb, bb, textMeasurement: ms
+                        sb, bb, ms
                     );
 
                 // The outgoing page uses the inverse alpha. It keeps drawing after the crossfade
@@ -230,7 +230,7 @@ namespace Labyrinth
                     ))
                         PreviousPageText.Draw(
                             textPosition, textBounds,
-                            sb, bb, textMeasurement: ms
+                            sb, bb, ms
                         );
                 }
             }

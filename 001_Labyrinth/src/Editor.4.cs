@@ -15,7 +15,6 @@ using XnaColor = Microsoft.Xna.Framework.Graphics.Color;
 using Labyrinth.Render;
 using Berkelium.Managed;
 using LabyrinthModel;
-using Squared.Util.RegularExpressions;
 
 namespace Labyrinth {
     public partial class Editor : IGameComponent, IDrawable, IUpdateable, IWin32Window {

@@ -29,12 +29,9 @@ using Labyrinth.Framework;
 using Squared.Render.PathTracing;
 using System.Deployment.Application;
 using Squared.Render.Tracing;
-using Squared.Util.Text;
 using LabyrinthModel;
-using Squared.Task.IO;
 using Labyrinth.Render;
 using System.Text;
-using Squared.Task.Data;
 using Labyrinth.Support;
 using Labyrinth.SaveFile;
 

@@ -16,7 +16,6 @@ using Labyrinth.Framework;
 using Labyrinth.Render;
 using LabyrinthModel;
 using Keys = Microsoft.Xna.Framework.Input.Keys;
-using Squared.Util.Text;
 using Squared.Game;
 using Squared.Util.Event;
 

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using System.Reflection;
+using EventInfo = Squared.Util.Event.EventInfo;
 
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
@@ -23,8 +24,6 @@ using xna = Microsoft.Xna.Framework;
 using LabyrinthModel;
 using System.Xml;
 using System.Xml.Serialization;
-using Squared.Util.EasingFunctions;
-using Squared.Task.Data;
 
 namespace Labyrinth {
     public partial class Game : Microsoft.Xna.Framework.Game, INamedObject, IEventSource {

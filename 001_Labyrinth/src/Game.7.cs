@@ -16,6 +16,7 @@ namespace Labyrinth
     using Squared.Game;
     using Squared.Task;
     using Squared.Util.Event;
+    using Squared.Util;
 
     public partial class Game : Microsoft.Xna.Framework.Game, INamedObject, IEventSource
     {
@@ -99,7 +100,7 @@ namespace Labyrinth
                                     ahx.EventBus.Broadcast(ahx, "LoadGame", null);
                                     // Run(ref aib) hands back the task and keeps its future in
                                     // aib, so state 4 can read whether a save was loaded.
-                                    ahv = ahx.LoadGame().Run(ref aib);
+                                    ahv = ahx.LoadGame().Run(out aib);
                                     ahw = 4;
                                     m = true;
                                     return true;
@@ -233,7 +234,7 @@ namespace Labyrinth
                         ahz = aid;
                         // aia gets the menu's string result. A null or unmatched result falls
                         // through and the menu is simply shown again.
-                        ahv = ahx.ShowMenu("TitleScreen", ahz).Run(ref aia);
+                        ahv = ahx.ShowMenu("TitleScreen", ahz).Run(out aia);
                         ahw = 2;
                         m = true;
                         return true;
@@ -394,7 +395,7 @@ namespace Labyrinth
 
                 if (running)
                 {
-                    current = aik.ShowMenu("Help", options).Run(ref choice);
+                    current = aik.ShowMenu("Help", options).Run(out choice);
                     state = 1;
                     return true;
                 }
@@ -662,7 +663,7 @@ namespace Labyrinth
                                 levelNames.Add(Path.GetFileNameWithoutExtension(text));
                             }
 
-                            current = aje.ShowMenu("LevelSelect", levelNames.ToArray()).Run(ref choice);
+                            current = aje.ShowMenu("LevelSelect", levelNames.ToArray()).Run(out choice);
                             state = 2;
                             m = true;
                             return true;
@@ -823,7 +824,7 @@ namespace Labyrinth
 
                 if (running)
                 {
-                    current = ajm.ShowMenu("Options", options).Run(ref choice);
+                    current = ajm.ShowMenu("Options", options).Run(out choice);
                     state = 1;
                     return true;
                 }
@@ -1220,7 +1221,7 @@ namespace Labyrinth
 
                         // The same loadResult field is used again for sprites, which is fine
                         // because each result is checked before the next Run.
-                        current = ako.LoadTilesets(ako.ContentLoader, false).Run(ref loadResult);
+                        current = ako.LoadTilesets(ako.ContentLoader, false).Run(out loadResult);
                         state = 1;
                         return true;
                     case 1:
@@ -1232,7 +1233,7 @@ namespace Labyrinth
                             return true;
                         }
 
-                        current = ako.LoadSprites(ako.ContentLoader, false).Run(ref loadResult);
+                        current = ako.LoadSprites(ako.ContentLoader, false).Run(out loadResult);
                         state = 3;
                         return true;
                     case 3:

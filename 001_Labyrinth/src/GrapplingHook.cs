@@ -2,7 +2,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Squared.Game;
-using Squared.Task.Data;
 using Squared.Util;
 using Labyrinth.Render;
 using System;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Xml.Serialization;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using Squared.Game;
 using Squared.Game.Graph;
 using System.Xml;
 using System.Xml.Schema;

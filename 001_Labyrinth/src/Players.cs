@@ -9,7 +9,6 @@ using System.Xml.Serialization;
 using Squared;
 using Squared.Game;
 using Squared.Util;
-using Squared.Util.Text;
 using Squared.Task;
 
 namespace Labyrinth {

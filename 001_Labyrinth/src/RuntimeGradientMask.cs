@@ -42,7 +42,7 @@ namespace Labyrinth
 
             if (flags.Check(DrawFlags.DebugHUD))
             {
-                using (var bb = Game.BeginPrimitiveBatch(true, drawOrder: 500, material: BlendModes.Alpha)) {
+                using (var bb = Game.BeginPrimitiveBatch(true, 500, BlendModes.Alpha)) {
                     _DrawList[0].DrawOutline(bb, new DrawParams {Color = Colors.White, Opacity = 0.5f});
                 }
             }

@@ -8,8 +8,8 @@ using Squared.Game;
 using Squared.Render;
 using Squared.Util;
 using Microsoft.Xna.Framework;
-using Pair = Squared.Util.Pair;
 using System.Reflection;
+using EventInfo = Squared.Util.Event.EventInfo;
 using Squared.Util.Event;
 using Labyrinth.Framework;
 

@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework.Storage;
 using Squared.Game.GamerServices;
 using System.Collections.Generic;
 using Squared.Task;
-using Squared.Task.IO;
 
 namespace Labyrinth {
     /// <summary>

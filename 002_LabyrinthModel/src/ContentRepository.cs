@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Squared.Game;
 using Squared.Game.Graph;
 using Squared.Task;
 

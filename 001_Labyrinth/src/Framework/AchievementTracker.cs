@@ -8,7 +8,6 @@ using Squared.Game;
 using Squared.Util;
 using Squared.Task;
 using Microsoft.Xna.Framework.Storage;
-using Squared.Task.Data;
 
 namespace Labyrinth.Framework {
     public class AchievementTracker {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Xml;
 using System.Xml.Serialization;
 using Squared.Task;
-using Squared.Task.Data;
 using System.ComponentModel;
 
 namespace Labyrinth.Framework

@@ -7,8 +7,6 @@ using System.Threading;
 using Squared.Game;
 using Squared.Render;
 using Squared.Task;
-using Squared.Task.Data;
-using Squared.Task.Internal;
 using Squared.Util;
 using Squared.Util.Event;
 

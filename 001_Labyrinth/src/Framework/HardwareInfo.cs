@@ -8,7 +8,6 @@ using Squared.Util;
 using Squared.Task;
 using Squared.Util.Event;
 using Microsoft.Xna.Framework.GamerServices;
-using Squared.Task.Data;
 using Labyrinth.Render;
 
 namespace Labyrinth.Framework {

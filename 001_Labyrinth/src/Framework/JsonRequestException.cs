@@ -1,7 +1,6 @@
 using System;
 using Squared.Task;
 using Squared.Util;
-using Squared.Task.IO;
 using System.Xml.Serialization;
 
 namespace Labyrinth.Framework {

@@ -25,8 +25,8 @@ namespace Labyrinth.Render
         }
 
         /// <summary>
-        /// Builds one LineSizes entry per line, so there is one entry per NewLine plus one.
-        /// TotalSize is the widest line by the summed line heights. For example, "ab", NewLine, "c"
+        /// Builds one LineSizes entry per line, so there is one entry per LineBreak plus one.
+        /// TotalSize is the widest line by the summed line heights. For example, "ab", LineBreak, "c"
         /// with heights 10 and 12 gives LineSizes [(w_ab, 10), (w_c, 12)] and a TotalSize.Y of 22.
         /// </summary>
         public static MeasuredString Measure(this ExtendedString text, TextDrawContext drawContext, TextDrawParams drawParams)
@@ -55,7 +55,7 @@ namespace Labyrinth.Render
                         measured = measureText(item.Text) * textScale;
                         lineHeight = (float)Math.Max(lineHeight, measured.Y);
                         break;
-                    case ExtendedStringItemType.Images:
+                    case ExtendedStringItemType.Image:
                         foreach (var imageKey in item.Images)
                         {
                             var img = getImage(imageKey);
@@ -77,7 +77,7 @@ namespace Labyrinth.Render
 
                         lineHeight = (float)Math.Max(lineHeight, measured.Y);
                         break;
-                    case ExtendedStringItemType.NewLine:
+                    case ExtendedStringItemType.LineBreak:
                         result.LineSizes.Add(new Vector2(lineWidth.X, lineHeight));
                         lineWidth.X = 0;
                         lineWidth.Y += lineHeight;
@@ -87,20 +87,20 @@ namespace Labyrinth.Render
                         measured = measureText(" ") * textScale;
                         lineHeight = (float)Math.Max(lineHeight, measured.Y);
                         break;
-                    case ExtendedStringItemType.Indent:
+                    case ExtendedStringItemType.Tab:
                         measured = measureText("    ") * textScale;
                         lineHeight = (float)Math.Max(lineHeight, measured.Y);
                         break;
                 }
 
-                // NewLine leaves measured at zero, so the reset line width stays 0.
+                // LineBreak leaves measured at zero, so the reset line width stays 0.
                 lineWidth.X += measured.X;
 
                 totalSize.X = Math.Max(totalSize.X, lineWidth.X);
                 totalSize.Y = Math.Max(totalSize.Y, lineWidth.Y);
             }
 
-            // The last line has no trailing NewLine, so its height and size are added here. This
+            // The last line has no trailing LineBreak, so its height and size are added here. This
             // also means LineSizes is never empty.
             totalSize.Y += lineHeight;
             result.LineSizes.Add(new Vector2(lineWidth.X, lineHeight));
@@ -119,7 +119,7 @@ namespace Labyrinth.Render
         }
 
         /// <summary>
-        /// measured must come from this same text, because each NewLine reads the next LineSizes
+        /// measured must come from this same text, because each LineBreak reads the next LineSizes
         /// entry. The first pass narrows the text area by the edge images, and the second pass lays
         /// items out.
         /// </summary>
@@ -142,7 +142,7 @@ namespace Labyrinth.Render
             
             foreach (var item in text.Items)
             {
-                if (item.Type != ExtendedStringItemType.Images)
+                if (item.Type != ExtendedStringItemType.Image)
                     continue;
 
                 if (item.Alignment == null)
@@ -182,12 +182,12 @@ namespace Labyrinth.Render
                 switch (item.Type)
                 {
                     case ExtendedStringItemType.Text:
-                    case ExtendedStringItemType.Indent:
+                    case ExtendedStringItemType.Tab:
                     case ExtendedStringItemType.Space:
                         string _text = " ";
                         if (item.Type == ExtendedStringItemType.Text)
                             _text = item.Text;
-                        else if (item.Type == ExtendedStringItemType.Indent)
+                        else if (item.Type == ExtendedStringItemType.Tab)
                             _text = "    ";
 
                         var call = new StringDrawCall(
@@ -201,7 +201,7 @@ namespace Labyrinth.Render
 
                         call.Position += nudge;
 
-                        // Wrapping does not advance lineIndex, so later NewLine items still line
+                        // Wrapping does not advance lineIndex, so later LineBreak items still line
                         // up with their LineSizes entries.
                         if (call.Position.X + measured2.X > textBounds.BottomRight.X)
                         {
@@ -221,7 +221,7 @@ namespace Labyrinth.Render
 
                         stringBatch.Add(call);
                         break;
-                    case ExtendedStringItemType.Images:
+                    case ExtendedStringItemType.Image:
                         // Orders the images within one item.
                         var sortKey = 0;
                         var alignment = item.Alignment;
@@ -276,11 +276,11 @@ namespace Labyrinth.Render
                             measured2 = Vector2.Zero;
 
                         break;
-                    case ExtendedStringItemType.NewLine:
+                    case ExtendedStringItemType.LineBreak:
                         lineOffset.X = 0;
                         lineOffset.Y += lineHeight;
                         // Pre-increment moves to the next line's entry. Measure always leaves one
-                        // entry more than there are NewLines.
+                        // entry more than there are LineBreaks.
                         lineHeight = measured.LineSizes[++lineIndex].Y;
                         break;
                 }
@@ -290,8 +290,8 @@ namespace Labyrinth.Render
         }
 
         /// <summary>
-        /// Counts text characters, 1 per image item and 2 per NewLine. Space and Indent count 0.
-        /// For example, "ab", image, NewLine, "c" gives 6.
+        /// Counts text characters, 1 per image item and 2 per LineBreak. Space and Tab count 0.
+        /// For example, "ab", image, LineBreak, "c" gives 6.
         /// </summary>
         public static int GetLength(this ExtendedString text)
         {
@@ -301,10 +301,10 @@ namespace Labyrinth.Render
                     case ExtendedStringItemType.Text:
                         result += item.Text.Length;
                         break;
-                    case ExtendedStringItemType.Images:
+                    case ExtendedStringItemType.Image:
                         result += 1;
                         break;
-                    case ExtendedStringItemType.NewLine:
+                    case ExtendedStringItemType.LineBreak:
                         result += 2;
                         break;
                 }

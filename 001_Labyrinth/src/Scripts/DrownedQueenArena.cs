@@ -9,7 +9,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Labyrinth.Framework;
 using System.Xml.Serialization;
-using Squared.Task.Data;
 using Labyrinth.Monsters;
 
 namespace Labyrinth.Scripts {

@@ -5,6 +5,7 @@ using Squared.Render;
 using Squared.Render.Evil;
 using Squared.Task;
 using Squared.Util;
+using Squared.Util.Event;
 
 namespace Labyrinth.Scripts {
     /// <summary>

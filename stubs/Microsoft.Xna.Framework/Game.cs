@@ -1,0 +1,411 @@
+// Stand-in for XNA 3.1's Game, GameTime, GameWindow and components (Microsoft.Xna.Framework): a real loop in a WinForms window.
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Xna.Framework.Content;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
+
+namespace Microsoft.Xna.Framework {
+    public class GameTime {
+        public TimeSpan ElapsedGameTime { get; private set; }
+        public TimeSpan TotalGameTime { get; private set; }
+
+        public GameTime () {
+        }
+
+        public GameTime (TimeSpan totalGameTime, TimeSpan elapsedGameTime) {
+            TotalGameTime = totalGameTime;
+            ElapsedGameTime = elapsedGameTime;
+        }
+    }
+
+    public interface IGameComponent {
+        void Initialize ();
+    }
+
+    public interface IUpdateable {
+        bool Enabled { get; }
+        int UpdateOrder { get; }
+        event EventHandler EnabledChanged;
+        event EventHandler UpdateOrderChanged;
+        void Update (GameTime gameTime);
+    }
+
+    public interface IDrawable {
+        int DrawOrder { get; }
+        bool Visible { get; }
+        event EventHandler DrawOrderChanged;
+        event EventHandler VisibleChanged;
+        void Draw (GameTime gameTime);
+    }
+
+    public class GameComponent : IGameComponent, IUpdateable, IDisposable {
+        private bool _Enabled = true;
+        private int _UpdateOrder;
+
+        public Game Game { get; private set; }
+        public event EventHandler EnabledChanged, UpdateOrderChanged, Disposed;
+
+        public GameComponent (Game game) {
+            Game = game;
+        }
+
+        public bool Enabled {
+            get { return _Enabled; }
+            set {
+                if (_Enabled == value)
+                    return;
+                _Enabled = value;
+                if (EnabledChanged != null)
+                    EnabledChanged(this, EventArgs.Empty);
+            }
+        }
+
+        public int UpdateOrder {
+            get { return _UpdateOrder; }
+            set {
+                if (_UpdateOrder == value)
+                    return;
+                _UpdateOrder = value;
+                if (UpdateOrderChanged != null)
+                    UpdateOrderChanged(this, EventArgs.Empty);
+            }
+        }
+
+        public virtual void Initialize () {
+        }
+
+        public virtual void Update (GameTime gameTime) {
+        }
+
+        protected virtual void Dispose (bool disposing) {
+            if (disposing) {
+                if (Game != null)
+                    Game.Components.Remove(this);
+                if (Disposed != null)
+                    Disposed(this, EventArgs.Empty);
+            }
+        }
+
+        public void Dispose () {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+
+    public class DrawableGameComponent : GameComponent, IDrawable {
+        private bool _Visible = true, _Loaded;
+        private int _DrawOrder;
+
+        public event EventHandler DrawOrderChanged, VisibleChanged;
+
+        public DrawableGameComponent (Game game)
+            : base(game) {
+        }
+
+        public GraphicsDevice GraphicsDevice {
+            get { return Game.GraphicsDevice; }
+        }
+
+        public bool Visible {
+            get { return _Visible; }
+            set {
+                if (_Visible == value)
+                    return;
+                _Visible = value;
+                if (VisibleChanged != null)
+                    VisibleChanged(this, EventArgs.Empty);
+            }
+        }
+
+        public int DrawOrder {
+            get { return _DrawOrder; }
+            set {
+                if (_DrawOrder == value)
+                    return;
+                _DrawOrder = value;
+                if (DrawOrderChanged != null)
+                    DrawOrderChanged(this, EventArgs.Empty);
+            }
+        }
+
+        public override void Initialize () {
+            base.Initialize();
+            if (!_Loaded) {
+                _Loaded = true;
+                LoadContent();
+            }
+        }
+
+        protected virtual void LoadContent () {
+        }
+
+        protected virtual void UnloadContent () {
+        }
+
+        public virtual void Draw (GameTime gameTime) {
+        }
+
+        protected override void Dispose (bool disposing) {
+            if (disposing && _Loaded) {
+                _Loaded = false;
+                UnloadContent();
+            }
+            base.Dispose(disposing);
+        }
+    }
+
+    public class GameComponentCollectionEventArgs : EventArgs {
+        public IGameComponent GameComponent { get; private set; }
+
+        public GameComponentCollectionEventArgs (IGameComponent gameComponent) {
+            GameComponent = gameComponent;
+        }
+    }
+
+    public sealed class GameComponentCollection : Collection<IGameComponent> {
+        public event EventHandler<GameComponentCollectionEventArgs> ComponentAdded, ComponentRemoved;
+
+        protected override void InsertItem (int index, IGameComponent item) {
+            if (IndexOf(item) >= 0)
+                throw new ArgumentException("Cannot add the same game component to a game component collection multiple times.");
+            base.InsertItem(index, item);
+            if (ComponentAdded != null)
+                ComponentAdded(this, new GameComponentCollectionEventArgs(item));
+        }
+
+        protected override void RemoveItem (int index) {
+            var item = this[index];
+            base.RemoveItem(index);
+            if (ComponentRemoved != null)
+                ComponentRemoved(this, new GameComponentCollectionEventArgs(item));
+        }
+
+        protected override void SetItem (int index, IGameComponent item) {
+            throw new NotSupportedException();
+        }
+    }
+
+    public class GameServiceContainer : IServiceProvider {
+        private readonly Dictionary<Type, object> _Services = new Dictionary<Type, object>();
+
+        public void AddService (Type type, object provider) {
+            _Services.Add(type, provider);
+        }
+
+        public object GetService (Type type) {
+            object result;
+            _Services.TryGetValue(type, out result);
+            return result;
+        }
+    }
+
+    public class GameWindow {
+        public readonly Form Form;
+
+        internal GameWindow (Form form) {
+            Form = form;
+        }
+
+        public IntPtr Handle {
+            get { return Form.Handle; }
+        }
+
+        public Rectangle ClientBounds {
+            get {
+                var r = Form.RectangleToScreen(Form.ClientRectangle);
+                return new Rectangle(r.X, r.Y, r.Width, r.Height);
+            }
+        }
+
+    }
+
+    // Run: Initialize, LoadContent, then frames (Update, BeginDraw, Draw, EndDraw) pumping the form's messages until
+    // Exit or the window closes, then Exiting and UnloadContent. Tests may call Tick () instead of Run to step frames.
+    public class Game : IDisposable {
+        private readonly List<IGameComponent> _NotYetInitialized = new List<IGameComponent>();
+        private readonly Stopwatch _Clock = new Stopwatch();
+        private TimeSpan _TotalGameTime, _LastTick;
+        private bool _Started, _Initialized, _ExitRequested, _ShutDown, _IsActive = true;
+
+        public GameComponentCollection Components { get; private set; }
+        public GameServiceContainer Services { get; private set; }
+        public ContentManager Content { get; set; }
+        public GameWindow Window { get; private set; }
+        public bool IsFixedTimeStep { get; set; }
+        public TimeSpan TargetElapsedTime { get; set; }
+
+        public event EventHandler Exiting, Disposed;
+
+        public Game () {
+            Components = new GameComponentCollection();
+            Components.ComponentAdded += (s, e) => {
+                if (_Initialized)
+                    e.GameComponent.Initialize();
+                else
+                    _NotYetInitialized.Add(e.GameComponent);
+            };
+            Components.ComponentRemoved += (s, e) => _NotYetInitialized.Remove(e.GameComponent);
+            Services = new GameServiceContainer();
+            Content = new ContentManager(Services);
+            IsFixedTimeStep = true;
+            TargetElapsedTime = TimeSpan.FromTicks(166667);
+
+            var form = new Form { KeyPreview = true, ClientSize = new System.Drawing.Size(800, 600), Text = GetType().Assembly.GetName().Name };
+            form.FormClosed += (s, e) => _ExitRequested = true;
+            form.Activated += (s, e) => _IsActive = true;
+            form.Deactivate += (s, e) => _IsActive = false;
+            Keyboard.Attach(form);
+            Mouse.Attach(form);
+            Window = new GameWindow(form);
+        }
+
+        public bool IsActive {
+            get { return _IsActive; }
+        }
+
+        public GraphicsDevice GraphicsDevice {
+            get {
+                var service = (IGraphicsDeviceService)Services.GetService(typeof(IGraphicsDeviceService));
+                return (service != null) ? service.GraphicsDevice : null;
+            }
+        }
+
+        public void Run () {
+            Start();
+            while (!_ExitRequested) {
+                Application.DoEvents();
+                if (_ExitRequested)
+                    break;
+                if (IsFixedTimeStep) {
+                    var wait = (_LastTick + TargetElapsedTime) - _Clock.Elapsed;
+                    if (wait > TimeSpan.Zero)
+                        Thread.Sleep(wait);
+                }
+                Tick();
+            }
+            Shutdown();
+        }
+
+        // One frame: Update, then BeginDraw / Draw / EndDraw. Starts the game (window, device, Initialize, LoadContent)
+        // on the first call.
+        public void Tick () {
+            Start();
+            var now = _Clock.Elapsed;
+            var elapsed = IsFixedTimeStep ? TargetElapsedTime : now - _LastTick;
+            _LastTick = now;
+            _TotalGameTime += elapsed;
+            var gameTime = new GameTime(_TotalGameTime, elapsed);
+
+            Update(gameTime);
+            if (_ExitRequested)
+                return;
+            if (BeginDraw()) {
+                Draw(gameTime);
+                EndDraw();
+            }
+        }
+
+        private IGraphicsDeviceManager Manager {
+            get { return (IGraphicsDeviceManager)Services.GetService(typeof(IGraphicsDeviceManager)); }
+        }
+
+        private void Start () {
+            if (_Started)
+                return;
+            _Started = true;
+            if (Manager != null)
+                Manager.CreateDevice();
+            Window.Form.Show();
+            Initialize();
+            _Clock.Start();
+        }
+
+        private void Shutdown () {
+            if (!_Started || _ShutDown)
+                return;
+            _ShutDown = true;
+            OnExiting(this, EventArgs.Empty);
+            UnloadContent();
+        }
+
+        public void Exit () {
+            _ExitRequested = true;
+        }
+
+        protected virtual void Initialize () {
+            while (_NotYetInitialized.Count > 0) {
+                var component = _NotYetInitialized[0];
+                _NotYetInitialized.RemoveAt(0);
+                component.Initialize();
+            }
+            _Initialized = true;
+            if (GraphicsDevice != null)
+                LoadContent();
+        }
+
+        protected virtual void LoadContent () {
+        }
+
+        protected virtual void UnloadContent () {
+        }
+
+        protected virtual void Update (GameTime gameTime) {
+            var updateables = Components.OfType<IUpdateable>().OrderBy((u) => u.UpdateOrder).ToArray();
+            foreach (var u in updateables)
+                if (u.Enabled)
+                    u.Update(gameTime);
+        }
+
+        protected virtual bool BeginDraw () {
+            return (Manager != null) && Manager.BeginDraw();
+        }
+
+        protected virtual void Draw (GameTime gameTime) {
+            var drawables = Components.OfType<IDrawable>().OrderBy((d) => d.DrawOrder).ToArray();
+            foreach (var d in drawables)
+                if (d.Visible)
+                    d.Draw(gameTime);
+        }
+
+        protected virtual void EndDraw () {
+            if (Manager != null)
+                Manager.EndDraw();
+        }
+
+        protected virtual void OnExiting (object sender, EventArgs args) {
+            if (Exiting != null)
+                Exiting(this, args);
+        }
+
+        protected virtual void Dispose (bool disposing) {
+            if (!disposing)
+                return;
+            Shutdown();
+            foreach (var component in Components.ToArray()) {
+                var disposable = component as IDisposable;
+                if (disposable != null)
+                    disposable.Dispose();
+            }
+            var manager = Manager as IDisposable;
+            if (manager != null)
+                manager.Dispose();
+            Content.Dispose();
+            Keyboard.Detach(Window.Form);
+            Mouse.Detach(Window.Form);
+            Window.Form.Dispose();
+            if (Disposed != null)
+                Disposed(this, EventArgs.Empty);
+        }
+
+        public void Dispose () {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}

@@ -1,0 +1,602 @@
+// Stand-in for XNA 3.1's graphics (Microsoft.Xna.Framework.Graphics): calls are accepted with their values, nothing is drawn.
+using System;
+using System.Collections.Generic;
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
+
+namespace Microsoft.Xna.Framework.Graphics {
+    [Flags]
+    public enum SpriteEffects { None = 0, FlipHorizontally = 1, FlipVertically = 256 }
+    public enum SpriteBlendMode { None, AlphaBlend, Additive }
+    public enum SpriteSortMode { Deferred, Immediate, Texture, BackToFront, FrontToBack }
+    public enum SaveStateMode { None, SaveState }
+    public enum SurfaceFormat { Unknown = -1, Color = 1, Bgr32 = 2 }
+    public enum DepthFormat { Unknown = -1, Depth24Stencil8 = 48 }
+    public enum PresentInterval { Default = 0, One = 1, Two = 2, Immediate = int.MinValue }
+    public enum SwapEffect { Default = 0, Discard = 1, Flip = 2, Copy = 3 }
+    public enum RenderTargetUsage { DiscardContents, PreserveContents, PlatformContents }
+    public enum DeviceType { Hardware = 1, Reference = 2, NullReference = 4 }
+    public enum ImageFileFormat { Bmp, Jpg, Tga, Png, Dds }
+    [Flags]
+    public enum TextureUsage { None = 0, Linear = 0x40000000, Tiled = int.MinValue, AutoGenerateMipMap = 0x400 }
+    public enum SetDataOptions { None, Discard, NoOverwrite }
+    public enum PrimitiveType { PointList = 1, LineList = 2, LineStrip = 3, TriangleList = 4, TriangleStrip = 5, TriangleFan = 6 }
+    public enum Blend { Zero = 1, One = 2, SourceAlpha = 5, InverseSourceAlpha = 6 }
+    public enum BlendFunction { Add = 1, Subtract = 2, ReverseSubtract = 3, Min = 4, Max = 5 }
+    public enum CompareFunction { Never = 1, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
+    public enum CullMode { None = 1, Clockwise = 2, CounterClockwise = 3 }
+    public enum StencilOperation { Keep = 1, Zero, Replace, IncrementSaturation, DecrementSaturation, Invert, Increment, Decrement }
+    public enum TextureAddressMode { Wrap = 1, Mirror, Clamp, Border, MirrorOnce }
+    public enum VertexElementFormat { Single, Vector2, Vector3, Vector4, Color, Byte4, Short2, Short4 }
+    public enum VertexElementMethod { Default, UV = 4, LookUp = 5, LookUpPresampled = 6 }
+    public enum VertexElementUsage { Position, BlendWeight, BlendIndices, Normal, PointSize, TextureCoordinate, Tangent, Binormal, TessellateFactor, Color = 10, Fog, Depth, Sample }
+
+    public abstract class GraphicsResource : IDisposable {
+        public GraphicsDevice GraphicsDevice { get; protected set; }
+        public bool IsDisposed { get; private set; }
+        public string Name { get; set; }
+        public object Tag { get; set; }
+        public event EventHandler Disposing;
+
+        public void Dispose () {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        protected virtual void Dispose (bool disposing) {
+            if (IsDisposed)
+                return;
+            if (Disposing != null)
+                Disposing(this, EventArgs.Empty);
+            IsDisposed = true;
+        }
+    }
+
+    public abstract class Texture : GraphicsResource {
+    }
+
+    // Keeps the bytes given to SetData per level; Save writes a PNG of its size (the kept pixels when the format is Color).
+    public class Texture2D : Texture {
+        private readonly Dictionary<int, byte[]> _Levels = new Dictionary<int, byte[]>();
+
+        public int Width { get; private set; }
+        public int Height { get; private set; }
+        public int LevelCount { get; private set; }
+        public SurfaceFormat Format { get; private set; }
+
+        public Texture2D (GraphicsDevice graphicsDevice, int width, int height)
+            : this(graphicsDevice, width, height, 1, TextureUsage.None, SurfaceFormat.Color) {
+        }
+
+        public Texture2D (GraphicsDevice graphicsDevice, int width, int height, int numberLevels, TextureUsage usage, SurfaceFormat format) {
+            if ((width <= 0) || (height <= 0))
+                throw new ArgumentOutOfRangeException("width");
+            GraphicsDevice = graphicsDevice;
+            Width = width;
+            Height = height;
+            LevelCount = Math.Max(numberLevels, 1);
+            Format = format;
+        }
+
+        public void SetData<T> (T[] data) where T : struct {
+            SetData(0, null, data, 0, data.Length, SetDataOptions.None);
+        }
+
+        public void SetData<T> (int level, Rectangle? rect, T[] data, int startIndex, int elementCount, SetDataOptions options) where T : struct {
+            if (rect.HasValue)
+                throw new NotSupportedException("The stand-in sets whole levels only.");
+            int size = Marshal.SizeOf(typeof(T));
+            var bytes = new byte[elementCount * size];
+            var handle = GCHandle.Alloc(data, GCHandleType.Pinned);
+            try {
+                Marshal.Copy(Marshal.UnsafeAddrOfPinnedArrayElement(data, startIndex), bytes, 0, bytes.Length);
+            } finally {
+                handle.Free();
+            }
+            _Levels[level] = bytes;
+        }
+
+        public void GetData<T> (T[] data) where T : struct {
+            byte[] bytes;
+            if (!_Levels.TryGetValue(0, out bytes))
+                return;
+            var handle = GCHandle.Alloc(data, GCHandleType.Pinned);
+            try {
+                Marshal.Copy(bytes, 0, handle.AddrOfPinnedObject(), Math.Min(bytes.Length, data.Length * Marshal.SizeOf(typeof(T))));
+            } finally {
+                handle.Free();
+            }
+        }
+
+        public void Save (string filename, ImageFileFormat format) {
+            using (var bitmap = new System.Drawing.Bitmap(Width, Height, PixelFormat.Format32bppArgb)) {
+                byte[] bytes;
+                if ((Format == SurfaceFormat.Color) && _Levels.TryGetValue(0, out bytes) && (bytes.Length == Width * Height * 4)) {
+                    var bits = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, Width, Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+                    for (int y = 0; y < Height; y++)
+                        Marshal.Copy(bytes, y * Width * 4, bits.Scan0 + y * bits.Stride, Width * 4);
+                    bitmap.UnlockBits(bits);
+                }
+                bitmap.Save(filename, (format == ImageFileFormat.Bmp) ? ImageFormat.Bmp : (format == ImageFileFormat.Jpg) ? ImageFormat.Jpeg : ImageFormat.Png);
+            }
+        }
+    }
+
+    public class ResolveTexture2D : Texture2D {
+        public ResolveTexture2D (GraphicsDevice graphicsDevice, int width, int height, int numberLevels, SurfaceFormat format)
+            : base(graphicsDevice, width, height, numberLevels, TextureUsage.None, format) {
+        }
+    }
+
+    public abstract class RenderTarget : GraphicsResource {
+        public int Width { get; protected set; }
+        public int Height { get; protected set; }
+        public SurfaceFormat Format { get; protected set; }
+    }
+
+    public class RenderTarget2D : RenderTarget {
+        private readonly Texture2D _Texture;
+
+        public RenderTarget2D (GraphicsDevice graphicsDevice, int width, int height, int numberLevels, SurfaceFormat format, RenderTargetUsage usage) {
+            GraphicsDevice = graphicsDevice;
+            Width = width;
+            Height = height;
+            Format = format;
+            _Texture = new Texture2D(graphicsDevice, width, height, numberLevels, TextureUsage.None, format);
+        }
+
+        public RenderTarget2D (GraphicsDevice graphicsDevice, int width, int height, int numberLevels, SurfaceFormat format)
+            : this(graphicsDevice, width, height, numberLevels, format, RenderTargetUsage.DiscardContents) {
+        }
+
+        public Texture2D GetTexture () {
+            return _Texture;
+        }
+    }
+
+    public struct Viewport {
+        public int X, Y, Width, Height;
+        public float MinDepth, MaxDepth;
+    }
+
+    public class PresentationParameters {
+        public int BackBufferWidth, BackBufferHeight, BackBufferCount;
+        public SurfaceFormat BackBufferFormat;
+        public DepthFormat AutoDepthStencilFormat;
+        public bool EnableAutoDepthStencil, IsFullScreen;
+        public PresentInterval PresentationInterval;
+        public SwapEffect SwapEffect;
+        public IntPtr DeviceWindowHandle;
+
+        public PresentationParameters Clone () {
+            return (PresentationParameters)MemberwiseClone();
+        }
+    }
+
+    public class RenderState {
+        public bool AlphaBlendEnable { get; set; }
+        public bool AlphaTestEnable { get; set; }
+        public CompareFunction AlphaFunction { get; set; }
+        public int ReferenceAlpha { get; set; }
+        public BlendFunction BlendFunction { get; set; }
+        public Blend SourceBlend { get; set; }
+        public Blend DestinationBlend { get; set; }
+        public bool SeparateAlphaBlendEnabled { get; set; }
+        public CullMode CullMode { get; set; }
+        public bool ScissorTestEnable { get; set; }
+        public bool StencilEnable { get; set; }
+        public CompareFunction StencilFunction { get; set; }
+        public StencilOperation StencilPass { get; set; }
+        public int ReferenceStencil { get; set; }
+    }
+
+    public class SamplerState {
+        public TextureAddressMode AddressU { get; set; }
+        public TextureAddressMode AddressV { get; set; }
+        public float MipMapLevelOfDetailBias { get; set; }
+    }
+
+    public sealed class SamplerStateCollection {
+        private readonly SamplerState[] _States = new SamplerState[16];
+
+        public SamplerState this[int index] {
+            get { return _States[index] ?? (_States[index] = new SamplerState { AddressU = TextureAddressMode.Wrap, AddressV = TextureAddressMode.Wrap }); }
+        }
+    }
+
+    public sealed class TextureCollection {
+        private readonly Texture[] _Textures = new Texture[16];
+
+        public Texture this[int index] {
+            get { return _Textures[index]; }
+            set { _Textures[index] = value; }
+        }
+    }
+
+    public struct VertexElement {
+        public short Stream, Offset;
+        public VertexElementFormat VertexElementFormat;
+        public VertexElementMethod VertexElementMethod;
+        public VertexElementUsage VertexElementUsage;
+        public byte UsageIndex;
+
+        public VertexElement (short stream, short offset, VertexElementFormat elementFormat, VertexElementMethod elementMethod, VertexElementUsage elementUsage, byte usageIndex) {
+            Stream = stream;
+            Offset = offset;
+            VertexElementFormat = elementFormat;
+            VertexElementMethod = elementMethod;
+            VertexElementUsage = elementUsage;
+            UsageIndex = usageIndex;
+        }
+    }
+
+    public class VertexDeclaration : GraphicsResource {
+        private readonly VertexElement[] _Elements;
+
+        public VertexDeclaration (GraphicsDevice graphicsDevice, VertexElement[] elements) {
+            GraphicsDevice = graphicsDevice;
+            _Elements = (VertexElement[])elements.Clone();
+        }
+
+        public VertexElement[] GetVertexElements () {
+            return (VertexElement[])_Elements.Clone();
+        }
+    }
+
+    [Serializable, StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct VertexPositionColor {
+        public Vector3 Position;
+        public Color Color;
+
+        public static readonly VertexElement[] VertexElements = {
+            new VertexElement(0, 0, VertexElementFormat.Vector3, VertexElementMethod.Default, VertexElementUsage.Position, 0),
+            new VertexElement(0, 12, VertexElementFormat.Color, VertexElementMethod.Default, VertexElementUsage.Color, 0)
+        };
+
+        public VertexPositionColor (Vector3 position, Color color) {
+            Position = position;
+            Color = color;
+        }
+
+        public static int SizeInBytes { get { return 16; } }
+    }
+
+    [Serializable, StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct VertexPositionColorTexture {
+        public Vector3 Position;
+        public Color Color;
+        public Vector2 TextureCoordinate;
+
+        public static readonly VertexElement[] VertexElements = {
+            new VertexElement(0, 0, VertexElementFormat.Vector3, VertexElementMethod.Default, VertexElementUsage.Position, 0),
+            new VertexElement(0, 12, VertexElementFormat.Color, VertexElementMethod.Default, VertexElementUsage.Color, 0),
+            new VertexElement(0, 16, VertexElementFormat.Vector2, VertexElementMethod.Default, VertexElementUsage.TextureCoordinate, 0)
+        };
+
+        public VertexPositionColorTexture (Vector3 position, Color color, Vector2 textureCoordinate) {
+            Position = position;
+            Color = color;
+            TextureCoordinate = textureCoordinate;
+        }
+
+        public static int SizeInBytes { get { return 24; } }
+    }
+
+    public sealed class GraphicsDeviceCapabilities {
+    }
+
+    public sealed class GraphicsAdapter {
+        public static readonly GraphicsAdapter DefaultAdapter = new GraphicsAdapter();
+
+        public static IList<GraphicsAdapter> Adapters {
+            get { return new[] { DefaultAdapter }; }
+        }
+
+        public GraphicsDeviceCapabilities GetCapabilities (DeviceType deviceType) {
+            return new GraphicsDeviceCapabilities();
+        }
+    }
+
+    public class GraphicsDevice : IDisposable {
+        private readonly PresentationParameters _PresentationParameters;
+
+        public RenderState RenderState { get; private set; }
+        public SamplerStateCollection SamplerStates { get; private set; }
+        public TextureCollection Textures { get; private set; }
+        public Viewport Viewport { get; set; }
+        public Rectangle ScissorRectangle { get; set; }
+        public VertexDeclaration VertexDeclaration { get; set; }
+        public bool IsDisposed { get; private set; }
+
+        public event EventHandler DeviceLost, DeviceReset, DeviceResetting, Disposing;
+
+        public GraphicsDevice (GraphicsAdapter adapter, DeviceType deviceType, IntPtr renderWindowHandle, PresentationParameters presentationParameters) {
+            RenderState = new RenderState();
+            SamplerStates = new SamplerStateCollection();
+            Textures = new TextureCollection();
+            _PresentationParameters = presentationParameters.Clone();
+            _PresentationParameters.DeviceWindowHandle = renderWindowHandle;
+            ResetViewport();
+        }
+
+        public PresentationParameters PresentationParameters {
+            get { return _PresentationParameters; }
+        }
+
+        private void ResetViewport () {
+            Viewport = new Viewport { Width = _PresentationParameters.BackBufferWidth, Height = _PresentationParameters.BackBufferHeight, MaxDepth = 1f };
+            ScissorRectangle = new Rectangle(0, 0, Viewport.Width, Viewport.Height);
+        }
+
+        // Resets with new parameters, raising DeviceResetting and DeviceReset around the change.
+        public void Reset (PresentationParameters presentationParameters) {
+            if (DeviceResetting != null)
+                DeviceResetting(this, EventArgs.Empty);
+            var handle = _PresentationParameters.DeviceWindowHandle;
+            foreach (var field in typeof(PresentationParameters).GetFields())
+                field.SetValue(_PresentationParameters, field.GetValue(presentationParameters));
+            _PresentationParameters.DeviceWindowHandle = handle;
+            ResetViewport();
+            if (DeviceReset != null)
+                DeviceReset(this, EventArgs.Empty);
+        }
+
+        public void Clear (Color color) {
+        }
+
+        public void SetRenderTarget (int renderTargetIndex, RenderTarget2D renderTarget) {
+        }
+
+        public void ResolveBackBuffer (ResolveTexture2D resolveTarget) {
+        }
+
+        public void DrawUserPrimitives<T> (PrimitiveType primitiveType, T[] vertexData, int vertexOffset, int primitiveCount) where T : struct {
+        }
+
+        public void DrawUserIndexedPrimitives<T> (PrimitiveType primitiveType, T[] vertexData, int vertexOffset, int numVertices, short[] indexData, int indexOffset, int primitiveCount) where T : struct {
+        }
+
+        public void DrawUserIndexedPrimitives<T> (PrimitiveType primitiveType, T[] vertexData, int vertexOffset, int numVertices, int[] indexData, int indexOffset, int primitiveCount) where T : struct {
+        }
+
+        public void Present () {
+        }
+
+        public void Dispose () {
+            if (IsDisposed)
+                return;
+            if (Disposing != null)
+                Disposing(this, EventArgs.Empty);
+            IsDisposed = true;
+        }
+    }
+
+    public sealed class EffectParameter {
+        public string Name { get; private set; }
+
+        internal EffectParameter (string name) {
+            Name = name;
+        }
+
+        public void SetValue (bool value) {
+        }
+
+        public void SetValue (int value) {
+        }
+
+        public void SetValue (float value) {
+        }
+
+        public void SetValue (Vector2 value) {
+        }
+
+        public void SetValue (Vector3 value) {
+        }
+
+        public void SetValue (Vector4 value) {
+        }
+
+        public void SetValue (Matrix value) {
+        }
+
+        public void SetValue (Texture value) {
+        }
+    }
+
+    public sealed class EffectParameterCollection {
+        private readonly List<EffectParameter> _Items;
+
+        internal EffectParameterCollection (List<EffectParameter> items) {
+            _Items = items;
+        }
+
+        public int Count { get { return _Items.Count; } }
+        public EffectParameter this[int index] { get { return _Items[index]; } }
+        public EffectParameter this[string name] { get { return _Items.Find((p) => p.Name == name); } }
+    }
+
+    public sealed class EffectPass {
+        public string Name { get; private set; }
+
+        internal EffectPass (string name) {
+            Name = name;
+        }
+
+        public void Begin () {
+        }
+
+        public void End () {
+        }
+    }
+
+    public sealed class EffectPassCollection {
+        private readonly EffectPass[] _Items;
+
+        internal EffectPassCollection (EffectPass[] items) {
+            _Items = items;
+        }
+
+        public int Count { get { return _Items.Length; } }
+        public EffectPass this[int index] { get { return _Items[index]; } }
+        public EffectPass this[string name] { get { return Array.Find(_Items, (p) => p.Name == name); } }
+    }
+
+    public sealed class EffectTechnique {
+        public string Name { get; private set; }
+        public EffectPassCollection Passes { get; private set; }
+
+        internal EffectTechnique (string name) {
+            Name = name;
+            Passes = new EffectPassCollection(new[] { new EffectPass("P0") });
+        }
+    }
+
+    public sealed class EffectTechniqueCollection {
+        private readonly List<EffectTechnique> _Items;
+
+        internal EffectTechniqueCollection (List<EffectTechnique> items) {
+            _Items = items;
+        }
+
+        public int Count { get { return _Items.Count; } }
+        public EffectTechnique this[int index] { get { return _Items[index]; } }
+        public EffectTechnique this[string name] { get { return _Items.Find((t) => t.Name == name); } }
+    }
+
+    // An effect is its techniques (one pass each) and parameters, named in its description file (see ContentManager).
+    public class Effect : GraphicsResource {
+        private readonly string[] _TechniqueNames, _ParameterNames;
+        private bool _Begun;
+
+        public EffectTechniqueCollection Techniques { get; private set; }
+        public EffectParameterCollection Parameters { get; private set; }
+        public EffectTechnique CurrentTechnique { get; set; }
+
+        internal Effect (GraphicsDevice graphicsDevice, string[] techniqueNames, string[] parameterNames) {
+            GraphicsDevice = graphicsDevice;
+            _TechniqueNames = techniqueNames;
+            _ParameterNames = parameterNames;
+            Techniques = new EffectTechniqueCollection(new List<EffectTechnique>(Array.ConvertAll(techniqueNames, (n) => new EffectTechnique(n))));
+            Parameters = new EffectParameterCollection(new List<EffectParameter>(Array.ConvertAll(parameterNames, (n) => new EffectParameter(n))));
+            CurrentTechnique = (Techniques.Count > 0) ? Techniques[0] : null;
+        }
+
+        public virtual Effect Clone (GraphicsDevice device) {
+            var result = new Effect(device, _TechniqueNames, _ParameterNames);
+            if (CurrentTechnique != null)
+                result.CurrentTechnique = result.Techniques[CurrentTechnique.Name];
+            return result;
+        }
+
+        public void Begin () {
+            if (_Begun)
+                throw new InvalidOperationException("Begin was called twice without End.");
+            _Begun = true;
+        }
+
+        public void End () {
+            _Begun = false;
+        }
+
+        public void CommitChanges () {
+        }
+    }
+
+    // LineSpacing and MeasureString come from its description file (see ContentManager): every character is CharacterWidth wide.
+    public class SpriteFont {
+        public int LineSpacing { get; set; }
+        public float Spacing { get; set; }
+        public float CharacterWidth { get; private set; }
+
+        internal SpriteFont (int lineSpacing, float spacing, float characterWidth) {
+            LineSpacing = lineSpacing;
+            Spacing = spacing;
+            CharacterWidth = characterWidth;
+        }
+
+        public Vector2 MeasureString (string text) {
+            if (String.IsNullOrEmpty(text))
+                return Vector2.Zero;
+            var lines = text.Replace("\r", "").Split('\n');
+            float width = 0;
+            foreach (var line in lines)
+                if (line.Length > 0)
+                    width = Math.Max(width, line.Length * CharacterWidth + (line.Length - 1) * Spacing);
+            return new Vector2(width, lines.Length * LineSpacing);
+        }
+    }
+
+    public class SpriteBatch : GraphicsResource {
+        private bool _Begun;
+
+        public SpriteBatch (GraphicsDevice graphicsDevice) {
+            if (graphicsDevice == null)
+                throw new ArgumentNullException("graphicsDevice");
+            GraphicsDevice = graphicsDevice;
+        }
+
+        public void Begin () {
+            Begin(SpriteBlendMode.AlphaBlend, SpriteSortMode.Deferred, SaveStateMode.None, Matrix.Identity);
+        }
+
+        public void Begin (SpriteBlendMode blendMode) {
+            Begin(blendMode, SpriteSortMode.Deferred, SaveStateMode.None, Matrix.Identity);
+        }
+
+        public void Begin (SpriteBlendMode blendMode, SpriteSortMode sortMode, SaveStateMode stateMode) {
+            Begin(blendMode, sortMode, stateMode, Matrix.Identity);
+        }
+
+        public void Begin (SpriteBlendMode blendMode, SpriteSortMode sortMode, SaveStateMode stateMode, Matrix transformMatrix) {
+            if (_Begun)
+                throw new InvalidOperationException("Begin cannot be called again until End has been successfully called.");
+            _Begun = true;
+        }
+
+        private void CheckBegun (object item) {
+            if (item == null)
+                throw new ArgumentNullException();
+            if (!_Begun)
+                throw new InvalidOperationException("Begin must be called successfully before a Draw can be called.");
+        }
+
+        public void Draw (Texture2D texture, Vector2 position, Color color) {
+            CheckBegun(texture);
+        }
+
+        public void Draw (Texture2D texture, Rectangle destinationRectangle, Rectangle? sourceRectangle, Color color) {
+            CheckBegun(texture);
+        }
+
+        public void Draw (Texture2D texture, Rectangle destinationRectangle, Rectangle? sourceRectangle, Color color, float rotation, Vector2 origin, SpriteEffects effects, float layerDepth) {
+            CheckBegun(texture);
+        }
+
+        public void Draw (Texture2D texture, Vector2 position, Rectangle? sourceRectangle, Color color, float rotation, Vector2 origin, Vector2 scale, SpriteEffects effects, float layerDepth) {
+            CheckBegun(texture);
+        }
+
+        public void DrawString (SpriteFont spriteFont, string text, Vector2 position, Color color) {
+            CheckBegun(spriteFont);
+        }
+
+        public void DrawString (SpriteFont spriteFont, string text, Vector2 position, Color color, float rotation, Vector2 origin, float scale, SpriteEffects effects, float layerDepth) {
+            CheckBegun(spriteFont);
+        }
+
+        public void DrawString (SpriteFont spriteFont, string text, Vector2 position, Color color, float rotation, Vector2 origin, Vector2 scale, SpriteEffects effects, float layerDepth) {
+            CheckBegun(spriteFont);
+        }
+
+        public void End () {
+            if (!_Begun)
+                throw new InvalidOperationException("Begin must be called before End can be called.");
+            _Begun = false;
+        }
+    }
+
+    public interface IGraphicsDeviceService {
+        GraphicsDevice GraphicsDevice { get; }
+        event EventHandler DeviceCreated, DeviceDisposing, DeviceReset, DeviceResetting;
+    }
+}
