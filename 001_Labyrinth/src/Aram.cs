@@ -5,6 +5,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Squared.Game;
 using Squared.Game.Animation;
+using Squared.Game.Input;
 using Squared.Util;
 using Squared.Util.Event;
 using LabyrinthModel;

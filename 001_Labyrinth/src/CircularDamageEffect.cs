@@ -6,7 +6,6 @@ namespace Labyrinth {
     using Microsoft.Xna.Framework.Graphics;
     using Squared.Game;
     using Labyrinth.Render;
-    using Squared.Render;
 
     /// <summary>
     /// An area attack definition; each trigger spawns an Instance that spreads TotalDamage over the
@@ -154,7 +153,7 @@ namespace Labyrinth {
             if (float.IsNaN(CurveSum))
                 Initialize();
 
-            var instance = new CircularDamageEffect.Instance(this, level, center, (float)level.Game.GameTime.Seconds);
+            var instance = new CircularDamageEffect.Instance(this, level, center, (float)level.LocalTime.Seconds);
             level.AddNewObject(instance);
         }
 

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using Microsoft.Xna.Framework;
-using Labyrinth.Defs;
 
 namespace Labyrinth
 {

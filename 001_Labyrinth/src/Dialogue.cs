@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework.Graphics;
 using LabyrinthModel;
 using Labyrinth.Render;
 using Squared.Game;
-using Squared.Render.Text;
 using Squared.Util;
 using Squared.Util.Event;
 
@@ -45,7 +44,7 @@ namespace Labyrinth
             Pages = pages;
             ActivePage = 0;
             DrawOrder = 999;
-            OpenedWhen = Time.Seconds;
+            OpenedWhen = (float)Time.Seconds;
             ClosedWhen = null;
             LastPageChange = null;
 

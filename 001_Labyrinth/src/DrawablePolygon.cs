@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Squared.Game;
-using Squared.Render;
 using Squared.Util;
 using Polygon = Squared.Game.Polygon;
 

@@ -8,7 +8,6 @@ using Squared.Game;
 using Squared.Game.Animation;
 using Squared.Task;
 using Squared.Util;
-using LabyrinthGeometry = LabyrinthModel.Geometry;
 using LabyrinthModel;
 using Labyrinth.Render;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using GameLib;
 using Labyrinth.Render;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;

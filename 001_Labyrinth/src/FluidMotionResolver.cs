@@ -1,5 +1,3 @@
-using Labyrinth.GameComponents;
-using Labyrinth.GameComponents.Interfaces;
 using Microsoft.Xna.Framework;
 using Squared.Game;
 

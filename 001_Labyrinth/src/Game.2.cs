@@ -13,7 +13,7 @@ using Squared.Game;
 using Squared.Game.Serialization;
 using Squared.Game.GamerServices;
 using Squared.Util;
-using Squared.Xna.Serialization;
+using Squared.Game.Input;
 using LabyrinthModel;
 using Squared.Task;
 using System.Reflection;
@@ -22,7 +22,7 @@ using Squared.Util.Event;
 namespace Labyrinth {
     public partial class Game : Microsoft.Xna.Framework.Game, INamedObject, IEventSource {
         public readonly static DrawablePolygon[] NullCollisionList;
-        public static TypeResolverChain TypeResolver;
+        public static TypeResolverChain TypeResolver = new TypeResolverChain(new AssemblyTypeResolver(LabyrinthAssembly.Assembly), new AssemblyTypeResolver(LabyrinthModel.__LabyrinthModel__.Assembly));
         public TaskScheduler Scheduler;
         private GraphicsDeviceManager _Graphics;
         public SpriteBatch SpriteBatch;
@@ -139,106 +139,18 @@ namespace Labyrinth {
         internal Func<string, Vector2> _MeasureText;
 
         public static Constant<float>
-            AirFrictionFactor = new Constant<float> {
-                Name = "Air Friction Factor",
-                Group = "Physics",
-                Value = 1.7f,
-                DefaultValue = 1.7f,
-                MinimumValue = 0.1f,
-                MaximumValue = 20.0f
-            },
-            FallAcceleration = new Constant<float> {
-                Name = "Fall Acceleration Constant",
-                Group = "Physics",
-                Value = 850f,
-                DefaultValue = 850f,
-                MinimumValue = 10,
-                MaximumValue = 2000f
-            },
-            LedgeHeightFudgeFactor = new Constant<float> {
-                Name = "Ledge Height Fudge Factor",
-                Group = "Physics",
-                Value = 8f,
-                DefaultValue = 8f,
-                MinimumValue = 1f,
-                MaximumValue = 64f
-            },
-            MaximumObjectVelocity = new Constant<float> {
-                Name = "Maximum Object Velocity",
-                Group = "Physics",
-                Value = 300f,
-                DefaultValue = 300f,
-                MinimumValue = 20f,
-                MaximumValue = 1000f
-            },
-            MaxStandCorrection = new Constant<float> {
-                Name = "Stand Height Correction",
-                Group = "Physics",
-                Value = 60f,
-                DefaultValue = 60f,
-                MinimumValue = 10f,
-                MaximumValue = 90f
-            },
-            MinFallHeight = new Constant<float> {
-                Name = "Minimum Fall Height",
-                Group = "Physics",
-                Value = 32f,
-                DefaultValue = 32f,
-                MinimumValue = 8f,
-                MaximumValue = 128f
-            },
-            StandingSearchDistance = new Constant<float> {
-                Name = "Standing Search Maximum Distance",
-                Group = "Physics",
-                Value = 12,
-                DefaultValue = 12,
-                MinimumValue = 1,
-                MaximumValue = 32
-            },
-            RidingSearchDistance = new Constant<float>
-            {
-                Name = "Stepping/Moving Platform Search Maximum Distance",
-                Group = "Physics",
-                Value = 50f,
-                DefaultValue = 50f,
-                MinimumValue = 1,
-                MaximumValue = 256
-            },
-            LevelTransitionFadeOutTime = new Constant<float>
-            {
-                Name = "Level Exit Fade Out Time",
-                Group = "Timing",
-                Value = 1.5f,
-                DefaultValue = 1.5f,
-                MinimumValue = 0,
-                MaximumValue = 3.0f
-            },
-            LevelTransitionFadeInTime = new Constant<float>
-            {
-                Name = "Level Entrance Fade In Time",
-                Group = "Timing",
-                Value = 0.5f,
-                DefaultValue = 0.5f,
-                MinimumValue = 0,
-                MaximumValue = 3.0f
-            },
-            EdgeGlowDistanceThreshold = new Constant<float> {
-                Name = "Edge-glow Distance Threshold",
-                Group = "Physics",
-                Value = 64f,
-                DefaultValue = 64f,
-                MinimumValue = 32f,
-                MaximumValue = 512f
-            },
-            EdgeGlowDistanceRamp = new Constant<float>
-            {
-                Name = "Edge-glow Distance Ramp-up",
-                Group = "Physics",
-                Value = 32f,
-                DefaultValue = 32f,
-                MinimumValue = 8f,
-                MaximumValue = 96f
-            };
+            AirFrictionFactor = 1.7f,
+            FallAcceleration = 850f,
+            LedgeHeightFudgeFactor = 8f,
+            MaximumObjectVelocity = 300f,
+            MaxStandCorrection = 60f,
+            MinFallHeight = 32f,
+            StandingSearchDistance = 12,
+            RidingSearchDistance = 50f,
+            LevelTransitionFadeOutTime = 1.5f,
+            LevelTransitionFadeInTime = 0.5f,
+            EdgeGlowDistanceThreshold = 64f,
+            EdgeGlowDistanceRamp = 32f;
 
         public bool GameRunning {
             get {
@@ -616,7 +528,7 @@ namespace Labyrinth {
         ) {
             // Menus open only from an unpaused state, which stops a second menu from stacking over
             // one already open.
-            if (e.Type == InputEventType.Pressed && !Paused) {
+            if (e.Type == InputEventType.Press && !Paused) {
                 Scheduler.Start(ShowDebugMenu(), TaskExecutionPolicy.RunAsBackgroundTask);
                 return true;
             }
@@ -627,7 +539,7 @@ namespace Labyrinth {
         protected bool PauseMenuListener(
             InputControl c, InputEvent e
         ) {
-            if (e.Type == InputEventType.Pressed && !Paused) {
+            if (e.Type == InputEventType.Press && !Paused) {
                 Scheduler.Start(ShowPauseMenu(), TaskExecutionPolicy.RunAsBackgroundTask);
                 return true;
             }
@@ -638,7 +550,7 @@ namespace Labyrinth {
         protected bool ToggleFullscreenListener(
             InputControl c, InputEvent e
         ) {
-            if (e.Type == InputEventType.Pressed) {
+            if (e.Type == InputEventType.Press) {
                 ToggleFullscreen();
             }
 
@@ -650,7 +562,7 @@ namespace Labyrinth {
         protected bool ReloadAssetsListener(
             InputControl c, InputEvent e
         ) {
-            if (e.Type == InputEventType.Pressed) {
+            if (e.Type == InputEventType.Press) {
                 // The reload is only queued here, to be run later as a task rather than inside the
                 // input callback.
                 _PendingAction = (Func<IEnumerator<object>>)ReloadAssets;
@@ -821,297 +733,10 @@ namespace Labyrinth {
             return f;
         }
 
-        protected IEnumerator<object> ShowMenu(string description, IEnumerable<object> items) {
-            var menu = new Menu(this);
-            menu.Description = description;
-            Components.Add(menu);
-
-            // A string item binds to an event-bus entry first, then to a public property of
-            // PlayerState with that name. A string matching neither is skipped silently, as are
-            // item types that are not recognised.
-            if (items != null)
-                foreach (var item in items)
-                    if (item is string) {
-                        var bindName = item as string;
-                        
-                        var binding = EventBus.QueryOne(bindName);
-                        if (binding != null) {
-
-                            menu.Items.Add(new BoundMenuItem(binding));
-                            continue;
-                        }
-
-                        var prop = PlayerState.GetType().GetProperty(bindName);
-                        if (prop != null) {
-                            menu.AddPropertySelector(prop, PlayerState);
-                            continue;
-                        } else { continue; }
-                    }
-                    else if (item is MenuItemInfo) {
-                        menu.Items.Add(new MenuItem((MenuItemInfo)item));
-                    }
-                    else if (item is MenuItemGroupDef) {
-                        menu.Items.Add(new MenuItemGroup((MenuItemGroupDef)item));
-                    }
-
-            menu.UpdateLayout();
-
-            // The menu runs modally in the background while play is paused. Actions chosen in the
-            // menu run before the menu is removed and play resumes.
-            Scheduler.Start(EventOverlay.RunModal(menu), TaskExecutionPolicy.RunAsBackgroundTask);
-
-            var paused = Pause();
-            yield return menu.Closed;
-            yield return new Enclosed<Future>(DisplayActions(menu.Result));
-            Components.Remove(menu);
-            paused.Dispose();
-            yield break;
-        }
-
-        /// <summary>
-        /// This yields each runtime entity and then a fresh wrapper for each internal-geometry
-        /// instance of that entity. The wrapper shares the parent's offset and takes its position
-        /// and normal from the geometry point. The wrappers are new objects, so reference
-        /// comparisons against live entities do not match them.
-        /// </summary>
-        protected IEnumerable<RuntimeEntity> AllLevelEntities(RuntimeLevel level) {
-            foreach (var e in level.AllEntities) {
-                var r = e as RuntimeEntity;
-                if (r == null)
-                    continue;
-                yield return r;
-
-                var ig = r.Entity.InternalGeometry;
-                if (ig == null)
-                    continue;
-                // This value is computed but not used below.
-                var rOffset = r.ToRuntime(r.Offset);
-
-                for (var layer = 0; layer < ig.Layers.Length; layer++) {
-                    var igLayer = ig.Layers[layer];
-
-                    for (var i = 0; i < igLayer.Length; i++) {
-                        var runtimeInternal = new RuntimeEntity(((EntityInstance)r.Entity.InternalGeometry[layer][i]).Entity);
-                        runtimeInternal.Offset = r.Offset;
-                        runtimeInternal.Position = ig[layer][i].Point;
-                        runtimeInternal.Normal = ig[layer][i].Normal;
-                        runtimeInternal.Parent = r;
-
-                        yield return (RuntimeEntity)runtimeInternal;
-                    }
-                }
-            }
-
-            yield break;
-        }
-
         public bool StorageDeviceIsValid {
             get {
                 return (_StorageDevice != null) && (_StorageDevice.IsConnected);
             }
-        }
-
-        protected IEnumerator<object> SaveGame() {
-            var waitForGuide = Scheduler.Start(WaitForGuideHidden(), TaskExecutionPolicy.RunAsBackgroundTask);
-            Console.WriteLine("Waiting for guide to hide before we request the storage device.");
-            // Waits at most 500 ms for the guide to hide, then asks for a device anyway.
-            yield return waitForGuide.WaitFor(TimeSpan.FromMilliseconds(500));
-            Console.WriteLine("Requesting storage device...");
-            var selector = Guide.BeginShowStorageDeviceSelector(null, null);
-            yield return FutureWrapper.FromIAsyncResult(selector);
-            _StorageDevice = Guide.EndShowStorageDeviceSelector(selector);
-
-            if (StorageDeviceIsValid) {
-                Console.WriteLine("Got storage device " + _StorageDevice.DisplayName);
-
-                var container = new StorageContainerWrapper("Inferus Savegames", _StorageDevice);
-
-                yield return SaveToStorage(
-                    container, "player.state", PlayerState
-                );
-                yield return SaveToStorage(
-                    container, "events.state", AchievementTracker.EventData
-                );
-
-                IAsyncResult ar;
-                if (Level != null) {
-                    while (true) {
-                        if (container.TryBeginOpenContainer(out ar) != null)
-                            if (Guide.IsVisible) {
-                                yield return GuideUtils.WaitForGuideAndRetry(
-                                    TimeSpan.FromSeconds(2), ar
-                                );
-                            }
-                            else {
-                                yield return FutureWrapper.FromIAsyncResult(ar);
-                                break;
-                            }
-                    }
-
-                    try {
-                        StorageContainer cont = container.EndOpenContainer(ar);
-
-                        var spawnpoint = RuntimeLevel.PlayerSpawnPoint;
-                        // The first name to claim a key keeps it. Kimiya is saved at the spawn
-                        // point, and the active character goes in next, so later entities with
-                        // those names are skipped.
-                        var positions = new Dictionary<string, Vector2> {
-                            { "Kimiya", spawnpoint.Position },
-                            { RuntimeLevel.ActiveCharacter.Entity.Name, RuntimeLevel.ActiveCharacter.Position }
-                        };
-                        var normals = new Dictionary<string, Vector2> {
-                            { "Kimiya", spawnpoint.Normal },
-                            { RuntimeLevel.ActiveCharacter.Entity.Name, RuntimeLevel.ActiveCharacter.Normal }
-                        };
-                        var boolDict = new Dictionary<string, bool>();
-                        var levelName = Level.Name;
-                        var currentLevel = levelName + ".state";
-                        
-                        // Old files whose path contains the level name are deleted before the new
-                        // state is written.
-                        if (Directory.Exists(cont.Path)) {
-                            Console.WriteLine("Cleaning up existing files in savegame...");
-                            foreach (var existingFile in Directory.GetFiles(cont.Path)) {
-                                if (existingFile.IndexOf(levelName) == -1)
-                                    continue;
-
-                                File.Delete(existingFile);
-                            }
-                        }
-
-                        foreach (var entity in AllLevelEntities(RuntimeLevel)) {
-                            string key = entity.Entity.Name;
-
-                            // Only the active character, actors and progression triggers are
-                            // saved. Entities with no name are skipped.
-                            if ((entity != RuntimeLevel.ActiveCharacter) && !( 
-                                (entity.Entity is Actor) ||
-                                (entity.Entity is ProgressionTrigger)
-                            ))
-                                continue;
-
-                            if (key == null)
-                                continue;
-                            if (positions.ContainsKey(key))
-                                continue;
-
-                            positions.Add(key, entity.Position);
-                            normals.Add(key, entity.Normal);
-
-                            // Visibility is recorded only for actors.
-                            if (entity.Entity is Actor) {
-                                boolDict[key] = ((EntityInstance)entity.Entity).Visible;
-                            }
-                        }
-
-                        var trigger = new Dictionary<string, bool>();
-                        // Only trigger values are kept. Trigger.Add throws if two triggers share a
-                        // key.
-                        foreach (var t in RuntimeLevel.Triggers)
-                            trigger.Add(t.Key, t.Value.Value);
-
-                        yield return SaveToStorage(
-                            cont, currentLevel, new SavedLevelData(
-                                levelName, positions, normals, boolDict, trigger
-                            )
-                        );
-                    } finally {
-                        container.Dispose();
-                    }
-                }
-            } else {
-                _StorageDevice = null;
-
-                Console.WriteLine("Save cancelled.");
-            }
-
-            yield break;
-        }
-
-        protected IEnumerator<object> LoadGame() {
-            var waitForGuide = Scheduler.Start(WaitForGuideHidden(), TaskExecutionPolicy.RunAsBackgroundTask);
-            yield return waitForGuide.WaitFor(TimeSpan.FromMilliseconds(500));
-            Console.WriteLine("Requesting storage device...");
-            var selector = Guide.BeginShowStorageDeviceSelector(null, null);
-            yield return FutureWrapper.FromIAsyncResult(selector);
-            _StorageDevice = Guide.EndShowStorageDeviceSelector(selector);
-
-            if (StorageDeviceIsValid) {
-                Console.WriteLine("Got storage device " + _StorageDevice.DisplayName);
-
-                var container = new StorageContainerWrapper("Inferus Savegames", _StorageDevice);
-
-                yield return LoadFromStorage<PlayerState>(
-                    container, "player.state"
-                );
-                yield return new Enclosed<Future>(Signal(PlayerState, "PlayerStateLoaded"));
-
-                yield return LoadFromStorage<EventData>(
-                    container, "events.state"
-                );
-
-                if (PresentedData != null) {
-                    var eventData = ((EventData)PresentedData[0]);
-                    AchievementTracker.EventData = eventData;
-
-                    HashSet<string> eventSet;
-                    eventData.SetMap.TryGetValue("Save", out eventSet);
-
-                    // Level state is restored only when the event data holds at least one "Save"
-                    // entry. The level to load comes from the saved event location.
-                    if ((eventSet != null) && (eventSet.Count >= 1)) {
-                        var level = AchievementTracker.EventData.Location;
-                        yield return LoadFromStorage<SavedLevelData>(
-                            container, level + ".state"
-                        );
-                        var levelData = (PresentedData != null) ? (PresentedData[0] as SavedLevelData) : null;
-                        if (levelData != null) {
-                            Console.WriteLine("Preloading level " + levelData.Name);
-
-                            // The level is restarted first, so the loaded positions are applied to
-                            // the new level instead of the old one.
-                            yield return new Restart(typeof(Level), _LevelLoader, levelData.Name);
-                            ApplyLoadedLevelData(levelData);
-                        }
-                    }
-                }
-
-                container.Dispose();
-            } else {
-                _StorageDevice = null;
-
-                Console.WriteLine("Load cancelled.");
-            }
-
-            yield break;
-        }
-
-        protected IEnumerator<object> LoadSettings () {
-            yield return new WaitForNextStep();
-            var waitForGuide = Scheduler.Start(WaitForGuideHidden(), TaskExecutionPolicy.RunAsBackgroundTask);
-            yield return waitForGuide.WaitFor(TimeSpan.FromMilliseconds(500));
-            Console.WriteLine("Requesting storage device...");
-            var selector = Guide.BeginShowStorageDeviceSelector(null, null);
-            yield return FutureWrapper.FromIAsyncResult(selector);
-            _StorageDevice = Guide.EndShowStorageDeviceSelector(selector);
-
-            if (StorageDeviceIsValid) {
-                Console.WriteLine("Got storage device " + _StorageDevice.DisplayName);
-
-                var container = new StorageContainerWrapper("Inferus Settings", _StorageDevice);
-
-                yield return LoadFromStorage<GameSettings>(
-                    container, "labyrinth.settings"
-                );
-
-                container.Dispose();
-            } else {
-                _StorageDevice = null;
-
-                Console.WriteLine("Load cancelled.");
-            }
-
-            yield break;
         }
 
         protected void ApplySettings () {
@@ -1147,96 +772,20 @@ namespace Labyrinth {
             }
         }
 
-        protected IEnumerator<object> SaveSettings () {
-            var waitForGuide = Scheduler.Start(WaitForGuideHidden(), TaskExecutionPolicy.RunAsBackgroundTask);
-            // Settings saving waits up to 2 seconds for the guide, longer than the 500 ms the
-            // other paths use.
-            yield return waitForGuide.WaitFor(TimeSpan.FromSeconds(2));
-            Console.WriteLine("Requesting storage device...");
-            var selector = Guide.BeginShowStorageDeviceSelector(null, null);
-            yield return FutureWrapper.FromIAsyncResult(selector);
-            _StorageDevice = Guide.EndShowStorageDeviceSelector(selector);
-
-            if (StorageDeviceIsValid) {
-                Console.WriteLine("Got storage device " + _StorageDevice.DisplayName);
-
-                var container = new StorageContainerWrapper("Inferus Settings", _StorageDevice);
-
-                yield return SaveToStorage(
-                    container, "labyrinth.settings", Settings
-                );
-
-                container.Dispose();
-            } else {
-                _StorageDevice = null;
-
-                Console.WriteLine("Save cancelled.");
-            }
-
-            yield break;
-        }
-
-        protected IEnumerator<object> SaveToStorage<T> (string containerName, string filename, T data) {
-            IAsyncResult ar;
-            // Each time the guide is still visible, this polls again on the next step before
-            // asking for a device.
-            while (true) {
-                if (Guide.IsVisible) {
-                    Console.WriteLine("Waiting for guide to close.");
-                    yield return new WaitForNextStep();
-                } else {
-                    ar = Guide.BeginShowStorageDeviceSelector(null, null);
-                    yield return FutureWrapper.FromIAsyncResult(ar);
-                    break;
-                }
-            }
-
-            _StorageDevice = Guide.EndShowStorageDeviceSelector(ar);
-            if (StorageDeviceIsValid) {
-                Console.WriteLine("Got storage device " + _StorageDevice.DisplayName);
-
-                using (var container = new StorageContainerWrapper(containerName, _StorageDevice))
-                    yield return SaveToStorage(
-                        container, filename, data
-                    );
-
-                Console.WriteLine("Settings saved.");
-            } else {
-                _StorageDevice = null;
-
-                Console.WriteLine("Save cancelled.");
-            }
-
-            yield break;
-        }
-
         protected IEnumerator<object> LoadFromStorage<T>(string containerName, string filename) {
-            IAsyncResult ar;
-            while (true) {
-                if (Guide.IsVisible) {
-                    Console.WriteLine("Waiting for guide to close.");
-                    yield return new WaitForNextStep();
-                } else {
-                    ar = Guide.BeginShowStorageDeviceSelector(null, null);
-                    yield return FutureWrapper.FromIAsyncResult(ar);
-                    break;
-                }
+            Future<StorageContainer> fContainer;
+            yield return GetStorageContainer(containerName).Run(out fContainer);
+
+            // Without a device or container there is nothing to load, and the result is null.
+            if (fContainer.Result == null) {
+                yield return new Result(null);
+                yield break;
             }
 
-            _StorageDevice = Guide.EndShowStorageDeviceSelector(ar);
-            if (StorageDeviceIsValid) {
-                Console.WriteLine("Got storage device " + _StorageDevice.DisplayName);
-
-                using (var container = new StorageContainerWrapper(containerName, _StorageDevice))
-                    yield return LoadFromStorage<T>(
-                        container, filename
-                    );
-
-                Console.WriteLine("Settings loaded.");
-            } else {
-                _StorageDevice = null;
-
-                Console.WriteLine("Load cancelled.");
+            using (var container = fContainer.Result) {
+                Future<T> f;
+                yield return Storage.LoadFromStorage<T>(container, filename).Run(out f);
+                yield return new Result(f.Result);
             }
         }
 

@@ -11,29 +11,18 @@ using Microsoft.Xna.Framework.Media;
 using Squared.Game;
 using Squared.Game.Input;
 using Squared.Game.Serialization;
-using Squared.Render.Convenience;
 using Squared.Util;
 using Squared.Util.Event;
-using Squared.Game.Inputs;
 using Squared.Task;
-using Squared.Render.Evil;
 using Squared.Util.Bind;
-using ThreadedContentManager = Squared.Game.ThreadedContentManager;
-using LabyrinthModel.Types;
 using Environment = System.Environment;
-using Labyrinth.DataModel;
 using System.IO.Compression;
-using Squared.Render;
 using System.Windows.Forms;
 using Labyrinth.Framework;
-using Squared.Render.PathTracing;
 using System.Deployment.Application;
-using Squared.Render.Tracing;
 using LabyrinthModel;
 using Labyrinth.Render;
 using System.Text;
-using Labyrinth.Support;
-using Labyrinth.SaveFile;
 
 namespace Labyrinth
 {
@@ -41,152 +30,150 @@ namespace Labyrinth
     {
         protected IEnumerator<object> ShowPauseMenu()
         {
-            var result = new Result<InputMap>();
-            var menu = new PauseMenu();
+            // The game stays paused while the pause menu or anything opened from it is shown.
+            using (Pause())
+            {
+                while (true)
+                {
+                    Squared.Task.Future<string> choice;
+                    yield return ShowMenu("Pause", new object[] { "Resume", "Save Game", "Options", "Quit" }).Run(out choice);
 
-            var task = new StartGameTask(Scheduler, typeof(ShowMenu<InputMap>), MenuThreadProc, menu, result);
-            yield return task;
-
-            yield break;
+                    switch (choice.Result)
+                    {
+                        case "Save Game":
+                            Future saved;
+                            yield return SaveSavedGame().Run(out saved);
+                            if (saved.Failed)
+                                yield return ShowMessage(TaskErrorToString(saved.Error), MessageStyle.Default);
+                            break;
+                        case "Options":
+                            yield return ShowOptionsMenu();
+                            break;
+                        case "Quit":
+                            yield return ShowQuitMenu();
+                            break;
+                        default:
+                            // Resume, or the menu was cancelled.
+                            yield break;
+                    }
+                }
+            }
         }
 
         protected IEnumerator<object> ShowQuitMenu()
         {
-            var result = new Result<bool>();
-            var menu = new QuitMenu();
+            Squared.Task.Future<string> choice;
+            yield return ShowMenu("Quit", new object[] { "Go Back", "Quit Game" }).Run(out choice);
 
-            var task = new StartGameTask(Scheduler, typeof(ShowMenu<bool>), MenuThreadProc, menu, result);
-            yield return task;
-
-            // The game quits only when the menu task finished, the menu succeeded and the user
-            // confirmed.
-            if (task.Result && result.Success && (result.Data == true))
-            {
+            // The game quits only when the user confirmed.
+            if (choice.Result == "Quit Game")
                 Quit();
-                yield break;
-            }
         }
 
         protected IEnumerator<object> ShowDebugMenu()
         {
-            var result = new Result<bool>();
-            var menu = new MainMenu(ui: this.UI, normalMenu: false);
+            using (Pause())
+            {
+                Squared.Task.Future<string> choice;
+                yield return ShowMenu("Debug", new object[] {
+                    "Go Back",
+                    new ToggleMenuItem { Text = "Event Overlay", GetValue = GetToggleEventOverlayState, Toggle = ToggleEventOverlay },
+                    new ToggleMenuItem { Text = "Profiler Overlay", GetValue = GetToggleProfilerOverlayState, Toggle = ToggleProfilerOverlay },
+                    new ToggleMenuItem { Text = "Debug Drawing", GetValue = GetToggleDebugDrawingState, Toggle = ToggleDebugDrawing },
+                    new ToggleMenuItem { Text = "Tile Debug Drawing", GetValue = GetToggleTileDebugDrawingState, Toggle = ToggleTileDebugDrawing },
+                    new ToggleMenuItem { Text = "HUD Debug Drawing", GetValue = GetToggleHUDDebugDrawing, Toggle = ToggleHUDDebugDrawing },
+                    new ToggleMenuItem { Text = "HUD", GetValue = GetToggleHUDState, Toggle = ToggleHUD },
+                    new ToggleMenuItem { Text = "Particles", GetValue = GetToggleParticlesState, Toggle = ToggleParticles },
+                    new ToggleMenuItem { Text = "Title-Safe Area", GetValue = GetToggleTitleSafeAreaState, Toggle = ToggleTitleSafeArea },
+                    "Sprite Viewer",
+                    "Level Select",
+                    "Constant Editor"
+                }).Run(out choice);
 
-            var task = new StartGameTask(Scheduler, typeof(ShowMenu<bool>), MenuThreadProc, menu, result);
-            yield return task;
-
-            if (task.Result)
-                yield break;
+                switch (choice.Result)
+                {
+                    case "Sprite Viewer":
+                        yield return ShowSpriteViewer();
+                        break;
+                    case "Level Select":
+                        yield return ShowLevelSelectMenu();
+                        break;
+                    case "Constant Editor":
+                        ConstantEditor.Show(Window);
+                        break;
+                }
+            }
         }
 
         protected IEnumerator<object> ShowSpriteViewer()
         {
-            var result = new Result<bool>();
-            var menu = new SpriteViewerMenu();
-
-            var task = new StartGameTask(Scheduler, typeof(ShowMenu<bool>), MenuThreadProc, menu, result);
-            yield return task;
-
-            if (task.Result)
+            var state = new SpriteViewerState { Sprites = Sprites.Keys.ToArray() };
+            if (state.Sprites.Length == 0)
                 yield break;
+
+            // Picking a sprite lists its animations and plays the first; picking an animation plays
+            // it in the display at the top of the menu.
+            var display = new SpriteViewerDisplay(RuntimeLevel);
+            Action<int> selectAnimation = (i) =>
+            {
+                state.SelectedAnimation = i;
+                display.PlayAnimation(state.Animations[i]);
+            };
+            Action<int> selectSprite = (i) =>
+            {
+                state.SelectedSprite = i;
+                display.SpriteName = state.Sprites[i];
+                state.Animations = display.Sprite.Animations.Keys.ToArray();
+                selectAnimation(0);
+            };
+            selectSprite(0);
+
+            yield return ShowMenu("SpriteViewer", new object[] {
+                display,
+                new ScrollListMenuItem<string> { GetItems = () => state.Sprites, GetSelectedIndex = () => state.SelectedSprite, SetSelectedIndex = selectSprite },
+                new ScrollListMenuItem<string> { GetItems = () => state.Animations, GetSelectedIndex = () => state.SelectedAnimation, SetSelectedIndex = selectAnimation },
+                "Go Back"
+            });
         }
 
         public IEnumerator<object> ShowTitleScreen()
         {
-            var result = new Result<bool>();
-            // The title texture is loaded synchronously through .Result before the menu is built.
-            var menu = new TitleMenu(titleImage: ContentLoader.LoadContent<Texture2D>("Title").Result);
-            menu.MenuTop = menu.MenuCenter = 175;
-
-            var task = new StartGameTask(Scheduler, typeof(ShowMenu<bool>), MenuThreadProc, menu, result);
-
-            // Chapter 0 loads behind the title screen while the menu task is already created.
-            LoadChapter(0);
-
-            yield return task;
+            return new dc(0) { ahx = this };
         }
 
         protected IEnumerator<object> ShowHelpMenu()
         {
-            var result = new Result<bool>();
-            var menu = new HelpMenu();
-
-            var task = new StartGameTask(Scheduler, typeof(ShowMenu<bool>), MenuThreadProc, menu, result);
-            yield return task;
-
-            if (task.Result)
-                yield break;
+            return new de(0) { aik = this };
         }
 
         protected IEnumerator<object> ShowChapterSelectScreen()
         {
-            var result = new Result<bool>();
-            var menu = new ChapterSelectMenu(layout: ContentLoader.LoadContent<DataModel.ChapterList>("menus\\ChapterListLayout").Result);
-
-            var task = new StartGameTask(Scheduler, typeof(ShowMenu<bool>), MenuThreadProc, menu, result);
-            yield return task;
-
-            if (task.Result)
-                yield break;
+            return new dg(0) { ais = this };
         }
 
         protected IEnumerator<object> ShowLevelSelectMenu()
         {
-            var result = new Result<int>();
-            var menu = new LevelSelectMenu();
-
-            var task = new StartGameTask(Scheduler, typeof(ShowMenu<int>), MenuThreadProc, menu, result);
-            yield return task;
-
-            yield break;
+            return new dh(0) { aje = this };
         }
 
         protected IEnumerator<object> ShowOptionsMenu()
         {
-            var result = new Result<bool>();
-            var menu = new OptionsMenu();
-
-            var task = new StartGameTask(Scheduler, typeof(ShowMenu<bool>), MenuThreadProc, menu, result);
-            yield return task;
-
-            if (task.Result)
-                yield break;
+            return new di(0) { ajm = this };
         }
 
         protected IEnumerator<object> ShowGameplayOptionsMenu()
         {
-            var result = new Result<bool>();
-            var menu = new GameplayOptionsMenu();
-
-            var task = new StartGameTask(Scheduler, typeof(ShowMenu<bool>), MenuThreadProc, menu, result);
-            yield return task;
-
-            if (task.Result)
-                yield break;
+            return new dj(0) { ajs = this };
         }
 
         protected IEnumerator<object> ShowVideoOptionsMenu()
         {
-            var result = new Result<bool>();
-            var menu = new VideoOptionsMenu();
-
-            var task = new StartGameTask(Scheduler, typeof(ShowMenu<bool>), MenuThreadProc, menu, result);
-            yield return task;
-
-            if (task.Result)
-                yield break;
+            return new dk(0) { ajz = this };
         }
 
         protected IEnumerator<object> ShowAudioOptionsMenu()
         {
-            var result = new Result<bool>();
-            var menu = new AudioOptionsMenu();
-
-            var task = new StartGameTask(Scheduler, typeof(ShowMenu<bool>), MenuThreadProc, menu, result);
-            yield return task;
-
-            if (task.Result)
-                yield break;
+            return new dl(0) { akh = this };
         }
 
         public object FindNamedObject(string name)
@@ -733,164 +720,18 @@ namespace Labyrinth
 
         protected IEnumerator<object> ReloadAssets()
         {
-            using (ShowProgress())
-            {
-                var task = Labyrinth.EditorMenu.GetEditedPath(Scheduler, "Choose the game resources directory", false);
-                yield return task;
-
-                Result result;
-                string newPath;
-                if (task.GetResult(out result))
-                {
-                    if (result.Succeeded)
-                    {
-                        newPath = (result.Data as string);
-                        if (newPath == null) yield break;
-                        // The chosen folder may be the resources folder itself or its child;
-                        // "Reach" is looked for inside it first, then next to it.
-                        _EditedContentPath = Path.Combine(newPath, "Reach");
-
-                        if (!Directory.Exists(_EditedContentPath))
-                            _EditedContentPath = Path.Combine(Path.Combine(newPath, ".."), "Reach");
-                    }
-
-                    if (!Directory.Exists(_EditedContentPath))
-                    {
-                        // This branch casts the result to Error even when the user made a valid
-                        // choice that contains no Reach folder.
-                        FormatExceptionHandler((result as Error).Exception);
-                        yield break;
-                    }
-                    else
-                        Trace.WriteLine(String.Format(@"Game content directory manually set to '{0}'", _EditedContentPath));
-
-                    // The loader is rebuilt so content reads come from the newly chosen path.
-                    ContentLoader = new ContentLoader(Scheduler, new FileDataSource(GetContentPath()), GraphicsDevice, TypeResolver);
-                }
-
-                // Cached content and material references are cleared before reloading so stale
-                // assets from the old path are not reused.
-                DecacheModifiedContent();
-
-                Materials.EvilMaterial = null;
-                EvilConfiguration.Instance.Teardown();
-                Materials.LineGrab = null;
-                Materials.RepairTile = null;
-                Materials.SolidBrick = null;
-                Materials.WeaveRegion = null;
-                Materials.Glimmer = null;
-
-                yield return LoadAppropriateFont(ContentLoader);
-                var task2 = CompileExpression("sin(player.yposition * 0.01) * (pow(1-player.painometer, 3))", "playerDistortionX");
-                yield return task2;
-                var task3 = CompileExpression("cos((player.xposition + (level.width/2)) * 0.01) * (pow(1-player.painometer, 3))", "playerDistortionY");
-                yield return task3;
-                var task4 = LoadContentFromDirectory<Layer>(contentLoader: ContentLoader, directory: Path.Combine(GetContentPath(), "Layers/"), filter: "*.xml");
-                yield return task4;
-                LoadChapter(ChapterNumber);
-            }
+            return new dp(0) { ako = this };
         }
 
         protected IEnumerator<object> LoadContentFromDirectory<T>(ContentLoader contentLoader, string directory, string filter) where T : LabyrinthModel.IContentNode
         {
-            using (ShowProgress())
-            {
-                foreach (var file in Directory.EnumerateFiles(directory, filter))
-                {
-                    var fileNameNoExt = Path.GetFileNameWithoutExtension(file);
-                    // The content root is removed from the directory to give the logical content
-                    // path, for example "Layers/" plus the file name without its extension.
-                    var subDir = directory.Replace(GetContentPath(), "");
-                    var path = subDir + fileNameNoExt;
-                    // This uses the ContentLoader property, not the contentLoader parameter.
-                    yield return ContentLoader.LoadContent<T>(file, path);
-                }
-            }
+            return new dq<T>(0) { aks = this, directory = directory, filter = filter };
         }
 
         protected IEnumerator<object> LoadCompiledContentFromDirectory<T>(ContentLoader loader, string directory)
             where T : LabyrinthModel.IContentNode
         {
-            using (ShowProgress())
-            {
-                foreach (var _path in Directory.EnumerateFiles(directory, "*.bin"))
-                {
-                    var fileNameNoExt = Path.GetFileNameWithoutExtension(_path);
-                    var subDir = directory.Replace(GetContentPath(), "");
-                    var fullPath = Path.GetFullPath(Path.Combine(directory, _path));
-                    using (var _file = new FileStream(fullPath, FileMode.Open, FileAccess.Read, FileShare.Read))
-                    using (var content = new MemoryStream())
-                    using (var zipS = new GZipStream(_file, CompressionMode.Decompress))
-                    using (var reader = new StreamReader(zipS))
-                    {
-                        var path = subDir + fileNameNoExt;
-                        content.SetLength(0);
-                        // Each 2048-character block is read and encoded back to UTF-8 with no BOM;
-                        // a zero-length read ends the loop.
-                        do
-                        {
-                            var buffer = new char[1024 * 2];
-                            var byteCount = reader.Read(buffer, 0, buffer.Length);
-                            var encoding = new UTF8Encoding(false, false);
-                            var bytes = encoding.GetBytes(buffer, 0, byteCount);
-
-                            if (bytes.Length <= 0)
-                                break;
-
-                            content.Write(bytes, 0, bytes.Length);
-                        } while (true);
-
-                        content.Seek(0, SeekOrigin.Begin);
-
-                        using (var ms = new MemoryStream())
-                        using (var sw = new StreamWriter(ms, new UTF8Encoding(false, false)))
-                        {
-                            sw.Write(content.ToText());
-                            sw.Flush();
-
-                            // The decompressed XML is written to a temporary file so the loader
-                            // can read it from disk, and that file is deleted once loading
-                            // finishes.
-                            var filename = (string)ms.ToDiskFileName(".xml");
-                            yield return loader.LoadContent<T>(filename, path)
-                                .Bind(() => new DeleteFile(Scheduler, filename));
-                        }
-                    }
-                }
-            }
-        }
-
-        protected IEnumerator<object> LoadTilesets(ContentLoader loader, bool compiled)
-        {
-            using (ShowProgress())
-            {
-                var compiledPath = Path.Combine(GetContentPath(), "Tilesets/");
-                if (compiled)
-                    yield return LoadCompiledContentFromDirectory<Tileset>(loader: loader, directory: compiledPath);
-                else
-                    yield return LoadContentFromDirectory<Tileset>(contentLoader: loader, directory: Path.Combine(GetContentPath(), "Tilesets/"), filter: "*.xml");
-
-                // These tiles are loaded by name on their own, whether or not compiled content is
-                // used.
-                yield return loader.LoadContent<DataModel.LevelTile>("Tilesets/teleporter_ring");
-                yield return loader.LoadContent<DataModel.LevelTile>("Tilesets/healing_platform");
-                yield return loader.LoadContent<DataModel.LevelTile>("Tilesets/checkpoint");
-                yield return loader.LoadContent<DataModel.LevelTile>("Tilesets/shrine");
-                yield return loader.LoadContent<DataModel.LevelTile>("Tilesets/shrineFlexible");
-                yield return loader.LoadContent<DataModel.TilesetList>("Tilesets/TilesetList");
-            }
-        }
-
-        protected IEnumerator<object> LoadSprites(ContentLoader loader, bool compiled)
-        {
-            using (ShowProgress())
-            {
-                var compiledPath = Path.Combine(GetContentPath(), "Sprites/");
-                if (compiled)
-                    yield return LoadCompiledContentFromDirectory<Block>(loader: loader, directory: compiledPath);
-                else
-                    yield return LoadContentFromDirectory<Block>(contentLoader: loader, directory: Path.Combine(GetContentPath(), "Sprites/"), filter: "*.xml");
-            }
+            return new dr<T>(0) { alf = this, loader = loader, directory = directory };
         }
 
         protected Future<Level> LoadLevel(string filename)
@@ -990,13 +831,6 @@ namespace Labyrinth
                 return Path.GetFullPath(localContent);
             else
                 return Content.RootDirectory;
-        }
-
-        public struct FrameData {
-            public Matrix ProjectionMatrix;
-            public Vector2 ViewportPosition;
-            public Vector2 ViewportScale;
-            public float Time;
         }
 
         protected void UpdateViewportAttributes()

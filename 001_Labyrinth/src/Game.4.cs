@@ -350,8 +350,8 @@ namespace Labyrinth {
                     RingParticles
                 };
 
-                yield return LoadTilesets(loader, true);
-                yield return LoadSprites(loader, true);
+                yield return LoadContentCoroutine(loader, true);
+                yield return LoadSpriteSheetsCoroutine(loader, true);
 
                 ExpressionCompiler = new ExpressionCompiler(FindNamedObject);
                 // Forces a collection once all loading allocations are finished, before play

@@ -6,8 +6,6 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Squared.Game;
-using Squared.Render;
-using Squared.Render.Convenience;
 using Squared.Util;
 using Squared.Util.Event;
 using Labyrinth.Framework;
@@ -235,9 +233,9 @@ namespace Labyrinth
                         DrawFlags thisFlags = flags;
 
                         // Debug geometry is drawn only for the selected layer, or for all when
-                        // GeometryLayers.All is chosen. Toggle is used only after Check, so it
-                        // always clears the flag and never sets it.
-                        if (DebugGeometryLayer.HasValue && DebugGeometryLayer.Value != geom.LevelGeometry.Layer && DebugGeometryLayer.Value != GeometryLayers.All)
+                        // layer 0 (all layers, as in the editor) is chosen. Toggle is used only
+                        // after Check, so it always clears the flag and never sets it.
+                        if (DebugGeometryLayer.HasValue && DebugGeometryLayer.Value != geom.LevelGeometry.Layer && DebugGeometryLayer.Value != (GeometryLayer)0)
                             if (thisFlags.Check(DrawFlags.DebugGeometry))
                                 thisFlags = thisFlags.Toggle(DrawFlags.DebugGeometry);
 
@@ -265,7 +263,7 @@ namespace Labyrinth
                 // A fade is dropped only when its time is up and its end colour is fully
                 // transparent. A fade that ends on an opaque colour stays active and keeps the
                 // screen covered.
-                if ((_ActiveFade.EndTime < Time.Ticks) && (end.A <= 0))
+                if ((_ActiveFade.EndTime < Squared.Util.Time.Ticks) && (end.A <= 0))
                     _ActiveFade = null;
             }
 
@@ -448,7 +446,7 @@ namespace Labyrinth
                     if (sg == null)
                         continue;
 
-                    var ms = sg.Text.Measure(this, new TextDrawParams(Color.White, 1.0f, textHeightFromCap: 0.35f));
+                    var ms = sg.Text.Measure(this, new TextDrawParams(Color.White, 1.0f));
                     overlaySize.X = Math.Max(overlaySize.X, ms.Width);
                     overlaySize.Y += ms.Height;
 

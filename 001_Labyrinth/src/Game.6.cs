@@ -15,8 +15,6 @@ using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Storage;
 using Squared.Game;
 using Squared.Util.Event;
-using Squared.Render;
-using Squared.Render.Text;
 using Squared.Util;
 using Squared.Game.Input;
 using Squared.Task;
@@ -185,7 +183,7 @@ namespace Labyrinth {
 
             // The menu is added only once a controller is available, so input can reach it.
             while (!InputControls.Available)
-                yield return SelectController();
+                yield return WaitForStartButton();
 
             Components.Add(menu);
 
@@ -425,30 +423,26 @@ namespace Labyrinth {
             foreach (var e in level.Entities)
                 yield return e;
 
-            foreach (var e in level.Level.Entities.Values)
-                e.GetRuntimeEntity(level);
+            // Level entities whose runtime entity was removed from the level (killed) are still
+            // yielded, once each.
+            foreach (var e in level.Level.Entities.Values) {
+                var r = e.GetRuntimeEntity(level);
+                if (!level.Entities.Contains(r))
+                    yield return r;
+            }
         }
 
         public IEnumerator<object> SaveToStorage<T> (string containerName, string filename, T data) {
-            // Opening a storage container is done through a begin and end pair of calls wrapped as
-            // tasks. The container is disposed after writing so that the file is committed.
-            var f = Run(EnumeratorExtensionMethods.ToTask(BeginOpenStorageContainer), EnumeratorExtensionMethods.ToTask<StorageContainer>(EndOpenStorageContainer));
-            yield return f;
+            // The container is disposed after writing so that the file is committed. Without a
+            // device or container nothing is saved.
+            Future<StorageContainer> f;
+            yield return GetStorageContainer(containerName).Run(out f);
 
-            using (f.Result) {
-                var dirName = Path.GetDirectoryName(filename);
-                if (!f.Result.DirectoryExists(dirName))
-                    f.Result.CreateDirectory(dirName);
+            if (f.Result == null)
+                yield break;
 
-                // The data is written as indented XML through LevelSerializer, the same format
-                // used when it is loaded back.
-                using (var stream = f.Result.CreateFile(filename))
-                using (var xmlWriter = XmlWriter.Create(stream, new XmlWriterSettings {
-                    Indent = true
-                })) {
-                    LevelSerializer.Serialize(data, xmlWriter);
-                }
-            }
+            using (f.Result)
+                yield return Storage.SaveToStorage<T>(f.Result, filename, data);
         }
     }
 }

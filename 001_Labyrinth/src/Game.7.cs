@@ -98,9 +98,9 @@ namespace Labyrinth
                                     // Broadcast before loading so listeners see the request even
                                     // if no save exists.
                                     ahx.EventBus.Broadcast(ahx, "LoadGame", null);
-                                    // Run(ref aib) hands back the task and keeps its future in
+                                    // Run(out aib) hands back the task and keeps its future in
                                     // aib, so state 4 can read whether a save was loaded.
-                                    ahv = ahx.LoadGame().Run(out aib);
+                                    ahv = ahx.LoadSavedGame().Run(out aib);
                                     ahw = 4;
                                     m = true;
                                     return true;
@@ -312,6 +312,29 @@ namespace Labyrinth
                         "http://stats.example/player/register?playerId={0}&playerSecret={1}", 
                         ahx.EventReporter.PlayerId.Value, ahx.EventReporter.PlayerSecret));
             }
+        }
+
+        private sealed partial class dc
+        {
+            private object ahv;
+
+            private int ahw;
+
+            public Game ahx;
+
+            public bool ahy;
+
+            public IEnumerable<object> ahz;
+
+            public Squared.Task.Future<string> aia;
+
+            public Squared.Task.Future<bool> aib;
+
+            public Squared.Task.Future aic;
+
+            public List<object> aid;
+
+            public Finally aie;
         }
 
         /// <summary>
@@ -1025,24 +1048,24 @@ namespace Labyrinth
                         var array = new object[5];
                         array[0] = "Go Back";
                         resolutionList = new ScrollListMenuItem<DisplayResolution>();
-                        resolutionList.GetItems = ajz.kb;
-                        resolutionList.GetSelectedIndex = ajz.kc;
-                        resolutionList.SetSelectedIndex = ajz.kd;
+                        resolutionList.GetItems = ajz.GetDisplayResolutions;
+                        resolutionList.GetSelectedIndex = ajz.GetDesiredDisplayResolution;
+                        resolutionList.SetSelectedIndex = ajz.SetDesiredDisplayResolution;
                         resolutionList.Wrap = false;
                         array[1] = resolutionList;
                         fullscreenToggle = new ToggleMenuItem();
                         fullscreenToggle.Text = "Fullscreen";
-                        fullscreenToggle.GetValue = ajz.ke;
+                        fullscreenToggle.GetValue = ajz.GetFullscreenState;
                         fullscreenToggle.Toggle = ajz.ToggleFullscreen;
                         array[2] = fullscreenToggle;
                         frameSkipToggle = new ToggleMenuItem();
                         frameSkipToggle.Text = "Halve Framerate";
-                        frameSkipToggle.GetValue = ajz.kf;
+                        frameSkipToggle.GetValue = ajz.GetFrameSkipState;
                         frameSkipToggle.Toggle = ajz.ToggleFrameSkip;
                         array[3] = frameSkipToggle;
                         verticalSyncToggle = new ToggleMenuItem();
                         verticalSyncToggle.Text = "Vertical Sync";
-                        verticalSyncToggle.GetValue = ajz.kg;
+                        verticalSyncToggle.GetValue = ajz.GetVerticalSyncState;
                         verticalSyncToggle.Toggle = ajz.ToggleVerticalSync;
                         array[4] = verticalSyncToggle;
                         items = array;
@@ -1221,7 +1244,7 @@ namespace Labyrinth
 
                         // The same loadResult field is used again for sprites, which is fine
                         // because each result is checked before the next Run.
-                        current = ako.LoadTilesets(ako.ContentLoader, false).Run(out loadResult);
+                        current = ako.LoadContentCoroutine(ako.ContentLoader, false).Run(out loadResult);
                         state = 1;
                         return true;
                     case 1:
@@ -1233,7 +1256,7 @@ namespace Labyrinth
                             return true;
                         }
 
-                        current = ako.LoadSprites(ako.ContentLoader, false).Run(out loadResult);
+                        current = ako.LoadSpriteSheetsCoroutine(ako.ContentLoader, false).Run(out loadResult);
                         state = 3;
                         return true;
                     case 3:
@@ -1324,6 +1347,53 @@ namespace Labyrinth
                 akr = initialState;
             }
 
+            /// <summary>
+            /// Reads each file of the directory that matches the filter as a node, sets it up
+            /// with the content path, loads its assets and collects it by name. The dictionary is
+            /// the task's result.
+            /// </summary>
+            bool IEnumerator.MoveNext()
+            {
+                switch (akr)
+                {
+                    case 0:
+                        akr = -1;
+                        akt = new Dictionary<string, T>();
+                        aku = Directory.GetFiles(directory, filter);
+                        akv = new XmlNodeSerializer { StreamOpener = File.OpenRead, TypeResolver = TypeResolver };
+                        ala = aku;
+                        alb = 0;
+                        break;
+                    case 1:
+                        akr = -1;
+                        aky = akx.Result;
+                        aky.Initialize(aks.GetContentPath());
+                        akq = aky.LoadContent(aks.TextureAndContentLoader);
+                        akr = 2;
+                        return true;
+                    case 2:
+                        akr = -1;
+                        akt[aky.Name] = aky;
+                        alb++;
+                        break;
+                    default:
+                        return false;
+                }
+
+                if (alb < ala.Length)
+                {
+                    akw = ala[alb];
+                    akx = akv.LoadNode<T>(akw);
+                    akq = akx;
+                    akr = 1;
+                    return true;
+                }
+
+                akq = new Result(akt);
+                akr = 3;
+                return true;
+            }
+
             [DebuggerHidden]
             void IEnumerator.Reset()
             {
@@ -1398,6 +1468,51 @@ namespace Labyrinth
             public dr(int initialState)
             {
                 ale = initialState;
+            }
+
+            /// <summary>
+            /// Reads each file of the directory through the loader, sets it up with the content
+            /// path, loads its assets and collects it by name. The dictionary is the task's result.
+            /// </summary>
+            bool IEnumerator.MoveNext()
+            {
+                switch (ale)
+                {
+                    case 0:
+                        ale = -1;
+                        alg = new Dictionary<string, T>();
+                        alh = Directory.GetFiles(directory);
+                        all = alh;
+                        alm = 0;
+                        break;
+                    case 1:
+                        ale = -1;
+                        alk = alj.Result;
+                        alk.Initialize(alf.GetContentPath());
+                        ald = alk.LoadContent(alf.TextureAndContentLoader);
+                        ale = 2;
+                        return true;
+                    case 2:
+                        ale = -1;
+                        alg[alk.Name] = alk;
+                        alm++;
+                        break;
+                    default:
+                        return false;
+                }
+
+                if (alm < all.Length)
+                {
+                    ali = all[alm];
+                    alj = loader.LoadContent<T>(ali);
+                    ald = alj;
+                    ale = 1;
+                    return true;
+                }
+
+                ald = new Result(alg);
+                ale = 3;
+                return true;
             }
 
             [DebuggerHidden]

@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
 using Labyrinth.Framework;
-using Labyrinth.GameStates;
-using Labyrinth.GuideScreens;
 using LabyrinthModel;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;

@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Graphics;
 using Squared.Game;
-using Squared.Game.Text;
 using Squared.Task;
 using Squared.Util;
 using Squared.Util.Event;

@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Squared.Game;
 using Squared.Util;
-using Squared.Render;
 using Labyrinth.Render;
 using LabyrinthModel;
 

@@ -12,7 +12,7 @@ namespace Labyrinth {
     /// A fired grappling hook. It extends along Velocity until it hits something, then sticks, and
     /// retracts toward Aram once it goes past MaximumDistance.
     /// </summary>
-    public class GrapplingHook: IGameComponent, IUpdateable, IDrawable {
+    public class GrapplingHook: IGameComponent, Microsoft.Xna.Framework.IUpdateable, IDrawable {
         public Aram Aram;
         public Vector2 Position;
         public Vector2 Velocity;

@@ -24,12 +24,12 @@ namespace Labyrinth
 
         protected Message _ActiveMessage;
         
-        private EventSubscription _Subscription;
+        private EventSubscription? _Subscription;
         protected long? _LastActivated = null;
 
         public Vector2? Alignment = null;
 
-        public HintTrigger (RuntimeLevel runtimeLevel, string zoneName, string stringName, Vector2? alignment)
+        public HintTrigger (RuntimeLevel runtimeLevel, string zoneName, string stringName, Vector2? alignment = null)
         {
             RuntimeLevel = runtimeLevel;
             ZoneName = zoneName;
@@ -46,7 +46,8 @@ namespace Labyrinth
         public void Dispose ()
         {
             CloseMessage();
-            _Subscription.Dispose();
+            if (_Subscription.HasValue)
+                _Subscription.Value.Dispose();
         }
 
         public void OpenMessage ()

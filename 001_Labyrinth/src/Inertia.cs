@@ -54,7 +54,7 @@ namespace Labyrinth {
         }
 
         public Inertia (object owner, ITimeProvider timeProvider) {
-            _Handlers = new MethodCache<Action>(owner);
+            _Handlers = new MethodCache<Action>(owner, Type.EmptyTypes);
             _TimeProvider = timeProvider;
         }
 

@@ -4,10 +4,8 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using LabyrinthModel;
-using Squared.Render.Sprites;
 using Squared.Game;
 using Squared.Util;
-using Squared.Tiled;
 
 namespace Labyrinth 
 {
@@ -40,7 +38,7 @@ namespace Labyrinth
 
         public LevelNode CurrentReunionNode;
 
-        public Kimiya (RuntimeLevel runtimeLevel) : base(runtimeLevel) {
+        public Kimiya (RuntimeLevel runtimeLevel) : base(runtimeLevel, null) {
             _Race = "Kimiya";
             SpriteName = "Kimiya";
 

@@ -8,16 +8,10 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Squared.Game;
-using Squared.Game.Collision;
 using Squared.Game.Graph;
 using Squared.Game.Serialization;
-using Squared.Immediate;
-using Squared.Scenegraph;
 using Squared.Util;
-using Squared.Game.Quadtree;
-using Squared.Render;
 using System.Xml.Serialization;
-using Squared.Game.Rendering;
 
 namespace Labyrinth {
     /// <summary>
@@ -58,7 +52,7 @@ namespace Labyrinth {
 
         public Level () {
             for (int i = 0; i < LayerNames.Length; i++)
-                Layers.Add(new LevelLayer());
+                Layers.Add(new LevelLayer { Index = i });
 
             // Geometry needs a back-reference to its owning level; AddChild restores it when the
             // list is replaced.
@@ -267,6 +261,8 @@ namespace Labyrinth {
                 Layers.Insert(3, new LevelLayer());
                 Layers.Add(new LevelLayer());
             }
+            for (int i = 0; i < Layers.Count; i++)
+                Layers[i].Index = i;
 
             // Tile names live inside layers, so the NamedTiles index has to be rebuilt from them.
             foreach (var layer in Layers)

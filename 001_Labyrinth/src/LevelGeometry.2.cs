@@ -9,8 +9,6 @@ using Squared.Task;
 using Squared.Util;
 using Squared.Util.Event;
 using Labyrinth.Render;
-using Squared.Tiled;
-using Labyrinth.Datatypes.Collision;
 
 namespace Labyrinth
 {
@@ -189,7 +187,7 @@ namespace Labyrinth
         }
     }
 
-    public abstract class RuntimeGeometry<T> : IRuntimeGeometry where T : ILevelGeometry {
+    public abstract class RuntimeGeometry<T> : IRuntimeGeometry, INamedObject, Labyrinth.Framework.IAudioEmitter, IDisposable where T : ILevelGeometry {
         protected RuntimeLevel _RuntimeLevel;
         protected T            _LevelGeometry;
         protected IRuntimeGeometry _AttachedTo = null;

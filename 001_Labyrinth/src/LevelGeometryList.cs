@@ -3,14 +3,12 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Squared.Game.Graph;
-using Squared.Render;
 using System.Xml.Serialization;
 using LabyrinthModel;
 using System.Xml;
 using System.Xml.Schema;
 
 namespace Labyrinth {
-    using Labyrinth.Runtime;
     using Squared.Game;
     using Microsoft.Xna.Framework.Input;
 

@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Squared.Game;
 using Squared.Util;
-using Squared.Game.Effects;
 using Labyrinth.Render;
 
 namespace Labyrinth {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Squared.Game.Input;
 
 namespace Labyrinth {
     public class PlayerController {

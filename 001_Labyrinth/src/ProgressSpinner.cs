@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Squared.Game;
-using Squared.Render;
 using Squared.Task;
 using Squared.Util;
 using Labyrinth.Render;

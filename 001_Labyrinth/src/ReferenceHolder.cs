@@ -1,6 +1,5 @@
 using System;
 using Microsoft.Xna.Framework;
-using Labyrinth.Tags;
 using Squared.Game;
 using Squared.Game.Graph;
 
@@ -199,21 +198,8 @@ namespace Labyrinth {
         Type GetValueType ();
     }
 
-    public interface IValueProxy<T> {
+    public interface IValueProxy<T> : IValueProxy {
         T GetValue ();
-    }
-
-    public struct InputEvent {
-        public InputEventType Type;
-        public InputControl Control;
-    }
-
-    public delegate bool InputEventListener (InputControl c, InputEvent e);
-
-    public enum InputEventType {
-        Press,
-        RepeatPress,
-        Release
     }
 
     [Flags]

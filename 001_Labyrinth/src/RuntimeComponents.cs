@@ -9,7 +9,6 @@ using Squared.Game.Animation;
 using Squared.Util;
 using Squared.Util.Event;
 using LabyrinthModel;
-using Labyrinth.DataModel;
 using Labyrinth.Framework;
 using Labyrinth.Render;
 

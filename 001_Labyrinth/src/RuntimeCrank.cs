@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Audio;
-using Labyrinth.Audio;
 using Labyrinth.Framework;
 
 using SpriteRenderBatch = Labyrinth.Render.BitmapBatch;
@@ -46,6 +45,7 @@ namespace Labyrinth {
         }
 
         public override void Initialize () {
+            base.Initialize();
             RuntimeLevel.EventBus.Subscribe(this.Game, "TilesetsReloaded", (e) => ResolveTiles());
 
             ResolveTiles();

@@ -2,7 +2,6 @@ using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Squared.Game;
-using Squared.Render;
 using Squared.Util.Event;
 
 namespace Labyrinth {
@@ -132,7 +131,7 @@ namespace Labyrinth {
             get {
                 var bounds = Bounds;
                 // Emitter position comes from the strip's whole bounds instead of a single point.
-                return BoundsEmitter.ComputePosition(Game.Audio, ref bounds);
+                return Framework.BoundsEmitter.ComputePosition(Game.Audio, ref bounds);
             }
         }
 

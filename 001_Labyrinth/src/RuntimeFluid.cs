@@ -10,9 +10,7 @@ using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework.Storage;
 using Squared.Util;
-using Squared.Render;
 using Squared.Game;
-using Squared.Render.Text;
 using Squared.Util.Event;
 using Labyrinth.Render;
 using Labyrinth.Framework;
@@ -28,7 +26,7 @@ namespace Labyrinth {
         protected readonly BoundsEmitter LeftFlowEmitter, RightFlowEmitter;
         protected RuntimeRegion _FlowRegion;
 
-        public TileInfo Tile;
+        public LabyrinthModel.TileInfo Tile;
         
         private FluidMaterial _FluidMaterial;
         protected float? _Depth = null;

@@ -2,19 +2,12 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Squared.Render;
 using Squared.Util;
 using Squared.Util.Event;
 using Squared.Game;
-using Squared.Game.Text;
-using Squared.Render.Convenience;
 using Microsoft.Xna.Framework.Input;
-using Alliance;
 using Game = Labyrinth.Game;
-using Labyrinth.Editing;
 using Labyrinth.Render;
-using Labyrinth.Runtime;
-using Labyrinth.Runtime.Data;
 using LabyrinthModel;
 
 namespace Labyrinth {

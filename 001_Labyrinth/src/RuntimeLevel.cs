@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Squared.Game;
-using Squared.Render;
 using Squared.Util;
 using Microsoft.Xna.Framework;
 using System.Reflection;
@@ -385,7 +384,7 @@ namespace Labyrinth {
         /// </summary>
         protected bool ObstructionTest<T> (ICollisionVisitor visitor, SpatialCollection<T> sequence, ref ICollidable result) where T : class, IHasBounds, ICollidable {
             var bounds = visitor.GetBounds();
-            SpatialCollection<T>.ItemInfo item;
+            SpatialCollection<T>.ItemInfo item = null;
             int j = 0;
             
             // Pool limits are global per T and set on every call: at least 32 pooled buffers, each
@@ -403,7 +402,7 @@ namespace Labyrinth {
 
             try {
                 using (var e = sequence.GetItemsFromBounds(bounds)) {
-                    while (e.GetNext(out item)) {
+                    while (e.GetNext(ref item)) {
                         // The spatial query returns items from overlapping cells, which can lie
                         // outside the visitor's bounds, so each item is tested again exactly.
                         if (Bounds.Intersect(ref bounds, ref item.Bounds)) {
@@ -413,7 +412,7 @@ namespace Labyrinth {
                     }
 
                     for (int i = 0; i < j; i++) {
-                        if (buffer.Data[i].Visit(visitor, out result))
+                        if (visitor.Visit(buffer.Data[i], ref result))
                             return true;
                     }
                 }

@@ -1,8 +1,5 @@
 namespace Labyrinth
 {
-    using Labyrinth.GameComponents;
-    using Labyrinth.GameComponents.Interfaces;
-    using Labyrinth.Services.Display;
 
     public class RuntimeMask : BasicRuntimeRectangle<LevelMask>
     {

@@ -3,15 +3,11 @@ namespace Labyrinth
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using Labyrinth.DataModel;
-    using Labyrinth.GameComponents;
-    using Labyrinth.GameComponents.Interfaces;
     using Microsoft.Xna.Framework;
     using Microsoft.Xna.Framework.Graphics;
     using Squared.Util;
     using Squared.Game;
     using Squared.Game.Graph;
-    using Labyrinth.Services.Display;
     using Squared.Task;
 
     /// <summary>
@@ -252,7 +248,7 @@ namespace Labyrinth
             EndTile = Game.ResolveTile(prebuiltTileName.Replace("{piece}", "e"));
         }
 
-        private TileInfo BeginTile, MidTile, EndTile;
+        private LabyrinthModel.TileInfo BeginTile, MidTile, EndTile;
 
         public override void Update()
         {

@@ -2,16 +2,13 @@ namespace Labyrinth
 {
     using System;
     using System.Linq;
-    using Labyrinth.DataModel;
-    using Labyrinth.GameComponents;
-    using Labyrinth.GameComponents.Interfaces;
-    using Labyrinth.Services.Display;
     using Microsoft.Xna.Framework;
     using Microsoft.Xna.Framework.Graphics;
     using Squared.Game;
     using Squared.Task;
     using Squared.Game.Graph;
     using Squared.Util;
+    using Labyrinth.Render;
 
     /// <summary>
     /// Spike strip made of equal square teeth laid along the strip's long side, each pointing along
@@ -21,7 +18,7 @@ namespace Labyrinth
     {
         public static Constant<float> GlintChance = 0.01f;
 
-        public TileInfo Tile;
+        public LabyrinthModel.TileInfo Tile;
 
         protected DrawablePolygon[] GenerateStrip (LevelSpikeStrip rect)
         {

@@ -48,6 +48,7 @@ namespace Labyrinth {
         }
 
         public override void Initialize () {
+            base.Initialize();
             RuntimeLevel.EventBus.Subscribe(this.Game, "TilesetsReloaded", (e) => ResolveTiles());
 
             ResolveTiles();
@@ -107,9 +108,9 @@ namespace Labyrinth {
                 return MathHelper.ToRadians(LockAngle.Value);
             } else {
                 if (State == false)
-                    return MathHelper.ToRadians(OffAngle.f);
+                    return MathHelper.ToRadians(OffAngle.Value);
                 else
-                    return MathHelper.ToRadians(OnAngle.f);
+                    return MathHelper.ToRadians(OnAngle.Value);
             }
         }
 
@@ -144,7 +145,7 @@ namespace Labyrinth {
                     // Moves the origin to the pivot row and shifts the position so the tile bottom
                     // stays at the anchor while rotation turns around the pivot. This origin and
                     // position carry over to the handle draw below.
-                    var handleAnchor = HandleYOrigin.f;
+                    var handleAnchor = HandleYOrigin.Value;
                     if (BackTile != null) {
                         drawCall.Origin.Y = handleAnchor / BackTile.Height;
                         drawCall.Position = drawCall.Position -

@@ -2,8 +2,6 @@ using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Squared.Game;
-using Squared.Render;
-using Squared.Render.Evil;
 using Squared.Util;
 using Squared.Task;
 

@@ -90,7 +90,7 @@ namespace Labyrinth {
             Inertia = new Inertia(this, LocalTime);
             AttackChain = new AttackChain(this, LocalTime);
 
-            _StrategyCache = new MethodCache<Action>(this);
+            _StrategyCache = new MethodCache<Action>(this, Type.EmptyTypes);
         }
 
         /// <summary>

@@ -2,10 +2,10 @@ namespace Labyrinth {
     using Microsoft.Xna.Framework;
     using Microsoft.Xna.Framework.Graphics;
     using Squared.Game;
-    using Squared.Render;
     using Squared.Util;
     using System;
     using Squared.Util.Event;
+    using Labyrinth.Render;
 
     /// <summary>
     /// Menu entry for a 0..1 value adjusted by AdjustSpeed per Left/Right press or repeat.

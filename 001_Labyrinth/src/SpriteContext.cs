@@ -5,7 +5,6 @@ namespace Labyrinth {
     using LabyrinthModel;
     using Microsoft.Xna.Framework;
     using Squared.Game.Animation;
-    using Squared.Render;
     using SR = System.Reflection;
 
     /// <summary>

@@ -83,7 +83,7 @@ namespace Labyrinth {
             return stream;
         }
 
-        public static IEnumerator<object> LoadFromStorage<T> (StorageContainer container, string filename) {
+        public static IEnumerator<object> LoadFromStorage<T> (this StorageContainer container, string filename) {
             if (container == null)
                 throw new ArgumentNullException("container");
 
@@ -98,7 +98,7 @@ namespace Labyrinth {
         }
 
         public static IEnumerator<object> SaveToStorage<T> (
-            StorageContainer container, string filename, T obj
+            this StorageContainer container, string filename, T obj
         ) {
             if (container == null)
                 throw new ArgumentNullException("container");

@@ -3,7 +3,6 @@ namespace Labyrinth {
     using Microsoft.Xna.Framework;
     using Microsoft.Xna.Framework.Graphics;
     using Squared.Game;
-    using Squared.Render;
     using Squared.Util;
     using Squared.Util.Event;
 

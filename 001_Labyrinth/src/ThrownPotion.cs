@@ -4,7 +4,6 @@ using LabyrinthModel;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Squared.Game;
-using Squared.Render;
 using Squared.Util;
 
 namespace Labyrinth {

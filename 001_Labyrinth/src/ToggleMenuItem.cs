@@ -2,7 +2,6 @@ namespace Labyrinth {
     using Microsoft.Xna.Framework;
     using Microsoft.Xna.Framework.Graphics;
     using Squared.Game;
-    using Squared.Render;
     using Squared.Util;
     using System;
     using Squared.Util.Event;

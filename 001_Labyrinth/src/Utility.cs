@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using LabyrinthModel;
 using System.Collections.Generic;
-using Squared.Render.Text;
 using Squared.Util;
 
 namespace Labyrinth {

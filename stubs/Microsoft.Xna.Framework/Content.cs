@@ -1,7 +1,7 @@
 // Stand-in for XNA 3.1's content runtime (Microsoft.Xna.Framework.Content): loads assets from plain files instead of .xnb.
 //
 // ContentManager.Load<T>(name) reads <title location>/<RootDirectory>/<name> plus an extension chosen by T:
-//   Texture2D   <name>.png     a PNG; the texture takes its width and height.
+//   Texture2D   <name>.png     an image (see Texture2D.FromFile); the texture takes its width and height.
 //   SpriteFont  <name>.font    text lines "LineSpacing <int>", "CharacterWidth <float>", "Spacing <float>" (default 0).
 //   Effect      <name>.effect  text lines "technique <name>" (each has one pass) and "parameter <name>".
 //   other T     <name>.xml     XNA's intermediate XML:
@@ -157,7 +157,7 @@ namespace Microsoft.Xna.Framework.Content {
             using (var stream = OpenStream(assetName + Extension(type))) {
                 try {
                     if (typeof(Texture).IsAssignableFrom(type))
-                        return (T)(object)ReadPng(stream);
+                        return (T)(object)Texture2D.FromFile(Device, stream);
                     if (type == typeof(SpriteFont) || type == typeof(Effect)) {
                         var lines = ReadLines(stream);
                         if (type == typeof(Effect))
@@ -174,14 +174,6 @@ namespace Microsoft.Xna.Framework.Content {
                     throw new ContentLoadException(String.Format("Error loading \"{0}\": {1}", assetName, exc.Message), exc);
                 }
             }
-        }
-
-        private Texture2D ReadPng (Stream stream) {
-            var header = new byte[24];
-            if ((stream.Read(header, 0, 24) != 24) || (header[1] != 'P') || (header[2] != 'N') || (header[3] != 'G'))
-                throw new InvalidDataException("Not a PNG file.");
-            Func<int, int> int32 = (i) => (header[i] << 24) | (header[i + 1] << 16) | (header[i + 2] << 8) | header[i + 3];
-            return new Texture2D(Device, int32(16), int32(20));
         }
 
         private static List<KeyValuePair<string, string>> ReadLines (Stream stream) {

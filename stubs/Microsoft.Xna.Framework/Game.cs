@@ -205,6 +205,13 @@ namespace Microsoft.Xna.Framework {
         }
     }
 
+    // Every key reaches KeyDown/KeyUp, arrows and Tab included.
+    internal sealed class GameForm : Form {
+        protected override bool IsInputKey (System.Windows.Forms.Keys keyData) {
+            return true;
+        }
+    }
+
     public class GameWindow {
         public readonly Form Form;
 
@@ -256,7 +263,7 @@ namespace Microsoft.Xna.Framework {
             IsFixedTimeStep = true;
             TargetElapsedTime = TimeSpan.FromTicks(166667);
 
-            var form = new Form { KeyPreview = true, ClientSize = new System.Drawing.Size(800, 600), Text = GetType().Assembly.GetName().Name };
+            var form = new GameForm { KeyPreview = true, ClientSize = new System.Drawing.Size(800, 600), Text = GetType().Assembly.GetName().Name };
             form.FormClosed += (s, e) => _ExitRequested = true;
             form.Activated += (s, e) => _IsActive = true;
             form.Deactivate += (s, e) => _IsActive = false;

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing.Imaging;
+using System.IO;
 using System.Runtime.InteropServices;
 
 namespace Microsoft.Xna.Framework.Graphics {
@@ -76,6 +77,24 @@ namespace Microsoft.Xna.Framework.Graphics {
             Height = height;
             LevelCount = Math.Max(numberLevels, 1);
             Format = format;
+        }
+
+        public static Texture2D FromFile (GraphicsDevice graphicsDevice, string filename) {
+            using (var stream = File.OpenRead(filename))
+                return FromFile(graphicsDevice, stream);
+        }
+
+        // Takes the size from a PNG's header, or from System.Drawing for other formats; the pixels are not kept.
+        public static Texture2D FromFile (GraphicsDevice graphicsDevice, Stream textureStream) {
+            var header = new byte[24];
+            int read = textureStream.Read(header, 0, 24);
+            if ((read == 24) && (header[0] == 0x89) && (header[1] == 'P') && (header[2] == 'N') && (header[3] == 'G')) {
+                Func<int, int> int32 = (i) => (header[i] << 24) | (header[i + 1] << 16) | (header[i + 2] << 8) | header[i + 3];
+                return new Texture2D(graphicsDevice, int32(16), int32(20));
+            }
+            textureStream.Seek(-read, SeekOrigin.Current);
+            using (var image = System.Drawing.Image.FromStream(textureStream))
+                return new Texture2D(graphicsDevice, image.Width, image.Height);
         }
 
         public void SetData<T> (T[] data) where T : struct {
@@ -258,7 +277,7 @@ namespace Microsoft.Xna.Framework.Graphics {
             Color = color;
         }
 
-        public static int SizeInBytes { get { return 16; } }
+        public static int SizeInBytesZZ { get { return 16; } }
     }
 
     [Serializable, StructLayout(LayoutKind.Sequential, Pack = 1)]

@@ -79,6 +79,10 @@ namespace Squared.Game {
             );
         }
 
+        public Bounds Round () {
+            return new Bounds(TopLeft.Round(), BottomRight.Round());
+        }
+
         public static Bounds? FromIntersection (Bounds a, Bounds b) {
             return FromIntersection(ref a, ref b);
         }
@@ -118,6 +122,10 @@ namespace Squared.Game {
     public static class GameExtensionMethods {
         public static float NextFloat (this Random random, float min, float max) {
             return min + (float)random.NextDouble() * (max - min);
+        }
+
+        public static double NextDouble (this Random random, double min, double max) {
+            return min + random.NextDouble() * (max - min);
         }
 
         public static Vector2 Round (this Vector2 v) {

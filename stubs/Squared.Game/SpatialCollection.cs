@@ -54,6 +54,10 @@ namespace Squared.Game {
                 _Index = -1;
             }
 
+            public Enumerator GetEnumerator () {
+                return this;
+            }
+
             public void Dispose () {
                 _Items.Clear();
             }

@@ -10,7 +10,6 @@ using System.IO;
 using Microsoft.Xna.Framework.Content;
 using System.Threading;
 using Squared.Util;
-using Squared.Render;
 
 namespace Labyrinth.Framework {
     public class AudioManager : IDisposable {
@@ -323,7 +322,7 @@ namespace Labyrinth.Framework {
             tempEmitter.Up = new Vector3(0, 1, 0);
             tempEmitter.Forward = new Vector3(0, 0, -1);
 
-            _UpdateThread = new WorkerThread(UpdateThreadFunc, 4);
+            _UpdateThread = new WorkerThread(UpdateThreadFunc, ThreadPriority.Highest);
             _UpdateThread.Tag = tempEmitter;
         }
 

@@ -96,7 +96,7 @@ namespace Labyrinth.Framework {
             // A default Sound has no AudioManager and counts as disposed, so the first Play starts
             // the cue. Later calls restart it only after it has been disposed.
             if (_ActiveSound.IsDisposed)
-                _ActiveSound = Audio.PlayCue(BankName, CueName, Emitter, loop: true);
+                _ActiveSound = Audio.PlayCue(BankName, CueName, Emitter);
         }
 
         public void Stop () {

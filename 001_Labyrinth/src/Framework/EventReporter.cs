@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Squared.Game;
-using Squared.Render;
 using Squared.Task;
 using Squared.Util;
 using Squared.Util.Event;

@@ -84,7 +84,7 @@ namespace Labyrinth.Monsters {
             PostUpdate(Obstruction.X);
 
             PlayAnimation("Human");
-            SetStrategy(null, "Strategy_Peaceful", "Strategy_Peaceful_End");
+            SetStrategy(null, "Strategy_Peaceful", "Strategy_Peaceful_End", null);
 
             // Each player death starts a health recovery for the boss.
             EventBus.Subscribe(RuntimeLevel.Players.Aram, "KilledBy", OnPlayerKilled);

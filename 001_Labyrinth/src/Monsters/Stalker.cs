@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Labyrinth.Framework;
-using Labyrinth.Framework.Inertial;
 using Microsoft.Xna.Framework;
 using Squared.Game;
 using Squared.Util;
@@ -288,7 +287,7 @@ namespace Labyrinth.Monsters {
 
             if (now >= (LastAttack + attackDelayTicks)) {
                 Inertia.Reset();
-                Inertia.ApplyForce(new Vector2(Facing * (float)BiteSpeed, 0), 0, BiteHold, BiteDecay);
+                Inertia.ApplyForce(new Vector2(Facing * (float)BiteSpeed, 0), 0, BiteHold, BiteDecay, null);
                 // The bite lunges forward through inertia, then rolls its damage between
                 // AttackDamageMin and AttackDamageMax, 25 to 30 by default.
                 PerformAttack("Bite", "Back Teeth", "Front Teeth", 15, Game.RNG.NextFloat((float)AttackDamageMin, (float)AttackDamageMax), 0.5f);

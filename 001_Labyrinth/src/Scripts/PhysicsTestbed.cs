@@ -1,18 +1,15 @@
 namespace Labyrinth.Scripts {
     using Labyrinth;
-    using Labyrinth.DataModel;
     using Microsoft.Xna.Framework;
     using Microsoft.Xna.Framework.Graphics;
     using Squared.Game;
-    using Squared.Render;
-    using Squared.Tiled;
     using Squared.Util;
 
     /// <summary>
     /// Test level that always draws geometry and its debug overlay.
     /// </summary>
     public class PhysicsTestbed : RuntimeLevel {
-        public PhysicsTestbed (Game game, LabyrinthModel.Level level)
+        public PhysicsTestbed (Labyrinth.Game game, Level level)
             : base (game, level) {
 
             // Forced on so the collision geometry is visible without toggling debug flags.

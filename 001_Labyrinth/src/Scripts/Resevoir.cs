@@ -1,8 +1,6 @@
 using System;
 using Microsoft.Xna.Framework;
 using Squared.Game;
-using Squared.Render;
-using Squared.Render.Evil;
 using Squared.Task;
 using Squared.Util;
 using Squared.Util.Event;
