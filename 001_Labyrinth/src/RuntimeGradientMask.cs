@@ -1,6 +1,5 @@
 namespace Labyrinth
 {
-
     public class RuntimeGradientMask : BasicRuntimeRectangle<LevelGradientMask>
     {
         public RuntimeGradientMask(RuntimeLevel level, LevelGradientMask mask)

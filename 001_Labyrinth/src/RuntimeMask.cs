@@ -1,6 +1,5 @@
 namespace Labyrinth
 {
-
     public class RuntimeMask : BasicRuntimeRectangle<LevelMask>
     {
         /// <summary>

@@ -277,7 +277,7 @@ namespace Microsoft.Xna.Framework.Graphics {
             Color = color;
         }
 
-        public static int SizeInBytesZZ { get { return 16; } }
+        public static int SizeInBytes { get { return 16; } }
     }
 
     [Serializable, StructLayout(LayoutKind.Sequential, Pack = 1)]

@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Squared.Render;
 using LabyrinthModel;
-using Squared.Render.Evil;
 using Squared.Task;
 using Microsoft.Xna.Framework.Storage;
-using Squared.Render.Text;
 using Squared.Util;
 
 namespace Labyrinth.Render {
