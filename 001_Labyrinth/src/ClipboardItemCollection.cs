@@ -49,8 +49,11 @@ namespace Labyrinth
             var serializer = new XmlSerializer(typeof(ClipboardItemCollection));
             // With DTDs prohibited, pasted XML that contains one throws instead of being read.
             var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
-            // The cast matches Serialize, which stores a MemoryStream.
-            using (var reader = XmlReader.Create((Stream)result, settings))
+            // The cast matches Serialize, which stores a MemoryStream; it is read from its start, since
+            // the clipboard may hand back that same stream.
+            var stream = (Stream)result;
+            stream.Position = 0;
+            using (var reader = XmlReader.Create(stream, settings))
                 return serializer.Deserialize(reader) as ClipboardItemCollection;
         }
 

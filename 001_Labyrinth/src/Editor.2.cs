@@ -8,14 +8,14 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Squared.Task;
 using Squared.Game;
-using BerkeliumSharp;
-using Color = Microsoft.Xna.Framework.Color;
+using Squared.Game.Input;
+using Color = Microsoft.Xna.Framework.Graphics.Color;
 using Rectangle = Microsoft.Xna.Framework.Rectangle;
 using Keys = Microsoft.Xna.Framework.Input.Keys;
 using Vector2 = Microsoft.Xna.Framework.Vector2;
 
 namespace Labyrinth {
-    public partial class Editor : IGameComponent, IDrawable, IUpdateable, IWin32Window {
+    public partial class Editor : IGameComponent, IDrawable, Microsoft.Xna.Framework.IUpdateable, IWin32Window {
         /// <summary>
         /// With nothing highlighted, a right click falls back to the viewport menu.
         /// </summary>
@@ -240,7 +240,7 @@ namespace Labyrinth {
         /// expansion.
         /// </summary>
         protected IEnumerator<object> GeometrySelector () {
-            return _Selector(
+            return SelectObjectRegion(
                 // Bounds => IEnumerable<T> (input sequence)
                 b => from rg in Game.RuntimeLevel.Geometry.GetItemsFromBounds(b) 
                      where MatchGeometryLayer(rg.Item.LevelGeometry) && rg.Bounds.Intersects(b)
@@ -253,7 +253,7 @@ namespace Labyrinth {
         }
 
         protected IEnumerator<object> EntitySelector () {
-            return _Selector(
+            return SelectObjectRegion(
                 // Bounds => IEnumerable<T> (input sequence)
                 b => from le in Game.Level.Entities.Values
                      where le.GetRuntimeEntity(Game.RuntimeLevel).Bounds.Intersects(b)
@@ -270,7 +270,7 @@ namespace Labyrinth {
         /// box.
         /// </summary>
         protected IEnumerator<object> NodeSelector () {
-            return _Selector(
+            return SelectObjectRegion(
                 // Bounds => IEnumerable<T> (input sequence)
                 b => from rn in Game.RuntimeLevel.Nodes.GetItemsFromBounds(b) 
                      where rn.Bounds.Intersects(b)
@@ -283,7 +283,7 @@ namespace Labyrinth {
         }
 
         protected IEnumerator<object> RegionSelector () {
-            return _Selector(
+            return SelectObjectRegion(
                 // Bounds => IEnumerable<T> (input sequence)
                 b => from lr in Game.Level.Regions.Values
                      where lr.Bounds.Intersects(b)

@@ -13,12 +13,11 @@ using Squared.Game;
 using Squared.Task;
 using Berkelium.Managed;
 using System.Web.Script.Serialization;
-using Squared.Game.Text;
 using Microsoft.Xna.Framework.Media;
 using LabyrinthModel;
 
 namespace Labyrinth {
-    public partial class Editor : IGameComponent, IDrawable, IUpdateable, IWin32Window {
+    public partial class Editor : IGameComponent, IDrawable, Microsoft.Xna.Framework.IUpdateable, IWin32Window {
         /// <summary>
         /// A four-point diamond one pixel in radius around the point, so point picks can reuse
         /// polygon intersection tests.
@@ -580,21 +579,21 @@ namespace Labyrinth {
         }
 
         protected void InitializeHTML () {
-            HTMLWindow.ChromeSend.Register<string[]>("setActiveMode", (args) => {
+            HTMLWindow.ChromeSend.Register("setActiveMode", (args) => {
                 // Arguments arrive from the toolbar as strings; numbers go through Int32.Parse,
                 // which throws on malformed input.
                 SetActiveMode((Mode)Int32.Parse(args[0]));
             });
-            HTMLWindow.ChromeSend.Register<string[]>("setActiveLayer", (args) => {
+            HTMLWindow.ChromeSend.Register("setActiveLayer", (args) => {
                 SetActiveLayer(Int32.Parse(args[0]));
             });
-            HTMLWindow.ChromeSend.Register<string[]>("setActiveTileset", (args) => {
+            HTMLWindow.ChromeSend.Register("setActiveTileset", (args) => {
                 SetActiveTileset(args[0]);
             });
-            HTMLWindow.ChromeSend.Register<string[]>("setActiveTile", (args) => {
+            HTMLWindow.ChromeSend.Register("setActiveTile", (args) => {
                 SetActiveTile(args[0]);
             });
-            HTMLWindow.ChromeSend.Register<string[]>("setActiveObject", (args) => {
+            HTMLWindow.ChromeSend.Register("setActiveObject", (args) => {
                 SetActiveObject(args[0]);
             });
             HTMLWindow.ChromeSend.Register("newLevel", () => {
@@ -621,7 +620,7 @@ namespace Labyrinth {
             HTMLWindow.ChromeSend.Register("zoomOut", () => {
                 ZoomOut();
             });
-            HTMLWindow.ChromeSend.Register<string[]>("optionsChanged", (args) => {
+            HTMLWindow.ChromeSend.Register("optionsChanged", (args) => {
                 _CurrentOptions = HTMLWindow.Serializer.Deserialize<Dictionary<string, object>>(
                     args[0]
                 );

@@ -17,17 +17,17 @@ using Berkelium.Managed;
 using LabyrinthModel;
 
 namespace Labyrinth {
-    public partial class Editor : IGameComponent, IDrawable, IUpdateable, IWin32Window {
+    public partial class Editor : IGameComponent, IDrawable, Microsoft.Xna.Framework.IUpdateable, IWin32Window {
         public void LoadLevel () {
             using (var ofd = new OpenFileDialog()) {
                 ofd.Title = "Load Level";
-                ofd.Filter = "Levels|*.level";
+                ofd.Filter = "Levels|*.level;*.level.db";
                 if (ofd.ShowDialog() != DialogResult.OK)
                     return;
                 Level level;
-                // Databases are recognised by a ".leveldb" anywhere in the chosen path, not only
+                // Databases are recognised by a ".db" anywhere in the chosen path, not only
                 // as its extension; every other file is read as XML.
-                if (ofd.FileName.Contains(".leveldb"))
+                if (ofd.FileName.Contains(".db"))
                     level = Level.LoadFromDatabase(ofd.FileName, Game.TypeResolver);
                 else
                     level = Level.LoadFromXml(ofd.FileName, Game.TypeResolver);
@@ -130,7 +130,7 @@ namespace Labyrinth {
             var tile = FindTile(pos);
 
             // The layer is rendered first so the highlight quads drawn next appear on top of it.
-            Game.RenderLayer(ActiveLayerIndex, DrawFlags.DebugHUD);
+            Game.RenderLayer(ActiveLayerIndex, DrawFlags.DebugHUD, default(DrawParams));
 
             float opacity = AlphaPulse(0.50f, 1.0f);
 
@@ -561,13 +561,13 @@ namespace Labyrinth {
                 // another window covers the game.
                 var windowHandle = WindowFromPoint(pt);
 
-                gridPos = SelectTilePosition(gridPos, ActiveTilesetName, SelectedTileType);
+                gridPos = SelectTilePosition(gridPos, SelectedTileType);
 
                 if (
                     (windowHandle == Game.Window.Handle) &&
                     (!_PaletteBounds.Contains(mousePos)) &&
                     (!_LastPlacedTile.GetRect(Game).Contains(gridPos)) &&
-                    !CheckTileObstruction(gridPos, ActiveTilesetName, SelectedTileType, null)
+                    !CheckTileObstruction(gridPos, ActiveTilesetName, SelectedTileType, null, -1)
                 )
                     PlaceTile(gridPos, SelectedTileType);
             }
@@ -578,7 +578,7 @@ namespace Labyrinth {
             if (mousePos != _LastMousePos) {
                 _LastMousePos = mousePos;
                 HTMLWindow.MouseMoved(mousePos.X, mousePos.Y);
-                var f = Game.Scheduler.Start(HTMLHitTest(mousePos.X, mousePos.Y), TaskExecutionPolicy.RunAsBackgroundTask);
+                var f = Game.Scheduler.Start(GetHTMLChromeAt(mousePos.X, mousePos.Y), TaskExecutionPolicy.RunAsBackgroundTask);
                 f.RegisterOnComplete(
                     (f_) => { _MouseOverHTML = f_.Result != null; }
                 );

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Windows.Forms;
 using Squared.Util;
-using Framework = Microsoft.Xna.Framework;
 using XnaInput = Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -10,12 +9,12 @@ using Squared.Task;
 using Squared.Game;
 
 namespace Labyrinth {
-    public partial class Editor : Framework.IGameComponent, Framework.IDrawable, Framework.IUpdateable, IWin32Window {
+    public partial class Editor : IGameComponent, IDrawable, Microsoft.Xna.Framework.IUpdateable, IWin32Window {
         /// <summary>
         /// Drag tool for a fluid region. The press point is the fixed corner, and the live cursor
         /// is the opposite corner until the capture ends.
         /// </summary>
-        System.Collections.Generic.IEnumerator<object> DrawAirblock(Framework.Point mouse) {
+        System.Collections.Generic.IEnumerator<object> DrawAirblock() {
             var a = GetMousePosition(true);
 
             // The capture ends on either mouse button. Until then the preview is rebuilt from the
@@ -35,7 +34,7 @@ namespace Labyrinth {
             // the committed one.
             SetIncompleteGeometry(null);
 
-            Framework.Point finalPoint = GetMousePosition(true);
+            Point finalPoint = GetMousePosition(true);
             var x1 = SnapToGrid(a.ToVec2());
             var x2 = SnapToGrid(finalPoint.ToVec2());
             // If both corners snap to the same grid point, the length is zero and nothing is
@@ -48,7 +47,7 @@ namespace Labyrinth {
         /// <summary>
         /// Same two-corner drag as DrawAirblock, but it builds falling fluid.
         /// </summary>
-        System.Collections.Generic.IEnumerator<object> DrawWatertile(Framework.Point mouse) {
+        System.Collections.Generic.IEnumerator<object> DrawWatertile() {
             var a = GetMousePosition(true);
 
             using (var f = CaptureMouse(MouseButtons.Left | MouseButtons.Right)) {
@@ -62,7 +61,7 @@ namespace Labyrinth {
 
             SetIncompleteGeometry(null);
 
-            Framework.Point finalPoint = GetMousePosition(true);
+            Point finalPoint = GetMousePosition(true);
             var x1 = SnapToGrid(a.ToVec2());
             var x2 = SnapToGrid(finalPoint.ToVec2());
             if ((x2 - x1).Length() > 0) {
@@ -73,7 +72,7 @@ namespace Labyrinth {
         /// <summary>
         /// Same two-corner drag, building a moving platform. The zero-length rule applies here too.
         /// </summary>
-        System.Collections.Generic.IEnumerator<object> DrawPlatform(Framework.Point mouse) {
+        System.Collections.Generic.IEnumerator<object> DrawPlatform() {
             var a = GetMousePosition(true);
 
             using (var f = CaptureMouse(MouseButtons.Left | MouseButtons.Right)) {
@@ -87,7 +86,7 @@ namespace Labyrinth {
 
             SetIncompleteGeometry(null);
 
-            Framework.Point finalPoint = GetMousePosition(true);
+            Point finalPoint = GetMousePosition(true);
             var x1 = SnapToGrid(a.ToVec2());
             var x2 = SnapToGrid(finalPoint.ToVec2());
             if ((x2 - x1).Length() > 0) {
@@ -95,7 +94,7 @@ namespace Labyrinth {
             }
         }
 
-        System.Collections.Generic.IEnumerator<object> DrawRetractableDoor(Framework.Point mouse) {
+        System.Collections.Generic.IEnumerator<object> DrawRetractableDoor() {
             var a = GetMousePosition(true);
 
             using (var f = CaptureMouse(MouseButtons.Left | MouseButtons.Right)) {
@@ -109,7 +108,7 @@ namespace Labyrinth {
 
             SetIncompleteGeometry(null);
 
-            Framework.Point finalPoint = GetMousePosition(true);
+            Point finalPoint = GetMousePosition(true);
             var x1 = SnapToGrid(a.ToVec2());
             var x2 = SnapToGrid(finalPoint.ToVec2());
             if ((x2 - x1).Length() > 0) {
@@ -121,7 +120,7 @@ namespace Labyrinth {
         /// Single-click placement: the snapped press point becomes the anchor, and the tool
         /// finishes without waiting for another step.
         /// </summary>
-        System.Collections.Generic.IEnumerator<object> DrawHingedDoor(Framework.Point mouse) {
+        System.Collections.Generic.IEnumerator<object> DrawHingedDoor() {
             var a = GetMousePosition(true);
             var anchor = SnapToGrid(a.ToVec2());
 
@@ -135,7 +134,7 @@ namespace Labyrinth {
         /// <summary>
         /// Despite the name, this places a LevelSwitch at the snapped click point.
         /// </summary>
-        System.Collections.Generic.IEnumerator<object> DrawPlatform2(Framework.Point mouse) {
+        System.Collections.Generic.IEnumerator<object> DrawPlatform2() {
             var a = GetMousePosition(true);
             var anchor = SnapToGrid(a.ToVec2());
 
@@ -146,7 +145,7 @@ namespace Labyrinth {
             yield break;
         }
 
-        System.Collections.Generic.IEnumerator<object> DrawLever(Framework.Point mouse) {
+        System.Collections.Generic.IEnumerator<object> DrawLever() {
             var a = GetMousePosition(true);
             var anchor = SnapToGrid(a.ToVec2());
 
@@ -162,7 +161,7 @@ namespace Labyrinth {
         /// Here the release position is read before the preview is cleared. The snapped corners are
         /// still the ones the preview showed.
         /// </summary>
-        System.Collections.Generic.IEnumerator<object> DrawPressurePlate(Framework.Point mouse) {
+        System.Collections.Generic.IEnumerator<object> DrawPressurePlate() {
             var a = GetMousePosition(true);
 
             using (var f = CaptureMouse(MouseButtons.Left | MouseButtons.Right)) {
@@ -189,7 +188,7 @@ namespace Labyrinth {
         /// Two-phase tool. The first drag sets the strip's extent. The second drag picks a facing
         /// direction relative to that extent, and the strip's end stays fixed at p1.
         /// </summary>
-        System.Collections.Generic.IEnumerator<object> DrawDeathFloor(Framework.Point mouse) {
+        System.Collections.Generic.IEnumerator<object> DrawDeathFloor() {
             var a = GetMousePosition(true);
             // Starts at zero, so a direction that never resolves leaves the strip with a zero
             // facing instead of failing.
@@ -249,7 +248,7 @@ namespace Labyrinth {
         /// Same two-phase pattern as DrawDeathFloor, but the direction is passed as a "{x, y}"
         /// string. PickDirection is not guarded here, so an exception ends the tool.
         /// </summary>
-        System.Collections.Generic.IEnumerator<object> DrawOneWayPlatform(Framework.Point mouse) {
+        System.Collections.Generic.IEnumerator<object> DrawOneWayPlatform() {
             var a = GetMousePosition(true);
             Vector2 lastDrawnDirection;
 
@@ -297,7 +296,7 @@ namespace Labyrinth {
         /// Two-corner drag for a pivot platform. A click that snaps both corners to one point adds
         /// nothing.
         /// </summary>
-        System.Collections.Generic.IEnumerator<object> DrawPivotPlatform(Framework.Point mouse) {
+        System.Collections.Generic.IEnumerator<object> DrawPivotPlatform() {
             var a = GetMousePosition(true);
 
             using (var f = CaptureMouse(MouseButtons.Left | MouseButtons.Right)) {
@@ -309,7 +308,7 @@ namespace Labyrinth {
                 }
             }
 
-            Framework.Point finalPoint = GetMousePosition(true);
+            Point finalPoint = GetMousePosition(true);
 
             SetIncompleteGeometry(null);
 

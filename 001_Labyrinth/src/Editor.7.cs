@@ -15,13 +15,11 @@ using Squared.Util;
 using Squared.Task;
 using System.Collections.Generic;
 
-using Keys = Labyrinth.WindowsKeys;
-using Squared.PRGUI;
 using System.Windows.Forms;
 
 namespace Labyrinth
 {
-    public partial class Editor : IGameComponent, IDrawable, IUpdateable, IWin32Window
+    public partial class Editor : IGameComponent, IDrawable, Microsoft.Xna.Framework.IUpdateable, IWin32Window
     {
         [StructLayout(LayoutKind.Sequential)]
         private struct POINT

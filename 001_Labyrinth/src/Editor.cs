@@ -4,25 +4,17 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework;
 using Squared.Task;
-using GuiBinding;
-using Labyrinth.GeometricPrimitives;
-using Labyrinth.Collision;
-using Labyrinth.Geometry;
-using Labyrinth.Entities;
-using Labyrinth.Editor;
 using Squared.Util;
 using Squared.Util.Bind;
 using Squared.Game;
 using Squared.Game.Serialization;
-using Squared.Render;
 using Microsoft.Xna.Framework.Graphics;
 using Squared.Game.Input;
 using System.Runtime.InteropServices;
-using Squared.Game.Path;
 using System.Linq;
 
 namespace Labyrinth {
-    public partial class Editor : IGameComponent, IDrawable, IUpdateable, IWin32Window {
+    public partial class Editor : IGameComponent, IDrawable, Microsoft.Xna.Framework.IUpdateable, IWin32Window {
         public const int PaletteItemHeight = 100;
         public const int PaletteWidth = 175;
         public const int GridSize = 8;
@@ -63,30 +55,30 @@ namespace Labyrinth {
             Game = game;
             _Visible = false;
             _GeometryTypes.Add("Select", GeometrySelector);
-            _GeometryTypes.Add("LevelRectangle", PlaceLevelRectangle);
-            _GeometryTypes.Add("LevelOneWayRectangle", PlaceLevelOneWayRectangle);
-            _GeometryTypes.Add("LevelPivotPlatform", PlaceLevelPivotPlatform);
-            _GeometryTypes.Add("LevelHingedDoor", PlaceLevelHingedDoor);
-            _GeometryTypes.Add("LevelRetractableDoor", PlaceLevelRetractableDoor);
-            _GeometryTypes.Add("LevelSpikeStrip", PlaceLevelSpikeStrip);
-            _GeometryTypes.Add("LevelTriangle", PlaceLevelTriangle);
-            _GeometryTypes.Add("LevelCurve", PlaceLevelCurve);
-            _GeometryTypes.Add("LevelPressurePlate", PlaceLevelPressurePlate);
-            _GeometryTypes.Add("LevelSwitch", PlaceLevelSwitch);
-            _GeometryTypes.Add("LevelCrank", PlaceLevelCrank);
-            _GeometryTypes.Add("LevelMovingPlatform", PlaceLevelMovingPlatform);
-            _GeometryTypes.Add("LevelMask", PlaceLevelMask);
-            _GeometryTypes.Add("LevelGradientMask", PlaceLevelGradientMask);
-            _GeometryTypes.Add("LevelFluid", PlaceLevelFluid);
-            _GeometryTypes.Add("LevelFallingFluid", PlaceLevelFallingFluid);
-            _GeometryTypes.Add("LevelClingPlate", PlaceLevelClingPlate);
+            _GeometryTypes.Add("LevelRectangle", AddTileTool);
+            _GeometryTypes.Add("LevelOneWayRectangle", DrawOneWayPlatform);
+            _GeometryTypes.Add("LevelPivotPlatform", DrawPivotPlatform);
+            _GeometryTypes.Add("LevelHingedDoor", DrawHingedDoor);
+            _GeometryTypes.Add("LevelRetractableDoor", DrawRetractableDoor);
+            _GeometryTypes.Add("LevelSpikeStrip", DrawDeathFloor);
+            _GeometryTypes.Add("LevelTriangle", InteractivelyCreateTriangle);
+            _GeometryTypes.Add("LevelCurve", InteractivelyCreateCurve);
+            _GeometryTypes.Add("LevelPressurePlate", DrawPressurePlate);
+            _GeometryTypes.Add("LevelSwitch", DrawPlatform2);
+            _GeometryTypes.Add("LevelCrank", DrawLever);
+            _GeometryTypes.Add("LevelMovingPlatform", DrawPlatform);
+            _GeometryTypes.Add("LevelMask", AddMaskTool);
+            _GeometryTypes.Add("LevelGradientMask", AddGradientMaskTool);
+            _GeometryTypes.Add("LevelFluid", DrawAirblock);
+            _GeometryTypes.Add("LevelFallingFluid", DrawWatertile);
+            _GeometryTypes.Add("LevelClingPlate", AddClingplateTool);
             _EntityTypes.Add("Select", EntitySelector);
             _EntityTypes.Add("LevelStalker", GetEntityPlacer("LevelStalker"));
             _EntityTypes.Add("LevelFish", GetEntityPlacer("LevelFish"));
             _EntityTypes.Add("LevelDrownedQueen", GetEntityPlacer("LevelDrownedQueen"));
             _EntityTypes.Add("LevelExperienceOrb", GetEntityPlacer("LevelExperienceOrb"));
             _NodeTypes.Add("Select", NodeSelector);
-            _NodeTypes.Add("Connect", NodeConnector);
+            _NodeTypes.Add("Connect", SelectNodeTarget);
             _NodeTypes.Add("Path", GetNodePlacer("Path"));
             _NodeTypes.Add("Reunion", GetNodePlacer("Reunion"));
             _RegionTypes.Add("Select", RegionSelector);
@@ -98,20 +90,20 @@ namespace Labyrinth {
         }
 
         /// <summary>
-        /// Placers created here act right away at the mouse's world position and return no task
-        /// enumerator. The task scheduled from that null result is left to the scheduler.
+        /// Placers created here act right away at the mouse's world position and return an empty
+        /// task enumerator, which the scheduler finishes at once.
         /// </summary>
         protected Func<IEnumerator<object>> GetEntityPlacer (string entityType) {
             return () => {
                 PlaceEntity(GetMousePosition(true), entityType);
-                return null;
+                return Enumerable.Empty<object>().GetEnumerator();
             };
         }
 
         protected Func<IEnumerator<object>> GetNodePlacer (string nodeType) {
             return () => {
                 PlaceNode(GetMousePosition(true), nodeType);
-                return null;
+                return Enumerable.Empty<object>().GetEnumerator();
             };
         }
 
@@ -120,7 +112,7 @@ namespace Labyrinth {
         /// </summary>
         protected Func<IEnumerator<object>> GetRegionPlacer (string regionType) {
             return () => {
-                return PlaceRegion(regionType);
+                return AddRegionTool(regionType);
             };
         }
 
@@ -258,8 +250,6 @@ namespace Labyrinth {
                 }
             );
         }
-
-        public bool Visible { get; set; }
 
         /// <summary>
         /// Viewport mode turns window pixels into world units: the zoom is divided out and the
@@ -451,7 +441,7 @@ namespace Labyrinth {
                 ShowTileMenu();
             } else if (isLeft) {
                 if (SelectedTileType == "Select")
-                    Game.Scheduler.Start(TileSelector(), TaskExecutionPolicy.RunAsBackgroundTask);
+                    Game.Scheduler.Start(SelectObjectRegion(), TaskExecutionPolicy.RunAsBackgroundTask);
 
                 else if (tile != null)
                     ReplaceTile(tile, SelectedTileType);

@@ -1,5 +1,4 @@
 using System;
-using GameExtras;
 using Microsoft.Xna.Framework;
 
 namespace Labyrinth

@@ -23,8 +23,8 @@ namespace Labyrinth
             string fsPath = Path.Combine(editor.Game.Content.RootDirectory, "ui.zip");
 
             // Search for ui directory in the source tree.
-            if (Directory.Exists(editor.Game.Content.RootDirectory + @"\..\..\..\..\Content\ui"))
-                UiRoot = Path.GetFullPath(editor.Game.Content.RootDirectory + @"\..\..\..\..\Content\ui");
+            if (Directory.Exists(editor.Game.Content.RootDirectory + "/../../../../Content/ui"))
+                UiRoot = Path.GetFullPath(editor.Game.Content.RootDirectory + "/../../../../Content/ui");
             else
                 UiRoot = null;
 
@@ -75,7 +75,7 @@ namespace Labyrinth
                         {
                             if (UiRoot != null)
                             {
-                                resource = resource.Replace('/', '\\');
+                                resource = resource.Replace('/', Path.DirectorySeparatorChar);
                                 string fullPath = Path.GetFullPath(Path.Combine(UiRoot, resource));
                                 string rootPath = UiRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
                                 // The trailing separator stops a sibling such as "ui2" from

@@ -7,7 +7,7 @@ using Squared.Task;
 
 namespace Labyrinth {
     public partial class ErrorReportDialog : Form {
-        public const string ServiceUrl = "http://spreadsheets.google.com/embeddedform?key=YOUR_FORM_KEY";
+        public static readonly string ServiceUrl = System.Configuration.ConfigurationManager.AppSettings["CrashReportFormUrl"] ?? "http://spreadsheets.google.com/embeddedform?key=YOUR_FORM_KEY";
 
         public TaskScheduler Scheduler;
 
@@ -77,13 +77,16 @@ namespace Labyrinth {
             string postTarget = rxm.Groups["action"].Value.Replace("&amp;", "&");
 
             hwr = CreateRequest(postTarget);
+            hwr.Method = "POST";
 
             string productVersion = null;
             try
             {
                 // CurrentDeployment throws when the program is not running as a ClickOnce
-                // deployment, so the version falls back to the assembly's product version.
-                productVersion = System.Deployment.Application.ApplicationDeployment.CurrentDeployment.CurrentVersion.ToString();
+                // deployment, so the version falls back to the assembly's product version. The
+                // lookup is a lambda so that a System.Deployment without ClickOnce (Mono's) fails
+                // here too, when the lambda is compiled, rather than the whole task.
+                productVersion = new Func<string>(() => System.Deployment.Application.ApplicationDeployment.CurrentDeployment.CurrentVersion.ToString())();
             }
             catch
             {

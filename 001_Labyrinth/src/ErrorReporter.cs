@@ -40,9 +40,9 @@ namespace Labyrinth {
         }
 
         /// <summary>
-        /// Returns true when the user declines the report or the dialog ends with OK. It returns
-        /// false when the dialog is cancelled or throws, which also shows an apology box with the
-        /// exception message.
+        /// Returns true when the dialog ends with OK. It returns false when the user declines the
+        /// report or the dialog is cancelled or throws (a throw also shows an apology box with the
+        /// exception message), so the caller shows the errors in its window.
         /// </summary>
         public bool PromptAutomatedCrashReport (Exception[] errors) {
             // The cursor may be hidden by the game, and the message boxes need it visible.
@@ -50,7 +50,7 @@ namespace Labyrinth {
 
             var result = MessageBox.Show("Inferus seems to have crashed. Can I submit an automated crash report?", "Crash Report", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1);
             if (result == DialogResult.No)
-                return true;
+                return false;
 
             try {
                 using (var dlg = new ErrorReportDialog(errors)) {

@@ -21,7 +21,7 @@ using Squared.Util.Event;
 
 namespace Labyrinth {
     public partial class Game : Microsoft.Xna.Framework.Game, INamedObject, IEventSource {
-        public readonly static DrawablePolygon[] NullCollisionList;
+        public readonly static DrawablePolygon[] NullCollisionList = new DrawablePolygon[0];
         public static TypeResolverChain TypeResolver = new TypeResolverChain(new AssemblyTypeResolver(LabyrinthAssembly.Assembly), new AssemblyTypeResolver(LabyrinthModel.__LabyrinthModel__.Assembly));
         public TaskScheduler Scheduler;
         private GraphicsDeviceManager _Graphics;

@@ -309,8 +309,9 @@ namespace Labyrinth
             {
                 Process.Start(
                     string.Format(
-                        "http://stats.example/player/register?playerId={0}&playerSecret={1}", 
-                        ahx.EventReporter.PlayerId.Value, ahx.EventReporter.PlayerSecret));
+                        "{2}player/register?playerId={0}&playerSecret={1}", 
+                        ahx.EventReporter.PlayerId.Value, ahx.EventReporter.PlayerSecret,
+                        System.Configuration.ConfigurationManager.AppSettings["StatsPageRoot"] ?? "http://stats.example/"));
             }
         }
 

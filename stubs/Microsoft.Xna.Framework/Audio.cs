@@ -19,8 +19,6 @@ namespace Microsoft.Xna.Framework.Audio {
         private readonly Dictionary<string, float> _Globals = new Dictionary<string, float>();
         internal readonly Dictionary<string, float> InstanceVariables = new Dictionary<string, float>();
 
-        public bool IsDisposed { get; private set; }
-
         public AudioEngine (string settingsFile) {
             foreach (var raw in File.ReadAllLines(settingsFile.Replace('\\', '/'))) {
                 var line = raw.Trim();
@@ -46,7 +44,7 @@ namespace Microsoft.Xna.Framework.Audio {
         public AudioCategory GetCategory (string name) {
             if (!_Categories.Contains(name))
                 throw new InvalidOperationException("No audio category named " + name);
-            return new AudioCategory(name);
+            return new AudioCategory();
         }
 
         public float GetGlobalVariable (string name) {
@@ -66,18 +64,10 @@ namespace Microsoft.Xna.Framework.Audio {
         }
 
         public void Dispose () {
-            IsDisposed = true;
         }
     }
 
     public struct AudioCategory {
-        public string Name { get; private set; }
-
-        internal AudioCategory (string name)
-            : this() {
-            Name = name;
-        }
-
         public void SetVolume (float volume) {
             if (volume < 0)
                 throw new ArgumentOutOfRangeException("volume");
@@ -85,8 +75,6 @@ namespace Microsoft.Xna.Framework.Audio {
     }
 
     public class WaveBank : IDisposable {
-        public bool IsDisposed { get; private set; }
-
         public WaveBank (AudioEngine audioEngine, string nonStreamingWaveBankFilename) {
             if (!File.Exists(nonStreamingWaveBankFilename.Replace('\\', '/')))
                 throw new FileNotFoundException("Wave bank not found.", nonStreamingWaveBankFilename);
@@ -97,15 +85,12 @@ namespace Microsoft.Xna.Framework.Audio {
         }
 
         public void Dispose () {
-            IsDisposed = true;
         }
     }
 
     public class SoundBank : IDisposable {
         private readonly AudioEngine _Engine;
         private readonly string[] _CueNames;
-
-        public bool IsDisposed { get; private set; }
 
         public SoundBank (AudioEngine audioEngine, string filename) {
             _Engine = audioEngine;
@@ -116,40 +101,23 @@ namespace Microsoft.Xna.Framework.Audio {
         public Cue GetCue (string name) {
             if (Array.IndexOf(_CueNames, name) < 0)
                 throw new ArgumentException("No cue named " + name);
-            return new Cue(name, new Dictionary<string, float>(_Engine.InstanceVariables));
-        }
-
-        public void PlayCue (string name) {
-            GetCue(name).Play();
-        }
-
-        public void PlayCue (string name, AudioListener listener, AudioEmitter emitter) {
-            var cue = GetCue(name);
-            cue.Apply3D(listener, emitter);
-            cue.Play();
+            return new Cue(new Dictionary<string, float>(_Engine.InstanceVariables));
         }
 
         public void Dispose () {
-            IsDisposed = true;
         }
     }
 
     public sealed class Cue : IDisposable {
         private readonly Dictionary<string, float> _Variables;
 
-        public string Name { get; private set; }
         public bool IsPlaying { get; private set; }
         public bool IsPaused { get; private set; }
         public bool IsStopped { get; private set; }
         public bool IsDisposed { get; private set; }
 
-        internal Cue (string name, Dictionary<string, float> variables) {
-            Name = name;
+        internal Cue (Dictionary<string, float> variables) {
             _Variables = variables;
-        }
-
-        public bool IsPrepared {
-            get { return !IsPlaying && !IsStopped; }
         }
 
         public void Play () {
@@ -201,12 +169,10 @@ namespace Microsoft.Xna.Framework.Audio {
         public Vector3 Velocity { get; set; }
         public Vector3 Up { get; set; }
         public Vector3 Forward { get; set; }
-        public float DopplerScale { get; set; }
 
         public AudioEmitter () {
             Up = new Vector3(0, 1, 0);
             Forward = new Vector3(0, 0, -1);
-            DopplerScale = 1f;
         }
     }
 

@@ -1,29 +1,20 @@
 // Stand-in for XNA 3.1's Color (Microsoft.Xna.Framework.Graphics): packed A8R8G8B8, as XNA 3.1 defines it.
 using System;
-using Microsoft.Xna.Framework.Graphics.PackedVector;
 
 namespace Microsoft.Xna.Framework.Graphics.PackedVector {
     public interface IPackedVector {
         Vector4 ToVector4 ();
         void PackFromVector4 (Vector4 vector);
     }
-
-    public interface IPackedVector<TPacked> : IPackedVector {
-        TPacked PackedValue { get; set; }
-    }
 }
 
 namespace Microsoft.Xna.Framework.Graphics {
     [Serializable]
-    public struct Color : IPackedVector<uint>, IEquatable<Color> {
+    public struct Color {
         private uint _Packed;
 
         public Color (byte r, byte g, byte b, byte a) {
             _Packed = ((uint)a << 24) | ((uint)r << 16) | ((uint)g << 8) | b;
-        }
-
-        public Color (byte r, byte g, byte b)
-            : this(r, g, b, 255) {
         }
 
         public Color (float r, float g, float b, float a)
@@ -34,68 +25,23 @@ namespace Microsoft.Xna.Framework.Graphics {
             : this(Pack(r), Pack(g), Pack(b), 255) {
         }
 
-        public Color (Vector3 v)
-            : this(v.X, v.Y, v.Z) {
-        }
-
-        public Color (Vector4 v)
-            : this(v.X, v.Y, v.Z, v.W) {
-        }
-
-        public Color (Color rgb, byte a)
-            : this(rgb.R, rgb.G, rgb.B, a) {
-        }
-
         public Color (Color rgb, float a)
             : this(rgb.R, rgb.G, rgb.B, Pack(a)) {
         }
 
+        // Clamped to 0..1 and rounded to the nearest step, as XNA packs a float channel.
         private static byte Pack (float value) {
-            if (float.IsNaN(value))
-                return 0;
-            if (value < 0f)
+            if (float.IsNaN(value) || (value < 0f))
                 return 0;
             if (value > 1f)
                 return 255;
             return (byte)Math.Round((double)(value * 255f));
         }
 
-        public byte R {
-            get { return (byte)(_Packed >> 16); }
-            set { _Packed = (_Packed & 0xFF00FFFF) | ((uint)value << 16); }
-        }
-
-        public byte G {
-            get { return (byte)(_Packed >> 8); }
-            set { _Packed = (_Packed & 0xFFFF00FF) | ((uint)value << 8); }
-        }
-
-        public byte B {
-            get { return (byte)_Packed; }
-            set { _Packed = (_Packed & 0xFFFFFF00) | value; }
-        }
-
-        public byte A {
-            get { return (byte)(_Packed >> 24); }
-            set { _Packed = (_Packed & 0x00FFFFFF) | ((uint)value << 24); }
-        }
-
-        public uint PackedValue {
-            get { return _Packed; }
-            set { _Packed = value; }
-        }
-
-        public Vector3 ToVector3 () {
-            return new Vector3(R / 255f, G / 255f, B / 255f);
-        }
-
-        public Vector4 ToVector4 () {
-            return new Vector4(R / 255f, G / 255f, B / 255f, A / 255f);
-        }
-
-        void IPackedVector.PackFromVector4 (Vector4 v) {
-            this = new Color(v);
-        }
+        public byte R { get { return (byte)(_Packed >> 16); } }
+        public byte G { get { return (byte)(_Packed >> 8); } }
+        public byte B { get { return (byte)_Packed; } }
+        public byte A { get { return (byte)(_Packed >> 24); } }
 
         // Fixed point blend, amount clamped to 0..1 and scaled to 16 bits, as XNA 3.1 does it.
         public static Color Lerp (Color value1, Color value2, float amount) {
@@ -106,26 +52,6 @@ namespace Microsoft.Xna.Framework.Graphics {
                 (byte)(value1.B + (((value2.B - value1.B) * t) >> 16)),
                 (byte)(value1.A + (((value2.A - value1.A) * t) >> 16))
             );
-        }
-
-        public static bool operator == (Color a, Color b) {
-            return a._Packed == b._Packed;
-        }
-
-        public static bool operator != (Color a, Color b) {
-            return a._Packed != b._Packed;
-        }
-
-        public bool Equals (Color other) {
-            return _Packed == other._Packed;
-        }
-
-        public override bool Equals (object obj) {
-            return obj is Color && ((Color)obj)._Packed == _Packed;
-        }
-
-        public override int GetHashCode () {
-            return _Packed.GetHashCode();
         }
 
         public override string ToString () {

@@ -39,9 +39,6 @@ namespace Microsoft.Xna.Framework.Content {
     }
 
     public class ContentLoadException : Exception {
-        public ContentLoadException () {
-        }
-
         public ContentLoadException (string message)
             : base(message) {
         }
@@ -51,14 +48,10 @@ namespace Microsoft.Xna.Framework.Content {
         }
     }
 
+    // Reads an asset's bytes; ReadObject hands them to a type reader.
     public sealed class ContentReader : BinaryReader {
-        public ContentManager ContentManager { get; private set; }
-        public string AssetName { get; private set; }
-
-        public ContentReader (ContentManager contentManager, Stream input, string assetName)
+        public ContentReader (Stream input)
             : base(input) {
-            ContentManager = contentManager;
-            AssetName = assetName;
         }
 
         public T ReadObject<T> (ContentTypeReader typeReader) {
@@ -67,20 +60,10 @@ namespace Microsoft.Xna.Framework.Content {
     }
 
     public abstract class ContentTypeReader {
-        public Type TargetType { get; private set; }
-
-        protected ContentTypeReader (Type targetType) {
-            TargetType = targetType;
-        }
-
         protected internal abstract object Read (ContentReader input, object existingInstance);
     }
 
     public abstract class ContentTypeReader<T> : ContentTypeReader {
-        protected ContentTypeReader ()
-            : base(typeof(T)) {
-        }
-
         protected internal override object Read (ContentReader input, object existingInstance) {
             return Read(input, (existingInstance == null) ? default(T) : (T)existingInstance);
         }
@@ -91,7 +74,8 @@ namespace Microsoft.Xna.Framework.Content {
     public class ContentManager : IDisposable {
         private readonly Dictionary<string, object> _Loaded = new Dictionary<string, object>();
 
-        public IServiceProvider ServiceProvider { get; private set; }
+        private readonly IServiceProvider _Services;
+
         public string RootDirectory { get; set; }
 
         public ContentManager (IServiceProvider serviceProvider)
@@ -101,7 +85,7 @@ namespace Microsoft.Xna.Framework.Content {
         public ContentManager (IServiceProvider serviceProvider, string rootDirectory) {
             if (serviceProvider == null)
                 throw new ArgumentNullException("serviceProvider");
-            ServiceProvider = serviceProvider;
+            _Services = serviceProvider;
             RootDirectory = rootDirectory;
         }
 
@@ -147,7 +131,7 @@ namespace Microsoft.Xna.Framework.Content {
 
         private GraphicsDevice Device {
             get {
-                var service = (IGraphicsDeviceService)ServiceProvider.GetService(typeof(IGraphicsDeviceService));
+                var service = (IGraphicsDeviceService)_Services.GetService(typeof(IGraphicsDeviceService));
                 return (service != null) ? service.GraphicsDevice : null;
             }
         }

@@ -13,13 +13,11 @@ using Microsoft.Xna.Framework.Input;
 namespace Microsoft.Xna.Framework {
     public class GameTime {
         public TimeSpan ElapsedGameTime { get; private set; }
-        public TimeSpan TotalGameTime { get; private set; }
 
         public GameTime () {
         }
 
-        public GameTime (TimeSpan totalGameTime, TimeSpan elapsedGameTime) {
-            TotalGameTime = totalGameTime;
+        public GameTime (TimeSpan elapsedGameTime) {
             ElapsedGameTime = elapsedGameTime;
         }
     }
@@ -46,10 +44,11 @@ namespace Microsoft.Xna.Framework {
 
     public class GameComponent : IGameComponent, IUpdateable, IDisposable {
         private bool _Enabled = true;
-        private int _UpdateOrder;
 
         public Game Game { get; private set; }
-        public event EventHandler EnabledChanged, UpdateOrderChanged, Disposed;
+#pragma warning disable 67
+        public event EventHandler EnabledChanged, UpdateOrderChanged;
+#pragma warning restore 67
 
         public GameComponent (Game game) {
             Game = game;
@@ -67,14 +66,7 @@ namespace Microsoft.Xna.Framework {
         }
 
         public int UpdateOrder {
-            get { return _UpdateOrder; }
-            set {
-                if (_UpdateOrder == value)
-                    return;
-                _UpdateOrder = value;
-                if (UpdateOrderChanged != null)
-                    UpdateOrderChanged(this, EventArgs.Empty);
-            }
+            get { return 0; }
         }
 
         public virtual void Initialize () {
@@ -84,12 +76,8 @@ namespace Microsoft.Xna.Framework {
         }
 
         protected virtual void Dispose (bool disposing) {
-            if (disposing) {
-                if (Game != null)
-                    Game.Components.Remove(this);
-                if (Disposed != null)
-                    Disposed(this, EventArgs.Empty);
-            }
+            if (disposing && (Game != null))
+                Game.Components.Remove(this);
         }
 
         public void Dispose () {
@@ -106,10 +94,6 @@ namespace Microsoft.Xna.Framework {
 
         public DrawableGameComponent (Game game)
             : base(game) {
-        }
-
-        public GraphicsDevice GraphicsDevice {
-            get { return Game.GraphicsDevice; }
         }
 
         public bool Visible {
@@ -160,7 +144,7 @@ namespace Microsoft.Xna.Framework {
         }
     }
 
-    public class GameComponentCollectionEventArgs : EventArgs {
+    internal class GameComponentCollectionEventArgs : EventArgs {
         public IGameComponent GameComponent { get; private set; }
 
         public GameComponentCollectionEventArgs (IGameComponent gameComponent) {
@@ -169,7 +153,7 @@ namespace Microsoft.Xna.Framework {
     }
 
     public sealed class GameComponentCollection : Collection<IGameComponent> {
-        public event EventHandler<GameComponentCollectionEventArgs> ComponentAdded, ComponentRemoved;
+        internal event EventHandler<GameComponentCollectionEventArgs> ComponentAdded, ComponentRemoved;
 
         protected override void InsertItem (int index, IGameComponent item) {
             if (IndexOf(item) >= 0)
@@ -213,7 +197,7 @@ namespace Microsoft.Xna.Framework {
     }
 
     public class GameWindow {
-        public readonly Form Form;
+        internal readonly Form Form;
 
         internal GameWindow (Form form) {
             Form = form;
@@ -237,7 +221,7 @@ namespace Microsoft.Xna.Framework {
     public class Game : IDisposable {
         private readonly List<IGameComponent> _NotYetInitialized = new List<IGameComponent>();
         private readonly Stopwatch _Clock = new Stopwatch();
-        private TimeSpan _TotalGameTime, _LastTick;
+        private TimeSpan _LastTick;
         private bool _Started, _Initialized, _ExitRequested, _ShutDown, _IsActive = true;
 
         public GameComponentCollection Components { get; private set; }
@@ -247,7 +231,7 @@ namespace Microsoft.Xna.Framework {
         public bool IsFixedTimeStep { get; set; }
         public TimeSpan TargetElapsedTime { get; set; }
 
-        public event EventHandler Exiting, Disposed;
+        public event EventHandler Exiting;
 
         public Game () {
             Components = new GameComponentCollection();
@@ -306,8 +290,7 @@ namespace Microsoft.Xna.Framework {
             var now = _Clock.Elapsed;
             var elapsed = IsFixedTimeStep ? TargetElapsedTime : now - _LastTick;
             _LastTick = now;
-            _TotalGameTime += elapsed;
-            var gameTime = new GameTime(_TotalGameTime, elapsed);
+            var gameTime = new GameTime(elapsed);
 
             Update(gameTime);
             if (_ExitRequested)
@@ -406,8 +389,6 @@ namespace Microsoft.Xna.Framework {
             Keyboard.Detach(Window.Form);
             Mouse.Detach(Window.Form);
             Window.Form.Dispose();
-            if (Disposed != null)
-                Disposed(this, EventArgs.Empty);
         }
 
         public void Dispose () {

@@ -34,10 +34,6 @@ namespace Microsoft.Xna.Framework.Graphics {
 
     public abstract class GraphicsResource : IDisposable {
         public GraphicsDevice GraphicsDevice { get; protected set; }
-        public bool IsDisposed { get; private set; }
-        public string Name { get; set; }
-        public object Tag { get; set; }
-        public event EventHandler Disposing;
 
         public void Dispose () {
             Dispose(true);
@@ -45,11 +41,6 @@ namespace Microsoft.Xna.Framework.Graphics {
         }
 
         protected virtual void Dispose (bool disposing) {
-            if (IsDisposed)
-                return;
-            if (Disposing != null)
-                Disposing(this, EventArgs.Empty);
-            IsDisposed = true;
         }
     }
 
@@ -60,10 +51,10 @@ namespace Microsoft.Xna.Framework.Graphics {
     public class Texture2D : Texture {
         private readonly Dictionary<int, byte[]> _Levels = new Dictionary<int, byte[]>();
 
+        private readonly SurfaceFormat _Format;
+
         public int Width { get; private set; }
         public int Height { get; private set; }
-        public int LevelCount { get; private set; }
-        public SurfaceFormat Format { get; private set; }
 
         public Texture2D (GraphicsDevice graphicsDevice, int width, int height)
             : this(graphicsDevice, width, height, 1, TextureUsage.None, SurfaceFormat.Color) {
@@ -75,8 +66,7 @@ namespace Microsoft.Xna.Framework.Graphics {
             GraphicsDevice = graphicsDevice;
             Width = width;
             Height = height;
-            LevelCount = Math.Max(numberLevels, 1);
-            Format = format;
+            _Format = format;
         }
 
         public static Texture2D FromFile (GraphicsDevice graphicsDevice, string filename) {
@@ -97,10 +87,6 @@ namespace Microsoft.Xna.Framework.Graphics {
                 return new Texture2D(graphicsDevice, image.Width, image.Height);
         }
 
-        public void SetData<T> (T[] data) where T : struct {
-            SetData(0, null, data, 0, data.Length, SetDataOptions.None);
-        }
-
         public void SetData<T> (int level, Rectangle? rect, T[] data, int startIndex, int elementCount, SetDataOptions options) where T : struct {
             if (rect.HasValue)
                 throw new NotSupportedException("The stand-in sets whole levels only.");
@@ -115,22 +101,10 @@ namespace Microsoft.Xna.Framework.Graphics {
             _Levels[level] = bytes;
         }
 
-        public void GetData<T> (T[] data) where T : struct {
-            byte[] bytes;
-            if (!_Levels.TryGetValue(0, out bytes))
-                return;
-            var handle = GCHandle.Alloc(data, GCHandleType.Pinned);
-            try {
-                Marshal.Copy(bytes, 0, handle.AddrOfPinnedObject(), Math.Min(bytes.Length, data.Length * Marshal.SizeOf(typeof(T))));
-            } finally {
-                handle.Free();
-            }
-        }
-
         public void Save (string filename, ImageFileFormat format) {
             using (var bitmap = new System.Drawing.Bitmap(Width, Height, PixelFormat.Format32bppArgb)) {
                 byte[] bytes;
-                if ((Format == SurfaceFormat.Color) && _Levels.TryGetValue(0, out bytes) && (bytes.Length == Width * Height * 4)) {
+                if ((_Format == SurfaceFormat.Color) && _Levels.TryGetValue(0, out bytes) && (bytes.Length == Width * Height * 4)) {
                     var bits = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, Width, Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
                     for (int y = 0; y < Height; y++)
                         Marshal.Copy(bytes, y * Width * 4, bits.Scan0 + y * bits.Stride, Width * 4);
@@ -150,7 +124,6 @@ namespace Microsoft.Xna.Framework.Graphics {
     public abstract class RenderTarget : GraphicsResource {
         public int Width { get; protected set; }
         public int Height { get; protected set; }
-        public SurfaceFormat Format { get; protected set; }
     }
 
     public class RenderTarget2D : RenderTarget {
@@ -160,12 +133,7 @@ namespace Microsoft.Xna.Framework.Graphics {
             GraphicsDevice = graphicsDevice;
             Width = width;
             Height = height;
-            Format = format;
             _Texture = new Texture2D(graphicsDevice, width, height, numberLevels, TextureUsage.None, format);
-        }
-
-        public RenderTarget2D (GraphicsDevice graphicsDevice, int width, int height, int numberLevels, SurfaceFormat format)
-            : this(graphicsDevice, width, height, numberLevels, format, RenderTargetUsage.DiscardContents) {
         }
 
         public Texture2D GetTexture () {
@@ -181,13 +149,11 @@ namespace Microsoft.Xna.Framework.Graphics {
     public class PresentationParameters {
         public int BackBufferWidth, BackBufferHeight, BackBufferCount;
         public SurfaceFormat BackBufferFormat;
-        public DepthFormat AutoDepthStencilFormat;
-        public bool EnableAutoDepthStencil, IsFullScreen;
+        public bool IsFullScreen;
         public PresentInterval PresentationInterval;
         public SwapEffect SwapEffect;
-        public IntPtr DeviceWindowHandle;
 
-        public PresentationParameters Clone () {
+        internal PresentationParameters Clone () {
             return (PresentationParameters)MemberwiseClone();
         }
     }
@@ -250,15 +216,8 @@ namespace Microsoft.Xna.Framework.Graphics {
     }
 
     public class VertexDeclaration : GraphicsResource {
-        private readonly VertexElement[] _Elements;
-
         public VertexDeclaration (GraphicsDevice graphicsDevice, VertexElement[] elements) {
             GraphicsDevice = graphicsDevice;
-            _Elements = (VertexElement[])elements.Clone();
-        }
-
-        public VertexElement[] GetVertexElements () {
-            return (VertexElement[])_Elements.Clone();
         }
     }
 
@@ -276,8 +235,6 @@ namespace Microsoft.Xna.Framework.Graphics {
             Position = position;
             Color = color;
         }
-
-        public static int SizeInBytes { get { return 16; } }
     }
 
     [Serializable, StructLayout(LayoutKind.Sequential, Pack = 1)]
@@ -297,8 +254,6 @@ namespace Microsoft.Xna.Framework.Graphics {
             Color = color;
             TextureCoordinate = textureCoordinate;
         }
-
-        public static int SizeInBytes { get { return 24; } }
     }
 
     public sealed class GraphicsDeviceCapabilities {
@@ -306,10 +261,6 @@ namespace Microsoft.Xna.Framework.Graphics {
 
     public sealed class GraphicsAdapter {
         public static readonly GraphicsAdapter DefaultAdapter = new GraphicsAdapter();
-
-        public static IList<GraphicsAdapter> Adapters {
-            get { return new[] { DefaultAdapter }; }
-        }
 
         public GraphicsDeviceCapabilities GetCapabilities (DeviceType deviceType) {
             return new GraphicsDeviceCapabilities();
@@ -322,19 +273,20 @@ namespace Microsoft.Xna.Framework.Graphics {
         public RenderState RenderState { get; private set; }
         public SamplerStateCollection SamplerStates { get; private set; }
         public TextureCollection Textures { get; private set; }
-        public Viewport Viewport { get; set; }
+        public Viewport Viewport { get; private set; }
         public Rectangle ScissorRectangle { get; set; }
         public VertexDeclaration VertexDeclaration { get; set; }
-        public bool IsDisposed { get; private set; }
+        internal bool IsDisposed { get; private set; }
 
+#pragma warning disable 67
         public event EventHandler DeviceLost, DeviceReset, DeviceResetting, Disposing;
+#pragma warning restore 67
 
         public GraphicsDevice (GraphicsAdapter adapter, DeviceType deviceType, IntPtr renderWindowHandle, PresentationParameters presentationParameters) {
             RenderState = new RenderState();
             SamplerStates = new SamplerStateCollection();
             Textures = new TextureCollection();
             _PresentationParameters = presentationParameters.Clone();
-            _PresentationParameters.DeviceWindowHandle = renderWindowHandle;
             ResetViewport();
         }
 
@@ -348,13 +300,11 @@ namespace Microsoft.Xna.Framework.Graphics {
         }
 
         // Resets with new parameters, raising DeviceResetting and DeviceReset around the change.
-        public void Reset (PresentationParameters presentationParameters) {
+        internal void Reset (PresentationParameters presentationParameters) {
             if (DeviceResetting != null)
                 DeviceResetting(this, EventArgs.Empty);
-            var handle = _PresentationParameters.DeviceWindowHandle;
             foreach (var field in typeof(PresentationParameters).GetFields())
                 field.SetValue(_PresentationParameters, field.GetValue(presentationParameters));
-            _PresentationParameters.DeviceWindowHandle = handle;
             ResetViewport();
             if (DeviceReset != null)
                 DeviceReset(this, EventArgs.Empty);
@@ -391,28 +341,16 @@ namespace Microsoft.Xna.Framework.Graphics {
     }
 
     public sealed class EffectParameter {
-        public string Name { get; private set; }
+        internal readonly string Name;
 
         internal EffectParameter (string name) {
             Name = name;
-        }
-
-        public void SetValue (bool value) {
-        }
-
-        public void SetValue (int value) {
         }
 
         public void SetValue (float value) {
         }
 
         public void SetValue (Vector2 value) {
-        }
-
-        public void SetValue (Vector3 value) {
-        }
-
-        public void SetValue (Vector4 value) {
         }
 
         public void SetValue (Matrix value) {
@@ -429,16 +367,11 @@ namespace Microsoft.Xna.Framework.Graphics {
             _Items = items;
         }
 
-        public int Count { get { return _Items.Count; } }
-        public EffectParameter this[int index] { get { return _Items[index]; } }
         public EffectParameter this[string name] { get { return _Items.Find((p) => p.Name == name); } }
     }
 
     public sealed class EffectPass {
-        public string Name { get; private set; }
-
-        internal EffectPass (string name) {
-            Name = name;
+        internal EffectPass () {
         }
 
         public void Begin () {
@@ -455,18 +388,16 @@ namespace Microsoft.Xna.Framework.Graphics {
             _Items = items;
         }
 
-        public int Count { get { return _Items.Length; } }
         public EffectPass this[int index] { get { return _Items[index]; } }
-        public EffectPass this[string name] { get { return Array.Find(_Items, (p) => p.Name == name); } }
     }
 
     public sealed class EffectTechnique {
-        public string Name { get; private set; }
+        internal readonly string Name;
         public EffectPassCollection Passes { get; private set; }
 
         internal EffectTechnique (string name) {
             Name = name;
-            Passes = new EffectPassCollection(new[] { new EffectPass("P0") });
+            Passes = new EffectPassCollection(new[] { new EffectPass() });
         }
     }
 
@@ -477,8 +408,6 @@ namespace Microsoft.Xna.Framework.Graphics {
             _Items = items;
         }
 
-        public int Count { get { return _Items.Count; } }
-        public EffectTechnique this[int index] { get { return _Items[index]; } }
         public EffectTechnique this[string name] { get { return _Items.Find((t) => t.Name == name); } }
     }
 
@@ -497,7 +426,7 @@ namespace Microsoft.Xna.Framework.Graphics {
             _ParameterNames = parameterNames;
             Techniques = new EffectTechniqueCollection(new List<EffectTechnique>(Array.ConvertAll(techniqueNames, (n) => new EffectTechnique(n))));
             Parameters = new EffectParameterCollection(new List<EffectParameter>(Array.ConvertAll(parameterNames, (n) => new EffectParameter(n))));
-            CurrentTechnique = (Techniques.Count > 0) ? Techniques[0] : null;
+            CurrentTechnique = (techniqueNames.Length > 0) ? Techniques[techniqueNames[0]] : null;
         }
 
         public virtual Effect Clone (GraphicsDevice device) {
@@ -523,14 +452,14 @@ namespace Microsoft.Xna.Framework.Graphics {
 
     // LineSpacing and MeasureString come from its description file (see ContentManager): every character is CharacterWidth wide.
     public class SpriteFont {
+        private readonly float _Spacing, _CharacterWidth;
+
         public int LineSpacing { get; set; }
-        public float Spacing { get; set; }
-        public float CharacterWidth { get; private set; }
 
         internal SpriteFont (int lineSpacing, float spacing, float characterWidth) {
             LineSpacing = lineSpacing;
-            Spacing = spacing;
-            CharacterWidth = characterWidth;
+            _Spacing = spacing;
+            _CharacterWidth = characterWidth;
         }
 
         public Vector2 MeasureString (string text) {
@@ -540,7 +469,7 @@ namespace Microsoft.Xna.Framework.Graphics {
             float width = 0;
             foreach (var line in lines)
                 if (line.Length > 0)
-                    width = Math.Max(width, line.Length * CharacterWidth + (line.Length - 1) * Spacing);
+                    width = Math.Max(width, line.Length * _CharacterWidth + (line.Length - 1) * _Spacing);
             return new Vector2(width, lines.Length * LineSpacing);
         }
     }
@@ -591,19 +520,11 @@ namespace Microsoft.Xna.Framework.Graphics {
             CheckBegun(texture);
         }
 
-        public void Draw (Texture2D texture, Vector2 position, Rectangle? sourceRectangle, Color color, float rotation, Vector2 origin, Vector2 scale, SpriteEffects effects, float layerDepth) {
-            CheckBegun(texture);
-        }
-
         public void DrawString (SpriteFont spriteFont, string text, Vector2 position, Color color) {
             CheckBegun(spriteFont);
         }
 
         public void DrawString (SpriteFont spriteFont, string text, Vector2 position, Color color, float rotation, Vector2 origin, float scale, SpriteEffects effects, float layerDepth) {
-            CheckBegun(spriteFont);
-        }
-
-        public void DrawString (SpriteFont spriteFont, string text, Vector2 position, Color color, float rotation, Vector2 origin, Vector2 scale, SpriteEffects effects, float layerDepth) {
             CheckBegun(spriteFont);
         }
 

@@ -24,6 +24,7 @@ namespace Microsoft.Xna.Framework {
         }
     }
 
+    // ApplyChanges resets the device (DeviceResetting, DeviceReset) only when a preferred setting changed since the last apply.
     public class GraphicsDeviceManager : IGraphicsDeviceService, IGraphicsDeviceManager, IDisposable {
         private readonly Game _Game;
         private GraphicsDevice _Device;
@@ -75,12 +76,9 @@ namespace Microsoft.Xna.Framework {
                     BackBufferHeight = PreferredBackBufferHeight,
                     BackBufferFormat = PreferredBackBufferFormat,
                     BackBufferCount = 1,
-                    AutoDepthStencilFormat = PreferredDepthStencilFormat,
-                    EnableAutoDepthStencil = true,
                     IsFullScreen = IsFullScreen,
                     PresentationInterval = SynchronizeWithVerticalRetrace ? PresentInterval.One : PresentInterval.Immediate,
-                    SwapEffect = SwapEffect.Discard,
-                    DeviceWindowHandle = _Game.Window.Handle
+                    SwapEffect = SwapEffect.Discard
                 }
             };
             OnPreparingDeviceSettings(this, new PreparingDeviceSettingsEventArgs(info));
@@ -105,7 +103,6 @@ namespace Microsoft.Xna.Framework {
                 DeviceCreated(this, EventArgs.Empty);
         }
 
-        // Creates the device if there is none, else resets it when a preferred setting changed since the last apply.
         public void ApplyChanges () {
             if (_Device == null) {
                 CreateDevice();
@@ -119,11 +116,6 @@ namespace Microsoft.Xna.Framework {
             _Device.Reset(info.PresentationParameters);
             if (DeviceReset != null)
                 DeviceReset(this, EventArgs.Empty);
-        }
-
-        public void ToggleFullScreen () {
-            IsFullScreen = !IsFullScreen;
-            ApplyChanges();
         }
 
         protected virtual void OnPreparingDeviceSettings (object sender, PreparingDeviceSettingsEventArgs args) {

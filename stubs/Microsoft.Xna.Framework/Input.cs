@@ -32,20 +32,8 @@ namespace Microsoft.Xna.Framework.Input {
             _Pressed = (Keys[])keys.Clone();
         }
 
-        public ButtonState this[Keys key] {
-            get { return IsKeyDown(key) ? ButtonState.Pressed : ButtonState.Released; }
-        }
-
         public bool IsKeyDown (Keys key) {
             return (_Pressed != null) && (Array.IndexOf(_Pressed, key) >= 0);
-        }
-
-        public bool IsKeyUp (Keys key) {
-            return !IsKeyDown(key);
-        }
-
-        public Keys[] GetPressedKeys () {
-            return (_Pressed != null) ? (Keys[])_Pressed.Clone() : new Keys[0];
         }
     }
 
@@ -194,10 +182,6 @@ namespace Microsoft.Xna.Framework.Input {
 
         public bool IsButtonDown (Buttons button) {
             return false;
-        }
-
-        public bool IsButtonUp (Buttons button) {
-            return true;
         }
     }
 

@@ -87,10 +87,6 @@ namespace Microsoft.Xna.Framework {
             return new Vector2(a.X * s, a.Y * s);
         }
 
-        public static Vector2 operator * (float s, Vector2 a) {
-            return new Vector2(a.X * s, a.Y * s);
-        }
-
         public static Vector2 operator / (Vector2 a, Vector2 b) {
             return new Vector2(a.X / b.X, a.Y / b.Y);
         }
@@ -197,7 +193,7 @@ namespace Microsoft.Xna.Framework {
     }
 
     [Serializable]
-    public struct Rectangle : IEquatable<Rectangle> {
+    public struct Rectangle {
         public int X, Y, Width, Height;
 
         public Rectangle (int x, int y, int width, int height) {
@@ -239,26 +235,6 @@ namespace Microsoft.Xna.Framework {
                 value.Y < Y + Height && Y < value.Y + value.Height;
         }
 
-        public static bool operator == (Rectangle a, Rectangle b) {
-            return a.X == b.X && a.Y == b.Y && a.Width == b.Width && a.Height == b.Height;
-        }
-
-        public static bool operator != (Rectangle a, Rectangle b) {
-            return !(a == b);
-        }
-
-        public bool Equals (Rectangle other) {
-            return this == other;
-        }
-
-        public override bool Equals (object obj) {
-            return obj is Rectangle && this == (Rectangle)obj;
-        }
-
-        public override int GetHashCode () {
-            return X.GetHashCode() + Y.GetHashCode() + Width.GetHashCode() + Height.GetHashCode();
-        }
-
         public override string ToString () {
             return String.Format("{{X:{0} Y:{1} Width:{2} Height:{3}}}", X, Y, Width, Height);
         }
@@ -266,7 +242,7 @@ namespace Microsoft.Xna.Framework {
 
     // Row-vector convention: translation lives in M41..M43.
     [Serializable]
-    public struct Matrix : IEquatable<Matrix> {
+    public struct Matrix {
         public float M11, M12, M13, M14, M21, M22, M23, M24, M31, M32, M33, M34, M41, M42, M43, M44;
 
         public static Matrix Identity {
@@ -324,33 +300,6 @@ namespace Microsoft.Xna.Framework {
             r.M43 = a.M41 * b.M13 + a.M42 * b.M23 + a.M43 * b.M33 + a.M44 * b.M43;
             r.M44 = a.M41 * b.M14 + a.M42 * b.M24 + a.M43 * b.M34 + a.M44 * b.M44;
             return r;
-        }
-
-        public static Matrix operator * (Matrix a, Matrix b) {
-            return Multiply(a, b);
-        }
-
-        public static bool operator == (Matrix a, Matrix b) {
-            return a.Equals(b);
-        }
-
-        public static bool operator != (Matrix a, Matrix b) {
-            return !a.Equals(b);
-        }
-
-        public bool Equals (Matrix o) {
-            return M11 == o.M11 && M12 == o.M12 && M13 == o.M13 && M14 == o.M14 &&
-                M21 == o.M21 && M22 == o.M22 && M23 == o.M23 && M24 == o.M24 &&
-                M31 == o.M31 && M32 == o.M32 && M33 == o.M33 && M34 == o.M34 &&
-                M41 == o.M41 && M42 == o.M42 && M43 == o.M43 && M44 == o.M44;
-        }
-
-        public override bool Equals (object obj) {
-            return obj is Matrix && Equals((Matrix)obj);
-        }
-
-        public override int GetHashCode () {
-            return M11.GetHashCode() + M22.GetHashCode() + M33.GetHashCode() + M41.GetHashCode() + M42.GetHashCode();
         }
     }
 

@@ -34,17 +34,14 @@ namespace Microsoft.Xna.Framework.Storage {
         public StorageContainer OpenContainer (string titleName) {
             if (String.IsNullOrEmpty(titleName))
                 throw new ArgumentNullException("titleName");
-            return new StorageContainer(this, Directory.CreateDirectory(System.IO.Path.Combine(RootPath, titleName)).FullName);
+            return new StorageContainer(Directory.CreateDirectory(System.IO.Path.Combine(RootPath, titleName)).FullName);
         }
     }
 
     public sealed class StorageContainer : IDisposable {
-        public StorageDevice StorageDevice { get; private set; }
         public string Path { get; private set; }
-        public bool IsDisposed { get; private set; }
 
-        internal StorageContainer (StorageDevice device, string path) {
-            StorageDevice = device;
+        internal StorageContainer (string path) {
             Path = path;
         }
 
@@ -61,7 +58,6 @@ namespace Microsoft.Xna.Framework.Storage {
         }
 
         public void Dispose () {
-            IsDisposed = true;
         }
     }
 }

@@ -50,9 +50,11 @@ namespace Squared.Game.Input {
             _Listeners.Remove(listener);
         }
 
+        // The newest listener hears the event first and may take it from the older ones.
         internal void Fire (InputEvent e) {
-            foreach (var listener in _Listeners.ToArray())
-                if (listener(this, e))
+            var listeners = _Listeners.ToArray();
+            for (int i = listeners.Length - 1; i >= 0; i--)
+                if (listeners[i](this, e))
                     return;
         }
 

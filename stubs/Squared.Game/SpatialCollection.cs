@@ -14,7 +14,7 @@ namespace Squared.Game {
         }
 
         // A query's items, taken when it was made, so the collection may change while they are read.
-        public class Enumerator : IEnumerator<ItemInfo> {
+        public class Enumerator : IEnumerator<ItemInfo>, IEnumerable<ItemInfo> {
             readonly List<ItemInfo> _Items;
             int _Index = -1;
 
@@ -55,6 +55,14 @@ namespace Squared.Game {
             }
 
             public Enumerator GetEnumerator () {
+                return this;
+            }
+
+            IEnumerator<ItemInfo> IEnumerable<ItemInfo>.GetEnumerator () {
+                return this;
+            }
+
+            IEnumerator IEnumerable.GetEnumerator () {
                 return this;
             }
 

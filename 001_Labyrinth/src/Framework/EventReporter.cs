@@ -15,7 +15,7 @@ namespace Labyrinth.Framework {
     /// thread. It creates a player if needed and brackets the events in a session.
     /// </summary>
     public class EventReporter : IDisposable {
-        public readonly string ServiceRoot = "http://inferus-data.example/svc/";
+        public readonly string ServiceRoot = System.Configuration.ConfigurationManager.AppSettings["StatsServiceRoot"] ?? "http://inferus-data.example/svc/";
         public readonly string NotifyServiceName = "event/notify_batch";
         public readonly string CreateServiceName = "player/create_new";
         public readonly string BeginSessionServiceName = "session/begin";
@@ -200,8 +200,12 @@ namespace Labyrinth.Framework {
                     break;
 
                 if (eventsToSend.Count == 0) {
-                    // Event processing phase #1
-                    yield return (dequeueFuture = _EventQueue.Dequeue());
+                    // Event processing phase #1. An exit request ends the wait for the next event.
+                    dequeueFuture = _EventQueue.Dequeue();
+                    _RequestExit.RegisterOnComplete((_) => dequeueFuture.Dispose());
+                    yield return dequeueFuture;
+                    if (dequeueFuture.Disposed)
+                        continue;
 
                     eventsToSend.Add(dequeueFuture.Result);
                 }
@@ -289,7 +293,10 @@ namespace Labyrinth.Framework {
             _Disposed = true;
             _ReporterFuture.Dispose();
             Scheduler.Dispose();
-            _ReporterThread.Abort();
+            // Once the task has ended, the thread leaves its loop by itself; aborting it then could
+            // land inside the task's last step. Only a thread still looping is aborted.
+            if (_Running)
+                _ReporterThread.Abort();
         }
     }
 }

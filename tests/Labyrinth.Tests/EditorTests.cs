@@ -1,0 +1,173 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using LabyrinthModel;
+using Squared.Task;
+using Xunit;
+using ButtonState = Microsoft.Xna.Framework.Input.ButtonState;
+using Keys = Microsoft.Xna.Framework.Input.Keys;
+
+namespace Labyrinth.Tests {
+    // The level editor over an empty level in a shown game window, driven through its own handlers: messages from
+    // the (stand-in) HTML window, and mouse and keys polled by the game's input controls, whose tools run as
+    // coroutines on the game's scheduler.
+    public class EditorTests : IDisposable {
+        // One game for all: a process can construct only one (its constants register once).
+        static readonly Game _Game = new Game();
+        static readonly Editor _Editor = new Editor(_Game);
+        readonly string _Dir = Path.Combine(Path.GetTempPath(), "labyrinth-editor-" + Guid.NewGuid().ToString("N"));
+
+        static EditorTests () {
+            // A scheduler of its own: the game's holds loading tasks that need a started game.
+            _Game.Scheduler = new TaskScheduler();
+            _Game.Camera = new Camera();
+            _Game.Tilesets["Common"] = new TileSet { Name = "Common" };
+            // The players' sprites, empty: they play nothing.
+            foreach (var name in new[] { "Aram", "Kimiya" })
+                _Game.Sprites[name] = new Sprite { Name = name };
+            Form.FromHandle(_Game.Window.Handle).Show();
+            _Editor.Initialize();
+        }
+
+        // Each test opens the editor with ~ over a new empty level.
+        public EditorTests () {
+            Directory.CreateDirectory(_Dir);
+            var level = RuntimeLevel.FromLevel(_Game, new Level());
+            _Game.Level = level.Level;
+            _Game.RuntimeLevel = level;
+            level.Initialize();
+            PressKey(Keys.OemTilde);
+        }
+
+        public void Dispose () {
+            if (_Editor.Visible)
+                PressKey(Keys.OemTilde);
+            Directory.Delete(_Dir, true);
+        }
+
+        void Send (string message, params string[] args) {
+            _Editor.HTMLWindow.Send(message, args);
+        }
+
+        void Poll () {
+            _Game.InputControls.Update(true);
+            _Game.Scheduler.Step();
+        }
+
+        void PressKey (Keys key) {
+            Keyboard.PressedKeys.Add(key);
+            Poll();
+            Keyboard.PressedKeys.Remove(key);
+            Poll();
+        }
+
+        // The mouse at (x, y) in the window, with the given buttons down.
+        void Mouse (int x, int y, bool left, bool right = false) {
+            Application.DoEvents();
+            System.Windows.Forms.Cursor.Position = Form.FromHandle(_Game.Window.Handle).PointToScreen(new System.Drawing.Point(x, y));
+            var released = ButtonState.Released;
+            Microsoft.Xna.Framework.Input.Mouse.Current = new MouseState(
+                x, y, 0, left ? ButtonState.Pressed : released, released, right ? ButtonState.Pressed : released, released, released
+            );
+            Poll();
+        }
+
+        // Drags a rectangle from (100, 100) to (140, 120) with the rectangle tool.
+        LevelRectangle DrawRectangle () {
+            Send("setActiveMode", "1");
+            Send("setActiveObject", "LevelRectangle");
+            Mouse(100, 100, true);
+            Mouse(140, 120, true);
+            Mouse(140, 120, false);
+            return (LevelRectangle)_Game.Level.Geometry.Values.Last();
+        }
+
+        // Answers the next file dialog with the given file.
+        void ChooseFile (string title, string path) {
+            var timer = new Timer { Interval = 50 };
+            timer.Tick += (s, e) => {
+                var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title);
+                if (dialog == null)
+                    return;
+                timer.Dispose();
+                dialog.ActiveControl.Text = path;
+                ((Button)dialog.AcceptButton).PerformClick();
+            };
+            timer.Start();
+        }
+
+        [Fact]
+        public void TildeHidesAndReopensTheEditor () {
+            Assert.True(_Editor.Visible);
+            Assert.Contains(_Editor.Camera, _Game.CameraStack);
+            PressKey(Keys.OemTilde);
+            Assert.False(_Editor.Visible);
+            Assert.Null(_Editor.HTMLWindow);
+            Assert.DoesNotContain(_Editor.Camera, _Game.CameraStack);
+            PressKey(Keys.OemTilde);
+            Assert.True(_Editor.Visible);
+        }
+
+        [Fact]
+        public void LeftDragWithTheRectangleToolAddsASnappedRectangle () {
+            var rect = DrawRectangle();
+            Assert.Same(rect, Assert.Single(_Game.Level.Geometry.Values));
+            Assert.Equal(new Vector2(96, 96), rect.Anchor);
+            Assert.Equal(new Vector2(48, 24), rect.Size);
+        }
+
+        [Fact]
+        public void RightClickMenuDeletesTheGeometry () {
+            DrawRectangle();
+            // The menu opens with the cursor on its middle item, Grab; Delete is the one below it.
+            Mouse(110, 110, false, true);
+            var cursor = System.Windows.Forms.Cursor.Position;
+            System.Windows.Forms.Cursor.Position = new System.Drawing.Point(cursor.X, cursor.Y + new ToolStripMenuItem("Delete").Height);
+            Microsoft.Xna.Framework.Input.Mouse.Current = new MouseState();
+            Poll();
+            Assert.Empty(_Game.Level.Geometry);
+        }
+
+        [Fact]
+        public void CopyAndPasteRoundTripThroughTheClipboard () {
+            var rect = DrawRectangle();
+            Send("copy");
+            Assert.True(ClipboardItemCollection.CanDeserialize);
+            Send("paste");
+            Mouse(140, 120, true);
+            Mouse(140, 120, false);
+            var copy = (LevelRectangle)_Game.Level.Geometry.Values.Single(g => g != rect);
+            Assert.NotEqual(rect.Name, copy.Name);
+            Assert.Equal(rect.Size, copy.Size);
+        }
+
+        [Fact]
+        public void SaveLevelWritesTheXmlAndTheDatabase () {
+            DrawRectangle();
+            var path = Path.Combine(_Dir, "test.level");
+            _Game.Level.Filename = path;
+            Send("saveLevel");
+            Assert.Contains("LevelRectangle", File.ReadAllText(path));
+            Assert.True(new FileInfo(path + ".db").Length > 0);
+        }
+
+        [Theory]
+        [InlineData("test.level")]
+        [InlineData("test.level.db")]
+        public void LoadLevelReadsTheSavedLevelBack (string file) {
+            var saved = DrawRectangle();
+            _Game.Level.Filename = Path.Combine(_Dir, "test.level");
+            Send("saveLevel");
+            var old = _Game.Level;
+            ChooseFile("Load Level", Path.Combine(_Dir, file));
+            Send("loadLevel");
+            Assert.NotSame(old, _Game.Level);
+            var rect = Assert.IsType<LevelRectangle>(Assert.Single(_Game.Level.Geometry.Values));
+            Assert.Equal(saved.Anchor, rect.Anchor);
+            Assert.Equal(saved.Size, rect.Size);
+        }
+    }
+}
