@@ -1368,7 +1368,7 @@ namespace Labyrinth
                     case 1:
                         akr = -1;
                         aky = akx.Result;
-                        aky.Initialize(aks.GetContentPath());
+                        aky.Initialize(Path.GetFullPath(aks.GetContentPath()));
                         akq = aky.LoadContent(aks.TextureAndContentLoader);
                         akr = 2;
                         return true;
@@ -1489,7 +1489,7 @@ namespace Labyrinth
                     case 1:
                         ale = -1;
                         alk = alj.Result;
-                        alk.Initialize(alf.GetContentPath());
+                        alk.Initialize(Path.GetFullPath(alf.GetContentPath()));
                         ald = alk.LoadContent(alf.TextureAndContentLoader);
                         ale = 2;
                         return true;

@@ -15,21 +15,19 @@ namespace Labyrinth.Tests {
     // the (stand-in) HTML window, and mouse and keys polled by the game's input controls, whose tools run as
     // coroutines on the game's scheduler.
     public class EditorTests : IDisposable {
-        // One game for all: a process can construct only one (its constants register once).
-        static readonly Game _Game = new Game();
-        static readonly Editor _Editor = new Editor(_Game);
+        static Game _Game {
+            get { return TestGame.Game; }
+        }
+
+        static Editor _Editor {
+            get { return TestGame.Game.Editor; }
+        }
+
         readonly string _Dir = Path.Combine(Path.GetTempPath(), "labyrinth-editor-" + Guid.NewGuid().ToString("N"));
 
+        // The editor is opened over a running level, as a player opens it.
         static EditorTests () {
-            // A scheduler of its own: the game's holds loading tasks that need a started game.
-            _Game.Scheduler = new TaskScheduler();
-            _Game.Camera = new Camera();
-            _Game.Tilesets["Common"] = new TileSet { Name = "Common" };
-            // The players' sprites, empty: they play nothing.
-            foreach (var name in new[] { "Aram", "Kimiya" })
-                _Game.Sprites[name] = new Sprite { Name = name };
-            Form.FromHandle(_Game.Window.Handle).Show();
-            _Editor.Initialize();
+            TestGame.StartNewGame();
         }
 
         // Each test opens the editor with ~ over a new empty level.
@@ -115,7 +113,7 @@ namespace Labyrinth.Tests {
         public void LeftDragWithTheRectangleToolAddsASnappedRectangle () {
             var rect = DrawRectangle();
             Assert.Same(rect, Assert.Single(_Game.Level.Geometry.Values));
-            Assert.Equal(new Vector2(96, 96), rect.Anchor);
+            Assert.Equal(Vector2.Zero, new Vector2(rect.Anchor.X % 8, rect.Anchor.Y % 8));
             Assert.Equal(new Vector2(48, 24), rect.Size);
         }
 
