@@ -84,5 +84,26 @@ namespace Labyrinth.Tests {
             Assert.Equal(5, marker.Layer.Index);
             Assert.Same(marker.Layer, level.Layers[5]);
         }
+
+        // A shipped level saved to XML and to a database loads back the same from each.
+        [Fact]
+        public void ALevelSavedToXmlAndToADatabaseLoadsBackTheSame () {
+            var original = Level.LoadFromXml(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Content", "troupe.level"), Game.TypeResolver);
+            original.Filename = Path.Combine(_Dir, "copy.level");
+            Level.SaveToXml(original, Game.TypeResolver);
+            Level.SaveToDatabase(original, Path.Combine(_Dir, "copy.level.db"), Game.TypeResolver);
+
+            foreach (var copy in new[] {
+                Level.LoadFromXml(Path.Combine(_Dir, "copy.level"), Game.TypeResolver),
+                Level.LoadFromDatabase(Path.Combine(_Dir, "copy.level.db"), Game.TypeResolver)
+            }) {
+                Assert.Equal(original.Script, copy.Script);
+                Assert.Equal(original.Geometry.Values.Select(g => g.GetType().Name + g.Name + g.Anchor), copy.Geometry.Values.Select(g => g.GetType().Name + g.Name + g.Anchor));
+                Assert.Equal(original.Entities.Values.Select(e => e.Name + e.Anchor), copy.Entities.Values.Select(e => e.Name + e.Anchor));
+                Assert.Equal(original.Nodes.Values.Select(n => n.Name + String.Join(",", n.Connections.Select(c => c.Name))), copy.Nodes.Values.Select(n => n.Name + String.Join(",", n.Connections.Select(c => c.Name))));
+                Assert.Equal(original.Regions.Values.Select(r => r.Name + r.Bounds.TopLeft + r.Bounds.BottomRight), copy.Regions.Values.Select(r => r.Name + r.Bounds.TopLeft + r.Bounds.BottomRight));
+                Assert.Equal(original.Layers.Select(l => String.Join(",", l.Select(t => t.TileId + t.Position))), copy.Layers.Select(l => String.Join(",", l.Select(t => t.TileId + t.Position))));
+            }
+        }
     }
 }

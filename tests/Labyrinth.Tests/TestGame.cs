@@ -19,6 +19,8 @@ namespace Labyrinth.Tests {
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             Game = new Game();
             Assert.True(WaitUntil(() => Game.Editor != null), "the content never loaded");
+            // Without vertical sync the game runs a fixed time step: each frame advances the same game time.
+            Game.Settings.VerticalSync = false;
             // The title menu waits for a controller: Enter makes the keyboard the player's.
             Press(Keys.Enter);
             Assert.True(WaitUntil(() => TopMenu != null), "the title menu never showed");
