@@ -509,9 +509,11 @@ namespace Labyrinth {
             Console.WriteLine("Saving event data...");
 
             // A failure to save event data is logged and ignored so shutdown still reports events
-            // and disposes the scheduler.
+            // and disposes the scheduler. UnloadContent has disposed Scheduler, so the save runs
+            // on a scheduler of its own.
             try {
-                Scheduler.WaitFor(Scheduler.Start(AchievementTracker.SaveEventData()));
+                var scheduler = new TaskScheduler();
+                scheduler.WaitFor(scheduler.Start(AchievementTracker.SaveEventData()));
             } catch {
                 Console.WriteLine("Failed to save event data.");
             }

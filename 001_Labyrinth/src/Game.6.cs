@@ -262,16 +262,15 @@ namespace Labyrinth {
 
             var levelFilename = Level.Filename;
 
-            // The content root is stripped from the level path so the saved game holds a path
-            // relative to it. For example, "Content\maps\a.xml" becomes "\maps\a.xml", and the
-            // leading separator is then removed below.
-            if (levelFilename.Contains(Content.RootDirectory))
-                levelFilename = levelFilename.Replace(Content.RootDirectory, "");
-            else if (levelFilename.Contains(GetContentPath()))
+            // The content path (the fuller one first) is stripped from the level path so the saved
+            // game holds a path relative to it. For example, "Content\maps\a.xml" becomes
+            // "\maps\a.xml", and the leading separator is then removed below.
+            if (levelFilename.Contains(GetContentPath()))
                 levelFilename = levelFilename.Replace(GetContentPath(), "");
+            else if (levelFilename.Contains(Content.RootDirectory))
+                levelFilename = levelFilename.Replace(Content.RootDirectory, "");
 
-            if (levelFilename.StartsWith("\\"))
-                levelFilename = levelFilename.Substring(1);
+            levelFilename = levelFilename.TrimStart('\\', '/');
 
             sg.PlayerState = this.PlayerState;
 
