@@ -1731,7 +1731,7 @@ namespace Labyrinth {
               friction = material.FluidFriction,
               kineticFriction = material.KineticFriction,
               maxFallVelocity = (float)FallSpeed * material.MaximumFallVelocity,
-              acceleration = (float)Labyrinth.Game.FallAcceleration,
+              acceleration = (float)Labyrinth.Game.FallAcceleration / 3600,
               jumpThreshold = (float)JumpVelocityMax * material.MaximumJumpVelocity;
 
             int stepCounter = 0;
@@ -2233,7 +2233,7 @@ namespace Labyrinth {
 
                     PlayAnimation("Stand to Jump 2");
 
-                    _Velocity.Y = (float)Game.FallAcceleration;
+                    _Velocity.Y = (float)Game.FallAcceleration / 3600;
                 } else if (ObstructedX && ((Jumping && JumpApex) || Grappling) &&
                   (Controller.GetControlState("Jump"))) {
                     // This uses global time, not LocalTime, so the grace window is not stretched

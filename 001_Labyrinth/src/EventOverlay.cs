@@ -149,11 +149,14 @@ namespace Labyrinth {
 
             _EventLog.AddFirst(new LogEntry(e, Game.GameTime.Ticks, busName));
 
-            // When a level unloads, the subscription moves to the level passed as the event
-            // arguments. This also resubscribes to the game bus.
+            // When a level unloads, the level subscription moves to the level passed as the event
+            // arguments (none: the overlay hides); the game bus subscription stays.
             if (e.Source is RuntimeLevel && e.Type == "Unloaded") {
-                Unsubscribe();
-                SubscribeToLevel((RuntimeLevel)e.Arguments);
+                _LevelSubscription.Dispose();
+                if (e.Arguments == null)
+                    Hide();
+                else
+                    SubscribeToLevel((RuntimeLevel)e.Arguments);
             }
         }
 

@@ -51,7 +51,7 @@ namespace Labyrinth
                     ).Run(out dTilesets);
             } else {
                 yield return LoadContentFromDirectory<TileSet>(
-                        loader, GetContentPath() + "\\tilesets\\", "*.tileset"
+                        loader, Path.Combine(GetContentPath(), "tilesets"), "*.tileset"
                     ).Run(out dTilesets);
             }
 
@@ -81,7 +81,7 @@ namespace Labyrinth
             }
             else {
                 yield return LoadContentFromDirectory<Sprite>(
-                        loader, GetContentPath() + "\\sprites\\", "*.sprite"
+                        loader, Path.Combine(GetContentPath(), "sprites"), "*.sprite"
                     ).Run(out dSprites);
             }
 

@@ -21,11 +21,12 @@ namespace Squared.Game {
     public struct Bounds {
         public Vector2 TopLeft, BottomRight;
 
-        public static readonly Bounds Uninitialized = new Bounds(new Vector2(float.MaxValue), new Vector2(float.MinValue));
+        public static readonly Bounds Uninitialized = new Bounds { TopLeft = new Vector2(float.MaxValue), BottomRight = new Vector2(float.MinValue) };
 
+        // The box two corners span, given in either order (a line from start to end gives its box).
         public Bounds (Vector2 topLeft, Vector2 bottomRight) {
-            TopLeft = topLeft;
-            BottomRight = bottomRight;
+            TopLeft = Vector2.Min(topLeft, bottomRight);
+            BottomRight = Vector2.Max(topLeft, bottomRight);
         }
 
         public Vector2 TopRight {

@@ -71,14 +71,13 @@ namespace Labyrinth.Scripts {
         }
 
         /// <summary>
-        /// The cues are created in OnLevelLoad. Disposing before the level has loaded would
-        /// dereference null.
+        /// The cues are created in OnLevelLoad, which a level rendered in batch mode never runs.
         /// </summary>
         public override void Dispose () {
             base.Dispose();
 
-            _TidalWaveLoop.Dispose();
-            _SluiceAttackLoop.Dispose();
+            _TidalWaveLoop?.Dispose();
+            _SluiceAttackLoop?.Dispose();
 
             foreach (var sluice in Sluices) {
                 if (sluice.RuntimeFluid != null)
