@@ -5,15 +5,13 @@
 //         (cue variables with their initial values); blank lines and lines starting with '#' are skipped.
 //   .xsb  a first line of any text ended by '\n', then each cue name followed by a NUL byte ("Title Screen\0Jump\0").
 //   .xwb  any file.
-// A cue plays from Play until Stop or Dispose.
+// A cue plays from Play until it is disposed.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
 
 namespace Microsoft.Xna.Framework.Audio {
-    public enum AudioStopOptions { AsAuthored, Immediate }
-
     public class AudioEngine : IDisposable {
         private readonly HashSet<string> _Categories = new HashSet<string>();
         private readonly Dictionary<string, float> _Globals = new Dictionary<string, float>();
@@ -135,11 +133,6 @@ namespace Microsoft.Xna.Framework.Audio {
             IsPaused = false;
         }
 
-        public void Stop (AudioStopOptions options) {
-            IsPlaying = IsPaused = false;
-            IsStopped = true;
-        }
-
         public void Apply3D (AudioListener listener, AudioEmitter emitter) {
             if ((listener == null) || (emitter == null))
                 throw new ArgumentNullException();
@@ -159,8 +152,8 @@ namespace Microsoft.Xna.Framework.Audio {
         }
 
         public void Dispose () {
-            Stop(AudioStopOptions.Immediate);
-            IsDisposed = true;
+            IsPlaying = IsPaused = false;
+            IsStopped = IsDisposed = true;
         }
     }
 

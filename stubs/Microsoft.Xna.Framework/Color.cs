@@ -64,7 +64,5 @@ namespace Microsoft.Xna.Framework.Graphics {
         public static Color Red { get { return new Color(255, 0, 0, 255); } }
         public static Color Green { get { return new Color(0, 128, 0, 255); } }
         public static Color Blue { get { return new Color(0, 0, 255, 255); } }
-        public static Color Magenta { get { return new Color(255, 0, 255, 255); } }
-        public static Color Wheat { get { return new Color(245, 222, 179, 255); } }
     }
 }

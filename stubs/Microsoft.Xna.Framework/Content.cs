@@ -10,11 +10,11 @@
 //       <Resources><Resource ID="#Resource1" Type="Model:ImageRef"> ...members... </Resource></Resources>
 //     </XnaContent>
 //     Members are child elements named after public fields, public get/set properties and non-public members marked
-//     [ContentSerializer] (ElementName overrides the name), skipping [ContentSerializerIgnore]. Values: text for
-//     strings, numbers, bools and enums (flags space separated); "x y ..." for structs of numbers (Vector2, Point,
-//     Rectangle...); child <Item> elements for arrays and lists (or space separated numbers); <Item><Key/><Value/></Item>
-//     for dictionaries; Null="true" for null; a Type="..." attribute picks a derived type. Text "#ResourceN" refers to a
-//     shared resource. A Texture2D value or resource is the asset name of a texture, loaded with this manager.
+//     [ContentSerializer], skipping [ContentSerializerIgnore]. Values: text for strings, numbers, bools and enums (flags
+//     space separated); "x y ..." for structs of numbers (Vector2, Point, Rectangle...); child <Item> elements for arrays
+//     and lists (or space separated numbers); <Item><Key/><Value/></Item> for dictionaries; Null="true" for null; a
+//     Type="..." attribute picks a derived type. Text "#ResourceN" refers to a shared resource. A Texture2D value or
+//     resource is the asset name of a texture, loaded with this manager.
 // In text files, blank lines and lines starting with '#' are skipped. Backslashes in names are taken as '/'.
 using System;
 using System.Collections;
@@ -31,7 +31,6 @@ namespace Microsoft.Xna.Framework.Content {
     public sealed class ContentSerializerAttribute : Attribute {
         public bool SharedResource { get; set; }
         public bool AllowNull { get; set; } = true;
-        public string ElementName { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
@@ -39,46 +38,32 @@ namespace Microsoft.Xna.Framework.Content {
     }
 
     public class ContentLoadException : Exception {
-        public ContentLoadException (string message)
+        internal ContentLoadException (string message)
             : base(message) {
         }
 
-        public ContentLoadException (string message, Exception innerException)
+        internal ContentLoadException (string message, Exception innerException)
             : base(message, innerException) {
         }
     }
 
-    // Reads an asset's bytes; ReadObject hands them to a type reader.
     public sealed class ContentReader : BinaryReader {
-        public ContentReader (Stream input)
+        internal ContentReader (Stream input)
             : base(input) {
         }
-
-        public T ReadObject<T> (ContentTypeReader typeReader) {
-            return (T)typeReader.Read(this, null);
-        }
     }
 
-    public abstract class ContentTypeReader {
-        protected internal abstract object Read (ContentReader input, object existingInstance);
-    }
-
-    public abstract class ContentTypeReader<T> : ContentTypeReader {
-        protected internal override object Read (ContentReader input, object existingInstance) {
-            return Read(input, (existingInstance == null) ? default(T) : (T)existingInstance);
-        }
-
+    public abstract class ContentTypeReader<T> {
         protected abstract T Read (ContentReader input, T existingInstance);
     }
 
     public class ContentManager : IDisposable {
         private readonly Dictionary<string, object> _Loaded = new Dictionary<string, object>();
-
         private readonly IServiceProvider _Services;
 
         public string RootDirectory { get; set; }
 
-        public ContentManager (IServiceProvider serviceProvider)
+        internal ContentManager (IServiceProvider serviceProvider)
             : this(serviceProvider, "") {
         }
 
@@ -90,7 +75,7 @@ namespace Microsoft.Xna.Framework.Content {
         }
 
         // Assets are cached by name and file, so "hud" the texture and "hud" the image set are two assets.
-        public virtual T Load<T> (string assetName) {
+        public T Load<T> (string assetName) {
             if (String.IsNullOrEmpty(assetName))
                 throw new ArgumentNullException("assetName");
             var key = assetName + Extension(typeof(T));
@@ -118,7 +103,7 @@ namespace Microsoft.Xna.Framework.Content {
             return ".xml";
         }
 
-        protected virtual Stream OpenStream (string assetName) {
+        private Stream OpenStream (string assetName) {
             var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, RootDirectory ?? "", assetName).Replace('\\', '/');
             try {
                 return File.OpenRead(path);
@@ -131,12 +116,12 @@ namespace Microsoft.Xna.Framework.Content {
 
         private GraphicsDevice Device {
             get {
-                var service = (IGraphicsDeviceService)_Services.GetService(typeof(IGraphicsDeviceService));
-                return (service != null) ? service.GraphicsDevice : null;
+                var manager = (GraphicsDeviceManager)_Services.GetService(typeof(GraphicsDeviceManager));
+                return (manager != null) ? manager.GraphicsDevice : null;
             }
         }
 
-        protected T ReadAsset<T> (string assetName) {
+        private T ReadAsset<T> (string assetName) {
             var type = typeof(T);
             using (var stream = OpenStream(assetName + Extension(type))) {
                 try {
@@ -177,16 +162,12 @@ namespace Microsoft.Xna.Framework.Content {
             return result;
         }
 
-        public virtual void Unload () {
+        public void Dispose () {
             lock (_Loaded) {
                 foreach (var asset in _Loaded.Values.OfType<IDisposable>())
                     asset.Dispose();
                 _Loaded.Clear();
             }
-        }
-
-        public void Dispose () {
-            Unload();
         }
     }
 
@@ -332,7 +313,7 @@ namespace Microsoft.Xna.Framework.Content {
                     if (!isPublic && (attr == null))
                         continue;
                     members.Add(new Member {
-                        Name = ((attr != null) && (attr.ElementName != null)) ? attr.ElementName : m.Name,
+                        Name = m.Name,
                         Type = (field != null) ? field.FieldType : property.PropertyType,
                         Shared = (attr != null) && attr.SharedResource,
                         IsField = field != null,

@@ -17,7 +17,7 @@ namespace Microsoft.Xna.Framework {
         public GameTime () {
         }
 
-        public GameTime (TimeSpan elapsedGameTime) {
+        internal GameTime (TimeSpan elapsedGameTime) {
             ElapsedGameTime = elapsedGameTime;
         }
     }
@@ -144,41 +144,27 @@ namespace Microsoft.Xna.Framework {
         }
     }
 
-    internal class GameComponentCollectionEventArgs : EventArgs {
-        public IGameComponent GameComponent { get; private set; }
-
-        public GameComponentCollectionEventArgs (IGameComponent gameComponent) {
-            GameComponent = gameComponent;
-        }
-    }
-
     public sealed class GameComponentCollection : Collection<IGameComponent> {
-        internal event EventHandler<GameComponentCollectionEventArgs> ComponentAdded, ComponentRemoved;
+        internal Action<IGameComponent> Added, Removed;
 
         protected override void InsertItem (int index, IGameComponent item) {
             if (IndexOf(item) >= 0)
                 throw new ArgumentException("Cannot add the same game component to a game component collection multiple times.");
             base.InsertItem(index, item);
-            if (ComponentAdded != null)
-                ComponentAdded(this, new GameComponentCollectionEventArgs(item));
+            Added(item);
         }
 
         protected override void RemoveItem (int index) {
             var item = this[index];
             base.RemoveItem(index);
-            if (ComponentRemoved != null)
-                ComponentRemoved(this, new GameComponentCollectionEventArgs(item));
-        }
-
-        protected override void SetItem (int index, IGameComponent item) {
-            throw new NotSupportedException();
+            Removed(item);
         }
     }
 
     public class GameServiceContainer : IServiceProvider {
         private readonly Dictionary<Type, object> _Services = new Dictionary<Type, object>();
 
-        public void AddService (Type type, object provider) {
+        internal void AddService (Type type, object provider) {
             _Services.Add(type, provider);
         }
 
@@ -213,7 +199,6 @@ namespace Microsoft.Xna.Framework {
                 return new Rectangle(r.X, r.Y, r.Width, r.Height);
             }
         }
-
     }
 
     // Run: Initialize, LoadContent, then frames (Update, BeginDraw, Draw, EndDraw) pumping the form's messages until
@@ -226,7 +211,7 @@ namespace Microsoft.Xna.Framework {
 
         public GameComponentCollection Components { get; private set; }
         public GameServiceContainer Services { get; private set; }
-        public ContentManager Content { get; set; }
+        public ContentManager Content { get; private set; }
         public GameWindow Window { get; private set; }
         public bool IsFixedTimeStep { get; set; }
         public TimeSpan TargetElapsedTime { get; set; }
@@ -234,14 +219,15 @@ namespace Microsoft.Xna.Framework {
         public event EventHandler Exiting;
 
         public Game () {
-            Components = new GameComponentCollection();
-            Components.ComponentAdded += (s, e) => {
-                if (_Initialized)
-                    e.GameComponent.Initialize();
-                else
-                    _NotYetInitialized.Add(e.GameComponent);
+            Components = new GameComponentCollection {
+                Added = (c) => {
+                    if (_Initialized)
+                        c.Initialize();
+                    else
+                        _NotYetInitialized.Add(c);
+                },
+                Removed = (c) => _NotYetInitialized.Remove(c)
             };
-            Components.ComponentRemoved += (s, e) => _NotYetInitialized.Remove(e.GameComponent);
             Services = new GameServiceContainer();
             Content = new ContentManager(Services);
             IsFixedTimeStep = true;
@@ -261,10 +247,7 @@ namespace Microsoft.Xna.Framework {
         }
 
         public GraphicsDevice GraphicsDevice {
-            get {
-                var service = (IGraphicsDeviceService)Services.GetService(typeof(IGraphicsDeviceService));
-                return (service != null) ? service.GraphicsDevice : null;
-            }
+            get { return (Manager != null) ? Manager.GraphicsDevice : null; }
         }
 
         public void Run () {
@@ -301,8 +284,8 @@ namespace Microsoft.Xna.Framework {
             }
         }
 
-        private IGraphicsDeviceManager Manager {
-            get { return (IGraphicsDeviceManager)Services.GetService(typeof(IGraphicsDeviceManager)); }
+        private GraphicsDeviceManager Manager {
+            get { return (GraphicsDeviceManager)Services.GetService(typeof(GraphicsDeviceManager)); }
         }
 
         private void Start () {
@@ -320,7 +303,8 @@ namespace Microsoft.Xna.Framework {
             if (!_Started || _ShutDown)
                 return;
             _ShutDown = true;
-            OnExiting(this, EventArgs.Empty);
+            if (Exiting != null)
+                Exiting(this, EventArgs.Empty);
             UnloadContent();
         }
 
@@ -353,7 +337,7 @@ namespace Microsoft.Xna.Framework {
         }
 
         protected virtual bool BeginDraw () {
-            return (Manager != null) && Manager.BeginDraw();
+            return GraphicsDevice != null;
         }
 
         protected virtual void Draw (GameTime gameTime) {
@@ -364,13 +348,6 @@ namespace Microsoft.Xna.Framework {
         }
 
         protected virtual void EndDraw () {
-            if (Manager != null)
-                Manager.EndDraw();
-        }
-
-        protected virtual void OnExiting (object sender, EventArgs args) {
-            if (Exiting != null)
-                Exiting(this, args);
         }
 
         protected virtual void Dispose (bool disposing) {
@@ -382,9 +359,8 @@ namespace Microsoft.Xna.Framework {
                 if (disposable != null)
                     disposable.Dispose();
             }
-            var manager = Manager as IDisposable;
-            if (manager != null)
-                manager.Dispose();
+            if (Manager != null)
+                Manager.Dispose();
             Content.Dispose();
             Keyboard.Detach(Window.Form);
             Mouse.Detach(Window.Form);

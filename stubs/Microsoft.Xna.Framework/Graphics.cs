@@ -8,29 +8,28 @@ using System.Runtime.InteropServices;
 namespace Microsoft.Xna.Framework.Graphics {
     [Flags]
     public enum SpriteEffects { None = 0, FlipHorizontally = 1, FlipVertically = 256 }
-    public enum SpriteBlendMode { None, AlphaBlend, Additive }
-    public enum SpriteSortMode { Deferred, Immediate, Texture, BackToFront, FrontToBack }
-    public enum SaveStateMode { None, SaveState }
-    public enum SurfaceFormat { Unknown = -1, Color = 1, Bgr32 = 2 }
-    public enum DepthFormat { Unknown = -1, Depth24Stencil8 = 48 }
-    public enum PresentInterval { Default = 0, One = 1, Two = 2, Immediate = int.MinValue }
-    public enum SwapEffect { Default = 0, Discard = 1, Flip = 2, Copy = 3 }
-    public enum RenderTargetUsage { DiscardContents, PreserveContents, PlatformContents }
-    public enum DeviceType { Hardware = 1, Reference = 2, NullReference = 4 }
-    public enum ImageFileFormat { Bmp, Jpg, Tga, Png, Dds }
-    [Flags]
-    public enum TextureUsage { None = 0, Linear = 0x40000000, Tiled = int.MinValue, AutoGenerateMipMap = 0x400 }
-    public enum SetDataOptions { None, Discard, NoOverwrite }
+    public enum SpriteBlendMode { None, AlphaBlend }
+    public enum SpriteSortMode { Deferred, Immediate }
+    public enum SaveStateMode { None }
+    public enum SurfaceFormat { Color = 1, Bgr32 = 2 }
+    public enum DepthFormat { Depth24Stencil8 = 48 }
+    public enum PresentInterval { One = 1, Immediate = int.MinValue }
+    public enum SwapEffect { Discard = 1, Copy = 3 }
+    public enum RenderTargetUsage { DiscardContents }
+    public enum DeviceType { Hardware = 1 }
+    public enum ImageFileFormat { Png = 3 }
+    public enum TextureUsage { None }
+    public enum SetDataOptions { None }
     public enum PrimitiveType { PointList = 1, LineList = 2, LineStrip = 3, TriangleList = 4, TriangleStrip = 5, TriangleFan = 6 }
-    public enum Blend { Zero = 1, One = 2, SourceAlpha = 5, InverseSourceAlpha = 6 }
-    public enum BlendFunction { Add = 1, Subtract = 2, ReverseSubtract = 3, Min = 4, Max = 5 }
-    public enum CompareFunction { Never = 1, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
-    public enum CullMode { None = 1, Clockwise = 2, CounterClockwise = 3 }
-    public enum StencilOperation { Keep = 1, Zero, Replace, IncrementSaturation, DecrementSaturation, Invert, Increment, Decrement }
-    public enum TextureAddressMode { Wrap = 1, Mirror, Clamp, Border, MirrorOnce }
-    public enum VertexElementFormat { Single, Vector2, Vector3, Vector4, Color, Byte4, Short2, Short4 }
-    public enum VertexElementMethod { Default, UV = 4, LookUp = 5, LookUpPresampled = 6 }
-    public enum VertexElementUsage { Position, BlendWeight, BlendIndices, Normal, PointSize, TextureCoordinate, Tangent, Binormal, TessellateFactor, Color = 10, Fog, Depth, Sample }
+    public enum Blend { One = 2, SourceAlpha = 5, InverseSourceAlpha = 6 }
+    public enum BlendFunction { Add = 1, ReverseSubtract = 3 }
+    public enum CompareFunction { Equal = 3, Greater = 5 }
+    public enum CullMode { None = 1 }
+    public enum StencilOperation { Increment = 7 }
+    public enum TextureAddressMode { Wrap = 1, Clamp = 3 }
+    public enum VertexElementFormat { Vector2 = 1, Vector3 = 2, Color = 4, Short2 = 6 }
+    public enum VertexElementMethod { Default }
+    public enum VertexElementUsage { Position, BlendIndices = 2, TextureCoordinate = 5, Color = 10 }
 
     public abstract class GraphicsResource : IDisposable {
         public GraphicsDevice GraphicsDevice { get; protected set; }
@@ -56,10 +55,6 @@ namespace Microsoft.Xna.Framework.Graphics {
         public int Width { get; private set; }
         public int Height { get; private set; }
 
-        public Texture2D (GraphicsDevice graphicsDevice, int width, int height)
-            : this(graphicsDevice, width, height, 1, TextureUsage.None, SurfaceFormat.Color) {
-        }
-
         public Texture2D (GraphicsDevice graphicsDevice, int width, int height, int numberLevels, TextureUsage usage, SurfaceFormat format) {
             if ((width <= 0) || (height <= 0))
                 throw new ArgumentOutOfRangeException("width");
@@ -75,16 +70,16 @@ namespace Microsoft.Xna.Framework.Graphics {
         }
 
         // Takes the size from a PNG's header, or from System.Drawing for other formats; the pixels are not kept.
-        public static Texture2D FromFile (GraphicsDevice graphicsDevice, Stream textureStream) {
+        internal static Texture2D FromFile (GraphicsDevice graphicsDevice, Stream textureStream) {
             var header = new byte[24];
             int read = textureStream.Read(header, 0, 24);
             if ((read == 24) && (header[0] == 0x89) && (header[1] == 'P') && (header[2] == 'N') && (header[3] == 'G')) {
                 Func<int, int> int32 = (i) => (header[i] << 24) | (header[i + 1] << 16) | (header[i + 2] << 8) | header[i + 3];
-                return new Texture2D(graphicsDevice, int32(16), int32(20));
+                return new Texture2D(graphicsDevice, int32(16), int32(20), 1, TextureUsage.None, SurfaceFormat.Color);
             }
             textureStream.Seek(-read, SeekOrigin.Current);
             using (var image = System.Drawing.Image.FromStream(textureStream))
-                return new Texture2D(graphicsDevice, image.Width, image.Height);
+                return new Texture2D(graphicsDevice, image.Width, image.Height, 1, TextureUsage.None, SurfaceFormat.Color);
         }
 
         public void SetData<T> (int level, Rectangle? rect, T[] data, int startIndex, int elementCount, SetDataOptions options) where T : struct {
@@ -110,7 +105,7 @@ namespace Microsoft.Xna.Framework.Graphics {
                         Marshal.Copy(bytes, y * Width * 4, bits.Scan0 + y * bits.Stride, Width * 4);
                     bitmap.UnlockBits(bits);
                 }
-                bitmap.Save(filename, (format == ImageFileFormat.Bmp) ? ImageFormat.Bmp : (format == ImageFileFormat.Jpg) ? ImageFormat.Jpeg : ImageFormat.Png);
+                bitmap.Save(filename, ImageFormat.Png);
             }
         }
     }
@@ -121,18 +116,11 @@ namespace Microsoft.Xna.Framework.Graphics {
         }
     }
 
-    public abstract class RenderTarget : GraphicsResource {
-        public int Width { get; protected set; }
-        public int Height { get; protected set; }
-    }
-
-    public class RenderTarget2D : RenderTarget {
+    public class RenderTarget2D : GraphicsResource {
         private readonly Texture2D _Texture;
 
         public RenderTarget2D (GraphicsDevice graphicsDevice, int width, int height, int numberLevels, SurfaceFormat format, RenderTargetUsage usage) {
             GraphicsDevice = graphicsDevice;
-            Width = width;
-            Height = height;
             _Texture = new Texture2D(graphicsDevice, width, height, numberLevels, TextureUsage.None, format);
         }
 
@@ -142,14 +130,12 @@ namespace Microsoft.Xna.Framework.Graphics {
     }
 
     public struct Viewport {
-        public int X, Y, Width, Height;
-        public float MinDepth, MaxDepth;
+        public int Width, Height;
     }
 
     public class PresentationParameters {
         public int BackBufferWidth, BackBufferHeight, BackBufferCount;
         public SurfaceFormat BackBufferFormat;
-        public bool IsFullScreen;
         public PresentInterval PresentationInterval;
         public SwapEffect SwapEffect;
 
@@ -199,19 +185,7 @@ namespace Microsoft.Xna.Framework.Graphics {
     }
 
     public struct VertexElement {
-        public short Stream, Offset;
-        public VertexElementFormat VertexElementFormat;
-        public VertexElementMethod VertexElementMethod;
-        public VertexElementUsage VertexElementUsage;
-        public byte UsageIndex;
-
         public VertexElement (short stream, short offset, VertexElementFormat elementFormat, VertexElementMethod elementMethod, VertexElementUsage elementUsage, byte usageIndex) {
-            Stream = stream;
-            Offset = offset;
-            VertexElementFormat = elementFormat;
-            VertexElementMethod = elementMethod;
-            VertexElementUsage = elementUsage;
-            UsageIndex = usageIndex;
         }
     }
 
@@ -260,14 +234,14 @@ namespace Microsoft.Xna.Framework.Graphics {
     }
 
     public sealed class GraphicsAdapter {
-        public static readonly GraphicsAdapter DefaultAdapter = new GraphicsAdapter();
+        internal static readonly GraphicsAdapter DefaultAdapter = new GraphicsAdapter();
 
         public GraphicsDeviceCapabilities GetCapabilities (DeviceType deviceType) {
             return new GraphicsDeviceCapabilities();
         }
     }
 
-    public class GraphicsDevice : IDisposable {
+    public class GraphicsDevice {
         private readonly PresentationParameters _PresentationParameters;
 
         public RenderState RenderState { get; private set; }
@@ -276,13 +250,12 @@ namespace Microsoft.Xna.Framework.Graphics {
         public Viewport Viewport { get; private set; }
         public Rectangle ScissorRectangle { get; set; }
         public VertexDeclaration VertexDeclaration { get; set; }
-        internal bool IsDisposed { get; private set; }
 
 #pragma warning disable 67
-        public event EventHandler DeviceLost, DeviceReset, DeviceResetting, Disposing;
+        public event EventHandler DeviceLost;
 #pragma warning restore 67
 
-        public GraphicsDevice (GraphicsAdapter adapter, DeviceType deviceType, IntPtr renderWindowHandle, PresentationParameters presentationParameters) {
+        internal GraphicsDevice (PresentationParameters presentationParameters) {
             RenderState = new RenderState();
             SamplerStates = new SamplerStateCollection();
             Textures = new TextureCollection();
@@ -295,19 +268,14 @@ namespace Microsoft.Xna.Framework.Graphics {
         }
 
         private void ResetViewport () {
-            Viewport = new Viewport { Width = _PresentationParameters.BackBufferWidth, Height = _PresentationParameters.BackBufferHeight, MaxDepth = 1f };
+            Viewport = new Viewport { Width = _PresentationParameters.BackBufferWidth, Height = _PresentationParameters.BackBufferHeight };
             ScissorRectangle = new Rectangle(0, 0, Viewport.Width, Viewport.Height);
         }
 
-        // Resets with new parameters, raising DeviceResetting and DeviceReset around the change.
         internal void Reset (PresentationParameters presentationParameters) {
-            if (DeviceResetting != null)
-                DeviceResetting(this, EventArgs.Empty);
             foreach (var field in typeof(PresentationParameters).GetFields())
                 field.SetValue(_PresentationParameters, field.GetValue(presentationParameters));
             ResetViewport();
-            if (DeviceReset != null)
-                DeviceReset(this, EventArgs.Empty);
         }
 
         public void Clear (Color color) {
@@ -326,17 +294,6 @@ namespace Microsoft.Xna.Framework.Graphics {
         }
 
         public void DrawUserIndexedPrimitives<T> (PrimitiveType primitiveType, T[] vertexData, int vertexOffset, int numVertices, int[] indexData, int indexOffset, int primitiveCount) where T : struct {
-        }
-
-        public void Present () {
-        }
-
-        public void Dispose () {
-            if (IsDisposed)
-                return;
-            if (Disposing != null)
-                Disposing(this, EventArgs.Empty);
-            IsDisposed = true;
         }
     }
 
@@ -533,10 +490,5 @@ namespace Microsoft.Xna.Framework.Graphics {
                 throw new InvalidOperationException("Begin must be called before End can be called.");
             _Begun = false;
         }
-    }
-
-    public interface IGraphicsDeviceService {
-        GraphicsDevice GraphicsDevice { get; }
-        event EventHandler DeviceCreated, DeviceDisposing, DeviceReset, DeviceResetting;
     }
 }

@@ -4,12 +4,6 @@ using System.Windows.Forms;
 using Microsoft.Xna.Framework.Graphics;
 
 namespace Microsoft.Xna.Framework {
-    public interface IGraphicsDeviceManager {
-        void CreateDevice ();
-        bool BeginDraw ();
-        void EndDraw ();
-    }
-
     public class GraphicsDeviceInformation {
         public GraphicsAdapter Adapter { get; set; }
         public DeviceType DeviceType { get; set; }
@@ -19,13 +13,13 @@ namespace Microsoft.Xna.Framework {
     public class PreparingDeviceSettingsEventArgs : EventArgs {
         public GraphicsDeviceInformation GraphicsDeviceInformation { get; private set; }
 
-        public PreparingDeviceSettingsEventArgs (GraphicsDeviceInformation graphicsDeviceInformation) {
+        internal PreparingDeviceSettingsEventArgs (GraphicsDeviceInformation graphicsDeviceInformation) {
             GraphicsDeviceInformation = graphicsDeviceInformation;
         }
     }
 
     // ApplyChanges resets the device (DeviceResetting, DeviceReset) only when a preferred setting changed since the last apply.
-    public class GraphicsDeviceManager : IGraphicsDeviceService, IGraphicsDeviceManager, IDisposable {
+    public class GraphicsDeviceManager : IDisposable {
         private readonly Game _Game;
         private GraphicsDevice _Device;
         private string _Applied;
@@ -38,13 +32,13 @@ namespace Microsoft.Xna.Framework {
         public bool IsFullScreen { get; set; }
         public bool SynchronizeWithVerticalRetrace { get; set; }
 
-        public event EventHandler DeviceCreated, DeviceDisposing, DeviceReset, DeviceResetting;
+        public event EventHandler DeviceCreated, DeviceReset, DeviceResetting;
         public event EventHandler<PreparingDeviceSettingsEventArgs> PreparingDeviceSettings;
 
         public GraphicsDeviceManager (Game game) {
             if (game == null)
                 throw new ArgumentNullException("game");
-            if (game.Services.GetService(typeof(IGraphicsDeviceManager)) != null)
+            if (game.Services.GetService(typeof(GraphicsDeviceManager)) != null)
                 throw new ArgumentException("A graphics device manager is already registered.");
             _Game = game;
             PreferredBackBufferWidth = 800;
@@ -52,8 +46,7 @@ namespace Microsoft.Xna.Framework {
             PreferredBackBufferFormat = SurfaceFormat.Color;
             PreferredDepthStencilFormat = DepthFormat.Depth24Stencil8;
             SynchronizeWithVerticalRetrace = true;
-            game.Services.AddService(typeof(IGraphicsDeviceManager), this);
-            game.Services.AddService(typeof(IGraphicsDeviceService), this);
+            game.Services.AddService(typeof(GraphicsDeviceManager), this);
         }
 
         public GraphicsDevice GraphicsDevice {
@@ -76,12 +69,12 @@ namespace Microsoft.Xna.Framework {
                     BackBufferHeight = PreferredBackBufferHeight,
                     BackBufferFormat = PreferredBackBufferFormat,
                     BackBufferCount = 1,
-                    IsFullScreen = IsFullScreen,
                     PresentationInterval = SynchronizeWithVerticalRetrace ? PresentInterval.One : PresentInterval.Immediate,
                     SwapEffect = SwapEffect.Discard
                 }
             };
-            OnPreparingDeviceSettings(this, new PreparingDeviceSettingsEventArgs(info));
+            if (PreparingDeviceSettings != null)
+                PreparingDeviceSettings(this, new PreparingDeviceSettingsEventArgs(info));
             _Applied = Settings;
 
             var form = _Game.Window.Form;
@@ -96,9 +89,9 @@ namespace Microsoft.Xna.Framework {
             return info;
         }
 
-        public void CreateDevice () {
+        internal void CreateDevice () {
             var info = PrepareDevice();
-            _Device = new GraphicsDevice(info.Adapter, info.DeviceType, _Game.Window.Handle, info.PresentationParameters);
+            _Device = new GraphicsDevice(info.PresentationParameters);
             if (DeviceCreated != null)
                 DeviceCreated(this, EventArgs.Empty);
         }
@@ -118,32 +111,8 @@ namespace Microsoft.Xna.Framework {
                 DeviceReset(this, EventArgs.Empty);
         }
 
-        protected virtual void OnPreparingDeviceSettings (object sender, PreparingDeviceSettingsEventArgs args) {
-            if (PreparingDeviceSettings != null)
-                PreparingDeviceSettings(sender, args);
-        }
-
-        bool IGraphicsDeviceManager.BeginDraw () {
-            return (_Device != null) && !_Device.IsDisposed;
-        }
-
-        void IGraphicsDeviceManager.EndDraw () {
-            if (_Device != null)
-                _Device.Present();
-        }
-
-        protected virtual void Dispose (bool disposing) {
-            if (disposing && (_Device != null)) {
-                if (DeviceDisposing != null)
-                    DeviceDisposing(this, EventArgs.Empty);
-                _Device.Dispose();
-                _Device = null;
-            }
-        }
-
         public void Dispose () {
-            Dispose(true);
-            GC.SuppressFinalize(this);
+            _Device = null;
         }
     }
 }

@@ -7,11 +7,11 @@ using System.Windows.Forms;
 namespace Microsoft.Xna.Framework.Input {
     // Values are the Windows virtual key codes, as in XNA; unnamed codes still come through as numbers.
     public enum Keys {
-        None = 0, Tab = 9, Enter = 13, Escape = 27, Space = 32,
+        Tab = 9, Enter = 13, Escape = 27, Space = 32,
         Left = 37, Up = 38, Right = 39, Down = 40,
         A = 65, C = 67, D = 68, E = 69, H = 72, J = 74, K = 75, L = 76, Q = 81, S = 83, W = 87, Y = 89, Z = 90,
         F6 = 117, F12 = 123,
-        LeftShift = 160, RightShift = 161, LeftControl = 162, RightControl = 163, LeftAlt = 164, RightAlt = 165,
+        LeftShift = 160, LeftControl = 162, LeftAlt = 164, RightAlt = 165,
         OemTilde = 192
     }
 
@@ -23,13 +23,13 @@ namespace Microsoft.Xna.Framework.Input {
         LeftShoulder = 256, RightShoulder = 512, A = 4096, B = 8192, X = 16384, Y = 32768
     }
 
-    public enum GamePadDeadZone { None, IndependentAxes, Circular }
+    public enum GamePadDeadZone { Circular = 1 }
 
     public struct KeyboardState {
         private readonly Keys[] _Pressed;
 
-        public KeyboardState (params Keys[] keys) {
-            _Pressed = (Keys[])keys.Clone();
+        internal KeyboardState (Keys[] keys) {
+            _Pressed = keys;
         }
 
         public bool IsKeyDown (Keys key) {
@@ -94,10 +94,8 @@ namespace Microsoft.Xna.Framework.Input {
         public ButtonState LeftButton { get; private set; }
         public ButtonState MiddleButton { get; private set; }
         public ButtonState RightButton { get; private set; }
-        public ButtonState XButton1 { get; private set; }
-        public ButtonState XButton2 { get; private set; }
 
-        public MouseState (int x, int y, int scrollWheel, ButtonState leftButton, ButtonState middleButton, ButtonState rightButton, ButtonState xButton1, ButtonState xButton2)
+        public MouseState (int x, int y, int scrollWheel, ButtonState leftButton, ButtonState middleButton, ButtonState rightButton)
             : this() {
             X = x;
             Y = y;
@@ -105,8 +103,6 @@ namespace Microsoft.Xna.Framework.Input {
             LeftButton = leftButton;
             MiddleButton = middleButton;
             RightButton = rightButton;
-            XButton1 = xButton1;
-            XButton2 = xButton2;
         }
     }
 
@@ -127,8 +123,7 @@ namespace Microsoft.Xna.Framework.Input {
         private static void Track (MouseEventArgs e, int wheelDelta) {
             Current = new MouseState(
                 e.X, e.Y, Current.ScrollWheelValue + wheelDelta,
-                Button(MouseButtons.Left), Button(MouseButtons.Middle), Button(MouseButtons.Right),
-                Button(MouseButtons.XButton1), Button(MouseButtons.XButton2)
+                Button(MouseButtons.Left), Button(MouseButtons.Middle), Button(MouseButtons.Right)
             );
         }
 

@@ -58,13 +58,9 @@ namespace Microsoft.Xna.Framework {
             result.Y = a.Y + b.Y;
         }
 
-        public static Vector2 Reflect (Vector2 vector, Vector2 normal) {
-            float d = vector.X * normal.X + vector.Y * normal.Y;
-            return new Vector2(vector.X - 2f * d * normal.X, vector.Y - 2f * d * normal.Y);
-        }
-
         public static void Reflect (ref Vector2 vector, ref Vector2 normal, out Vector2 result) {
-            result = Reflect(vector, normal);
+            float d = vector.X * normal.X + vector.Y * normal.Y;
+            result = new Vector2(vector.X - 2f * d * normal.X, vector.Y - 2f * d * normal.Y);
         }
 
         public static Vector2 operator - (Vector2 v) {
@@ -225,11 +221,6 @@ namespace Microsoft.Xna.Framework {
             return Contains(value.X, value.Y);
         }
 
-        public bool Contains (Rectangle value) {
-            return X <= value.X && value.X + value.Width <= X + Width &&
-                Y <= value.Y && value.Y + value.Height <= Y + Height;
-        }
-
         public bool Intersects (Rectangle value) {
             return value.X < X + Width && X < value.X + value.Width &&
                 value.Y < Y + Height && Y < value.Y + value.Height;
@@ -257,16 +248,8 @@ namespace Microsoft.Xna.Framework {
             return m;
         }
 
-        public static Matrix CreateTranslation (Vector3 position) {
-            return CreateTranslation(position.X, position.Y, position.Z);
-        }
-
         public static Matrix CreateScale (float x, float y, float z) {
             return new Matrix { M11 = x, M22 = y, M33 = z, M44 = 1f };
-        }
-
-        public static Matrix CreateScale (float scale) {
-            return CreateScale(scale, scale, scale);
         }
 
         public static Matrix CreateOrthographicOffCenter (float left, float right, float bottom, float top, float zNearPlane, float zFarPlane) {

@@ -23,10 +23,6 @@ namespace Microsoft.Xna.Framework.Storage {
             }
         }
 
-        public string DisplayName {
-            get { return RootPath; }
-        }
-
         public bool IsConnected {
             get { return true; }
         }
@@ -43,18 +39,6 @@ namespace Microsoft.Xna.Framework.Storage {
 
         internal StorageContainer (string path) {
             Path = path;
-        }
-
-        public bool DirectoryExists (string directory) {
-            return Directory.Exists(System.IO.Path.Combine(Path, directory));
-        }
-
-        public void CreateDirectory (string directory) {
-            Directory.CreateDirectory(System.IO.Path.Combine(Path, directory));
-        }
-
-        public Stream CreateFile (string file) {
-            return File.Create(System.IO.Path.Combine(Path, file));
         }
 
         public void Dispose () {
@@ -77,15 +61,11 @@ namespace Microsoft.Xna.Framework.GamerServices {
             get { return false; }
         }
 
-        public static IAsyncResult BeginShowStorageDeviceSelector (AsyncCallback callback, object state) {
+        public static IAsyncResult BeginShowStorageDeviceSelector (PlayerIndex player, AsyncCallback callback, object state) {
             var result = new Completed { Device = new StorageDevice(), AsyncState = state };
             if (callback != null)
                 callback(result);
             return result;
-        }
-
-        public static IAsyncResult BeginShowStorageDeviceSelector (PlayerIndex player, AsyncCallback callback, object state) {
-            return BeginShowStorageDeviceSelector(callback, state);
         }
 
         public static StorageDevice EndShowStorageDeviceSelector (IAsyncResult result) {

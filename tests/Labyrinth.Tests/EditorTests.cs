@@ -68,7 +68,7 @@ namespace Labyrinth.Tests {
             System.Windows.Forms.Cursor.Position = Form.FromHandle(_Game.Window.Handle).PointToScreen(new System.Drawing.Point(x, y));
             var released = ButtonState.Released;
             Microsoft.Xna.Framework.Input.Mouse.Current = new MouseState(
-                x, y, 0, left ? ButtonState.Pressed : released, released, right ? ButtonState.Pressed : released, released, released
+                x, y, 0, left ? ButtonState.Pressed : released, released, right ? ButtonState.Pressed : released
             );
             Poll();
         }

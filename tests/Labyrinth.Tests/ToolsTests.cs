@@ -159,10 +159,10 @@ namespace Labyrinth.Tests {
             var fullscreen = G.Settings.FullScreen;
             AltEnter();
             Assert.Equal(!fullscreen, G.Settings.FullScreen);
-            Assert.Equal(!fullscreen, G.GraphicsDevice.PresentationParameters.IsFullScreen);
+            Assert.Equal(!fullscreen, ((Microsoft.Xna.Framework.GraphicsDeviceManager)typeof(Game).GetField("_Graphics", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(G)).IsFullScreen);
             AltEnter();
             Assert.Equal(fullscreen, G.Settings.FullScreen);
-            Assert.Equal(fullscreen, G.GraphicsDevice.PresentationParameters.IsFullScreen);
+            Assert.Equal(fullscreen, ((Microsoft.Xna.Framework.GraphicsDeviceManager)typeof(Game).GetField("_Graphics", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(G)).IsFullScreen);
         }
     }
 
