@@ -1,4 +1,6 @@
+using System.Linq;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 using Xunit;
 
 namespace Labyrinth.Tests {
@@ -32,6 +34,25 @@ namespace Labyrinth.Tests {
             Assert.Equal(10f, choice.AsFloat());
             Assert.Equal(new Vector2(3, 3), vector.As<Vector2>());
             Assert.Equal(new Vector2(8, 9), compiler.CompileExpression("Door.Position").As<Vector2>());
+        }
+
+        // Aram's sprite branches "Running" and "not Running" (Stand to Run and back), compiled through his sprite
+        // context in the running game, as Right is held and let go.
+        [Fact]
+        public void SpriteBranchPredicatesEvaluateInTheGame () {
+            var game = TestGame.Game;
+            TestGame.StartNewGame();
+            var aram = game.Aram;
+            System.Func<string> group = () => aram.Sprite.Groups.FirstOrDefault(kv => kv.Value == aram.Animator.Group).Key;
+            Assert.True(TestGame.StepUntil(() => group() == "stand", 60));
+            Keyboard.PressedKeys.Add(Keys.Right);
+            Assert.True(TestGame.StepUntil(() => group() == "run", 30));
+            // He keeps running at full speed.
+            TestGame.Step(60);
+            Assert.Equal("run", group());
+            Keyboard.PressedKeys.Remove(Keys.Right);
+            Assert.True(TestGame.StepUntil(() => group() == "stand", 30));
+            Assert.False(aram.Running);
         }
     }
 }
