@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using Xunit;
 
 namespace Labyrinth.Tests {
-    // The constant editor's grid writes an edited value into its constant, and Revert puts the defaults back.
+    // The game's constant editor: its grid writes an edited value into its constant, and Revert puts the defaults back.
     public class ConstantEditorTests {
         static T Field<T> (ConstantEditor editor, string name) {
             return (T)typeof(ConstantEditor).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(editor);
@@ -13,19 +13,17 @@ namespace Labyrinth.Tests {
 
         [Fact]
         public void EditThenRevertAConstant () {
-            Assert.NotNull(TestGame.Game.ConstantEditor);
-            using (var editor = new ConstantEditor()) {
-                editor.RefreshValues();
-                var grid = Field<DataGridView>(editor, "dgConstants");
-                var cell = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.HeaderCell.Value == "Game.FallAcceleration").Cells[0];
-                cell.Value = 900f;
-                Assert.Equal(900f, Game.FallAcceleration.Value);
-                Assert.True(Game.FallAcceleration.Changed);
+            var editor = TestGame.Game.ConstantEditor;
+            editor.RefreshValues();
+            var grid = Field<DataGridView>(editor, "dgConstants");
+            var cell = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.HeaderCell.Value == "Game.FallAcceleration").Cells[0];
+            cell.Value = 900f;
+            Assert.Equal(900f, Game.FallAcceleration.Value);
+            Assert.True(Game.FallAcceleration.Changed);
 
-                Field<ToolStripButton>(editor, "tbRevert").PerformClick();
-                Assert.Equal(Game.FallAcceleration.DefaultValue, Game.FallAcceleration.Value);
-                Assert.Equal(Game.FallAcceleration.DefaultValue, (float)cell.Value);
-            }
+            Field<ToolStripButton>(editor, "tbRevert").PerformClick();
+            Assert.Equal(Game.FallAcceleration.DefaultValue, Game.FallAcceleration.Value);
+            Assert.Equal(Game.FallAcceleration.DefaultValue, (float)cell.Value);
         }
     }
 }
