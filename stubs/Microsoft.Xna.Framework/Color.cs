@@ -38,10 +38,15 @@ namespace Microsoft.Xna.Framework.Graphics {
             return (byte)Math.Round((double)(value * 255f));
         }
 
-        public byte R { get { return (byte)(_Packed >> 16); } }
-        public byte G { get { return (byte)(_Packed >> 8); } }
-        public byte B { get { return (byte)_Packed; } }
-        public byte A { get { return (byte)(_Packed >> 24); } }
+        // Settable, as in XNA 3.1, so serializers can read a colour back.
+        public byte R { get { return (byte)(_Packed >> 16); } set { SetChannel(16, value); } }
+        public byte G { get { return (byte)(_Packed >> 8); } set { SetChannel(8, value); } }
+        public byte B { get { return (byte)_Packed; } set { SetChannel(0, value); } }
+        public byte A { get { return (byte)(_Packed >> 24); } set { SetChannel(24, value); } }
+
+        private void SetChannel (int shift, byte value) {
+            _Packed = (_Packed & ~(0xFFu << shift)) | ((uint)value << shift);
+        }
 
         // Fixed point blend, amount clamped to 0..1 and scaled to 16 bits, as XNA 3.1 does it.
         public static Color Lerp (Color value1, Color value2, float amount) {

@@ -348,6 +348,7 @@ namespace Microsoft.Xna.Framework {
         }
 
         protected virtual void EndDraw () {
+            GraphicsDevice.Present();
         }
 
         protected virtual void Dispose (bool disposing) {

@@ -243,6 +243,7 @@ namespace Microsoft.Xna.Framework.Graphics {
 
     public class GraphicsDevice {
         private readonly PresentationParameters _PresentationParameters;
+        private readonly System.Diagnostics.Stopwatch _Display = System.Diagnostics.Stopwatch.StartNew();
 
         public RenderState RenderState { get; private set; }
         public SamplerStateCollection SamplerStates { get; private set; }
@@ -279,6 +280,17 @@ namespace Microsoft.Xna.Framework.Graphics {
         }
 
         public void Clear (Color color) {
+        }
+
+        // A 60 Hz display: with PresentInterval.One a frame is shown at the next vertical retrace, so the present waits
+        // for it; Immediate shows it at once.
+        internal void Present () {
+            if (_PresentationParameters.PresentationInterval != PresentInterval.One)
+                return;
+            const long retrace = TimeSpan.TicksPerSecond / 60;
+            long now = _Display.Elapsed.Ticks, next = (now / retrace + 1) * retrace;
+            while ((now = _Display.Elapsed.Ticks) < next)
+                System.Threading.Thread.Sleep((int)Math.Ceiling((next - now) / (double)TimeSpan.TicksPerMillisecond));
         }
 
         public void SetRenderTarget (int renderTargetIndex, RenderTarget2D renderTarget) {

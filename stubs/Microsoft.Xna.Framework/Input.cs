@@ -106,12 +106,18 @@ namespace Microsoft.Xna.Framework.Input {
         }
     }
 
-    // Current is the live state of the mouse over the game window (client coordinates); tests may assign it.
+    // Current is the live state of the mouse's buttons and wheel over the game window; tests may assign it. The
+    // position, as XNA reads it, is where the cursor is now, in the window's client coordinates.
     public static class Mouse {
         public static MouseState Current;
+        private static Form _Form;
 
         public static MouseState GetState () {
-            return Current;
+            var state = Current;
+            if (_Form == null)
+                return state;
+            var position = _Form.PointToClient(Cursor.Position);
+            return new MouseState(position.X, position.Y, state.ScrollWheelValue, state.LeftButton, state.MiddleButton, state.RightButton);
         }
 
         private static MouseButtons _Buttons;
@@ -146,6 +152,7 @@ namespace Microsoft.Xna.Framework.Input {
         }
 
         internal static void Attach (Form form) {
+            _Form = form;
             form.MouseMove += OnMove;
             form.MouseDown += OnDown;
             form.MouseUp += OnUp;
@@ -153,6 +160,7 @@ namespace Microsoft.Xna.Framework.Input {
         }
 
         internal static void Detach (Form form) {
+            _Form = null;
             form.MouseMove -= OnMove;
             form.MouseDown -= OnDown;
             form.MouseUp -= OnUp;

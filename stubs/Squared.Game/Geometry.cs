@@ -75,7 +75,7 @@ namespace Squared.Game {
     public struct ResolvedMotion {
         // The motion as asked would have made the polygons intersect (or they already do).
         public bool WouldHaveIntersected;
-        // They intersect now and would still at the end of the motion, so no velocity helps.
+        // They would still intersect after ResultVelocity (never for convex polygons: a push always parts them).
         public bool WillBeIntersecting;
         public Vector2 ResultVelocity;
     }
@@ -121,11 +121,13 @@ namespace Squared.Game {
         }
 
         // Sweeps a along velocity against b. On a hit the motion into b's surface is cut off where a touches it and the
-        // rest of the velocity, along the surface, is kept, so a slides.
+        // rest of the velocity, along the surface, is kept, so a slides. Touching (overlap up to Epsilon) is no hit: a
+        // touching a moves along b or away from it freely, and into it not at all. A already inside b, and still at the
+        // end of the motion, is pushed out the shortest way, to touch b.
         public static ResolvedMotion ResolvePolygonMotion (Polygon a, Polygon b, Vector2 velocity) {
             var result = new ResolvedMotion { ResultVelocity = velocity };
-            double enter = double.NegativeInfinity, exit = double.PositiveInfinity, stop = 0, normalSpeed = 0;
-            var normal = Vector2.Zero;
+            double enter = double.NegativeInfinity, exit = double.PositiveInfinity, normalSpeed = 0, push = double.PositiveInfinity;
+            Vector2 normal = Vector2.Zero, pushAxis = Vector2.Zero;
             int axes = 0;
 
             for (int k = 0; k < a.Count + b.Count; k++) {
@@ -136,37 +138,43 @@ namespace Squared.Game {
                 float minA, maxA, minB, maxB;
                 Project(a, axis, out minA, out maxA);
                 Project(b, axis, out minB, out maxB);
-                double speed = Vector2.Dot(velocity, axis), e, x;
+                double speed = Vector2.Dot(velocity, axis), ahead = maxB - (minA + speed), behind = (maxA + speed) - minB;
+                if (Math.Min(ahead, behind) < push) {
+                    push = Math.Min(ahead, behind);
+                    pushAxis = (ahead < behind) ? axis : -axis;
+                }
 
                 if (speed == 0) {
                     if ((maxA - minB <= Epsilon) || (maxB - minA <= Epsilon))
                         return result;
                     continue;
-                } else if (speed > 0) {
-                    e = (minB + Epsilon - maxA) / speed;
-                    x = (maxB - Epsilon - minA) / speed;
-                } else {
-                    e = (maxB - Epsilon - minA) / speed;
-                    x = (minB + Epsilon - maxA) / speed;
                 }
+
+                // How far a reaches into b along the axis from the side it moves in on, and from the side it leaves by.
+                double lead = (speed > 0) ? (maxA - minB) : (maxB - minA), trail = (speed > 0) ? (maxB - minA) : (maxA - minB);
+                if (trail <= Epsilon)
+                    return result;
+                double e = -lead / Math.Abs(speed);
+                if (lead <= Epsilon)
+                    e = Math.Max(e, 0);
 
                 if (e > enter) {
                     enter = e;
                     normal = axis;
                     normalSpeed = speed;
-                    stop = ((speed > 0) ? (minB - maxA) : (maxB - minA)) / speed;
                 }
-                exit = Math.Min(exit, x);
+                exit = Math.Min(exit, trail / Math.Abs(speed));
             }
 
             if ((axes == 0) || (enter >= exit) || (enter >= 1) || (exit <= 0))
                 return result;
 
             result.WouldHaveIntersected = true;
-            if (enter < 0)
-                result.WillBeIntersecting = exit >= 1;
-            else
-                result.ResultVelocity = velocity - normal * (float)(normalSpeed * (1 - Math.Max(stop, 0)));
+            if (enter < 0) {
+                if (exit >= 1)
+                    result.ResultVelocity = velocity + pushAxis * (float)push;
+            } else
+                result.ResultVelocity = velocity - normal * (float)(normalSpeed * (1 - enter));
             return result;
         }
 

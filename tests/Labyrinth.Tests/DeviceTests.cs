@@ -22,7 +22,7 @@ namespace Labyrinth.Tests {
                 TestGame.StartNewGame();
             Keyboard.PressedKeys.Clear();
             TestGame.Step();
-            Assert.True(TestGame.StepUntil(() => !Aram.Dead && !Aram.Teleporting && !Aram.TeleportRecovering && !Aram.Mantling && !Aram.Interacting && !Aram.InteractWindDown));
+            Assert.True(TestGame.StepUntil(() => !Aram.Dead && !Aram.Teleporting && !Aram.TeleportRecovering && !Aram.Mantling && !Aram.Interacting && !Aram.InteractWindDown && (Aram.ChainLock == null) && !Aram.Flinching));
             Aram.Position = new Vector2(x, y);
             Aram.Velocity = Vector2.Zero;
             Aram.Facing = 1;
@@ -134,7 +134,6 @@ namespace Labyrinth.Tests {
             // Rising through OneWay1 (x 3720-3840, y -200 to -180) from below, he lands on its top.
             Place(3780);
             TestGame.Press(Keys.Space);
-            Aram.Position = new Vector2(3780, -100);
             Assert.True(TestGame.StepUntil(() => !Aram.Jumping, 120));
             Assert.Equal(-200, Aram.Position.Y);
 
@@ -151,6 +150,9 @@ namespace Labyrinth.Tests {
             // Dropped through Waterfall1 (x 2850-2882), which blocks nothing, into Pool1 (x 2800-3100,
             // water from y 0 down to its bottom at y 100).
             Place(2700);
+            // The pool's fish hold their bites, so only the water moves him.
+            foreach (var fish in TestGame.Game.RuntimeLevel.Entities.OfType<Monsters.Fish>())
+                fish.LastAttack = fish.LocalTime.Ticks + TimeSpan.FromMinutes(10).Ticks;
             Aram.Position = new Vector2(2866, -300);
             Assert.True(TestGame.StepUntil(() => Aram.Position.Y > 0, 120));
             Assert.Equal((float)Aram.FallSpeed, Aram.Velocity.Y);

@@ -130,6 +130,22 @@ namespace Labyrinth.Tests {
         }
 
         [Fact]
+        public void MenuMoveFollowsTheMouseFromTheClickPoint () {
+            var rect = DrawRectangle();
+            var anchor = rect.Anchor;
+            // Move is the item above Grab; once chosen, the editor puts the cursor back on the click point.
+            Mouse(110, 110, false, true);
+            var cursor = System.Windows.Forms.Cursor.Position;
+            System.Windows.Forms.Cursor.Position = new System.Drawing.Point(cursor.X, cursor.Y - new ToolStripMenuItem("Move").Height);
+            Microsoft.Xna.Framework.Input.Mouse.Current = new MouseState();
+            Poll();
+            Mouse(150, 126, false);
+            Mouse(150, 126, true);
+            Mouse(150, 126, false);
+            Assert.Equal(anchor + new Vector2(40, 16), rect.Anchor);
+        }
+
+        [Fact]
         public void CopyAndPasteRoundTripThroughTheClipboard () {
             var rect = DrawRectangle();
             Send("copy");

@@ -85,11 +85,12 @@ namespace Labyrinth.Tests {
             Assert.Same(marker.Layer, level.Layers[5]);
         }
 
-        // A shipped level saved to XML and to a database loads back the same from each.
+        // A shipped level, with a coloured tile added, saved to XML and to a database loads back the same from each.
         [Fact]
         public void ALevelSavedToXmlAndToADatabaseLoadsBackTheSame () {
             var original = Level.LoadFromXml(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Content", "troupe.level"), Game.TypeResolver);
             original.Filename = Path.Combine(_Dir, "copy.level");
+            original.Layers[2].Add(new LevelTile { TilesetId = "Common", TileId = "missing", Name = "Tinted", MultiplyColor = new Microsoft.Xna.Framework.Graphics.Color(200, 100, 50, 255) });
             Level.SaveToXml(original, Game.TypeResolver);
             Level.SaveToDatabase(original, Path.Combine(_Dir, "copy.level.db"), Game.TypeResolver);
 
@@ -102,7 +103,7 @@ namespace Labyrinth.Tests {
                 Assert.Equal(original.Entities.Values.Select(e => e.Name + e.Anchor), copy.Entities.Values.Select(e => e.Name + e.Anchor));
                 Assert.Equal(original.Nodes.Values.Select(n => n.Name + String.Join(",", n.Connections.Select(c => c.Name))), copy.Nodes.Values.Select(n => n.Name + String.Join(",", n.Connections.Select(c => c.Name))));
                 Assert.Equal(original.Regions.Values.Select(r => r.Name + r.Bounds.TopLeft + r.Bounds.BottomRight), copy.Regions.Values.Select(r => r.Name + r.Bounds.TopLeft + r.Bounds.BottomRight));
-                Assert.Equal(original.Layers.Select(l => String.Join(",", l.Select(t => t.TileId + t.Position))), copy.Layers.Select(l => String.Join(",", l.Select(t => t.TileId + t.Position))));
+                Assert.Equal(original.Layers.Select(l => String.Join(",", l.Select(t => t.TileId + t.Position + t.MultiplyColor + t.AddColor))), copy.Layers.Select(l => String.Join(",", l.Select(t => t.TileId + t.Position + t.MultiplyColor + t.AddColor))));
             }
         }
     }

@@ -1,3 +1,4 @@
+using System.Linq;
 using Labyrinth.Monsters;
 using Microsoft.Xna.Framework;
 using Xunit;
@@ -48,6 +49,18 @@ namespace Labyrinth.Tests {
             }
             Assert.True(turns >= 2);
             Assert.True(max - min > 200);
+        }
+
+        [Fact]
+        public void FishBitesAramWithItsSiblingNear () {
+            var game = TestGame.Game;
+            if (!(game.RuntimeLevel is Scripts.Resevoir))
+                TestGame.StartNewGame();
+            // Pool1 holds two fish; a fish bites only with a living sibling near it.
+            var fish = new[] { (Fish)game.RuntimeLevel["Fish1"], (Fish)game.RuntimeLevel["Fish2"] };
+            game.Aram.Position = new Vector2(2950, 100);
+            game.Aram.HealthPool.Health = (float)Aram.HealthMax;
+            Assert.True(TestGame.StepUntil(() => fish.Any(f => game.Aram.ChainLock == f.AttackChain), 900));
         }
     }
 }

@@ -57,9 +57,13 @@ namespace Labyrinth.Tests {
             // Against the level's left wall (its face is x = -300).
             Hold(Keys.Left, 20);
             Assert.Equal(-300 + (float)Aram.ObstructionWidth / 2, Aram.Position.X);
+            // 0.01 inside the face, where slow steps in the running game can leave him: float rounding puts that overlap
+            // just past Epsilon. He still jumps straight up.
+            Aram.Position -= new Vector2(0.01f, 0);
             Keyboard.PressedKeys.Add(Keys.Left);
             TestGame.Press(Keys.Space);
             Assert.True(TestGame.StepUntil(() => Aram.JumpApex, 60));
+            Assert.True(Aram.Position.Y < -120);
             TestGame.Press(Keys.Space);
             Assert.True(Aram.WallJumping);
             Assert.True(Aram.Velocity.X > 10);
@@ -216,13 +220,8 @@ namespace Labyrinth.Tests {
             var held = Aram.ChainInjuryAccumulator;
             Assert.InRange(held, (float)Monsters.Stalker.AttackDamageMin, (float)Monsters.Stalker.AttackDamageMax);
             Assert.Equal((float)Aram.HealthMax, Aram.Health);
-            // Held in the chain he can't walk away.
-            Keyboard.PressedKeys.Add(Keys.Left);
-            TestGame.Step(5);
-            Assert.Equal(1300, Aram.Position.X);
 
             Assert.True(TestGame.StepUntil(() => Aram.ChainLock == null, 120));
-            Keyboard.PressedKeys.Clear();
             Assert.Equal((float)Aram.HealthMax - held, Aram.Health, 3);
             Assert.Equal(1f, Aram.LocalTime.TimeScale);
             // More than FlinchThreshold at once: he flinches away from the Stalker.

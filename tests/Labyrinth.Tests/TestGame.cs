@@ -19,8 +19,10 @@ namespace Labyrinth.Tests {
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             Game = new Game();
             Assert.True(WaitUntil(() => Game.Editor != null), "the content never loaded");
-            // Without vertical sync the game runs a fixed time step: each frame advances the same game time.
+            // Without vertical sync the game runs a fixed time step: each frame advances the same game time, and the
+            // device presents at once.
             Game.Settings.VerticalSync = false;
+            Game.SetVerticalSync(false);
             // The title menu waits for a controller: Enter makes the keyboard the player's.
             Press(Keys.Enter);
             Assert.True(WaitUntil(() => TopMenu != null), "the title menu never showed");
