@@ -89,8 +89,9 @@ namespace Labyrinth {
                         Game.Scheduler.Start(MoveRegions(), TaskExecutionPolicy.RunAsBackgroundTask);
                         break;
                     case "Grab":
-                        // Uses the same Grab rule with the region registry.
-                        var item = HighlightedRegions.First().GetType().Name;
+                        // Uses the same Grab rule with the region registry, whose keys are the
+                        // class names without Level and Region (LevelTriggerRegion is Trigger).
+                        var item = HighlightedRegions.First().GetType().Name.Replace("Level", "").Replace("Region", "");
                         if (_RegionTypes.ContainsKey(item))
                             SetActiveObject(item);
                         else

@@ -359,7 +359,12 @@ namespace Labyrinth {
                     AddTile(tile);
                 } else if ((item is LevelEntity) && (ActiveMode == Editor.Mode.Entities)) {
                     var entity = item as LevelEntity;
-                    Game.Level.Entities.Add(Game.Level.SelectName("Entity"), entity);
+                    // Named and added to the running level as PlaceEntity does.
+                    entity.Name = Game.Level.SelectName("Entity");
+                    Game.Level.Entities.Add(entity.Name, entity);
+                    var re = ResolveObject(entity);
+                    Game.RuntimeLevel.Entities.Add(re);
+                    re.Initialize();
                     HighlightedObjects.Add(item, true);
                 }
             }
@@ -619,6 +624,9 @@ namespace Labyrinth {
             });
             HTMLWindow.ChromeSend.Register("zoomOut", () => {
                 ZoomOut();
+            });
+            HTMLWindow.ChromeSend.Register("setProperty", (args) => {
+                SetProperty(args[0], args[1]);
             });
             HTMLWindow.ChromeSend.Register("optionsChanged", (args) => {
                 _CurrentOptions = HTMLWindow.Serializer.Deserialize<Dictionary<string, object>>(

@@ -561,7 +561,9 @@ namespace Labyrinth {
                 // another window covers the game.
                 var windowHandle = WindowFromPoint(pt);
 
-                gridPos = SelectTilePosition(gridPos, SelectedTileType);
+                // Not nudged: a nudge would slide the position off the tile just placed and
+                // paint a second one beside it at once.
+                gridPos = SelectTilePosition(gridPos, ActiveTilesetName, SelectedTileType, null, false);
 
                 if (
                     (windowHandle == Game.Window.Handle) &&

@@ -636,6 +636,36 @@ namespace Labyrinth {
         }
 
         /// <summary>
+        /// A property edited in the toolbar page. Each highlighted object (the level when none is)
+        /// that has the member is offered the page's text, converted to the member's type, through
+        /// PropertyEditor_OnChange, and gets it unless that handled the change itself.
+        /// </summary>
+        protected void SetProperty (string name, string text) {
+            var objects = HighlightedObjects.Keys.ToArray();
+            if (objects.Length == 0)
+                objects = new object[] { Game.Level };
+
+            foreach (var obj in objects) {
+                SerializedMember member;
+                if (!SerializationHelper.Create(obj.GetType()).SerializedMembers.TryGetValue(name, out member))
+                    continue;
+
+                object newValue;
+                if (typeof(ICoercable<string>).IsAssignableFrom(member.Type)) {
+                    var coercable = (ICoercable<string>)Activator.CreateInstance(member.Type);
+                    coercable.CoerceFromObject(text);
+                    newValue = coercable;
+                } else
+                    newValue = System.ComponentModel.TypeDescriptor.GetConverter(member.Type).ConvertFromInvariantString(text);
+
+                if (!PropertyEditor_OnChange(obj, name, member.GetValue(obj), newValue))
+                    member.SetValue(obj, newValue);
+            }
+
+            RefreshObjectProperties();
+        }
+
+        /// <summary>
         /// This returns the member's value when every object that has the member agrees on it, and
         /// "&lt;Multiple Values&gt;" when they differ. Objects without the member are skipped until
         /// a first value is found; after that, an object without the member also counts as a

@@ -83,6 +83,14 @@ namespace Labyrinth.Tests {
             return (LevelRectangle)_Game.Level.Geometry.Values.Last();
         }
 
+        // Clicks (100, 100) with the given mode's tool.
+        void ClickWith (string mode, string tool) {
+            Send("setActiveMode", mode);
+            Send("setActiveObject", tool);
+            Mouse(100, 100, true);
+            Mouse(100, 100, false);
+        }
+
         // Answers the next file dialog with the given file.
         void ChooseFile (string title, string path) {
             var timer = new Timer { Interval = 50 };
@@ -156,6 +164,42 @@ namespace Labyrinth.Tests {
             var copy = (LevelRectangle)_Game.Level.Geometry.Values.Single(g => g != rect);
             Assert.NotEqual(rect.Name, copy.Name);
             Assert.Equal(rect.Size, copy.Size);
+        }
+
+        // A pasted entity gets a name of its own and joins the running level; both save and load back.
+        [Fact]
+        public void PastedEntityIsNamedAddedAndSaved () {
+            ClickWith("2", "LevelStalker");
+            var original = _Game.Level.Entities.Values.Single();
+            Send("copy");
+            Send("paste");
+            Poll();
+            Mouse(140, 100, true);
+            Mouse(140, 100, false);
+            var copy = _Game.Level.Entities.Values.Single(e => e != original);
+            Assert.NotEqual(original.Name, copy.Name);
+            Assert.Equal(2, _Game.RuntimeLevel.Entities.OfType<Monsters.Stalker>().Count());
+
+            _Game.Level.Filename = Path.Combine(_Dir, "test.level");
+            Send("saveLevel");
+            var loaded = Level.LoadFromXml(_Game.Level.Filename, Game.TypeResolver);
+            Assert.Equal(new[] { original.Anchor, copy.Anchor }, new[] { loaded.Entities[original.Name].Anchor, loaded.Entities[copy.Name].Anchor });
+        }
+
+        // The toolbar's property table sends an edited cell as the member's name and the cell's text.
+        [Fact]
+        public void PropertyEditedInThePageChangesTheObjectAndTheRunningLevel () {
+            ClickWith("1", "LevelCrank");
+            var crank = (LevelCrank)_Game.Level.Geometry.Values.Single();
+            var runtime = _Game.RuntimeLevel[crank.Name];
+            Send("setProperty", "Name", "Winch");
+            Send("setProperty", "WindSpeed", "0.5");
+            Assert.Same(crank, _Game.Level.Geometry["Winch"]);
+            Assert.Equal(0.5f, crank.WindSpeed);
+            TestGame.Step();
+            var recreated = (RuntimeCrank)_Game.RuntimeLevel["Winch"];
+            Assert.NotSame(runtime, recreated);
+            Assert.Contains(recreated, _Game.RuntimeLevel.Geometry);
         }
 
         [Fact]
