@@ -75,7 +75,7 @@ namespace Squared.Game {
     public struct ResolvedMotion {
         // The motion as asked would have made the polygons intersect (or they already do).
         public bool WouldHaveIntersected;
-        // They would still intersect after ResultVelocity (never for convex polygons: a push always parts them).
+        // They would still intersect after ResultVelocity (never: a motion into b is pushed out, one that leaves it is free).
         public bool WillBeIntersecting;
         public Vector2 ResultVelocity;
     }
@@ -122,11 +122,11 @@ namespace Squared.Game {
 
         // Sweeps a along velocity against b. On a hit the motion into b's surface is cut off where a touches it and the
         // rest of the velocity, along the surface, is kept, so a slides. Touching (overlap up to Epsilon) is no hit: a
-        // touching a moves along b or away from it freely, and into it not at all. A already inside b, and still at the
-        // end of the motion, is pushed out the shortest way, to touch b.
+        // touching a moves along b or away from it freely, and into it not at all. A already inside b moves freely while
+        // that takes it no deeper in (the shortest way out grows no longer); a motion that does is pushed out that way.
         public static ResolvedMotion ResolvePolygonMotion (Polygon a, Polygon b, Vector2 velocity) {
             var result = new ResolvedMotion { ResultVelocity = velocity };
-            double enter = double.NegativeInfinity, exit = double.PositiveInfinity, normalSpeed = 0, push = double.PositiveInfinity;
+            double enter = double.NegativeInfinity, exit = double.PositiveInfinity, normalSpeed = 0, push = double.PositiveInfinity, depth = double.PositiveInfinity;
             Vector2 normal = Vector2.Zero, pushAxis = Vector2.Zero;
             int axes = 0;
 
@@ -139,6 +139,7 @@ namespace Squared.Game {
                 Project(a, axis, out minA, out maxA);
                 Project(b, axis, out minB, out maxB);
                 double speed = Vector2.Dot(velocity, axis), ahead = maxB - (minA + speed), behind = (maxA + speed) - minB;
+                depth = Math.Min(depth, Math.Min(maxB - minA, maxA - minB));
                 if (Math.Min(ahead, behind) < push) {
                     push = Math.Min(ahead, behind);
                     pushAxis = (ahead < behind) ? axis : -axis;
@@ -171,7 +172,7 @@ namespace Squared.Game {
 
             result.WouldHaveIntersected = true;
             if (enter < 0) {
-                if (exit >= 1)
+                if ((exit >= 1) && (push > depth))
                     result.ResultVelocity = velocity + pushAxis * (float)push;
             } else
                 result.ResultVelocity = velocity - normal * (float)(normalSpeed * (1 - enter));
