@@ -358,13 +358,7 @@ namespace Labyrinth {
                     var tile = item as LevelTile;
                     AddTile(tile);
                 } else if ((item is LevelEntity) && (ActiveMode == Editor.Mode.Entities)) {
-                    var entity = item as LevelEntity;
-                    // Named and added to the running level as PlaceEntity does.
-                    entity.Name = Game.Level.SelectName("Entity");
-                    Game.Level.Entities.Add(entity.Name, entity);
-                    var re = ResolveObject(entity);
-                    Game.RuntimeLevel.Entities.Add(re);
-                    re.Initialize();
+                    AddEntity(item as LevelEntity);
                     HighlightedObjects.Add(item, true);
                 }
             }
@@ -453,13 +447,20 @@ namespace Labyrinth {
                 throw new Exception(String.Format("Unable to instantiate LevelEntity of type '{0}'", entityType));
 
             entity.Anchor = new Vector2(position.X, position.Y);
+            AddEntity(entity);
+
+            HighlightObjects(entity);
+        }
+
+        /// <summary>
+        /// Names the entity afresh and adds it to the level and to the running level.
+        /// </summary>
+        protected void AddEntity (LevelEntity entity) {
             entity.Name = Game.Level.SelectName("Entity");
             Game.Level.Entities.Add(entity.Name, entity);
             var re = ResolveObject(entity);
             Game.RuntimeLevel.Entities.Add(re);
             re.Initialize();
-
-            HighlightObjects(entity);
         }
 
         protected void PlaceNode (Point position, string nodeType) {

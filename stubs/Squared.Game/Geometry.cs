@@ -167,7 +167,7 @@ namespace Squared.Game {
                 exit = Math.Min(exit, trail / Math.Abs(speed));
             }
 
-            if ((axes == 0) || (enter >= exit) || (enter >= 1) || (exit <= 0))
+            if ((axes == 0) || (enter >= exit) || (enter >= 1))
                 return result;
 
             result.WouldHaveIntersected = true;
