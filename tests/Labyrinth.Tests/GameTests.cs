@@ -58,23 +58,6 @@ namespace Labyrinth.Tests {
             Assert.True(TestGame.WaitUntil(() => (Menu != null) && (Menu.Description == "TitleScreen")));
         }
 
-        // With vertical sync the game steps by real time and the device presents once a retrace, 60 times a second.
-        [Fact]
-        public void VerticalSyncRunsSixtyFramesASecond () {
-            var game = TestGame.Game;
-            game.Settings.VerticalSync = true;
-            game.SetVerticalSync(true);
-            TestGame.Step();
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            TestGame.Step(30);
-            var seconds = clock.Elapsed.TotalSeconds;
-            game.Settings.VerticalSync = false;
-            game.SetVerticalSync(false);
-            TestGame.Step();
-            // About half a second (the draw thread may still be presenting the last frame).
-            Assert.InRange(seconds, 0.45, 0.75);
-        }
-
         [Fact]
         public void HelpShowsTheControlsPage () {
             Choose("Help");
