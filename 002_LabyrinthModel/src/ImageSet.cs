@@ -228,8 +228,8 @@ namespace LabyrinthModel {
 			"(?'escape'\\\\.)|" +
 			// Format specifier in curly braces
 			"(\\{(?'image'.*?)\\})|" +
-			// Literal text outside of curly braces
-			"(?'text'[^{}\\r\\n]*))",
+			// Literal text outside of curly braces, up to the next escape
+			"(?'text'[^{}\\\\\\r\\n]*))",
 			RegexOptions.Multiline | RegexOptions.ExplicitCapture | RegexOptions.Compiled
 		);
 	}

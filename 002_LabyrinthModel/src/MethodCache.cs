@@ -43,8 +43,8 @@ namespace LabyrinthModel {
                     return null;
                 }
 
-                // The delegate is bound to Target.
-                result = Delegate.CreateDelegate(typeof(T), Target, method) as T;
+                // An instance method's delegate is bound to Target; a static one takes no target.
+                result = (method.IsStatic ? Delegate.CreateDelegate(typeof(T), method) : Delegate.CreateDelegate(typeof(T), Target, method)) as T;
                 _Cache[name] = result;
             }
 

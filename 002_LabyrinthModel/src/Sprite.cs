@@ -154,7 +154,8 @@ namespace LabyrinthModel {
             foreach (var kvp in Animations) {
                 SpriteGroup group = null;
                 // A null group name is not reported, but a group that does not exist is.
-                Groups.TryGetValue(kvp.Value.GroupInfo.Name, out group);
+                if (kvp.Value.GroupInfo.Name != null)
+                    Groups.TryGetValue(kvp.Value.GroupInfo.Name, out group);
                 if (group != null)
                     group.Referenced = true;
 

@@ -133,6 +133,12 @@ namespace Labyrinth.Tests {
             Assert.Contains(tips.Pages[0].Items, i => i.Type == ExtendedStringItemType.LineBreak);
             Assert.Equal("Onetwo", String.Concat(tips.Pages[0].Items.Select(i => i.Text)));
             Assert.Null(table["Missing"]);
+
+            // Escapes end the word before them.
+            var escaped = new ExtendedString("One\\ntwo\\tthree").Items.Where(i => i.Text != "");
+            Assert.Equal(new[] { "One", null, "two", null, "three" }, escaped.Select(i => i.Text));
+            Assert.Equal(ExtendedStringItemType.LineBreak, escaped.ElementAt(1).Type);
+            Assert.Equal(ExtendedStringItemType.Tab, escaped.ElementAt(3).Type);
         }
 
         class TestContext : ISpriteContextTarget, ISpriteContext {
@@ -200,6 +206,22 @@ namespace Labyrinth.Tests {
             Assert.Contains("Animation Turn references nonexistent group turn", problems);
             Assert.Contains("Animation Turn references nonexistent animation Dive", problems);
             Assert.True(sprite.Groups["swim"].Referenced);
+
+            // An animation with no group is not reported.
+            ((INode)sprite).AddChild(new SpriteAnimation { Name = "Pause" });
+            Assert.Equal(problems, sprite.Validate());
+        }
+
+        public class Handlers {
+            public static int Calls;
+            static void Tick () { Calls++; }
+        }
+
+        // Handlers are found by name, static ones as well as instance ones.
+        [Fact]
+        public void MethodCacheFindsAStaticHandler () {
+            new MethodCache<Action>(new Handlers(), Type.EmptyTypes).Get("Tick", true)();
+            Assert.Equal(1, Handlers.Calls);
         }
     }
 }
