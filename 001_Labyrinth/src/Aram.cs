@@ -2729,7 +2729,7 @@ namespace Labyrinth {
                 var elapsed = InvulnerableUntil - now;
                 // In the last quarter second of invulnerability the flash fades out. At 0.1 s
                 // left, ramp is 1 - 0.4 = 0.6, which dims the pulse.
-                float ramp = 1f - MathHelper.Clamp((float)(elapsed / (Time.SecondInTicks / 4)), 0f, 1f),
+                float ramp = 1f - MathHelper.Clamp((float)elapsed / (Time.SecondInTicks / 4), 0f, 1f),
                  pulse = MathHelper.Clamp(Arithmetic.Pulse(nowSeconds * (float)InvulnerabilityFlashSpeed, 0.15f, 0.75f) - ramp, 0, 1);
                 AddColor = new Color((pulse * 0.5f), (pulse * 0.75f), pulse, pulse);
             } else if (ChainLock != null) {

@@ -187,8 +187,9 @@ namespace Labyrinth {
 
                     if (i != SelectedChapter) {
                         // Neighbouring panels start fully opaque and dim to 33% as the slide
-                        // finishes; the selected panel keeps full opacity.
-                        chapterOpacity = new Color(textColor, 0.33f + (t * 0.67f));
+                        // finishes; the selected panel keeps full opacity. Both follow the
+                        // selector's own fade.
+                        chapterOpacity = new Color(textColor, opacity * (0.33f + (t * 0.67f)));
                     }
                 }
 

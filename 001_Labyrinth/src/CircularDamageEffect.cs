@@ -161,12 +161,11 @@ namespace Labyrinth {
             CurveSum = 0f;
 
             var resolution = 1f / 60f;
-            // Samples the curve at the same 1/60 s steps Update uses, so the sum matches the ticks
-            // actually applied.
-            var count = (int)Math.Ceiling(DamageCurve.End * 60f);
+            // Samples the curve at the same 1/60 s steps Update uses, up to and including the
+            // curve's end, so the sum matches the ticks actually applied.
             var pos = 0f;
 
-            for (var i = 0; i < count; i++) {
+            while (pos <= DamageCurve.End) {
                 CurveSum += DamageCurve[pos];
                 pos += resolution;
             }

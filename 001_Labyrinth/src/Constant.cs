@@ -6,6 +6,7 @@ using System.Text;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Diagnostics;
+using System.Globalization;
 
 namespace Labyrinth {
     public static class ConstantManager {
@@ -85,9 +86,9 @@ namespace Labyrinth {
                         if (value != null) {
                             value.Name = String.Format("{0}.{1}", typeName, fieldName);
                             // Names use the short type name. Equal type names in different
-                            // namespaces, or a second call to Initialize, make Add throw on the
-                            // duplicate key.
-                            Constants.Add(value.Name, value);
+                            // namespaces share one entry, the later replacing the earlier, and a
+                            // second call to Initialize registers the same constants again.
+                            Constants[value.Name] = value;
                         }
                     }
                 }
@@ -174,8 +175,9 @@ namespace Labyrinth {
 
             // This replaces the first "= ... ;" on the declaration line. For example, "FadeInTime
             // = 1.0f;" with Value 0.5 becomes "FadeInTime = 0.5f;". Float values get the "f"
-            // suffix and other types are written bare.
-            oldLines[SourceLine - 1] = Regex.Replace(oldLine, @"=(\w*)([^;]*);", String.Format(@"= {0}{1};", Value, suffix));
+            // suffix and other types are written bare, as C# spells them in any locale ("0.5",
+            // "true").
+            oldLines[SourceLine - 1] = Regex.Replace(oldLine, @"=(\w*)([^;]*);", String.Format(CultureInfo.InvariantCulture, @"= {0}{1};", Value, suffix).ToLowerInvariant());
             File.WriteAllLines(SourceFile, oldLines, Encoding.UTF8);
         }
 

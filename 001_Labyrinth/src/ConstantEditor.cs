@@ -56,6 +56,9 @@ namespace Labyrinth
                 // Text that fails to parse goes to DataError.
                 dgConstants.Rows[i].Cells[0].ValueType = value.Type;
                 dgConstants.Rows[i].Cells[0].Value = value.Value;
+                // Shaded as the change handler shades an edited cell.
+                dgConstants.Rows[i].Cells[0].Style.BackColor = object.Equals(value.Value, value.DefaultValue) ?
+                    dgConstants.DefaultCellStyle.BackColor : System.Drawing.Color.Wheat;
                 i += 1;
             }
 

@@ -217,14 +217,13 @@ namespace Labyrinth
                         sb, bb, ms
                     );
 
-                // The outgoing page uses the inverse alpha. It keeps drawing after the crossfade
-                // finishes, at zero alpha.
-                if (LastPageChange != null && PreviousPageText != null && textOpacity > 0) {
+                // The outgoing page uses the inverse alpha, until the crossfade finishes.
+                if (LastPageChange != null && PreviousPageText != null && textOpacity < 1) {
                     textPosition = textBounds;
                     textColor = new Color(1, 1, 1, opacity * (1f - textOpacity));
 
-                    // The measurement is taken from the active page, not the previous one.
-                    using (var ms = ActivePageText.Measure(
+                    // The previous page is laid out by its own measurement.
+                    using (var ms = PreviousPageText.Measure(
                         Game, new TextDrawParams(textColor, 1f)
                     ))
                         PreviousPageText.Draw(

@@ -303,9 +303,11 @@ namespace Labyrinth {
         /// </summary>
         protected Vector2 PickDirection (Point a, Point b, Point p) {
             var center = new Vector2((a.X + b.X) / 2f, (a.Y + b.Y) / 2f);
-            var displacement = Vector2.Normalize(new Vector2(p.X, p.Y) - center);
+            var displacement = new Vector2(p.X, p.Y) - center;
             if (displacement.LengthSquared() <= 0)
                 return Vector2.Zero;
+
+            displacement = Vector2.Normalize(displacement);
 
             if (Math.Abs(displacement.X) > Math.Abs(displacement.Y))
                 displacement = new Vector2(Math.Sign(displacement.X), 0);

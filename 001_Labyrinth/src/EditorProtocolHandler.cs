@@ -112,7 +112,10 @@ namespace Labyrinth
 				{
 					responseBody = new byte[length];
 
-					stream.Read(responseBody, 0, (int)length);
+					// A decompressing stream may return fewer bytes than asked for in one read.
+					int read = 0, count;
+					while ((read < length) && ((count = stream.Read(responseBody, read, (int)length - read)) > 0))
+						read += count;
 
 					responseHeaders = new string[] { 
 						"HTTP/1.1 200 OK",

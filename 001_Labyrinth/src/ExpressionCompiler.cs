@@ -126,7 +126,7 @@ namespace Labyrinth {
                 if (ltype == typeof(bool) || rtype == typeof(bool))
                     return lhs.AsBool() == rhs.AsBool();
 
-                return lhs.GetValue().Equals(rhs.GetValue());
+                return Object.Equals(lhs.GetValue(), rhs.GetValue());
             }
 
             return result;

@@ -499,18 +499,17 @@ namespace Labyrinth
                 offset.Normalize();
 
                 //Progress through the effect
-                float progress = 1f - (i / size);
+                float progress = 1f - ((float)i / size);
                 
                 //Distance from position of the particle
                 offset *= RNG.NextFloat(0, size * 15);
-                // i and size are both ints, so i / size is integer division and is 0 for every i
-                // below size; progress is therefore always 1 and this scale always zeroes the
-                // offset, leaving every hit particle at the given position.
+                // Later particles lie further out along their direction and are smaller and
+                // fainter, as progress falls from 1 towards 0.
                 float relativeDistance = offset.Length() / (size * 15);
-                offset *= i / size;
+                offset *= (float)i / size;
 
-                // With progress at 1 this gives 0.25 for a particle at the full distance and 0.7
-                // at the centre, so hit particles start between 0.25 and 0.7 opacity.
+                // The first particle (progress 1) gets 0.25 at the full distance and 0.7 at the
+                // centre; later ones fade towards 0.25.
                 float opacity = ((1f - relativeDistance)) * (progress * progress) * 0.45f + 0.25f;
 
                 this.HitParticles.Spawn(new Particle

@@ -675,6 +675,7 @@ namespace Labyrinth {
             dp.SetVertex(2, new Vector2(width / 2, 0));
             dp.SetVertex(3, new Vector2(-width / 2, 0));
 
+            _BoundsDirty = true;
             AutoUpdateBounds();
             return result;
         }

@@ -86,9 +86,12 @@ namespace Labyrinth {
             }
 
             // The first section starts up to one tile before the body edge; Crop trims the part
-            // that falls outside.
+            // that falls outside. Sections wholly before a clipped body are skipped.
             var sectionTopLeft = stripBeginEdge - axis * scroll;
             var sectionSize = axis * stripWidth;
+            var skippedSections = (float)Math.Floor(Vector2.Dot(bodyBounds.TopLeft - sectionTopLeft, axis) / stripWidth);
+            if (skippedSections > 0)
+                sectionTopLeft += sectionSize * skippedSections;
 
             var midBounds = midTile.GetBounds(0, timeProvider);
             var dc = new BitmapDrawCall(

@@ -166,8 +166,9 @@ namespace Labyrinth {
             if (lrr != null && RuntimeLevel.Level.GetObjectByName(lrr.ReunionNodeName, out reunionNode)) {
                 ReunionNode = reunionNode as LevelNode;
                 // Sparkles and waking start together and stay on until Aram enters. Update relies
-                // on ReunionNode being set whenever sparkles are on.
-                _EmitSparklies = AllowWake = true;
+                // on ReunionNode being set whenever sparkles are on, so a name that is no node
+                // leaves both off.
+                _EmitSparklies = AllowWake = (ReunionNode != null);
             }
         }
 

@@ -31,10 +31,12 @@ namespace Labyrinth {
         }
 
         public CollisionState VisitPolygon (Polygon poly) {
-            var dist = Geometry.LineIntersectPolygon(start, end, poly, ref surfaceNormal);
-            // Only a hit nearer than every earlier one moves the result.
+            var normal = new Vector2();
+            var dist = Geometry.LineIntersectPolygon(start, end, poly, ref normal);
+            // Only a hit nearer than every earlier one moves the result and sets the normal.
             if (dist != null && dist.Value < minDistance) {
                 minDistance = dist.Value;
+                surfaceNormal = normal;
                 // The result is placed along direction, not along the start-to-end segment.
                 result = start + direction * minDistance;
                 return CollisionState.True;

@@ -111,8 +111,9 @@ namespace Labyrinth {
 
             _Depth = 0;
             var now = (float)Time.Seconds;
-            // Fades out over 0.33 s rather than vanishing. Draw clears Visible once alpha reaches
-            // zero.
+            // Fades out over 0.33 s from the current alpha rather than vanishing. Draw clears
+            // Visible once alpha reaches zero.
+            _AlphaRamp[now] = _AlphaRamp[now];
             _AlphaRamp[now + 0.33f] = 0.0f;
         }
 

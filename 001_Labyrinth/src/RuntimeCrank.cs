@@ -182,9 +182,8 @@ namespace Labyrinth {
                         drawCall.Rotation = rotation;
                         batch.Add(drawCall);
 
-                        // The handle's glow uses the front tile's outline texture, which throws if
-                        // FrontTile failed to resolve.
-                        drawCall.Texture = FrontTile.OutlineTexture;
+                        // The handle's glow is the handle tile's outline.
+                        drawCall.Texture = HandleTile.OutlineTexture;
                         drawCall.MultiplyColor = new Color(0.25f, 0.25f, 0.85f, Game.GetEdgeGlowAlpha(Bounds.Center)).Premultiply();
                         glimmerBatch.Add(drawCall);
                     }

@@ -324,10 +324,10 @@ namespace Labyrinth {
             RuntimeLevel.ObstructionTest(_Resolver, ObstructionFlags.Geometry);
             end = _Resolver.result;
 
-            // Both ends of the fall are moved to the right edge of the water bounds; for a left
-            // fall they are shifted back by the water height just below, so the column is always
-            // one water-height wide.
-            end.X = start.X = bounds.BottomRight.X;
+            // Both ends of the fall are moved to the edge the water falls over; for a left fall
+            // they are shifted back by the water height just below, so the column is always one
+            // water-height wide and lies past that edge.
+            end.X = start.X = xSign > 0 ? bounds.BottomRight.X : bounds.BottomLeft.X;
             start.Y = bounds.BottomRight.Y;
 
             // Scales the resolved fall length into texture units so the fall's scroll offset grows
@@ -385,16 +385,15 @@ namespace Labyrinth {
                 if (xSign < 0) {
                     // For a left fall the arc is written from the far end of the writer backwards,
                     // stepping by -2, so the strip winds the same way as for a right fall. With 8
-                    // steps the start index is 8*2+4 = 20, one past the last slot of the 20-vertex
-                    // writer.
+                    // steps the start index is 8*2+4 = 20, the last pair of the 22-vertex writer.
                     circleStart += (quarterCircleSteps * 2) + 4;
                     start.X += height;
                     arcStart.X += height;
                 }
 
                 // The writer holds 2 vertices for each of the quarterCircleSteps+1 arc samples
-                // plus the pairs that open and close the arc: 8*2+4 = 20 vertices.
-                vw = buffer.GetWriter(quarterCircleSteps * 2 + 4);                
+                // plus the pairs that open and close the arc: 9*2+4 = 22 vertices.
+                vw = buffer.GetWriter((quarterCircleSteps + 1) * 2 + 4);                
 
                 vw.Write(circleStart, new VertexPositionColorTexture(new Vector3(arcStart, 0), Colors.White, new Vector2(up1.X, scaleY)));
                 vw.Write(circleStart + 1, new VertexPositionColorTexture(new Vector3(start.X - height, start.Y, 0), Colors.White, new Vector2(up1.X, 0)));
@@ -441,7 +440,7 @@ namespace Labyrinth {
                     }
                 } else {
                     using (var batch = Game.BeginPrimitiveBatch(true, (int)LevelGeometry.Layer, BlendModes.Alpha)) {
-                        Primitives.FilledQuad(batch, Bounds, Color);
+                        Primitives.FilledQuad(batch, bounds, Color);
                     }
                 }
             }

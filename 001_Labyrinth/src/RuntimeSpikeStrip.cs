@@ -200,8 +200,8 @@ namespace Labyrinth
 
             float chance = Game.RNG.NextFloat(0.0f, 1.0f);
             // Fires when the roll lands in the top GlintChance of [0, 1], so roughly one frame in
-            // a hundred at 0.01.
-            if (chance >= (1.0f - (float)GlintChance))
+            // a hundred at 0.01; a strip with no teeth has no points to glint.
+            if ((_DrawList.Length > 0) && (chance >= (1.0f - (float)GlintChance)))
             {
                 // Point 1 of each tooth is its tip, so glints appear at spike points.
                 int index = Game.RNG.Next() % _DrawList.Length;
@@ -301,6 +301,9 @@ namespace Labyrinth
             var direction = LevelGeometry.Direction;
 
             var size = Math.Min(Math.Abs(geo.Size.X), Math.Abs(geo.Size.Y));
+            // As in GenerateStrip, a strip with no area has no teeth to draw.
+            if (size <= 0)
+                return new _Cache { positions = new Vector2[0] };
 
             Vector2 stripSize, offset = Vector2.Zero, stepSize = Vector2.Zero;
             int count;

@@ -142,6 +142,14 @@ namespace Labyrinth {
                         batch.Add(drawCall);
                     }
 
+                    // The back plate stays still, drawn from the same origin as the front.
+                    if (BackTile != null) {
+                        drawCall.Texture = BackTile.Texture;
+                        drawCall.TextureRegion = BackTile.Bounds;
+                        drawCall.SortKey = 0;
+                        batch.Add(drawCall);
+                    }
+
                     // Moves the origin to the pivot row and shifts the position so the tile bottom
                     // stays at the anchor while rotation turns around the pivot. This origin and
                     // position carry over to the handle draw below.
@@ -150,13 +158,6 @@ namespace Labyrinth {
                         drawCall.Origin.Y = handleAnchor / BackTile.Height;
                         drawCall.Position = drawCall.Position -
                             new Vector2(0, BackTile.Height - handleAnchor + 2.0f);
-                    }
-                    if (BackTile != null) {
-                        drawCall.Texture = BackTile.Texture;
-                        drawCall.TextureRegion = BackTile.Bounds;
-                        drawCall.SortKey = 0;
-                        drawCall.Rotation = rotation;
-                        batch.Add(drawCall);
                     }
 
                     if (HandleTile != null) {

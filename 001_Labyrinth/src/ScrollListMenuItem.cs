@@ -58,8 +58,8 @@ namespace Labyrinth {
             base.Draw(game, itemPosition, menuSize, itemSize, selected);
 
             // Dot sits at index/(Length-1) of the menu width, e.g. index 2 of 5 items lands
-            // halfway; a single item divides zero by zero.
-            var dotPosition = itemPosition + new Vector2(menuSize.X * (currentIndex / (float)(items.Length - 1)), itemSize.Y - 6);
+            // halfway; a single item sits at the start.
+            var dotPosition = itemPosition + new Vector2(menuSize.X * ((items.Length > 1) ? currentIndex / (float)(items.Length - 1) : 0f), itemSize.Y - 6);
             using (var bb = game.BeginBitmapBatch(false, 4000, BlendModes.AlphaPremultiplied))
                 bb.Add(new Labyrinth.Render.BitmapDrawCall(game.Dot, dotPosition, new Squared.Game.Bounds(Vector2.Zero, Vector2.One),
                     selected ? Colors.White : new Color(127, 127, 127, 255), new Vector2(0.6f, 0.6f), new Vector2(0.5f, 0.5f)));

@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -24,6 +26,34 @@ namespace Labyrinth.Tests {
             Field<ToolStripButton>(editor, "tbRevert").PerformClick();
             Assert.Equal(Game.FallAcceleration.DefaultValue, Game.FallAcceleration.Value);
             Assert.Equal(Game.FallAcceleration.DefaultValue, (float)cell.Value);
+        }
+
+        // Save writes an edited value into its declaration as C# source, whatever the user's locale.
+        [Fact]
+        public void SaveWritesTheValueAsSource () {
+            var editor = TestGame.Game.ConstantEditor;
+            var constant = Framework.BatteryIndicator.FullScale;
+            var source = Path.GetTempFileName();
+            File.WriteAllLines(source, new[] { "        public static Constant<float> FullScale = 0.66f;" });
+            var file = typeof(Constant<float>).GetField("SourceFile");
+            var line = typeof(Constant<float>).GetField("SourceLine");
+            var oldFile = file.GetValue(constant);
+            var oldLine = line.GetValue(constant);
+            var culture = CultureInfo.CurrentCulture;
+            file.SetValue(constant, source);
+            line.SetValue(constant, 1);
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try {
+                constant.Value = 0.5f;
+                Field<ToolStripButton>(editor, "tbSave").PerformClick();
+                Assert.Equal("        public static Constant<float> FullScale = 0.5f;", File.ReadAllLines(source)[0]);
+            } finally {
+                CultureInfo.CurrentCulture = culture;
+                constant.Reset();
+                file.SetValue(constant, oldFile);
+                line.SetValue(constant, oldLine);
+                File.Delete(source);
+            }
         }
     }
 }

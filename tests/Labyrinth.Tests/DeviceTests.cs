@@ -1,7 +1,12 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using Labyrinth.Render;
 using LabyrinthModel;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
 
@@ -37,6 +42,18 @@ namespace Labyrinth.Tests {
             TestGame.Step(frames);
             Keyboard.PressedKeys.Remove(Keys.Z);
             Assert.True(TestGame.StepUntil(() => !Aram.Interacting && !Aram.InteractWindDown, 120));
+        }
+
+        static object Field (object obj, string name) {
+            return obj.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(obj);
+        }
+
+        // The draw calls of type C that an object's geometry puts into the batches of a frame of its own.
+        static C[] Drawn<C> (IRuntimeGeometry geometry) {
+            var frame = TestGame.Game.PendingFrame = TestGame.Game.RenderManager.CreateFrame();
+            geometry.Draw(DrawFlags.Geometry, default(DrawParams));
+            TestGame.Game.PendingFrame = null;
+            return ((List<Batch>)Field(frame, "_Batches")).SelectMany(b => ((IEnumerable)Field(b, "_Calls")).Cast<object>()).OfType<C>().ToArray();
         }
 
         static string Text (ExtendedString text) {
@@ -80,6 +97,11 @@ namespace Labyrinth.Tests {
             TestGame.Step(20);
             Keyboard.PressedKeys.Clear();
             Assert.True(Aram.Position.X > 4040);
+
+            // Its lever is drawn turned over a back plate (sort key 0) that stays upright at the anchor.
+            var plate = Drawn<BitmapDrawCall>(swtch).Single(c => c.SortKey == 0);
+            Assert.Equal(0, plate.Rotation);
+            Assert.Equal(swtch.Anchor, plate.Position);
         }
 
         [Fact]
@@ -108,6 +130,16 @@ namespace Labyrinth.Tests {
             TestGame.Step(35);
             Keyboard.PressedKeys.Clear();
             Assert.True(Aram.Position.X > 2000);
+
+            // Without its front tile the crank still draws its handle (sort key 1).
+            var tile = typeof(RuntimeCrank).GetField("FrontTile", BindingFlags.NonPublic | BindingFlags.Instance);
+            var front = tile.GetValue(crank);
+            tile.SetValue(crank, null);
+            try {
+                Assert.Contains(Drawn<BitmapDrawCall>(crank), c => c.SortKey == 1);
+            } finally {
+                tile.SetValue(crank, front);
+            }
         }
 
         [Fact]
@@ -175,6 +207,28 @@ namespace Labyrinth.Tests {
             var x = Aram.Position.X;
             TestGame.Step(30);
             Assert.True(Aram.Position.X < x - 5);
+
+            // Waterfall1 still and falling from y -1200, its top out of view: its middle is drawn down the part in view
+            // all the same.
+            var fall = Get<RuntimeFallingFluid>("Waterfall1");
+            var pool = Get<RuntimeFluid>("Pool1");
+            var water = pool.GetWaterBounds();
+            fall.LevelGeometry.FlowSpeed = 0;
+            fall.LevelGeometry.Anchor = new Vector2(2850, -1200);
+            fall.LevelGeometry.Size = new Vector2(32, 1200);
+            pool.LevelGeometry.FlowDownLeft = true;
+            try {
+                Assert.True(TestGame.Game.Camera.Bounds.TopLeft.Y > -1000);
+                Assert.True(Drawn<BitmapDrawCall>(fall).Length > 2);
+                // Pool1 spilling over its left edge: the fall is drawn past that edge, as wide as the water is deep.
+                var fan = Drawn<PrimitiveDrawCall<VertexPositionColorTexture>>(pool).Single(c => c.PrimitiveType == PrimitiveType.TriangleFan);
+                Assert.All(fan.Vertices.Skip(fan.VertexOffset).Take(fan.VertexCount), v => Assert.InRange(v.Position.X, water.TopLeft.X - water.Size.Y, water.TopLeft.X));
+            } finally {
+                fall.LevelGeometry.FlowSpeed = new LevelFallingFluid().FlowSpeed;
+                fall.LevelGeometry.Anchor = new Vector2(2850, -400);
+                fall.LevelGeometry.Size = new Vector2(32, 400);
+                pool.LevelGeometry.FlowDownLeft = false;
+            }
         }
 
         [Fact]
@@ -188,6 +242,18 @@ namespace Labyrinth.Tests {
             var health = Aram.Health;
             TestGame.Step(10);
             Assert.True(Aram.Health < health);
+
+            // A flat strip has no teeth: it neither glints nor draws any.
+            var flat = new RuntimeSpikeStrip(TestGame.Game.RuntimeLevel, new LevelSpikeStrip { Name = "Flat", Anchor = new Vector2(3600, 0), Size = new Vector2(96, 0), Direction = new Vector2(0, -1) });
+            flat.Initialize();
+            var chance = RuntimeSpikeStrip.GlintChance.Value;
+            RuntimeSpikeStrip.GlintChance.Value = 1;
+            try {
+                flat.Update();
+            } finally {
+                RuntimeSpikeStrip.GlintChance.Value = chance;
+            }
+            Assert.Empty(Drawn<BitmapDrawCall>(flat));
         }
 
         [Fact]

@@ -125,6 +125,22 @@ namespace Labyrinth.Tests {
             Assert.Equal(new Vector2(48, 24), rect.Size);
         }
 
+        // The one-way plate tool: a drag for its extent, then a click for the side it lets through. A click right
+        // on the middle picks no side.
+        [Fact]
+        public void OneWayPlateClickedOnItsMiddleLetsNoSideThrough () {
+            Send("setActiveMode", "1");
+            Send("setActiveObject", "LevelOneWayRectangle");
+            Mouse(100, 100, true);
+            Mouse(140, 120, true);
+            Mouse(140, 120, false);
+            Mouse(120, 110, false);
+            Mouse(120, 110, true);
+            Mouse(120, 110, false);
+            var plate = Assert.IsType<LevelOneWayRectangle>(Assert.Single(_Game.Level.Geometry.Values));
+            Assert.Equal("{0, 0}", plate.PassableAxis.Expression);
+        }
+
         [Fact]
         public void RightClickMenuDeletesTheGeometry () {
             DrawRectangle();

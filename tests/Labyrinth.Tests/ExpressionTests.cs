@@ -20,6 +20,7 @@ namespace Labyrinth.Tests {
             Assert.True(sum.IsConstant());
             Assert.Equal(9f, sum.AsFloat());
             Assert.True(compiler.CompileExpression("not (1 = 2) and true").AsBool());
+            Assert.True(compiler.CompileExpression("null = null").AsBool());
             Assert.Equal(3f, compiler.CompileExpression("5 clamp {0, 3}").AsFloat());
             Assert.Equal(0.75f, compiler.CompileExpression("7 @ 4").AsFloat());
             Assert.Equal(new Vector3(1, -2, 0.5f), compiler.CompileExpression("{1, -2, 0.5}").As<Vector3>());

@@ -33,6 +33,14 @@ namespace Labyrinth.Tests {
             Assert.Equal(new Vector2(1130, 0), kimiya.Position);
             Assert.Equal(1, checkpoints);
 
+            // A reunion region naming something that is no node (the orb Orb1) stays asleep: it has no node to sparkle at.
+            var region = new RuntimeRegion(game.RuntimeLevel, new LevelReunionRegion { Name = "OrbReunion", ReunionNodeName = "Orb1", Bounds = new Squared.Game.Bounds(new Vector2(1500, -200), new Vector2(1600, 0)) });
+            game.RuntimeLevel.Regions.Add(region);
+            region.Initialize();
+            TestGame.Step(12);
+            Assert.False(region.AllowWake);
+            game.RuntimeLevel.Regions.Remove(region);
+
             foreach (var line in new[] { "Aqueducts_Chatter_1", "Aqueducts_Chatter_2" }) {
                 TestGame.Press(Keys.Up);
                 var dialogue = game.Components.OfType<Dialogue>().Single(d => d.ClosedWhen == null);

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
@@ -26,6 +28,17 @@ namespace Labyrinth.Tests {
 
         static string Group {
             get { return (Aram.Animator.Group == null) ? null : ((LabyrinthModel.SpriteGroup)Aram.Animator.Group).Name; }
+        }
+
+        // Aram's bounds as the level's spatial index holds them.
+        static Squared.Game.Bounds? IndexedBounds () {
+            using (var items = TestGame.Game.RuntimeLevel.Entities.GetItemsFromBounds(Aram.Bounds)) {
+                Squared.Game.SpatialCollection<RuntimeEntity>.ItemInfo item = null;
+                while (items.GetNext(ref item))
+                    if (item.Item == Aram)
+                        return item.Bounds;
+            }
+            return null;
         }
 
         static void Hold (Keys key, int frames) {
@@ -125,8 +138,9 @@ namespace Labyrinth.Tests {
             Keyboard.PressedKeys.Add(Keys.Down);
             TestGame.Step();
             Assert.True(Aram.Crouching);
-            // The box follows the crouch animation's Top of Head marker once it plays.
+            // The box follows the crouch animation's Top of Head marker once it plays, and the level knows it.
             Assert.True(TestGame.StepUntil(() => Aram.Bounds.Size.Y == 90, 30));
+            Assert.Equal(Aram.Bounds, IndexedBounds());
             Keyboard.PressedKeys.Add(Keys.Right);
             TestGame.Step(5);
             Assert.Equal(3150, Aram.Position.X);
@@ -142,6 +156,17 @@ namespace Labyrinth.Tests {
             Assert.True(TestGame.StepUntil(() => !Aram.Sliding, 120));
             Assert.True(Aram.Position.X > 3350 + (float)Aram.ObstructionWidth / 2);
             Assert.True(TestGame.StepUntil(() => !Aram.Crouching, 60));
+        }
+
+        // A point moved through two surfaces stops at the nearer and takes its normal: from beside Step1 (x 300-420,
+        // y -60 to 0) down into the floor (top y = 0), it meets Step1's side first.
+        [Fact]
+        public void AMovedPointStopsAtTheNearerSurface () {
+            PlaceOnFloor(100);
+            Vector2 result = Vector2.Zero, normal;
+            Assert.True(TestGame.Game.ResolveMotion(new Vector2(250, -30), new Vector2(450, 30), ref result, Aram, out normal));
+            Assert.Equal(300, result.X, 3);
+            Assert.Equal(new Vector2(-1, 0), normal);
         }
 
         [Fact]
@@ -192,6 +217,11 @@ namespace Labyrinth.Tests {
             var held = stalker.ChainInjuryAccumulator;
             Assert.InRange(held, (float)Aram.PunchAttackDamageMin, (float)Aram.PunchAttackDamageMax);
             Assert.Equal((float)Monsters.Stalker.HealthMax, stalker.Health);
+            // The hit's particles spread out from the impact.
+            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            var hitParticles = typeof(Game).GetField("HitParticles", flags).GetValue(TestGame.Game);
+            var hits = (IEnumerable<Particle>)typeof(ParticleSystem).GetField("_Particles", flags).GetValue(hitParticles);
+            Assert.True(hits.Select(p => p.Position).Distinct().Count() > 1);
 
             // A slash inside the combo window chains as the combo variant, at reduced damage.
             TestGame.Step(5);

@@ -112,6 +112,17 @@ namespace Labyrinth.Tests {
         public void TalliesSavedAtExitLoadBack () {
             var game = TestGame.Game;
             Assert.True(TestGame.WaitUntil(() => (game.AchievementTracker.Events != null) && (game.AchievementTracker.Achievements != null)));
+            var scheduler = new TaskScheduler();
+
+            // With no storage device nothing is saved, and the tally counted so far stays.
+            var tally = game.AchievementTracker.Events;
+            var device = typeof(Game).GetField("_StorageDevice", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            var storage = device.GetValue(game);
+            device.SetValue(game, null);
+            scheduler.WaitFor(scheduler.Start(game.AchievementTracker.SaveEventData()));
+            device.SetValue(game, storage);
+            Assert.Same(tally, game.AchievementTracker.Events);
+
             TestGame.StartNewGame();
             game.Exit();
             game.Run();
@@ -119,7 +130,6 @@ namespace Labyrinth.Tests {
             Assert.True(File.Exists(Path.Combine(TestGame.Storage, "Inferus Saved Games", "events.xml")));
 
             var tracker = new Framework.AchievementTracker(game);
-            var scheduler = new TaskScheduler();
             scheduler.WaitFor(scheduler.Start(tracker.LoadEventData()));
             Assert.Equal(1, tracker.Events["NewGame"].Count);
             Assert.Equal(1, tracker.Events["ChapterSelected"].Count);

@@ -29,6 +29,13 @@ namespace Labyrinth.Tests {
         }
 
         [Fact]
+        public void AFadeOfNoLengthEndsAtOnce () {
+            Assert.Equal(Color.Black, TestGame.Game.FadeScreen(Color.TransparentBlack, Color.Black, 0).GetColor());
+            TestGame.Game.FadeScreen(Color.Black, Color.TransparentBlack, 0);
+            TestGame.Step();
+        }
+
+        [Fact]
         public void AnAutoCloseMessageClosesByItself () {
             Message.DisplayTime.Value = 0.2f;
             try {

@@ -29,9 +29,10 @@ namespace Labyrinth.Framework {
             var fStream = Future.RunInThread(() => File.OpenText(sourcePath));
             yield return fStream;
 
-            var fAchievements = Future.RunInThread<AchievementList>(
-                () => (AchievementList)serializer.Deserialize(fStream.Result)
-            );
+            var fAchievements = Future.RunInThread<AchievementList>(() => {
+                using (var reader = fStream.Result)
+                    return (AchievementList)serializer.Deserialize(reader);
+            });
             yield return fAchievements;
 
             // The dictionary is built in a local and assigned only at the end. A duplicate ID
@@ -78,10 +79,9 @@ namespace Labyrinth.Framework {
             Future<StorageContainer> fContainer;
             yield return Game.GetStorageContainer("Inferus Saved Games").Run(out fContainer);
 
-            if ((fContainer.Failed) || (fContainer.Result == null)) {
-                this.CreateEventData();
+            // Without a container nothing is saved, and the tally in memory is kept.
+            if ((fContainer.Failed) || (fContainer.Result == null))
                 yield break;
-            }
 
             var container = fContainer.Result;
             using (container) {

@@ -292,8 +292,8 @@ namespace Labyrinth.Framework {
                     // repeated across banks makes Cues.Add throw, which this catch also swallows.
                     try {
                         var cue = sb.GetCue(cueName);
-                        Cues.Add(cueName, new CueToken(this, bankName, cueName));
                         cue.Dispose();
+                        Cues.Add(cueName, new CueToken(this, bankName, cueName));
                     } catch (Exception) {
                     }
                 }
@@ -406,8 +406,8 @@ namespace Labyrinth.Framework {
                 IsPlaying = false
             };
 
-            // Locked because sounds may be queued from other threads, but Update reads and clears
-            // this dictionary without taking the lock.
+            // Locked because sounds may be queued from other threads; Update takes the pending
+            // sounds out under the same lock.
             lock (_PendingSounds)
                 _PendingSounds[sound.ID] = si;
 
@@ -429,11 +429,17 @@ namespace Labyrinth.Framework {
                 _Listener.Velocity = new Vector3(Listener.Velocity, 0);
             }
 
+            KeyValuePair<int, SoundInfo>[] pendingSounds;
+            lock (_PendingSounds) {
+                pendingSounds = _PendingSounds.ToArray();
+                _PendingSounds.Clear();
+            }
+
             _DistanceList.Clear();
 
             // First pass only collects distances for pending distance-sorted sounds; they are
             // moved into _ActiveSounds in the later pass, before the distance list is processed.
-            foreach (var kvp in _PendingSounds) {
+            foreach (var kvp in pendingSounds) {
                 var si = kvp.Value;
 
                 if (si.Cue.IsDisposed)
@@ -462,7 +468,9 @@ namespace Labyrinth.Framework {
                     continue;
                 }
 
-                if (si.DistanceSort) {
+                // A distance-sorted cue paused by the limit below is not stopped; one that has
+                // finished playing is disposed like any other.
+                if (si.DistanceSort && !si.Cue.IsStopped) {
                     var position = playPosition;
 
                     if (si.Position.HasValue)
@@ -471,8 +479,6 @@ namespace Labyrinth.Framework {
                         position = si.Emitter.Position;
 
                     _DistanceList.Add(new DistanceThunk { ID = kvp.Key, Distance = (position - playPosition).LengthSquared() });
-                    // Distance-sorted sounds are never killed merely for being stopped, because a
-                    // stopped one may be a cue paused by the limit below.
                     continue;
                 } else if (si.Cue.IsStopped) {
                     si.Cue.Dispose();
@@ -491,7 +497,7 @@ namespace Labyrinth.Framework {
                 _WorkQueue.Add(workItem);
             }
 
-            foreach (var kvp in _PendingSounds) {
+            foreach (var kvp in pendingSounds) {
                 var si = kvp.Value;
 
                 if (si.Cue.IsDisposed)
@@ -515,8 +521,6 @@ namespace Labyrinth.Framework {
 
                 _ActiveSounds[kvp.Key] = si;
             }
-
-            _PendingSounds.Clear();
 
             // Nearest first, so only the first DistanceSortedPlayLimit entries (16 by default)
             // play; any further ones are paused and can resume later.

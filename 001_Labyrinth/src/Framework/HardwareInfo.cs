@@ -225,6 +225,7 @@ namespace Labyrinth.Framework {
 
         protected override void Dispose (bool disposing) {
             _UpdateFuture.Dispose();
+            PowerStatus.PowerStateChanged -= PowerStatus_PowerStateChanged;
 
             base.Dispose(disposing);
         }

@@ -63,6 +63,7 @@ namespace Labyrinth.Monsters {
         private long _HidingFrameCounter = 0;
         private long _DeadSince = -99990000000;
         private SignalFuture _SpecialAbilityFuture;
+        private EventSubscription _PlayerKilledSubscription;
 
         public DrownedQueen (RuntimeLevel runtimeLevel, LevelDrownedQueen entity) 
             : base (runtimeLevel, entity) {
@@ -86,8 +87,8 @@ namespace Labyrinth.Monsters {
             PlayAnimation("Human");
             SetStrategy(null, "Strategy_Peaceful", "Strategy_Peaceful_End", null);
 
-            // Each player death starts a health recovery for the boss.
-            EventBus.Subscribe(RuntimeLevel.Players.Aram, "KilledBy", OnPlayerKilled);
+            // Each player death starts a health recovery for the boss, until it is destroyed.
+            _PlayerKilledSubscription = EventBus.Subscribe(RuntimeLevel.Players.Aram, "KilledBy", OnPlayerKilled);
 
             // Keeps the boss updating every frame so timers and hiding tracking keep running.
             AllowSleep = false;
@@ -270,6 +271,11 @@ namespace Labyrinth.Monsters {
         }
 
         protected void Strategy_MeleeAttack () {
+        }
+
+        public override void Destroy () {
+            _PlayerKilledSubscription.Dispose();
+            base.Destroy();
         }
 
         protected void OnPlayerKilled (EventInfo e) {

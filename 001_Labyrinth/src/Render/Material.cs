@@ -46,6 +46,7 @@ namespace Labyrinth.Render {
 
     public class EffectMaterial : Material {
         public readonly Effect Effect;
+        private readonly bool _OwnsEffect;
 
         public EffectMaterial (
             VertexDeclaration vertexDeclaration, Effect effect, 
@@ -55,6 +56,7 @@ namespace Labyrinth.Render {
             // change the shared effect.
             if (techniqueName != null) {
                 Effect = effect.Clone(effect.GraphicsDevice);
+                _OwnsEffect = true;
                 Effect.CurrentTechnique = Effect.Techniques[techniqueName];
             } else {
                 Effect = effect;
@@ -93,6 +95,9 @@ namespace Labyrinth.Render {
         }
 
         public override void Dispose () {
+            // Only the clone made in the constructor is this material's own to dispose.
+            if (_OwnsEffect)
+                Effect.Dispose();
             base.Dispose();
         }
     }
