@@ -22,7 +22,7 @@ using Squared.Util.Event;
 namespace Labyrinth {
     public partial class Game : Microsoft.Xna.Framework.Game, INamedObject, IEventSource {
         public readonly static DrawablePolygon[] NullCollisionList = new DrawablePolygon[0];
-        public static TypeResolverChain TypeResolver = new TypeResolverChain(new AssemblyTypeResolver(LabyrinthAssembly.Assembly), new AssemblyTypeResolver(LabyrinthModel.__LabyrinthModel__.Assembly));
+        public static TypeResolverChain TypeResolver = new TypeResolverChain(new AssemblyTypeResolver(LabyrinthAssembly.Assembly), new AssemblyTypeResolver(LabyrinthModel.LabyrinthModelAssembly.Assembly));
         public TaskScheduler Scheduler;
         private GraphicsDeviceManager _Graphics;
         public SpriteBatch SpriteBatch;

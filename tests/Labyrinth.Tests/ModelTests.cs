@@ -25,7 +25,7 @@ namespace Labyrinth.Tests {
 
         static XmlNodeSerializer Serializer (string dir) {
             return new XmlNodeSerializer {
-                TypeResolver = new AssemblyTypeResolver(__LabyrinthModel__.Assembly),
+                TypeResolver = new AssemblyTypeResolver(LabyrinthModelAssembly.Assembly),
                 StreamOpener = (name) => {
                     var path = Path.Combine(dir, name);
                     return File.Exists(path) ? File.OpenRead(path) : File.Create(path);

@@ -142,16 +142,16 @@ namespace LabyrinthModel {
 			var textureSize = new Microsoft.Xna.Framework.Vector2(texture.Width, texture.Height);
 			// Bounds are texture coordinates in the 0..1 range: a 32x32 rectangle at (64,0) on a
 			// 256x128 texture gives (0.25,0)-(0.375,0.25).
-			var _bounds = _Bounds = new Bounds(new Microsoft.Xna.Framework.Vector2(rectangle.Left, rectangle.Top) / textureSize, new Microsoft.Xna.Framework.Vector2(rectangle.Right, rectangle.Bottom) / textureSize);
+			var bounds = _Bounds = new Bounds(new Microsoft.Xna.Framework.Vector2(rectangle.Left, rectangle.Top) / textureSize, new Microsoft.Xna.Framework.Vector2(rectangle.Right, rectangle.Bottom) / textureSize);
 			// Mirroring swaps the edges taken from the unmirrored copy, so TopLeft.X ends up
 			// greater than BottomRight.X.
 			if (strip.Mirroring.X) {
-				_Bounds.TopLeft.X = _bounds.BottomRight.X;
-				_Bounds.BottomRight.X = _bounds.TopLeft.X;
+				_Bounds.TopLeft.X = bounds.BottomRight.X;
+				_Bounds.BottomRight.X = bounds.TopLeft.X;
 			};
 			if (strip.Mirroring.Y) {
-				_Bounds.TopLeft.Y = _bounds.BottomRight.Y;
-				_Bounds.BottomRight.Y = _bounds.TopLeft.Y;
+				_Bounds.TopLeft.Y = bounds.BottomRight.Y;
+				_Bounds.BottomRight.Y = bounds.TopLeft.Y;
 			}
 
 			Id = id;

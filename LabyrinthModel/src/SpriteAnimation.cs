@@ -231,7 +231,7 @@ namespace LabyrinthModel {
         }
     }
 
-    public static class __LabyrinthModel__ {
+    public static class LabyrinthModelAssembly {
         public static System.Reflection.Assembly Assembly {
             get {
                 return System.Reflection.Assembly.GetExecutingAssembly();
