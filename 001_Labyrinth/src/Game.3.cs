@@ -138,42 +138,42 @@ namespace Labyrinth
 
         public IEnumerator<object> ShowTitleScreen()
         {
-            return new dc(0) { ahx = this };
+            return new TitleScreenIterator(0) { game = this };
         }
 
         protected IEnumerator<object> ShowHelpMenu()
         {
-            return new de(0) { aik = this };
+            return new HelpMenuIterator(0) { game = this };
         }
 
         protected IEnumerator<object> ShowChapterSelectScreen()
         {
-            return new dg(0) { ais = this };
+            return new ChapterSelectScreenIterator(0) { game = this };
         }
 
         protected IEnumerator<object> ShowLevelSelectMenu()
         {
-            return new dh(0) { aje = this };
+            return new LevelSelectMenuIterator(0) { game = this };
         }
 
         protected IEnumerator<object> ShowOptionsMenu()
         {
-            return new di(0) { ajm = this };
+            return new OptionsMenuIterator(0) { game = this };
         }
 
         protected IEnumerator<object> ShowGameplayOptionsMenu()
         {
-            return new dj(0) { ajs = this };
+            return new GameplayOptionsMenuIterator(0) { game = this };
         }
 
         protected IEnumerator<object> ShowVideoOptionsMenu()
         {
-            return new dk(0) { ajz = this };
+            return new VideoOptionsMenuIterator(0) { game = this };
         }
 
         protected IEnumerator<object> ShowAudioOptionsMenu()
         {
-            return new dl(0) { akh = this };
+            return new AudioOptionsMenuIterator(0) { game = this };
         }
 
         public object FindNamedObject(string name)
@@ -719,18 +719,18 @@ namespace Labyrinth
 
         protected IEnumerator<object> ReloadAssets()
         {
-            return new dp(0) { ako = this };
+            return new ReloadAssetsIterator(0) { game = this };
         }
 
         protected IEnumerator<object> LoadContentFromDirectory<T>(ContentLoader contentLoader, string directory, string filter) where T : LabyrinthModel.IContentNode
         {
-            return new dq<T>(0) { aks = this, directory = directory, filter = filter };
+            return new LoadContentFromDirectoryIterator<T>(0) { game = this, directory = directory, filter = filter };
         }
 
         protected IEnumerator<object> LoadCompiledContentFromDirectory<T>(ContentLoader loader, string directory)
             where T : LabyrinthModel.IContentNode
         {
-            return new dr<T>(0) { alf = this, loader = loader, directory = directory };
+            return new LoadCompiledContentFromDirectoryIterator<T>(0) { game = this, loader = loader, directory = directory };
         }
 
         protected Future<Level> LoadLevel(string filename)

@@ -20,12 +20,12 @@ namespace Labyrinth
 
     public partial class Game : Microsoft.Xna.Framework.Game, INamedObject, IEventSource
     {
-        private sealed partial class dc : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class TitleScreenIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             /// <summary>
             /// Hand-written iterator driving the title screen as a Squared.Task coroutine. Each
-            /// yielded value in ahv is a future or task the scheduler waits on before calling
-            /// MoveNext again, and ahw records which await to resume after. State 1 is "inside the
+            /// yielded value in current is a future or task the scheduler waits on before calling
+            /// MoveNext again, and state records which await to resume after. State 1 is "inside the
             /// menu loop", so Dispose still hides the logo picture while waiting.
             /// </summary>
             object IEnumerator<object>.Current
@@ -33,7 +33,7 @@ namespace Labyrinth
                 [DebuggerHidden]
                 get
                 {
-                    return ahv;
+                    return current;
                 }
             }
 
@@ -42,134 +42,134 @@ namespace Labyrinth
                 [DebuggerHidden]
                 get
                 {
-                    return ahv;
+                    return current;
                 }
             }
 
             [DebuggerHidden]
-            public dc(int initialState)
+            public TitleScreenIterator(int initialState)
             {
                 // A fresh instance starts at 0. -1 means finished, and any unknown state makes
                 // MoveNext return false.
-                ahw = initialState;
+                state = initialState;
             }
 
             bool IEnumerator.MoveNext()
             {
-                // m is set just before every normal return. If an exception escapes, m stays false
-                // and the finally block disposes the iterator, which releases the logo picture.
-                var m = false;
+                // returning is set just before every normal return. If an exception escapes, it stays
+                // false and the finally block disposes the iterator, which releases the logo picture.
+                var returning = false;
                 try
                 {
-                    switch (ahw)
+                    switch (state)
                     {
                         case 0:
                             // Set to -1 first so a throw during setup does not leave the iterator
                             // claiming a resumable state.
-                            ahw = -1;
+                            state = -1;
                             // Clearing the level leaves nothing behind the logo and menu while the
                             // title screen is up.
-                            ahx.ApplyLevel(null);
-                            ahx.MenuAlignment = new Vector2(0.5f, 0.8f);
-                            ahy = true;
-                            // aie keeps the picture handle. It must be disposed exactly once, on
+                            game.ApplyLevel(null);
+                            game.MenuAlignment = new Vector2(0.5f, 0.8f);
+                            running = true;
+                            // logo keeps the picture handle. It must be disposed exactly once, on
                             // leaving the loop or in Dispose. The 0.35 height keeps the logo above
                             // the menu, which is anchored at 0.8.
-                            aie = ahx.ShowPicture(ahx.Logo, new Vector2(0.5f, 0.35f));
+                            logo = game.ShowPicture(game.Logo, new Vector2(0.5f, 0.35f));
                             // From here on the iterator counts as inside the loop, so Dispose will
                             // hide the picture.
-                            ahw = 1;
+                            state = 1;
                             break;
                         case 2:
                             // Reset to the loop state before acting on the choice, so a throw in
                             // any handler still lets Dispose hide the picture.
-                            ahw = 1;
-                            switch (aia.Result)
+                            state = 1;
+                            switch (choice.Result)
                             {
                                 case "New Game":
                                     // State 3 resumes after the chapter screen. The title loop
                                     // ends only if a game actually started; cancelling comes back
                                     // here.
-                                    ahv = ahx.ShowChapterSelectScreen();
-                                    ahw = 3;
-                                    m = true;
+                                    current = game.ShowChapterSelectScreen();
+                                    state = 3;
+                                    returning = true;
                                     return true;
                                 case "Load Game":
                                     // Broadcast before loading so listeners see the request even
                                     // if no save exists.
-                                    ahx.EventBus.Broadcast(ahx, "LoadGame", null);
-                                    // Run(out aib) hands back the task and keeps its future in
-                                    // aib, so state 4 can read whether a save was loaded.
-                                    ahv = ahx.LoadSavedGame().Run(out aib);
-                                    ahw = 4;
-                                    m = true;
+                                    game.EventBus.Broadcast(game, "LoadGame", null);
+                                    // Run(out loaded) hands back the task and keeps its future in
+                                    // loaded, so state 4 can read whether a save was loaded.
+                                    current = game.LoadSavedGame().Run(out loaded);
+                                    state = 4;
+                                    returning = true;
                                     return true;
                                 case "Help":
-                                    ahv = ahx.ShowHelpMenu();
-                                    ahw = 6;
-                                    m = true;
+                                    current = game.ShowHelpMenu();
+                                    state = 6;
+                                    returning = true;
                                     return true;
                                 case "Achievements":
-                                    // Kept in aic so a later state can wait on this same message.
-                                    // AutoClose|Passive lets it go away on its own without taking
-                                    // input.
-                                    aic =
-                                        ahx.ShowMessage(
+                                    // Kept in loadingMessage so a later state can wait on this same
+                                    // message. AutoClose|Passive lets it go away on its own without
+                                    // taking input.
+                                    loadingMessage =
+                                        game.ShowMessage(
                                             "Loading achievements...", MessageStyle.AutoClose | MessageStyle.Passive);
                                     // No player id yet: wait 5 seconds (state 7) for one to arrive
                                     // before giving up. With an id the page opens at once and the
                                     // menu reappears.
-                                    if (!ahx.EventReporter.PlayerId.HasValue)
+                                    if (!game.EventReporter.PlayerId.HasValue)
                                     {
-                                        ahv = new Sleep(5.0);
-                                        ahw = 7;
-                                        m = true;
+                                        current = new Sleep(5.0);
+                                        state = 7;
+                                        returning = true;
                                         return true;
                                     }
 
                                     OpenAchievementsPage();
                                     break;
                                 case "Credits":
-                                    ahv = ahx.ShowMessage(ahx.GetString("Credits").Text, MessageStyle.Default);
-                                    ahw = 10;
-                                    m = true;
+                                    current = game.ShowMessage(game.GetString("Credits").Text, MessageStyle.Default);
+                                    state = 10;
+                                    returning = true;
                                     return true;
                                 case "Options":
-                                    ahv = ahx.ShowOptionsMenu();
-                                    ahw = 11;
-                                    m = true;
+                                    current = game.ShowOptionsMenu();
+                                    state = 11;
+                                    returning = true;
                                     return true;
                                 case "Quit":
-                                    // Quit asks the game to exit, but ahy stays true, so the menu
-                                    // is shown again on this pass.
-                                    ahx.Quit();
+                                    // Quit asks the game to exit, but running stays true, so the
+                                    // menu is shown again on this pass.
+                                    game.Quit();
                                     break;
                             }
 
                             break;
                         case 3:
-                            ahw = 1;
+                            state = 1;
                             // A cancelled chapter screen leaves GameRunning false, so the title
                             // menu loops again.
-                            if (ahx.GameRunning)
+                            if (game.GameRunning)
                             {
-                                ahy = false;
+                                running = false;
                             }
 
                             break;
                         case 4:
-                            ahw = 1;
+                            state = 1;
                             // True means a save was loaded: leave the title loop. Otherwise report
                             // it and return to the menu after the message (state 5).
-                            if (aib.Result)
+                            if (loaded.Result)
                             {
-                                ahy = false;
+                                running = false;
                                 break;
                             }
 
-                            ahv = ahx.ShowMessage("No game to load.", MessageStyle.AutoClose);
-                            ahw = 5;
-                            m = true;
+                            current = game.ShowMessage("No game to load.", MessageStyle.AutoClose);
+                            state = 5;
+                            returning = true;
                             return true;
                         case 5:
                         // These states only wait for a sub-menu or message to finish and then show
@@ -177,66 +177,65 @@ namespace Labyrinth
                         case 6:
                         case 10:
                         case 11:
-                            ahw = 1;
+                            state = 1;
                             break;
                         case 7:
-                            ahw = 1;
+                            state = 1;
                             // Still no player id after the 5 second wait: wait for the "Loading"
                             // message to finish closing (state 8), then show the failure.
-                            if (!ahx.EventReporter.PlayerId.HasValue)
+                            if (!game.EventReporter.PlayerId.HasValue)
                             {
-                                ahv = aic;
-                                ahw = 8;
-                                m = true;
+                                current = loadingMessage;
+                                state = 8;
+                                returning = true;
                                 return true;
                             }
 
                             OpenAchievementsPage();
                             break;
                         case 8:
-                            ahw = 1;
+                            state = 1;
                             // By now the passive loading message has closed, so this error does
                             // not stack on top of it.
-                            ahv = ahx.ShowMessage(
+                            current = game.ShowMessage(
                                 "Could not load achievements.\nCheck your internet connection and try again.", 
                                 MessageStyle.Default);
-                            ahw = 9;
-                            m = true;
+                            state = 9;
+                            returning = true;
                             return true;
                         case 9:
-                            ahw = 1;
+                            state = 1;
                             // The id may have arrived while the error was on screen, so check once
                             // more before giving up.
-                            if (ahx.EventReporter.PlayerId.HasValue)
+                            if (game.EventReporter.PlayerId.HasValue)
                             {
                                 OpenAchievementsPage();
                             }
 
                             break;
                         default:
-                            m = true;
+                            returning = true;
                             return false;
                     }
 
-                    // ahy is the loop flag. It is cleared only when a game starts or loads. The
+                    // running is the loop flag. It is cleared only when a game starts or loads. The
                     // menu list is rebuilt each pass, and the chosen string is matched against
                     // these same literals in state 2.
-                    if (ahy)
+                    if (running)
                     {
-                        aid = new List<object>();
-                        aid.Add("New Game");
-                        aid.Add("Load Game");
-                        aid.Add("Help");
-                        aid.Add("Options");
-                        aid.Add("Achievements");
-                        aid.Add("Credits");
-                        aid.Add("Quit");
-                        ahz = aid;
-                        // aia gets the menu's string result. A null or unmatched result falls
+                        options = new List<object>();
+                        options.Add("New Game");
+                        options.Add("Load Game");
+                        options.Add("Help");
+                        options.Add("Options");
+                        options.Add("Achievements");
+                        options.Add("Credits");
+                        options.Add("Quit");
+                        // choice gets the menu's string result. A null or unmatched result falls
                         // through and the menu is simply shown again.
-                        ahv = ahx.ShowMenu("TitleScreen", ahz).Run(out aia);
-                        ahw = 2;
-                        m = true;
+                        current = game.ShowMenu("TitleScreen", options).Run(out choice);
+                        state = 2;
+                        returning = true;
                         return true;
                     }
 
@@ -244,13 +243,13 @@ namespace Labyrinth
                     // later menus. FinallyHidePicture sets the state to -1 first, so a later
                     // Dispose will not hide it twice.
                     FinallyHidePicture();
-                    ahx.MenuAlignment = new Vector2(0.5f, 0.5f);
-                    m = true;
+                    game.MenuAlignment = new Vector2(0.5f, 0.5f);
+                    returning = true;
                     return false;
                 }
                 finally
                 {
-                    if (!m)
+                    if (!returning)
                     {
                         ((IDisposable)this).Dispose();
                     }
@@ -267,7 +266,7 @@ namespace Labyrinth
             {
                 // Only states that have shown the logo (1–11) own the picture. State 0 or -1 has
                 // nothing to release.
-                switch (ahw)
+                switch (state)
                 {
                     case 1:
                     case 2:
@@ -297,8 +296,8 @@ namespace Labyrinth
             /// </summary>
             private void FinallyHidePicture()
             {
-                ahw = -1;
-                aie.Dispose();
+                state = -1;
+                logo.Dispose();
             }
 
             /// <summary>
@@ -310,45 +309,43 @@ namespace Labyrinth
                 Process.Start(
                     string.Format(
                         "{2}player/register?playerId={0}&playerSecret={1}", 
-                        ahx.EventReporter.PlayerId.Value, ahx.EventReporter.PlayerSecret,
+                        game.EventReporter.PlayerId.Value, game.EventReporter.PlayerSecret,
                         System.Configuration.ConfigurationManager.AppSettings["StatsPageRoot"] ?? "http://stats.example/"));
             }
         }
 
-        private sealed partial class dc
+        private sealed partial class TitleScreenIterator
         {
-            private object ahv;
+            private object current;
 
-            private int ahw;
+            private int state;
 
-            public Game ahx;
+            public Game game;
 
-            public bool ahy;
+            public bool running;
 
-            public IEnumerable<object> ahz;
+            public Squared.Task.Future<string> choice;
 
-            public Squared.Task.Future<string> aia;
+            public Squared.Task.Future<bool> loaded;
 
-            public Squared.Task.Future<bool> aib;
+            public Squared.Task.Future loadingMessage;
 
-            public Squared.Task.Future aic;
+            public List<object> options;
 
-            public List<object> aid;
-
-            public Finally aie;
+            public Finally logo;
         }
 
         /// <summary>
         /// Help menu coroutine. It loops the Help menu until "Go Back" or any result it does not
         /// recognise, and after each text page closes it shows the menu again.
         /// </summary>
-        private sealed class de : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class HelpMenuIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             private object current;
 
             private int state;
 
-            public Game aik;
+            public Game game;
 
             public object[] options;
 
@@ -375,7 +372,7 @@ namespace Labyrinth
             }
 
             [DebuggerHidden]
-            public de(int initialState)
+            public HelpMenuIterator(int initialState)
             {
                 state = initialState;
             }
@@ -396,13 +393,13 @@ namespace Labyrinth
                         switch (choice.Result)
                         {
                             case "Controls":
-                                current = aik.ShowMessage(aik.GetString("Controls").Text, MessageStyle.Default);
+                                current = game.ShowMessage(game.GetString("Controls").Text, MessageStyle.Default);
                                 state = 2;
                                 return true;
                             case "Gameplay Tips":
                                 // Gameplay tips use the multi-page form of the string. Controls
                                 // use a single text.
-                                current = aik.ShowMessage(aik.GetString("GameplayTips").Pages, MessageStyle.Default);
+                                current = game.ShowMessage(game.GetString("GameplayTips").Pages, MessageStyle.Default);
                                 state = 3;
                                 return true;
                         }
@@ -419,7 +416,7 @@ namespace Labyrinth
 
                 if (running)
                 {
-                    current = aik.ShowMenu("Help", options).Run(out choice);
+                    current = game.ShowMenu("Help", options).Run(out choice);
                     state = 1;
                     return true;
                 }
@@ -453,7 +450,7 @@ namespace Labyrinth
 
             public void Cancel()
             {
-                future.SetResult((ChapterInfo)null, (Exception)null);
+                future.SetResult(null, null);
             }
         }
 
@@ -461,13 +458,13 @@ namespace Labyrinth
         /// Chapter select coroutine. It shows the selector component, waits for a pick, then
         /// switches level behind a progress overlay that is always hidden afterwards.
         /// </summary>
-        private sealed class dg : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class ChapterSelectScreenIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             private object current;
 
             private int state;
 
-            public Game ais;
+            public Game game;
 
             public List<ChapterInfo> chapters;
 
@@ -504,15 +501,15 @@ namespace Labyrinth
             }
 
             [DebuggerHidden]
-            public dg(int initialState)
+            public ChapterSelectScreenIterator(int initialState)
             {
                 state = initialState;
             }
 
             bool IEnumerator.MoveNext()
             {
-                var m = false;
-                bool @bool;
+                var returning = false;
+                bool result;
                 try
                 {
                     switch (state)
@@ -522,28 +519,28 @@ namespace Labyrinth
                             selection = new ChapterChoice();
                             chapterList = new List<ChapterInfo>();
                             reservoir = new ChapterInfo();
-                            reservoir.Description = ais.GetString("Chapter_Resevoir").Text;
+                            reservoir.Description = game.GetString("Chapter_Resevoir").Text;
                             reservoir.LevelFilename = "troupe.level";
                             chapterList.Add(reservoir);
                             aqueducts = new ChapterInfo();
-                            aqueducts.Description = ais.GetString("Chapter_Aqueducts").Text;
+                            aqueducts.Description = game.GetString("Chapter_Aqueducts").Text;
                             aqueducts.LevelFilename = "aqueduct.level";
                             chapterList.Add(aqueducts);
                             mausoleum = new ChapterInfo();
-                            mausoleum.Description = ais.GetString("Chapter_Mausoleum").Text;
+                            mausoleum.Description = game.GetString("Chapter_Mausoleum").Text;
                             mausoleum.LevelFilename = "drowned_queen_arena.level";
                             chapterList.Add(mausoleum);
                             // The order here is the order the chapters appear on screen.
                             chapters = chapterList;
                             selection.future = new Squared.Task.Future<ChapterInfo>();
-                            selector = new ChapterSelector(ais, chapters.ToArray());
+                            selector = new ChapterSelector(game, chapters.ToArray());
                             selector.OnChapterSelect = selection.Select;
                             selector.OnClose = selection.Cancel;
                             // The selector is only added here. This coroutine never removes it.
-                            ais.Components.Add(selector);
+                            game.Components.Add(selector);
                             current = selection.future;
                             state = 1;
-                            m = true;
+                            returning = true;
                             return true;
                         case 1:
                             state = -1;
@@ -551,16 +548,16 @@ namespace Labyrinth
                             // GameRunning stays unchanged for the title screen.
                             if (selection.future.Result != null)
                             {
-                                progress = ais.ShowProgress();
+                                progress = game.ShowProgress();
                                 // State 2 is set while the progress overlay is up, so an exception
                                 // or Dispose before the level switch still hides it.
                                 state = 2;
-                                ais.EventBus.Broadcast(ais, "NewGame", null);
+                                game.EventBus.Broadcast(game, "NewGame", null);
                                 // The file name comes from the ChapterInfo fixed above, not from
                                 // user input. The true argument is passed straight to SwitchLevel.
-                                current = ais.SwitchLevel(selection.future.Result.LevelFilename, true);
+                                current = game.SwitchLevel(selection.future.Result.LevelFilename, true);
                                 state = 3;
-                                m = true;
+                                returning = true;
                                 return true;
                             }
 
@@ -573,18 +570,18 @@ namespace Labyrinth
                             break;
                     }
 
-                    @bool = false;
-                    m = true;
+                    result = false;
+                    returning = true;
                 }
                 finally
                 {
-                    if (!m)
+                    if (!returning)
                     {
                         ((IDisposable)this).Dispose();
                     }
                 }
 
-                return @bool;
+                return result;
             }
 
             [DebuggerHidden]
@@ -623,13 +620,13 @@ namespace Labyrinth
         /// Debug level picker. It lists every *.level file in the content root, with "Go Back"
         /// first, and starts the chosen one.
         /// </summary>
-        private sealed class dh : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class LevelSelectMenuIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             private object current;
 
             private int state;
 
-            public Game aje;
+            public Game game;
 
             public List<string> levelNames;
 
@@ -658,15 +655,15 @@ namespace Labyrinth
             }
 
             [DebuggerHidden]
-            public dh(int initialState)
+            public LevelSelectMenuIterator(int initialState)
             {
                 state = initialState;
             }
 
             bool IEnumerator.MoveNext()
             {
-                var m = false;
-                bool @bool;
+                var returning = false;
+                bool result;
                 try
                 {
                     switch (state)
@@ -677,19 +674,18 @@ namespace Labyrinth
                             levelNames.Add("Go Back");
                             // The list is built from the disk as it stands now. An empty folder
                             // shows only "Go Back".
-                            levelFiles = Directory.GetFiles(aje.Content.RootDirectory, "*.level");
-                            var array = levelFiles;
-                            for (var i = 0; i < array.Length; i++)
+                            levelFiles = Directory.GetFiles(game.Content.RootDirectory, "*.level");
+                            for (var i = 0; i < levelFiles.Length; i++)
                             {
-                                var text = array[i];
+                                var levelFile = levelFiles[i];
                                 // The extension is removed for display and added back on
                                 // selection, so a name with extra dots still finds its own file.
-                                levelNames.Add(Path.GetFileNameWithoutExtension(text));
+                                levelNames.Add(Path.GetFileNameWithoutExtension(levelFile));
                             }
 
-                            current = aje.ShowMenu("LevelSelect", levelNames.ToArray()).Run(out choice);
+                            current = game.ShowMenu("LevelSelect", levelNames.ToArray()).Run(out choice);
                             state = 2;
-                            m = true;
+                            returning = true;
                             return true;
                         case 2:
                             {
@@ -698,14 +694,14 @@ namespace Labyrinth
                                 // A null or empty result counts as going back.
                                 if (selected != "Go Back" && !string.IsNullOrEmpty(selected))
                                 {
-                                    progress = aje.ShowProgress();
+                                    progress = game.ShowProgress();
                                     // Same ownership pattern as the chapter picker: state 3 means
                                     // the overlay is up and must be hidden.
                                     state = 3;
-                                    aje.EventBus.Broadcast(aje, "NewGame", null);
-                                    current = aje.SwitchLevel(selected + ".level", true);
+                                    game.EventBus.Broadcast(game, "NewGame", null);
+                                    current = game.SwitchLevel(selected + ".level", true);
                                     state = 4;
-                                    m = true;
+                                    returning = true;
                                     return true;
                                 }
 
@@ -718,18 +714,18 @@ namespace Labyrinth
                             break;
                     }
 
-                    @bool = false;
-                    m = true;
+                    result = false;
+                    returning = true;
                 }
                 finally
                 {
-                    if (!m)
+                    if (!returning)
                     {
                         ((IDisposable)this).Dispose();
                     }
                 }
 
-                return @bool;
+                return result;
             }
 
             [DebuggerHidden]
@@ -767,13 +763,13 @@ namespace Labyrinth
         /// Options root menu. It loops until Go Back, then always saves settings once (state 5)
         /// before finishing, so the sub-menus can change settings directly.
         /// </summary>
-        private sealed class di : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class OptionsMenuIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             private object current;
 
             private int state;
 
-            public Game ajm;
+            public Game game;
 
             public object[] options;
 
@@ -800,7 +796,7 @@ namespace Labyrinth
             }
 
             [DebuggerHidden]
-            public di(int initialState)
+            public OptionsMenuIterator(int initialState)
             {
                 state = initialState;
             }
@@ -819,15 +815,15 @@ namespace Labyrinth
                         switch (choice.Result)
                         {
                             case "Gameplay Options":
-                                current = ajm.ShowGameplayOptionsMenu();
+                                current = game.ShowGameplayOptionsMenu();
                                 state = 2;
                                 return true;
                             case "Video Options":
-                                current = ajm.ShowVideoOptionsMenu();
+                                current = game.ShowVideoOptionsMenu();
                                 state = 3;
                                 return true;
                             case "Audio Options":
-                                current = ajm.ShowAudioOptionsMenu();
+                                current = game.ShowAudioOptionsMenu();
                                 state = 4;
                                 return true;
                         }
@@ -848,14 +844,14 @@ namespace Labyrinth
 
                 if (running)
                 {
-                    current = ajm.ShowMenu("Options", options).Run(out choice);
+                    current = game.ShowMenu("Options", options).Run(out choice);
                     state = 1;
                     return true;
                 }
 
                 // Saving happens only here on the way out. Changes made while the menus are open
                 // are not saved until the user backs out.
-                current = ajm.SaveSettings();
+                current = game.SaveSettings();
                 state = 5;
                 return true;
             }
@@ -875,13 +871,13 @@ namespace Labyrinth
         /// Gameplay options menu. The items edit Settings at once through delegates, and the menu
         /// result is ignored.
         /// </summary>
-        private sealed class dj : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class GameplayOptionsMenuIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             private object current;
 
             private int state;
 
-            public Game ajs;
+            public Game game;
 
             public object[] items;
 
@@ -910,7 +906,7 @@ namespace Labyrinth
             }
 
             [DebuggerHidden]
-            public dj(int initialState)
+            public GameplayOptionsMenuIterator(int initialState)
             {
                 state = initialState;
             }
@@ -921,21 +917,21 @@ namespace Labyrinth
                 {
                     case 0:
                         state = -1;
-                        var array = new object[4];
-                        array[0] = "Go Back";
+                        items = new object[4];
+                        items[0] = "Go Back";
                         hintsToggle = new ToggleMenuItem();
                         hintsToggle.Text = "Show Hints";
                         hintsToggle.GetValue =
                             delegate
                                 {
-                                    return ajs.Settings.EnableHints;
+                                    return game.Settings.EnableHints;
                                 };
                         hintsToggle.Toggle =
                             delegate
                                 {
-                                    ajs.Settings.EnableHints = !ajs.Settings.EnableHints;
+                                    game.Settings.EnableHints = !game.Settings.EnableHints;
                                 };
-                        array[1] = hintsToggle;
+                        items[1] = hintsToggle;
                         hudPositionSlider = new SliderMenuItem();
                         hudPositionSlider.Text = "HUD Position";
                         hudPositionSlider.GetValue =
@@ -943,17 +939,17 @@ namespace Labyrinth
                                 {
                                     // Shown on a 0–1 scale: the setting is kept in 0–0.5, so 0.25
                                     // shows as 0.5.
-                                    return ajs.Settings.HUDDistanceFromEdge/0.5f;
+                                    return game.Settings.HUDDistanceFromEdge/0.5f;
                                 };
                         hudPositionSlider.SetValue =
                             delegate(float value)
                                 {
                                     // Maps back and clamps, e.g. slider 1.2 → 0.6 → 0.5. The clamp
                                     // guards against out-of-range slider values.
-                                    ajs.Settings.HUDDistanceFromEdge = MathHelper.Clamp(value*0.5f, 0f, 0.5f);
+                                    game.Settings.HUDDistanceFromEdge = MathHelper.Clamp(value*0.5f, 0f, 0.5f);
                                 };
                         hudPositionSlider.AdjustSpeed = 0.025f;
-                        array[2] = hudPositionSlider;
+                        items[2] = hudPositionSlider;
                         hudSizeSlider = new SliderMenuItem();
                         hudSizeSlider.Text = "HUD Size";
                         hudSizeSlider.GetValue =
@@ -962,17 +958,16 @@ namespace Labyrinth
                                     // HUDSize is shown moved down by 0.5, e.g. a size of 1.0 shows
                                     // as 0.5. There is no clamp, so the range depends on the
                                     // slider.
-                                    return ajs.Settings.HUDSize - 0.5f;
+                                    return game.Settings.HUDSize - 0.5f;
                                 };
                         hudSizeSlider.SetValue =
                             delegate(float value)
                                 {
-                                    ajs.Settings.HUDSize = (value + 0.5f);
+                                    game.Settings.HUDSize = (value + 0.5f);
                                 };
                         hudSizeSlider.AdjustSpeed = 0.05f;
-                        array[3] = hudSizeSlider;
-                        items = array;
-                        current = ajs.ShowMenu("GameplayOptions", items);
+                        items[3] = hudSizeSlider;
+                        current = game.ShowMenu("GameplayOptions", items);
                         state = 1;
                         return true;
                     case 1:
@@ -998,13 +993,13 @@ namespace Labyrinth
         /// Video options menu. The resolution list and toggles call Game members, and wrap is off
         /// so the list stops at its ends.
         /// </summary>
-        private sealed class dk : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class VideoOptionsMenuIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             private object current;
 
             private int state;
 
-            public Game ajz;
+            public Game game;
 
             public object[] items;
 
@@ -1035,7 +1030,7 @@ namespace Labyrinth
             }
 
             [DebuggerHidden]
-            public dk(int initialState)
+            public VideoOptionsMenuIterator(int initialState)
             {
                 state = initialState;
             }
@@ -1046,31 +1041,30 @@ namespace Labyrinth
                 {
                     case 0:
                         state = -1;
-                        var array = new object[5];
-                        array[0] = "Go Back";
+                        items = new object[5];
+                        items[0] = "Go Back";
                         resolutionList = new ScrollListMenuItem<DisplayResolution>();
-                        resolutionList.GetItems = ajz.GetDisplayResolutions;
-                        resolutionList.GetSelectedIndex = ajz.GetDesiredDisplayResolution;
-                        resolutionList.SetSelectedIndex = ajz.SetDesiredDisplayResolution;
+                        resolutionList.GetItems = game.GetDisplayResolutions;
+                        resolutionList.GetSelectedIndex = game.GetDesiredDisplayResolution;
+                        resolutionList.SetSelectedIndex = game.SetDesiredDisplayResolution;
                         resolutionList.Wrap = false;
-                        array[1] = resolutionList;
+                        items[1] = resolutionList;
                         fullscreenToggle = new ToggleMenuItem();
                         fullscreenToggle.Text = "Fullscreen";
-                        fullscreenToggle.GetValue = ajz.GetFullscreenState;
-                        fullscreenToggle.Toggle = ajz.ToggleFullscreen;
-                        array[2] = fullscreenToggle;
+                        fullscreenToggle.GetValue = game.GetFullscreenState;
+                        fullscreenToggle.Toggle = game.ToggleFullscreen;
+                        items[2] = fullscreenToggle;
                         frameSkipToggle = new ToggleMenuItem();
                         frameSkipToggle.Text = "Halve Framerate";
-                        frameSkipToggle.GetValue = ajz.GetFrameSkipState;
-                        frameSkipToggle.Toggle = ajz.ToggleFrameSkip;
-                        array[3] = frameSkipToggle;
+                        frameSkipToggle.GetValue = game.GetFrameSkipState;
+                        frameSkipToggle.Toggle = game.ToggleFrameSkip;
+                        items[3] = frameSkipToggle;
                         verticalSyncToggle = new ToggleMenuItem();
                         verticalSyncToggle.Text = "Vertical Sync";
-                        verticalSyncToggle.GetValue = ajz.GetVerticalSyncState;
-                        verticalSyncToggle.Toggle = ajz.ToggleVerticalSync;
-                        array[4] = verticalSyncToggle;
-                        items = array;
-                        current = ajz.ShowMenu("VideoOptions", items);
+                        verticalSyncToggle.GetValue = game.GetVerticalSyncState;
+                        verticalSyncToggle.Toggle = game.ToggleVerticalSync;
+                        items[4] = verticalSyncToggle;
+                        current = game.ShowMenu("VideoOptions", items);
                         state = 1;
                         return true;
                     case 1:
@@ -1096,13 +1090,13 @@ namespace Labyrinth
         /// Audio options menu. Each slider sets the Settings value and the live Audio volume
         /// together, so the change is heard at once.
         /// </summary>
-        private sealed class dl : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class AudioOptionsMenuIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             private object current;
 
             private int state;
 
-            public Game akh;
+            public Game game;
 
             public object[] items;
 
@@ -1129,7 +1123,7 @@ namespace Labyrinth
             }
 
             [DebuggerHidden]
-            public dl(int initialState)
+            public AudioOptionsMenuIterator(int initialState)
             {
                 state = initialState;
             }
@@ -1140,36 +1134,35 @@ namespace Labyrinth
                 {
                     case 0:
                         state = -1;
-                        var array = new object[3];
-                        array[0] = "Go Back";
+                        items = new object[3];
+                        items[0] = "Go Back";
                         soundSlider = new SliderMenuItem();
                         soundSlider.Text = "Sound Volume";
                         soundSlider.GetValue =
                             delegate
                                 {
-                                    return akh.Settings.SoundVolume;
+                                    return game.Settings.SoundVolume;
                                 };
                         soundSlider.SetValue =
                             delegate(float value)
                                 {
-                                    akh.Audio.SoundVolume = (akh.Settings.SoundVolume = value);
+                                    game.Audio.SoundVolume = (game.Settings.SoundVolume = value);
                                 };
-                        array[1] = soundSlider;
+                        items[1] = soundSlider;
                         musicSlider = new SliderMenuItem();
                         musicSlider.Text = "Music Volume";
                         musicSlider.GetValue =
                             delegate
                                 {
-                                    return akh.Settings.MusicVolume;
+                                    return game.Settings.MusicVolume;
                                 };
                         musicSlider.SetValue =
                             delegate(float value)
                                 {
-                                    akh.Audio.MusicVolume = (akh.Settings.MusicVolume = value);
+                                    game.Audio.MusicVolume = (game.Settings.MusicVolume = value);
                                 };
-                        array[2] = musicSlider;
-                        items = array;
-                        current = akh.ShowMenu("AudioOptions", items);
+                        items[2] = musicSlider;
+                        current = game.ShowMenu("AudioOptions", items);
                         state = 1;
                         return true;
                     case 1:
@@ -1196,13 +1189,13 @@ namespace Labyrinth
         /// as a message and stops the rest, so audio is reloaded only if both earlier loads
         /// succeed.
         /// </summary>
-        private sealed class dp : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class ReloadAssetsIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             private object current;
 
             private int state;
 
-            public Game ako;
+            public Game game;
 
             public Squared.Task.Future loadResult;
 
@@ -1225,7 +1218,7 @@ namespace Labyrinth
             }
 
             [DebuggerHidden]
-            public dp(int initialState)
+            public ReloadAssetsIterator(int initialState)
             {
                 state = initialState;
             }
@@ -1238,41 +1231,41 @@ namespace Labyrinth
                         state = -1;
                         // Waits for queued draw work so that content is not replaced while the
                         // draw thread may still be using it.
-                        if (ako.UseThreadedDraw)
+                        if (game.UseThreadedDraw)
                         {
-                            ako._DrawThread.WaitForPendingWork();
+                            game._DrawThread.WaitForPendingWork();
                         }
 
                         // The same loadResult field is used again for sprites, which is fine
                         // because each result is checked before the next Run.
-                        current = ako.LoadContentCoroutine(ako.ContentLoader, false).Run(out loadResult);
+                        current = game.LoadContentCoroutine(game.ContentLoader, false).Run(out loadResult);
                         state = 1;
                         return true;
                     case 1:
                         state = -1;
                         if (loadResult.Failed)
                         {
-                            current = ako.ShowMessage(ako.TaskErrorToString(loadResult.Error), MessageStyle.Default);
+                            current = game.ShowMessage(game.TaskErrorToString(loadResult.Error), MessageStyle.Default);
                             state = 2;
                             return true;
                         }
 
-                        current = ako.LoadSpriteSheetsCoroutine(ako.ContentLoader, false).Run(out loadResult);
+                        current = game.LoadSpriteSheetsCoroutine(game.ContentLoader, false).Run(out loadResult);
                         state = 3;
                         return true;
                     case 3:
                         state = -1;
                         if (loadResult.Failed)
                         {
-                            current = ako.ShowMessage(ako.TaskErrorToString(loadResult.Error), MessageStyle.Default);
+                            current = game.ShowMessage(game.TaskErrorToString(loadResult.Error), MessageStyle.Default);
                             state = 4;
                             return true;
                         }
 
                         // Audio loads the settings file from the content path, and it must be set
                         // before LoadContent.
-                        ako.Audio.SettingsPath = ako.GetContentPath() + "\\audio.xgs";
-                        ako.Audio.LoadContent();
+                        game.Audio.SettingsPath = game.GetContentPath() + "\\audio.xgs";
+                        game.Audio.LoadContent();
                         return false;
                     case 2:
                     case 4:
@@ -1294,42 +1287,38 @@ namespace Labyrinth
             }
         }
 
-        private sealed partial class dq<T> : IEnumerator<object>, IEnumerator, IDisposable where T : IContentNode
+        private sealed partial class LoadContentFromDirectoryIterator<T> : IEnumerator<object>, IEnumerator, IDisposable where T : IContentNode
         {
-            private object akq;
+            private object current;
 
-            private int akr;
+            private int state;
 
-            public Game aks;
+            public Game game;
 
             public string directory;
 
             public string filter;
 
-            public Dictionary<string, T> akt;
+            public Dictionary<string, T> nodes;
 
-            public string[] aku;
+            public string[] files;
 
-            public XmlNodeSerializer akv;
+            public XmlNodeSerializer serializer;
 
-            public string akw;
+            public string filename;
 
-            public Squared.Task.Future<T> akx;
+            public Squared.Task.Future<T> future;
 
-            public T aky;
+            public T node;
 
-            public XmlNodeSerializer akz;
-
-            public string[] ala;
-
-            public int alb;
+            public int index;
 
             object IEnumerator<object>.Current
             {
                 [DebuggerHidden]
                 get
                 {
-                    return akq;
+                    return current;
                 }
             }
 
@@ -1338,14 +1327,14 @@ namespace Labyrinth
                 [DebuggerHidden]
                 get
                 {
-                    return akq;
+                    return current;
                 }
             }
 
             [DebuggerHidden]
-            public dq(int initialState)
+            public LoadContentFromDirectoryIterator(int initialState)
             {
-                akr = initialState;
+                state = initialState;
             }
 
             /// <summary>
@@ -1355,43 +1344,42 @@ namespace Labyrinth
             /// </summary>
             bool IEnumerator.MoveNext()
             {
-                switch (akr)
+                switch (state)
                 {
                     case 0:
-                        akr = -1;
-                        akt = new Dictionary<string, T>();
-                        aku = Directory.GetFiles(directory, filter);
-                        akv = new XmlNodeSerializer { StreamOpener = File.OpenRead, TypeResolver = TypeResolver };
-                        ala = aku;
-                        alb = 0;
+                        state = -1;
+                        nodes = new Dictionary<string, T>();
+                        files = Directory.GetFiles(directory, filter);
+                        serializer = new XmlNodeSerializer { StreamOpener = File.OpenRead, TypeResolver = TypeResolver };
+                        index = 0;
                         break;
                     case 1:
-                        akr = -1;
-                        aky = akx.Result;
-                        aky.Initialize(Path.GetFullPath(aks.GetContentPath()));
-                        akq = aky.LoadContent(aks.TextureAndContentLoader);
-                        akr = 2;
+                        state = -1;
+                        node = future.Result;
+                        node.Initialize(Path.GetFullPath(game.GetContentPath()));
+                        current = node.LoadContent(game.TextureAndContentLoader);
+                        state = 2;
                         return true;
                     case 2:
-                        akr = -1;
-                        akt[aky.Name] = aky;
-                        alb++;
+                        state = -1;
+                        nodes[node.Name] = node;
+                        index++;
                         break;
                     default:
                         return false;
                 }
 
-                if (alb < ala.Length)
+                if (index < files.Length)
                 {
-                    akw = ala[alb];
-                    akx = akv.LoadNode<T>(akw);
-                    akq = akx;
-                    akr = 1;
+                    filename = files[index];
+                    future = serializer.LoadNode<T>(filename);
+                    current = future;
+                    state = 1;
                     return true;
                 }
 
-                akq = new Result(akt);
-                akr = 3;
+                current = new Result(nodes);
+                state = 3;
                 return true;
             }
 
@@ -1405,54 +1393,52 @@ namespace Labyrinth
             {
                 // States 1–3 are the resumable waits. Dispose only marks the iterator finished,
                 // because there is nothing else to release.
-                switch (akr)
+                switch (state)
                 {
                     case 1:
                     case 2:
                     case 3:
-                        alc();
+                        Finish();
                         break;
                 }
             }
 
-            private void alc()
+            private void Finish()
             {
-                akr = -1;
+                state = -1;
             }
         }
 
-        private sealed partial class dr<T> : IEnumerator<object>, IEnumerator, IDisposable where T : IContentNode
+        private sealed partial class LoadCompiledContentFromDirectoryIterator<T> : IEnumerator<object>, IEnumerator, IDisposable where T : IContentNode
         {
-            private object ald;
+            private object current;
 
-            private int ale;
+            private int state;
 
-            public Game alf;
+            public Game game;
 
             public ContentLoader loader;
 
             public string directory;
 
-            public Dictionary<string, T> alg;
+            public Dictionary<string, T> nodes;
 
-            public string[] alh;
+            public string[] files;
 
-            public string ali;
+            public string filename;
 
-            public Squared.Task.Future<T> alj;
+            public Squared.Task.Future<T> future;
 
-            public T alk;
+            public T node;
 
-            public string[] all;
-
-            public int alm;
+            public int index;
 
             object IEnumerator<object>.Current
             {
                 [DebuggerHidden]
                 get
                 {
-                    return ald;
+                    return current;
                 }
             }
 
@@ -1461,14 +1447,14 @@ namespace Labyrinth
                 [DebuggerHidden]
                 get
                 {
-                    return ald;
+                    return current;
                 }
             }
 
             [DebuggerHidden]
-            public dr(int initialState)
+            public LoadCompiledContentFromDirectoryIterator(int initialState)
             {
-                ale = initialState;
+                state = initialState;
             }
 
             /// <summary>
@@ -1477,42 +1463,41 @@ namespace Labyrinth
             /// </summary>
             bool IEnumerator.MoveNext()
             {
-                switch (ale)
+                switch (state)
                 {
                     case 0:
-                        ale = -1;
-                        alg = new Dictionary<string, T>();
-                        alh = Directory.GetFiles(directory);
-                        all = alh;
-                        alm = 0;
+                        state = -1;
+                        nodes = new Dictionary<string, T>();
+                        files = Directory.GetFiles(directory);
+                        index = 0;
                         break;
                     case 1:
-                        ale = -1;
-                        alk = alj.Result;
-                        alk.Initialize(Path.GetFullPath(alf.GetContentPath()));
-                        ald = alk.LoadContent(alf.TextureAndContentLoader);
-                        ale = 2;
+                        state = -1;
+                        node = future.Result;
+                        node.Initialize(Path.GetFullPath(game.GetContentPath()));
+                        current = node.LoadContent(game.TextureAndContentLoader);
+                        state = 2;
                         return true;
                     case 2:
-                        ale = -1;
-                        alg[alk.Name] = alk;
-                        alm++;
+                        state = -1;
+                        nodes[node.Name] = node;
+                        index++;
                         break;
                     default:
                         return false;
                 }
 
-                if (alm < all.Length)
+                if (index < files.Length)
                 {
-                    ali = all[alm];
-                    alj = loader.LoadContent<T>(ali);
-                    ald = alj;
-                    ale = 1;
+                    filename = files[index];
+                    future = loader.LoadContent<T>(filename);
+                    current = future;
+                    state = 1;
                     return true;
                 }
 
-                ald = new Result(alg);
-                ale = 3;
+                current = new Result(nodes);
+                state = 3;
                 return true;
             }
 
@@ -1524,19 +1509,19 @@ namespace Labyrinth
 
             void IDisposable.Dispose()
             {
-                switch (ale)
+                switch (state)
                 {
                     case 1:
                     case 2:
                     case 3:
-                        aln();
+                        Finish();
                         break;
                 }
             }
 
-            private void aln()
+            private void Finish()
             {
-                ale = -1;
+                state = -1;
             }
         }
     }
