@@ -1,845 +1,825 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Input;
+using Microsoft.Xna.Framework.Audio;
+using Microsoft.Xna.Framework.Content;
+using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
+using Microsoft.Xna.Framework.Storage;
 using Squared.Game;
-using Squared.Task;
+using Squared.Game.Serialization;
+using Squared.Game.GamerServices;
 using Squared.Util;
+using Squared.Game.Input;
+using LabyrinthModel;
+using Squared.Task;
+using System.Reflection;
 using Squared.Util.Event;
 
 namespace Labyrinth {
-    public abstract class RuntimeEntity : INamedObject, IHasBounds, IRideable, IRider, ICollidable, IHasAnchor, Labyrinth.Framework.IAudioEmitter, IEventSource, IDisposable, IUpdateable {
+    public partial class Game : Microsoft.Xna.Framework.Game, INamedObject, IEventSource {
+        public readonly static DrawablePolygon[] NullCollisionList = new DrawablePolygon[0];
+        public static TypeResolverChain TypeResolver = new TypeResolverChain(new AssemblyTypeResolver(LabyrinthAssembly.Assembly), new AssemblyTypeResolver(LabyrinthModel.LabyrinthModelAssembly.Assembly));
+        public TaskScheduler Scheduler;
+        private GraphicsDeviceManager _Graphics;
+        public SpriteBatch SpriteBatch;
+        public SpriteFont Font, EditorFont;
+        public StringTable Strings;
+        public StringTable PCStrings;
+        public StringTable GamepadStrings;
+        public Dictionary<string, TileSet> Tilesets = new Dictionary<string, TileSet>();
+        public Dictionary<string, Sprite> Sprites = new Dictionary<string, Sprite>();
+        public ImageSet TextImages;
+        public ImageSet HUDImages;
+        public ImageSet ParticleImages;
+        public ImageSet AbilityImages;
+        public ImageSet ChapterImages;
+        public ImageSet Portraits;
+        public InputControls InputControls;
+        public Camera Camera;
+        public Aram Aram;
+        public Kimiya Kimiya;
+        public PlayerState PlayerState = new PlayerState();
+        public PlayerController PlayerController;
+        public Texture2D Crosshair, Hook, ChainLink, Dot;
+        public Texture2D Potion;
+        public Texture2D Fleur;
+        public Texture2D Check;
+        public Texture2D Logo;
+        public Texture2D Backdrop;
+        public Texture2D Glimmer;
+        public Level Level;
         public RuntimeLevel RuntimeLevel;
-        protected Vector2 _Velocity;
-        protected Vector2 _LastActualVelocity;
-        protected Vector2 _Offset;
+        public Framework.AudioManager Audio;
+        public Framework.AudioEventManager AudioEvents;
+        public ContentLoader ContentLoader;
+        public TextureAndContentLoader TextureAndContentLoader;
+        public EventOverlay EventOverlay;
+        public ProfilerOverlay ProfilerOverlay;
+        public Framework.Profiler Profiler;
+        public ProfileTokens Tokens;
+        public Random RNG;
+        public DrawFlags GlobalDrawFlags = DrawFlags.World;
+        public int? DebugTileLayer;
+        public GeometryLayer? DebugGeometryLayer;
+        public bool ShowHUD = true;
+        public bool ShowParticles = true;
+        public bool ShowTitleSafeArea;
+        public EventBus EventBus = new EventBus();
+        private ParticleSystem
+            SmokeParticles, SparkParticles, 
+            SprayParticles,
+            SparkleParticles,
+            HitParticles,
+            GlintParticles,
+            RingParticles;
+        private ParticleSystem[] ParticleSystems;
+        public Dictionary<int, ParticleGroup> ParticleGroups = new Dictionary<int, ParticleGroup>();
+        private Effect _WorldSpaceGeomEffect, _ScreenSpaceGeomEffect, 
+            _WorldSpaceTexturedEffect, _ScreenSpaceTexturedEffect,
+            _ParticleEffect;
+        private VertexDeclaration _GeomDecl;
+        private VertexDeclaration _TexturedGeomDecl;
+        private Matrix _SpriteBatchMatrix, _ProjectionMatrix;
+        private Func<IEnumerator<object>> _PendingAction;
+        private ProgressSpinner _Progress;
+        private SafeGamerServicesComponent _GamerServices;
+        public GameSettings Settings = new GameSettings();
+        public MockTimeProvider GameTime = new MockTimeProvider();
+        public ExpressionCompiler ExpressionCompiler;
+        private StorageDevice _StorageDevice;
+        private ParticleMotionResolver _ParticleResolver = new ParticleMotionResolver();
+        protected Framework.ProfileSnapshot _CurrentProfileSnapshot;
+        private bool _Paused;
+        public long TotalFrames = 0;
+        private float _ScreenDarkness, _ScreenBlurFactor;
+        public Vector2 MenuAlignment = new Vector2(0.5f, 0.5f);
+        public Vector2 MessageAlignment = new Vector2(0.5f, 0.5f);
+        private ScreenFader _ActiveFade;
+        private Rectangle _ScissorRectangle;
+        protected bool _ForceFrameSkip = false;
+        private string _EditedContentPath;
 
-        internal StandingSurfaceVisitor _StandingSurfaceVisitor;
-        internal EntityObstructionChecker _ObstructionChecker;
-        internal EntityMotionResolver _MotionResolver;
-        internal RidingUpdateVisitor _RidingUpdateVisitor;
+        public Editor Editor;
+        public ConstantEditor ConstantEditor;
+        public Framework.EventReporter EventReporter;
+        public GameDataReporter DataReporter;
 
-        /// <summary>
-        /// Shape used to compute whether the entity is hitting other entities as part of an attack
-        /// </summary>
-        protected DrawablePolygon _AttackShape = null;
+        public Framework.AchievementTracker AchievementTracker;
 
-        /// <summary>
-        /// Entities hit by the attack shape, and the overlap area of the first hit with each one
-        /// </summary>
-        protected Dictionary<RuntimeEntity, Bounds> _AttackHitList = new Dictionary<RuntimeEntity, Bounds>();
-        protected DrawablePolygon[] _CollisionList = Game.NullCollisionList;
+        public List<ICameraController> CameraStack = new List<ICameraController>();
+        private List<LookAtItem> CameraLookAtQueue = new List<LookAtItem>();
 
-        /// <summary>
-        /// -999 is a size no real box has, so the first SetBoundingBox call always rebuilds the
-        /// polygon.
-        /// </summary>
-        protected float _BoundW = -999, _BoundH = -999, _BoundY1;
+        private Labyrinth.Framework.WorkerThread _DrawThread;
+        public MaterialSet Materials;
+        public Labyrinth.Render.RenderManager RenderManager;
+        public Labyrinth.Render.Frame PendingFrame;
+        public FrameData PendingFrameData = new FrameData();
+        protected Labyrinth.Render.Frame _FrameToDraw;
 
-        protected RuntimeFluid _Fluid;
-        public ScalableTimeProvider LocalTime;
-        protected ICollidable _StandingOn;
-        protected int _UpdateOrder, _DrawOrder;
+        protected string _BatchOutputDirectory = @"C:\frames\";
+        public int ViewportWidth;
+        public int ViewportHeight;
+        public float ActualViewportWidth;
+        public float ActualViewportHeight;
+        public float ViewportScale = 1.0f;
+        public bool UseThreadedDraw = true;
 
-        protected Dictionary<IRider, bool> _Riders = new Dictionary<IRider, bool>();
-        protected Dictionary<IRideable, int> _Riding = new Dictionary<IRideable, int>();
-        protected int _RidingFlag = 0;
-        protected Vector2 _RidingOffset = Vector2.Zero;
-        protected bool _BoundsDirty = false;
+        protected int _DrawDepth = 0;
+        public object CreateResourceLock = new object();
+        public object UseResourceLock = new object(); 
+        private bool _DeviceLost;
 
-        protected Dictionary<RuntimeRegion, bool> _NewRegions = new Dictionary<RuntimeRegion, bool>();
-        protected UnorderedList<RuntimeRegion> _ActiveRegions = new UnorderedList<RuntimeRegion>();
-        [IsGameState]
-        public bool Dead { get; set; }
-        protected string _Race;
+        private PropertyInfo _IsDeviceLost;
 
-        public RuntimeEntity (RuntimeLevel level) {
-            RuntimeLevel = level;
-            LocalTime = new ScalableTimeProvider(level.LocalTime);
-            _Race = "DefaultRace";
+        internal Func<ImageKey, ImageRef> _GetTextImage;
+        internal Func<string, Vector2> _MeasureText;
 
-            _StandingSurfaceVisitor = new StandingSurfaceVisitor(this);
-            _RidingUpdateVisitor = new RidingUpdateVisitor(this);
-            _MotionResolver = new EntityMotionResolver(this);
-            _ObstructionChecker = new EntityObstructionChecker(this);
+        public static Constant<float>
+            AirFrictionFactor = 1.7f,
+            FallAcceleration = 850f,
+            LedgeHeightFudgeFactor = 8f,
+            MaximumObjectVelocity = 300f,
+            MaxStandCorrection = 60f,
+            MinFallHeight = 32f,
+            StandingSearchDistance = 12,
+            RidingSearchDistance = 50f,
+            LevelTransitionFadeOutTime = 1.5f,
+            LevelTransitionFadeInTime = 0.5f,
+            EdgeGlowDistanceThreshold = 64f,
+            EdgeGlowDistanceRamp = 32f;
 
-            AllowWake = true;
-            AllowSleep = true;
-        }
-
-        public Game Game {
+        public bool GameRunning {
             get {
-                return RuntimeLevel.Game;
+                return this.RuntimeLevel != null;
             }
         }
 
-        [IsGameState]
-        public Vector2 Velocity {
-            get {
-                return _Velocity;
-            }
-            set {
-                _Velocity = value;
-            }
-        }
-
-        public float VelocityX {
-            get {
-                return _Velocity.X;
-            }
-            set {
-                _Velocity.X = value;
-            }
-        }
-
-        public float VelocityY {
-            get {
-                return _Velocity.Y;
-            }
-            set {
-                _Velocity.Y = value;
-            }
-        }
-
-        public bool AllowWake {
-            get;
-            set;
-        }
-
-        public bool AllowSleep {
-            get;
-            set;
-        }
-
-        protected virtual Vector2 GetLevelAnchor () {
-            return Vector2.Zero;
-        }
-
-        [IsGameState]
-        public Vector2 Position {
-            get {
-                var levelAnchor = GetLevelAnchor();
-                return _Offset + levelAnchor;
-            }
-            set {
-                SetPosition(value);
-
-                // Keeps the platform offset in step with the new position, so PreUpdate does not
-                // snap the entity back.
-                if (_StandingOn != null) {
-                    _RidingOffset = value - StandingOn.Anchor;
-                }
-            }
-        }
-
-        protected void SetPosition (Vector2 newPosition) {
-            var levelAnchor = GetLevelAnchor();
-            // The offset is kept relative to the level anchor and rounded to two decimals. It is
-            // marked dirty so the level's spatial index is updated on the next AutoUpdateBounds.
-            _Offset = (newPosition - levelAnchor).Round(2);
-            _BoundsDirty = true;
-        }
-
-        protected void ClearAttackShape () {
-            _AttackShape = null;
-        }
-
-        public DrawablePolygon[] GetCollisionList () {
-            return GetCollisionList(Position);
-        }
-
-        /// <summary>
-        /// Moves the shared polygons to the given position and returns the entity's own array, not
-        /// a copy. Every caller therefore sees the polygons at the most recent position passed in.
-        /// </summary>
-        public DrawablePolygon[] GetCollisionList (Vector2 position) {
-            var l = _CollisionList.Length;
-            for (int i = 0; i < l; i++) {
-                _CollisionList[i].Position = position;
-            }
-
-            return _CollisionList;
-        }
-
-        /// <summary>
-        /// Phasing on either side means the two entities never block each other. Non-entity
-        /// colliders always block.
-        /// </summary>
-        public virtual bool ShouldObstruct (ICollidable obj) {
-            var e = obj as RuntimeEntity;
-            if (e != null) {
-                if (e.Phasing || this.Phasing)
-                    return false;
-            }
-
-            return true;
-        }
-
-        public virtual void Dispose () {
-        }
-
-        public virtual void Initialize () {
-            _Riders.Clear();
-            _Riding.Clear();
-            _BoundsDirty = true;
-        }
-
-        public virtual bool Phasing {
-            get;
-            protected set;
-        }
-
-        public bool Enabled {
-            get {
-                return true;
-            }
-        }
-
-        Vector2 IHasAnchor.Anchor {
-            get {
-                return Position;
-            }
-        }
-
-        public Bounds Bounds {
-            get {
-                return GetBounds();
-            }
-        }
-
-        /// <summary>
-        /// Only the first collision polygon defines the bounds. With no polygons the bounds
-        /// collapse to a single point at Position.
-        /// </summary>
-        protected virtual Bounds GetBounds () {
-            if (_CollisionList.Length > 0) {
-                _CollisionList[0].Position = Position;
-                return _CollisionList[0].Bounds;
-            } else
-                return new Bounds(this.Position, this.Position);
-        }
-
-        /// <summary>
-        /// Tells the level only once for each change, and only when the position or shape has
-        /// changed since the last call.
-        /// </summary>
-        protected void AutoUpdateBounds () {
-            if (_BoundsDirty) {
-                _BoundsDirty = false;
-                RuntimeLevel.ObjectBoundsChanged(this);
-            }
-        }
-
-        protected void PreUpdate () {
-            AutoUpdateBounds();
-
-            if (_StandingOn != null) {
-                var offset = this._RidingOffset;
-                // Re-snap to the surface being stood on in three passes: Y, then X, then Y again.
-                // Each pass moves only if it shifts more than 0.05 and the new spot is
-                // unobstructed, so a Y step that was blocked before the X step gets a second try
-                // once X has moved.
-                var newPosition = new Vector2(this.Position.X, StandingOn.Anchor.Y + offset.Y);
-                float worldLength;
-                var worldDiff = (this.Position - newPosition);
-                worldLength = worldDiff.Length ();
-                if (
-                    (worldLength > .05f) && 
-                    (this.FindObstructionAt(newPosition, false) == null)
-                    ) {
-                    SetPosition(newPosition);
-                }
-
-                newPosition = new Vector2(StandingOn.Anchor.X + offset.X, this.Position.Y);
-                var a = this.Position - newPosition;
-                worldLength = a.Length ();
-                if (
-                    (worldLength > .05f) && 
-                    (this.FindObstructionAt(newPosition, false) == null)
-                    ) {
-                    SetPosition(newPosition);
-                }
-
-                newPosition = new Vector2(this.Position.X, StandingOn.Anchor.Y + offset.Y);
-                worldLength = (this.Position - newPosition).Length ();
-                if (
-                    (worldLength > .05f) &&
-                    (this.FindObstructionAt(newPosition, false) == null)
-                    ) {
-                    SetPosition(newPosition);
-                }
-            }
-        }
-
-        public virtual void Update () {
-            UpdateAttackShape();
-        }
-
-        public virtual bool ShouldAttackHit (RuntimeEntity e) {
-            return true;
-        }
-
-        protected void UpdateAttackShape () {
-            if (_AttackShape == null)
-                return;
-
-            _AttackShape.Position = Position;
-            var bounds = _AttackShape.Bounds;
-            int c;
-            using (var items = RuntimeLevel.Entities.GetItemsFromBounds(bounds))
-            using (var buffer = items.GetAsBuffer(out c)) {
-                for (var i = 0; i < c; i++) {
-                    var e = buffer.Data[i].Item;
-                    if (ReferenceEquals(e, this))
-                        continue;
-
-                    if (!ShouldAttackHit(e))
-                        continue;
-                    // Cheap bounds test first. The exact polygon test only runs for candidates
-                    // that pass it.
-                    if (!buffer.Data[i].Bounds.Intersects(bounds))
-                        continue;
-
-                    var eCl = e.GetCollisionList();
-                    bool intersect = false;
-                    Bounds? overlapBounds = null;
-                    var l = eCl.Length;
-                    for (int j = 0; j < l; j++) {
-                        if (!Geometry.DoPolygonsIntersect(_AttackShape, eCl[j]))
-                            continue;
-
-                        overlapBounds = Bounds.FromIntersection(bounds, eCl[j].Bounds);
-                        intersect = true;
-                        break;
-                    }
-
-                    // Each entity is reported only once while it stays in _AttackHitList, even if
-                    // the shape keeps overlapping it on later updates. The impact area is the
-                    // overlap of the attack bounds with the first polygon it hits.
-                    if (intersect && !_AttackHitList.ContainsKey(e)) {
-                        _AttackHitList.Add(e, overlapBounds.Value);
-                        OnAttackHitEntity(e, overlapBounds.Value);
-                    }
-                }
-            }
-        }
-
-        protected virtual Bounds GetStandingBounds () {
-            return Bounds;
-        }
-
-        protected float? ComputeStandingY (ref Bounds bounds) {
-            _StandingSurfaceVisitor.Reset();
-            _StandingSurfaceVisitor.Bounds = bounds;
-            RuntimeLevel.ObstructionTest(_StandingSurfaceVisitor, ObstructionFlags.All);
-
-            // float.MaxValue marks that no surface was found. Taking the minimum keeps the
-            // smallest Y among all candidate surfaces.
-            float result = float.MaxValue;
-            var e = Position.Y;
-            var left = bounds.TopLeft.X;
-            var right = bounds.BottomRight.X;
-            foreach (var item in _StandingSurfaceVisitor.Results) {
-                var y = item.ComputeStandingY(left, right, e);
-                if (y.HasValue)
-                    result = Math.Min(result, y.Value);
-            }
-
-            if (float.IsNaN(result))
-                Debugger.Break();
-
-            if (result == float.MaxValue)
-                return null;
-            else
-                return result;
-        }
-
-        protected float? ComputeStandingY (Vector2 velocity, float projectionDistance) {
-            var bounds = GetStandingBounds();
-            // The search box is the standing bounds stretched downward by projectionDistance and
-            // then shifted by the velocity, so it looks for ground under where the entity is about
-            // to be.
-            bounds.BottomRight.Y += projectionDistance;
-            bounds = bounds.ApplyVelocity(velocity);
-            return ComputeStandingY(ref bounds);
-        }
-
-        protected void ApplyStandingY (Vector2 velocity) {
-            ApplyStandingY(velocity, Game.MaxStandCorrection);
-        }
-
-        protected float? ComputeStandingY (Vector2 velocity) {
-            return ComputeStandingY(velocity, Game.StandingSearchDistance);
-        }
-
-        protected void ApplyStandingY (Vector2 velocity, float maxCorrection) {
-            ApplyStandingY(velocity, maxCorrection, Game.StandingSearchDistance);
-        }
-
-        protected void ApplyStandingY (Vector2 velocity, float maxCorrection, float standingSearchDistance) {
-            var standingY = ComputeStandingY(velocity, standingSearchDistance);
-            if (!standingY.HasValue)
-                return;
-
-            var y = standingY.Value;
-            // Only corrections of at most maxCorrection are applied. A larger gap leaves the
-            // entity where it is, for example to fall.
-            if (Math.Abs(y - Position.Y) <= maxCorrection)
-                ApplyMotion(new Vector2(0, y - Position.Y), true);
-
-            if (float.IsNaN(Position.X) || float.IsNaN(Position.Y))
-                throw new InvalidOperationException();
-        }
-
-        protected ICollidable FindObstructionAt (Vector2 position, bool ignoreRiding) {
-            _ObstructionChecker.objectShape = GetCollisionList(position)[0];
-            _ObstructionChecker.IgnoreRiding = ignoreRiding;
-            return RuntimeLevel.ObstructionTest(_ObstructionChecker, ObstructionFlags.All);
-        }
-
-        protected void RegionUpdate () {
-            Bounds bounds = this.Bounds;
-
-            _NewRegions.Clear();
-            using (var e = this.RuntimeLevel.Regions.GetItemsFromBounds(bounds, true)) {
-                while (e.MoveNext()) {
-                    if (!(bounds.Intersects(e.Current.Bounds)))
-                        continue;
-
-                    var region = e.Current.Item;
-                    _NewRegions[region] = true;
-                }
-            }
-
-            // Every active region still overlapped is removed from _NewRegions, so only newly
-            // entered regions remain for the loop below. Leave events always fire before enter
-            // events.
-            RuntimeRegion region2 = null;
-            using (var e = _ActiveRegions.GetEnumerator()) {
-                while (e.GetNext(ref region2)) {
-                    if (!_NewRegions.Remove(region2)) {
-                        region2.OnEntityLeave(this);
-                        e.RemoveCurrent();
-                    }
-                }
-            }
-
-            foreach (var region in _NewRegions.Keys) {
-                _ActiveRegions.Add(region);
-                region.OnEntityEnter(this);
-            }
-        }
-
-        protected void PostUpdate (float width) {
-            // The flag goes up on every pass. The visitor marks each surface it touches with the
-            // current value, so any entry in _Riding still holding an older value was not touched
-            // this time and is dropped below.
-            _RidingFlag += 1;
-
-            // Search band runs from the bottom of the standing bounds down by
-            // RidingSearchDistance.
-            var standingBounds = this.GetStandingBounds();
-            standingBounds.TopLeft.Y = standingBounds.BottomRight.Y;
-            standingBounds.BottomRight.Y += Game.RidingSearchDistance;
-            _RidingUpdateVisitor.EntityBounds = this.GetStandingBounds();
-            _RidingUpdateVisitor.Bounds = standingBounds;
-            _RidingUpdateVisitor.Reset(_Riding, _RidingFlag);
-            RuntimeLevel.ObstructionTest(_RidingUpdateVisitor, ObstructionFlags.All);
-
-            var oldFluid = _Fluid;
-            _Fluid = _RidingUpdateVisitor.Fluid;
-            // EnterFluid fires only when going from no fluid to a fluid and the bounds really
-            // overlap the water. Moving straight from one fluid into another raises no event.
-            if (!ReferenceEquals(_Fluid, oldFluid)) {
-                if ((_Fluid != null) && (oldFluid == null)) {
-                    var entityBounds = _RidingUpdateVisitor.EntityBounds;
-                    var waterBounds = _Fluid.GetWaterBounds();
-                    var overlap = Bounds.FromIntersection(entityBounds, waterBounds);
-                    if (overlap.HasValue) {
-                        EventBus.Broadcast(this, "EnterFluid", _Fluid.Material.Name);
-                        _Fluid.SpawnContactSpray(overlap.Value, 1.8f);
-                    }
-                }
-            }
-
-            foreach (var kvp in _RidingUpdateVisitor.Results) {
-                if (kvp.Value != _RidingFlag)
-                    StopRiding(kvp.Key);
-            }
-
-            foreach (var newItem in _RidingUpdateVisitor.NewItems) {
-                BeginRiding(newItem);
-            }
-
-            // With nothing ridden, the fallback surface becomes StandingOn if it is null or if it
-            // obstructs this entity. A null fallback therefore clears StandingOn.
-            if (_Riding.Count == 0) {
-                if (ReferenceEquals(_RidingUpdateVisitor.FallbackSurface, null) ||
-                    _RidingUpdateVisitor.FallbackSurface.ShouldObstruct(this)) {
-                    _StandingOn = _RidingUpdateVisitor.FallbackSurface;
-                }
-            }
-
-            if (_StandingOn != null)
-                this._RidingOffset = this.Position - StandingOn.Anchor;
-
-            RegionUpdate();
-        }
-
-        public virtual Vector2 ApplyMotion (Vector2 velocity) {
-            return ApplyMotion(velocity, false);
-        }
-
-        public virtual Vector2 ApplyMotion (Vector2 velocity, bool standing) {
-            bool unused = false;
-            return ApplyMotion(velocity, standing, ref unused, ref unused);
-        }
-
-        protected void ApplyMotionStep (Vector2 velocity, ref Vector2 resolvedVelocity) {
-            if (velocity.LengthSquared() <= 0) {
-                resolvedVelocity = velocity;
-                return;
-            }
-
-            // The resolver clips the velocity against obstructions. The riding offset is moved by
-            // the same amount, so the next PreUpdate does not pull the entity back to where it was
-            // on its platform.
-            _MotionResolver.objectShape = GetCollisionList()[0];
-            _MotionResolver.objectVelocity = velocity;
-
-            this.Velocity = velocity;
-            RuntimeLevel.ObstructionTest(_MotionResolver, ObstructionFlags.All);
-            resolvedVelocity = _MotionResolver.objectVelocity;
-            this.SetPosition(Position + resolvedVelocity);
-            this._RidingOffset += resolvedVelocity;
-        }
-
-        /// <summary>
-        /// Moves along X and then along Y as separate steps, so a block on one axis does not cancel
-        /// motion on the other. obstructedX and obstructedY are only ever set here, never cleared,
-        /// so callers must reset them. Velocity is changed during the steps and restored at the
-        /// end. Returns the distance actually moved, which is also stored in _LastActualVelocity.
-        /// </summary>
-        protected Vector2 ApplyMotion (Vector2 velocity, bool standing, ref bool obstructedX, ref bool obstructedY) {
-            var initialPosition = this.Position;
-            var initialVelocity = this.Velocity;
-            Vector2 rv = Vector2.Zero, flatMovement = Vector2.Zero;
-
-            velocity = velocity.Round(2);
-
-            // Horizontal motion
-
-            float? standingY;
-            var velocity1 = new Vector2(velocity.X, 0);
-            // When standing, first snap onto the surface under the horizontal path, but only if
-            // the gap is under MaxStandCorrection, so walking down a slope stays on the ground
-            // instead of stepping off into the air.
-            if (standing) {
-                Velocity = velocity1;
-                standingY = ComputeStandingY(velocity1);
-
-                if (standingY.HasValue) {
-                    velocity1 = new Vector2(0, standingY.Value - Position.Y);
-                    if (Math.Abs(velocity1.Y) < Game.MaxStandCorrection) {
-                        ApplyMotionStep(velocity1, ref rv);
-                        flatMovement += rv;
-                    }
-                }
-            }
-
-            velocity1 = new Vector2(velocity.X, 0);
-            ApplyMotionStep(velocity1, ref rv);
-
-            obstructedX |= Math.Abs(rv.X) < Math.Abs(velocity1.X);
-
-            // Vertical motion
-
-            velocity1 = new Vector2(0, velocity.Y);
-            ApplyMotionStep(velocity1, ref rv);
-
-            obstructedY |= Math.Abs(rv.Y) < Math.Abs(velocity1.Y);
-
-            // Snap onto the surface again after moving, so the entity ends the step in contact
-            // with the ground.
-            if (standing) {
-                Velocity = Vector2.Zero;
-                standingY = ComputeStandingY(Vector2.Zero);
-
-                if (standingY.HasValue) {
-                    velocity1 = new Vector2(0, standingY.Value - Position.Y);
-
-                    if (Math.Abs(velocity1.Y) < Game.MaxStandCorrection)
-                        ApplyMotionStep(velocity1, ref rv);
-                }
-            }
-
-            if (float.IsNaN(Position.X) || float.IsNaN(Position.Y))
-                throw new InvalidOperationException();
-
-            AutoUpdateBounds();
-            Velocity = initialVelocity;
-            var result = Position - initialPosition;
-            this._LastActualVelocity = result;
-            return result;
-        }
-
-        protected virtual void OnAttackHitEntity (RuntimeEntity entity, Bounds impactArea) { }
-
-        public virtual void Draw (DrawFlags flags) {
-            if ((_AttackShape != null) && flags.Check(DrawFlags.DebugEntities)) {
-                using (var batch = Game.BeginPrimitiveBatch(true, 500, BlendModes.Alpha))
-                    _AttackShape.DrawOutline(batch, new DrawParams { Color = Color.Red });
-            }
-        }
-
-        public virtual string Name {
-            get {
-                return null;
-            }
-        }
-
-        public virtual void Destroy () {
-            EventBus.Broadcast(this, "Destroyed", null);
-            RuntimeLevel.RemoveObject(this);
-        }
-
-        /// <summary>
-        /// Checks whether the bounding box could grow to the given height without obstructions.
-        /// </summary>
-        /// <param name="width">The new width of the bounding box.</param>
-        /// <param name="height">The new height of the bounding box.</param>
-        /// <returns>Whether or not the bounding box could be set without obstructions.</returns>
-        protected bool CanSetBoundingBox(float width, float height) {
-            var result = true;
-
-            if (_CollisionList.Length < 1) {
-                return result;
-            }
-
-            if ((_BoundW == width) && (_BoundH == height)) {
-                return true;
-            }
-
-            float y1 = -_BoundY1;
-            if (y1 < height) {
-                float headCorrection = height - y1;
-                _MotionResolver.objectShape = GetCollisionList()[0];
-                _MotionResolver.objectVelocity = new Vector2(0, -headCorrection);
-                this.RuntimeLevel.ObstructionTest(_MotionResolver, ObstructionFlags.All);
-                height = y1 - _MotionResolver.objectVelocity.Y;
-                if (Math.Abs(_MotionResolver.objectVelocity.Y) < Math.Abs(headCorrection))
-                    result = false;
-            }
-
-            return result;
-        }
-
-        public bool SetBoundingBox(float width, float height, bool checkHeight) {
-            var result = true;
-
-            if (_CollisionList.Length < 1)
-                _CollisionList = new DrawablePolygon[] { new DrawablePolygon(new Vector2[4]) };
-
-            var dp = _CollisionList[0];
-            if ((_BoundW == width) && (_BoundH == height)) {
-                return true;
-            }
-
-            // When the box grows taller, the current shape is first moved up by the extra height
-            // to test for headroom. The height is cut down to the headroom that is actually free.
-            // Example: old height 30, new height 40, and the resolver allows only -6, so the
-            // height becomes 36 and the result is false.
-            if (checkHeight) {
-                float y1 = -_BoundY1;
-                if (y1 < height) {
-                    float headCorrection = height - y1;
-                    _MotionResolver.objectShape = GetCollisionList()[0];
-                    _MotionResolver.objectVelocity = new Vector2(0, -headCorrection);
-                    this.RuntimeLevel.ObstructionTest(_MotionResolver, ObstructionFlags.All);
-                    height = y1 - _MotionResolver.objectVelocity.Y;
-                    if (Math.Abs(_MotionResolver.objectVelocity.Y) < Math.Abs(headCorrection))
-                        result = false;
-                }
-            }
-
-            // The box is anchored at bottom centre, so Position is the feet. Width 20 and height
-            // 40 give corners (-10,-40), (10,-40), (10,0) and (-10,0).
-            _BoundW = width;
-            _BoundH = height;
-            _BoundY1 = -height;
-            dp.SetVertex(0, new Vector2(-width / 2, -height));
-            dp.SetVertex(1, new Vector2(width / 2, -height));
-            dp.SetVertex(2, new Vector2(width / 2, 0));
-            dp.SetVertex(3, new Vector2(-width / 2, 0));
-
-            _BoundsDirty = true;
-            AutoUpdateBounds();
-            return result;
-        }
-
-        /// <summary>
-        /// Refuses a rider that this entity is itself riding, so two entities never ride each
-        /// other. Dictionary.Add throws if the same rider is added twice.
-        /// </summary>
-        bool IRideable.TryBeginRiding (IRider rider) {
-            var rideable = rider as IRideable;
-            if (rideable != null) {
-                if (_Riding.ContainsKey(rideable))
-                    return false;
-            }
-
-            _Riders.Add(rider, true);
-
-            return true;
-        }
-
-        bool IRideable.TryStopRiding (IRider rider) {
-            return _Riders.Remove(rider);
-        }
-
-        public ICollidable StandingOn {
-            get {
-                return _StandingOn;
-            }
-        }
-
-        /// <summary>
-        /// Priority order: fluid first, then the ground surface when not airborne, then air when
-        /// airborne, and otherwise the default material.
-        /// </summary>
-        public SurfaceMaterial ActiveMaterial {
-            get {
-                var surface = StandingOn as IRuntimeGeometry;
-                var result = SurfaceMaterials.Get(null);
-                if ((_Fluid != null) && (_Fluid.Material != null))
-                    result = _Fluid.Material;
-                else if (!Airborne && (surface != null) && (surface.Material != null))
-                    result = surface.Material;
-                else if (Airborne)
-                    result = SurfaceMaterials.Air;
-
-                return result;
-            }
-        }
-
-        protected virtual bool Airborne {
-            get {
-                return false;
-            }
-        }
-
-        internal bool IsRiding (IRideable rideable) {
-            if (rideable == null)
-                return false;
-
-            return _Riding.ContainsKey(rideable);
-        }
-
-        internal bool IsBeingRiddenBy (IRider rider) {
-            if (rider == null)
-                return false;
-
-            return _Riders.ContainsKey(rider);
-        }
-
-        /// <summary>
-        /// The mirror check of TryBeginRiding. Nothing happens if the target already rides this
-        /// entity. The first thing ridden becomes StandingOn.
-        /// </summary>
-        public void BeginRiding (IRideable riding) {
-            var ridden = riding as IRider;
-            if (ridden != null) {
-                if (_Riders.ContainsKey(ridden))
-                    return;
-            }
-
-            if (riding.TryBeginRiding(this)) {
-                if (_Riding.Count == 0)
-                    _StandingOn = riding;
-
-                _Riding.Add(riding, _RidingFlag);
-            }
-        }
-
-        public void StopRiding (IRideable riding) {
-            if (_Riding.Remove(riding)) {
-                // If the dropped surface was StandingOn, another ridden surface replaces it. Which
-                // one is picked follows the dictionary's key order.
-                if (ReferenceEquals(_StandingOn, riding)) {
-                    if (_Riding.Count > 0)
-                        _StandingOn = _Riding.Keys.First();
-                    else
-                        _StandingOn = null;
-                }
-
-                riding.TryStopRiding(this);
-            }
-        }
-
-        Vector2 Labyrinth.Framework.IAudioEmitter.Velocity {
-            get {
-                return this.Velocity;
-            }
-        }
-
-        int Labyrinth.Framework.IAudioEmitter.Facing {
-            get {
+        // Makes a value appear progressively brighter as you get closer to Aram
+        public float GetEdgeGlowAlpha (Vector2 center) {
+            // Each link to Aram may be absent before a level is running or between levels, so any
+            // missing piece means no glow rather than an exception.
+            if (this.RuntimeLevel == null)
                 return 0;
-            }
-        }
+            if (this.RuntimeLevel.Players == null)
+                return 0;
+            if (this.RuntimeLevel.Players.Aram == null)
+                return 0;
 
-        public EventBus EventBus {
+            var distance = (center - this.RuntimeLevel.Players.Aram.Position).Length();
+
+            // Past the threshold the glow is zero; this early return also keeps the clamp below
+            // from being the only guard.
+            if (distance > EdgeGlowDistanceThreshold)
+                return 0;
+
+            // A value glows fully within (threshold - ramp) of Aram, fades linearly across the
+            // ramp band, and is dark beyond the threshold. With the defaults 64 and 32, a distance
+            // of 48 gives 1 - (48 - 32) / 32 = 0.5.
+            var minDistance = ((float)EdgeGlowDistanceThreshold) - EdgeGlowDistanceRamp;
+
+            return 1 - Arithmetic.Clamp((distance - minDistance) / EdgeGlowDistanceRamp, 0, 1);
+        }
+        public readonly DisplayResolution[] DisplayResolutions = {
+            new DisplayResolution {
+                Width = 640,
+                Height = 480
+            },
+            new DisplayResolution {
+                Width = 800,
+                Height = 600
+            },
+            new DisplayResolution {
+                Width = 1024,
+                Height = 600
+            },
+            new DisplayResolution {
+                Width = 1280,
+                Height = 720
+            },
+            new DisplayResolution {
+                Width = 1920,
+                Height = 1080
+            }
+        };
+        protected bool _BatchMode = false;
+
+        public bool BatchMode {
             get {
-                return RuntimeLevel.EventBus;
+                return _BatchMode;
+            }
+
+            set {
+                // Turning batch mode on drops vsync and the fixed time step so frames run as fast
+                // as possible. Turning it off again only clears the flag and leaves those graphics
+                // settings as they were.
+                if (!_BatchMode) {
+                    if (value) {
+                        _Graphics.SynchronizeWithVerticalRetrace = false;
+                        _Graphics.ApplyChanges();
+                        IsFixedTimeStep = false;
+                    }
+                }
+
+                _BatchMode = value;
             }
         }
 
-        public string Race {
+        public Game()
+            : base() {
+
+            RNG = new Random();
+            this.InputControls = new InputControls(EventBus);
+
+            // Background jobs get a five-second window in the thread-safe queue.
+            Scheduler = new TaskScheduler(JobQueue.ThreadSafe(TimeSpan.FromSeconds(5)));
+
+            _Graphics = new Squared.Game.PerfHUDDeviceManager(this);
+
+            Content.RootDirectory = "Content";
+            _Graphics.PreferredDepthStencilFormat = DepthFormat.Depth24Stencil8;
+            _Graphics.PreferredBackBufferFormat = SurfaceFormat.Bgr32;
+            _Graphics.PreferredBackBufferWidth = 1280;
+            _Graphics.PreferredBackBufferHeight = 720;
+            _Graphics.PreferMultiSampling = false;
+            _Graphics.IsFullScreen = false;
+            // The back buffer defaults to 1280x720 windowed, which matches index 3 of
+            // DisplayResolutions, the fallback in ApplySettings.
+            _Graphics.SynchronizeWithVerticalRetrace = true; // Pin us to the desktop refresh cycle to avoid tearing
+
+            _Graphics.PreparingDeviceSettings += _Graphics_PreparingDeviceSettings;
+            _Graphics.DeviceCreated += _Graphics_DeviceCreated;
+            _Graphics.DeviceReset += _Graphics_DeviceReset;
+            _Graphics.DeviceResetting += _Graphics_DeviceResetting;
+
+            // The player camera is the first entry on the camera stack.
+            CameraStack.Add(new PlayerCameraController {Game = this});
+            PlayerController = new PlayerController(this);
+
+            _GamerServices = new SafeGamerServicesComponent(this);
+            Components.Add(_GamerServices);
+
+            _Progress = new ProgressSpinner(this);
+            // The spinner loads its content as a background task so it can show while other
+            // loading runs.
+            Scheduler.Start(_Progress.LoadContentTask(), TaskExecutionPolicy.RunAsBackgroundTask);
+
+            Audio = new Labyrinth.Framework.AudioManager(
+                this, Content.RootDirectory + "\\audio.xgs"
+            );
+            AudioEvents = new Labyrinth.Framework.AudioEventManager(this);
+            AudioEvents.Initialize();
+            
+            EventOverlay = new EventOverlay(this);
+            Profiler = new Labyrinth.Framework.Profiler(Squared.Util.Time.DefaultTimeProvider);
+            Tokens = new ProfileTokens(Profiler);
+            ProfilerOverlay = new ProfilerOverlay(this);
+
+            _GetTextImage = GetTextImage;
+            _MeasureText = MeasureText;
+
+            // This must run before anything reads Constant values, such as the achievement tracker
+            // and reporters created below.
+            ConstantManager.Initialize(); // Ensure all constants are registered
+            AchievementTracker = new Framework.AchievementTracker(this);
+            EventReporter = new Framework.EventReporter(null, null, GameTime, AchievementTracker);
+            DataReporter = new GameDataReporter(this);
+
+            Exiting += OnExit;
+            EventBus.Subscribe(this, "NewGame", (e) => OnNewGame());
+
+            this._DrawThread = new Framework.WorkerThread(ThreadedDraw, System.Threading.ThreadPriority.AboveNormal);
+        }
+
+        protected void OnExit(object sender, EventArgs e) {
+            DataReporter.Dispose();
+        }
+
+        protected void OnNewGame() {
+            this.PlayerState = new PlayerState();
+        }
+
+        private void _Graphics_DeviceCreated(object sender, EventArgs e) {
+            Console.WriteLine("Device created");
+
+            _Graphics.GraphicsDevice.DeviceLost += GraphicsDevice_DeviceLost;
+        }
+
+        private void GraphicsDevice_DeviceLost(object sender, EventArgs e) {
+            Console.WriteLine("Device lost");
+        }
+
+        private void _Graphics_DeviceResetting(object sender, EventArgs e) {
+            Console.WriteLine("Device resetting");
+
+            // This flag is only ever set here; the shown code never clears it.
+            _DeviceLost = true;
+
+            // Both locks are taken in create-then-use order and held across the whole reset, so
+            // the draw thread and loaders block until the device is usable again. Every Enter here
+            // must be matched by the Exit in the reset handler, or those threads stay blocked.
+            System.Threading.Monitor.Enter(CreateResourceLock);
+            System.Threading.Monitor.Enter(UseResourceLock);
+        }
+
+        private void _Graphics_DeviceReset(object sender, EventArgs e) {
+            Console.WriteLine("Device reset");
+
+            // Released in the reverse order of acquisition; this only balances if the resetting
+            // handler ran first for the same reset.
+            System.Threading.Monitor.Exit(UseResourceLock);
+            System.Threading.Monitor.Exit(CreateResourceLock);
+        }
+
+        private void _Graphics_PreparingDeviceSettings(object sender, PreparingDeviceSettingsEventArgs e) {
+            var pp = e.GraphicsDeviceInformation.PresentationParameters;
+            var caps = e.GraphicsDeviceInformation.Adapter.GetCapabilities(e.GraphicsDeviceInformation.DeviceType);
+
+            // With vsync, frame skipping uses a single copied back buffer, while full-rate play
+            // gets double buffering with discard.
+            if (_Graphics.SynchronizeWithVerticalRetrace) {
+                pp.PresentationInterval = PresentInterval.One;
+                // This reads the current settings at device-preparation time, so a change to frame
+                // skipping takes effect only when the device settings are next prepared.
+                if (ShouldFrameSkip) {
+                    pp.BackBufferCount = 1;
+                    pp.SwapEffect = SwapEffect.Copy;
+                } else {
+                    pp.BackBufferCount = 2;
+                    pp.SwapEffect = SwapEffect.Discard;
+                }
+            } else {
+                pp.BackBufferCount = 1;
+                pp.PresentationInterval = PresentInterval.Immediate;
+                pp.SwapEffect = SwapEffect.Discard;
+            }
+
+            // This setting overrides the interval chosen above, even when vsync is on.
+            if (Settings.DisableFramerateLimit)
+                pp.PresentationInterval = PresentInterval.Immediate;
+        }
+
+        private bool CheckGraphicsDeviceLost () {
+            // A missing manager or device counts as lost, so callers skip drawing before the
+            // device exists.
+            if (_Graphics == null)
+                return true;
+            if (_Graphics.GraphicsDevice == null)
+                return true;
+
+            var gd = _Graphics.GraphicsDevice;
+
+            // The lost-device state is read through a non-public property found by reflection and
+            // cached after the first lookup. If the property is not found, the device is always
+            // reported as not lost.
+            if (_IsDeviceLost == null)
+                _IsDeviceLost = gd.GetType().GetProperty("IsDeviceLost", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            var isLost = false;
+
+            if (_IsDeviceLost != null)
+                isLost = (bool)_IsDeviceLost.GetValue(gd, null);
+
+            return isLost;
+        }
+
+        public float Time {
             get {
-                return _Race;
+                return (float)GameTime.Seconds;
             }
         }
 
-        string IEventSource.CategoryName {
-            get {
-                return _Race;
+        protected override void Initialize() {
+            base.Initialize();
+
+            InputControls.ToggleFullscreen.AddListener(ToggleFullscreenListener);
+            Audio.Initialize();
+            RenderManager = new Labyrinth.Render.RenderManager(_Graphics.GraphicsDevice);
+            Camera = new Camera();
+
+            UpdateViewportAttributes();
+
+            // The viewport attributes are recomputed on every device reset, since a resolution or
+            // fullscreen change resets the device.
+            _Graphics.DeviceReset += (s, e) => {
+                UpdateViewportAttributes();
+            };
+
+            EventBus.Subscribe(EventBus.Categories["Power"], "IsChargingChanged", OnChargeStatusChange);
+        }
+
+        protected void OnChargeStatusChange(Squared.Util.Event.EventInfo e) {
+            // Running on battery forces frame skipping; while charging, this force is lifted.
+            // Settings are re-applied only when the forced state actually changes.
+            var isCharging = (bool)e.Arguments;
+            var newFrameSkip = !isCharging;
+
+            if (newFrameSkip != _ForceFrameSkip) {
+                _ForceFrameSkip = newFrameSkip;
+
+                ApplySettings();
             }
         }
 
-        protected EventCategoryToken RaceToken {
-            get {
-                return EventBus.Categories[_Race];
+        internal void ResetCameraBounds() {
+            SetCameraBounds(0, 0, ViewportWidth, ViewportHeight);
+        }
+
+        public TileInfo ResolveTile(string tileId) {
+            if (tileId == null)
+                return null;
+
+            // Tile ids take the form "set\tile" with exactly one backslash. Null, malformed or
+            // unknown ids return null instead of throwing.
+            string[] idparts = tileId.Split('\\');
+            if (idparts.Length != 2)
+                return null;
+
+            TileSet set = null;
+            
+            if (!Tilesets.TryGetValue(idparts[0], out set))
+                return null;
+
+            TileInfo info;
+            if (!set.Tiles.TryGetValue(idparts[1], out info))
+                return null;
+
+            return info;
+        }
+
+        protected string TaskErrorToString(Exception ex) {
+            // Task and future wrappers are peeled off to reach the underlying error, stopping at a
+            // wrapper that has no inner exception.
+            while (
+                (ex is TaskException) ||
+                (ex is FutureException) ||
+                (ex is FutureHandlerException)
+            ) {
+                if (ex.InnerException == null)
+                    break;
+
+                ex = ex.InnerException;
+            }
+
+            var lines = ex.ToString().Split('\n');
+
+            // The report is capped at 10 lines of at most 128 characters each to keep it
+            // displayable.
+            return string.Join("\n",
+                (from line in lines select TruncateString(line, 128)).Take(10).ToArray()
+            );
+        }
+
+        protected string TruncateString(string text, int maxLength) {
+            // A string shorter than maxLength is returned unchanged. Otherwise it keeps the first
+            // maxLength-6 characters, then "...", then the last 3, giving maxLength characters in
+            // all (128 gives 122 + 3 + 3).
+            if (text.Length < maxLength)
+                return text;
+
+            return
+                text.Substring(0, Math.Max(0, maxLength - 6)) + "..." +
+                text.Substring(text.Length - 3, 3);
+        }
+
+        protected IEnumerator<object> WaitForGuideHidden() {
+            var wait = new WaitForNextStep();
+
+            while (PluggableGuide.IsVisible) {
+                yield return wait;
             }
         }
-    }
-}
 
-namespace Labyrinth.Render {
-    public static class RenderExtensionMethods {
+        protected override void Dispose (bool disposing) {
+            // Pending draw work must finish before the thread and the content it uses are torn
+            // down.
+            _DrawThread.WaitForPendingWork();
+            _DrawThread.Dispose();
+
+            // Content is disposed under the creation lock so it cannot be disposed while a
+            // resource is being created.
+            lock (CreateResourceLock)
+                ContentLoader.Dispose();
+
+            base.Dispose(disposing);
+
+            Console.WriteLine("Saving event data...");
+
+            // A failure to save event data is logged and ignored so shutdown still reports events
+            // and disposes the scheduler. UnloadContent has disposed Scheduler, so the save runs
+            // on a scheduler of its own.
+            try {
+                var scheduler = new TaskScheduler();
+                scheduler.WaitFor(scheduler.Start(AchievementTracker.SaveEventData()));
+            } catch {
+                Console.WriteLine("Failed to save event data.");
+            }
+
+            Console.WriteLine("Reporting final events...");
+
+            // Final event reporting waits at most 5000 ms before giving up.
+            EventReporter.WaitAndDispose(5000);
+            Scheduler.Dispose();
+        }
+
+        protected bool DebugMenuListener(
+            InputControl c, InputEvent e
+        ) {
+            // Menus open only from an unpaused state, which stops a second menu from stacking over
+            // one already open.
+            if (e.Type == InputEventType.Press && !Paused) {
+                Scheduler.Start(ShowDebugMenu(), TaskExecutionPolicy.RunAsBackgroundTask);
+                return true;
+            }
+
+            return false;
+        }
+
+        protected bool PauseMenuListener(
+            InputControl c, InputEvent e
+        ) {
+            if (e.Type == InputEventType.Press && !Paused) {
+                Scheduler.Start(ShowPauseMenu(), TaskExecutionPolicy.RunAsBackgroundTask);
+                return true;
+            }
+
+            return false;
+        }
+
+        protected bool ToggleFullscreenListener(
+            InputControl c, InputEvent e
+        ) {
+            if (e.Type == InputEventType.Press) {
+                ToggleFullscreen();
+            }
+
+            // This always returns true, so the control is consumed on every event type, not just
+            // on a press.
+            return true;
+        }
+
+        protected bool ReloadAssetsListener(
+            InputControl c, InputEvent e
+        ) {
+            if (e.Type == InputEventType.Press) {
+                // The reload is only queued here, to be run later as a task rather than inside the
+                // input callback.
+                _PendingAction = (Func<IEnumerator<object>>)ReloadAssets;
+                return true;
+            }
+
+            return false;
+        }
+
+        public void AttachEventHandlers() {
+            PlayerController.AttachEventHandlers(InputControls);
+            InputControls.Menu.AddListener(PauseMenuListener);
+            InputControls.ShowDebugMenu.AddListener(DebugMenuListener);
+        }
+
+        public void DetachEventHandlers() {
+            PlayerController.DetachEventHandlers(InputControls);
+
+            InputControls.Menu.RemoveListener(PauseMenuListener);
+            InputControls.ShowDebugMenu.RemoveListener(DebugMenuListener);
+        }
+
+        public void ToggleVerticalSync() {
+            Settings.VerticalSync = !Settings.VerticalSync;
+            ApplySettings();
+        }
+
+        public void ToggleFrameSkip() {
+            Settings.FrameSkip = !Settings.FrameSkip;
+            ApplySettings();
+        }
+
+        public void ToggleFullscreen() {
+            Settings.FullScreen = !Settings.FullScreen;
+            ApplySettings();
+        }
+
+        public void SetVerticalSync(bool state) {
+            // These setters only stage the preferred values. They take effect when the graphics
+            // manager next applies changes.
+            if (_Graphics.SynchronizeWithVerticalRetrace != state) {
+                _Graphics.SynchronizeWithVerticalRetrace = state;
+            }
+        }
+
+        public void SetFullScreen(bool state) {
+            _Graphics.IsFullScreen = state;
+        }
+
+        public void SetMultisampling(bool state) {
+            _Graphics.PreferMultiSampling = state;
+        }
+
+        public void SetDisplayResolution(int width, int height) {
+            if (_Graphics.PreferredBackBufferWidth != width) {
+                _Graphics.PreferredBackBufferWidth = width;
+            }
+
+            if (_Graphics.PreferredBackBufferHeight != height) {
+                _Graphics.PreferredBackBufferHeight = height;
+            }
+        }
+
+        public bool FindObstruction(
+            Vector2 start, Vector2 end,
+            ref ICollidable obstructingObject,
+            ICollidable ignoreObject
+        ) {
+            var checker = new LineObstructionChecker {
+                start = start,
+                end = end,
+                ignoreObject = ignoreObject,
+            };
+
+            // This requires a running level; RuntimeLevel must not be null.
+            obstructingObject = RuntimeLevel.ObstructionTest(checker, ObstructionFlags.All);
+
+            return obstructingObject != null;
+        }
+
+        public bool ResolveMotion(
+            Vector2 start, Vector2 end, ref Vector2 result,
+            ICollidable ignoreObject, out Vector2 surfaceNormal
+        ) {
+            // When start equals end, the normalized direction has a zero length and holds NaN
+            // components.
+            var checker = new PointMotionResolver {
+                start = start,
+                end = end,
+                result = result,
+                ignoreObject = ignoreObject,
+                direction = Vector2.Normalize(end - start)
+            };
+
+            var obstructingObject = RuntimeLevel.ObstructionTest(checker, ObstructionFlags.All);
+            // Result and surface normal are copied back whether or not anything obstructed the
+            // motion.
+            result = checker.result;
+            surfaceNormal = checker.surfaceNormal;
+
+            return (obstructingObject != null);
+        }
+
         /// <summary>
-        /// Number of primitives a vertex count makes for each type. Examples: a line strip with 5
-        /// vertices gives 4, and a triangle list with 7 gives 2, with the leftover vertex ignored.
-        /// Any other type throws ArgumentException.
+        /// Each returned future completes when the message closes. The overloads differ only in how
+        /// the text is given.
         /// </summary>
-        public static int ComputePrimitiveCount (this PrimitiveType primitiveType, int vertexCount) {
-            switch (primitiveType) {
-                case PrimitiveType.LineStrip:
-                    return vertexCount - 1;
-                case PrimitiveType.LineList:
-                    return vertexCount / 2;
-                case PrimitiveType.PointList:
-                    return vertexCount;
-                case PrimitiveType.TriangleFan:
-                case PrimitiveType.TriangleStrip:
-                    return vertexCount - 2;
-                case PrimitiveType.TriangleList:
-                    return vertexCount / 3;
-                default:
-                    throw new ArgumentException();
+        public Future ShowMessage(string text, MessageStyle style) {
+            var f = new Future();
+            var m = new Message(this, new ExtendedString(text), style) {
+                OnClose = () => {
+                    f.Complete();
+                }
+            };
+            Components.Add(m);
+            return f;
+        }
+
+        public Future ShowMessage(ExtendedString text, MessageStyle style) {
+            var f = new Future();
+            var m = new Message(this, text, style) {
+                OnClose = () => {
+                    f.Complete();
+                }
+            };
+            Components.Add(m);
+            return f;
+        }
+
+        public Future ShowMessage(ExtendedString[] pages, MessageStyle style) {
+            var f = new Future();
+            var m = new Message(this, pages, style) {
+                OnClose = () => {
+                    f.Complete();
+                }
+            };
+            Components.Add(m);
+            return f;
+        }
+
+        /// <summary>
+        /// Open a dialogue box with the specified key in the string table.
+        /// Dispose of the resulting dialogue object when you are done with it.
+        /// </summary>
+        /// <param name="stringTableKey">Section in the string table to look up</param>
+        /// <returns>A Dialogue object, or null if no section with that key exists</returns>
+        public Dialogue OpenDialogueBox(string stringTableKey) {
+            var strings = GetString(stringTableKey);
+            if (strings == null)
+                return null;
+
+            var dlg = new Dialogue(this, strings.Pages);
+            Components.Add(dlg);
+
+            return dlg;
+        }
+
+        public SignalFuture ShowDialogue(string stringTableKey) {
+            // OpenDialogueBox returns null for an unknown key, and this method then fails when it
+            // sets OnClose. Play stays paused until the dialogue closes.
+            var dlg = OpenDialogueBox(stringTableKey);
+            var f = new SignalFuture();
+            Paused = true;
+            dlg.OnClose = () => {
+                Paused = false;
+                f.Complete();
+            };
+            return f;
+        }
+
+        public bool StorageDeviceIsValid {
+            get {
+                return (_StorageDevice != null) && (_StorageDevice.IsConnected);
             }
+        }
+
+        protected void ApplySettings () {
+            Audio.SoundVolume = Settings.SoundVolume;
+            Audio.MusicVolume = Settings.MusicVolume;
+
+            // An out-of-range resolution index, for example from an older settings file, is reset
+            // to 3 (1280x720).
+            if ((Settings.DesiredDisplayResolution < 0) || (Settings.DesiredDisplayResolution >= DisplayResolutions.Length))
+                Settings.DesiredDisplayResolution = 3;
+
+            // Pending draws finish before the graphics settings change, so the draw thread never
+            // renders during the change.
+            if (UseThreadedDraw)
+                _DrawThread.WaitForPendingWork();
+
+            var res = DisplayResolutions[Settings.DesiredDisplayResolution];
+            SetDisplayResolution(res.Width, res.Height);
+            SetFullScreen(Settings.FullScreen);
+            SetVerticalSync(Settings.VerticalSync);
+
+            // The frame budget is floored to whole milliseconds: 33 ms at 30 fps and 16 ms at 60
+            // fps.
+            if (ShouldFrameSkip)
+                TargetElapsedTime = TimeSpan.FromMilliseconds(Math.Floor(1000.0 / 30.0));
+            else
+                TargetElapsedTime = TimeSpan.FromMilliseconds(Math.Floor(1000.0 / 60.0));
+        }
+
+        protected bool ShouldFrameSkip {
+            get {
+                return Settings.FrameSkip || _ForceFrameSkip;
+            }
+        }
+
+        protected IEnumerator<object> LoadFromStorage<T>(string containerName, string filename) {
+            Future<StorageContainer> fContainer;
+            yield return GetStorageContainer(containerName).Run(out fContainer);
+
+            // Without a device or container there is nothing to load, and the result is null.
+            if (fContainer.Result == null) {
+                yield return new Result(null);
+                yield break;
+            }
+
+            using (var container = fContainer.Result) {
+                Future<T> f;
+                yield return Storage.LoadFromStorage<T>(container, filename).Run(out f);
+                yield return new Result(f.Result);
+            }
+        }
+
+        public Finally Pause() {
+            // "Paused" and "Unpaused" are broadcast only on a real change of state. Disposing the
+            // returned object always ends with the game unpaused, even if something else paused it
+            // as well.
+            if (!Paused)
+                EventBus.Broadcast(this, "Paused");
+            Paused = true;
+            return Finally.Do(() => {
+                if (Paused) 
+                    EventBus.Broadcast(this, "Unpaused");
+                Paused = false;
+            });
+        }
+
+        protected Finally ShowPicture(Texture2D image, Vector2 alignment) {
+            var pic = new Picture(this, image) {
+                Center = new Vector2(ViewportWidth, ViewportHeight) * alignment
+            };
+            pic.Show();
+
+            // Disposing the returned object hides the picture. Its center is the alignment scaled
+            // by the viewport, so 0.5, 0.5 centres it on screen.
+            return Finally.Do(() => { pic.Hide(); });
+        }
+
+        protected Finally ShowProgress() {
+            _Progress.Show();
+
+            return Finally.Do(() => { _Progress.Hide(); });
         }
     }
 }
