@@ -289,7 +289,7 @@ namespace Labyrinth {
                 // Fraction of the botch cooldown still remaining: 1 right after a botch, falling
                 // to 0 after ComboAttackBotchCooldown (1.1 s). Negative remaining time clamps to
                 // 0.
-                var result = MathHelper.Clamp(((float)(botchRemaining / (float)ComboAttackBotchCooldown)) / Time.SecondInTicks, 0f, 1f);
+                var result = MathHelper.Clamp((botchRemaining / (float)ComboAttackBotchCooldown) / Time.SecondInTicks, 0f, 1f);
                 return result;
             }
         }
@@ -1010,7 +1010,7 @@ namespace Labyrinth {
 
         protected bool UpAgainstLedge (int direction, out ICollidable ledge) {
             ledge = null;
-            ICollidable temp;
+            ICollidable hit;
 
             var size = Obstruction;
             // Forward reach is LedgeClingDistance plus half the body width. With width 46 that is
@@ -1021,7 +1021,7 @@ namespace Labyrinth {
             var p1 = Position;
             var p2 = Position;
 
-            bool stepFlag = false;
+            bool wallFound = false;
             bool result;
 
             // The ledge scan steps upward one unit at a time from LedgeClingHeightMin (54) to
@@ -1030,15 +1030,15 @@ namespace Labyrinth {
             // above the wall marks the ledge top and returns true.
             for (float m = scanStart; m < scanEnd; m += 1f) {
                 p2.Y = p1.Y = Position.Y - m;
-                if (stepFlag) {
+                if (wallFound) {
                     p2.X = p1.X + backwardDistance;
-                    bool searchResult = FindLedge(p1, p2, out temp);
+                    bool searchResult = FindLedge(p1, p2, out hit);
                     // A clingable hit is always preferred as the ledge, but any hit is kept if
                     // nothing clingable was found.
-                    if (temp is IClingable)
-                        ledge = temp;
+                    if (hit is IClingable)
+                        ledge = hit;
                     else
-                        ledge = ledge ?? temp;
+                        ledge = ledge ?? hit;
 
                     if (!searchResult) {
                         return true;
@@ -1048,14 +1048,14 @@ namespace Labyrinth {
 
                 p2.X = p1.X + forwardDistance;
 
-                bool searchResult2 = FindLedge(p1, p2, out temp);
-                if (temp != null) {
+                bool wallHit = FindLedge(p1, p2, out hit);
+                if (hit != null) {
                     // A clingable candidate is never replaced by a non-clingable one.
-                    if ((!(ledge is IClingable)) || (temp is IClingable))
-                        ledge = temp;
+                    if ((!(ledge is IClingable)) || (hit is IClingable))
+                        ledge = hit;
                 }
-                if (searchResult2) {
-                    stepFlag = true;
+                if (wallHit) {
+                    wallFound = true;
                 }
             }
 
@@ -1168,7 +1168,7 @@ namespace Labyrinth {
             var p1 = Position;
             var p2 = Position;
 
-            bool stepFlag = false;
+            bool wallFound = false;
             float bottomProjection = direction * (size.X * 0.95f),
               scanStart = (float)MantleHeightMin, scanEnd = (float)MantleHeightMax;
             // The mantle scan walks heights from MantleHeightMin (40) to MantleHeightMax (100). It
@@ -1178,7 +1178,7 @@ namespace Labyrinth {
                 p2.Y = p1.Y = Position.Y - i;
                 p2.X = p1.X + bottomProjection;
 
-                if (stepFlag) {
+                if (wallFound) {
                     if (FindObstruction(p1, p2))
                         continue;
                     else
@@ -1186,7 +1186,7 @@ namespace Labyrinth {
                 }
 
                 if (FindObstruction(p1, p2))
-                    stepFlag = true;
+                    wallFound = true;
             }
 
             // The target spot is just past the near half of the body beyond the wall top. It must
@@ -1368,14 +1368,13 @@ namespace Labyrinth {
                 wallClose = UpAgainstWall(inputDirection);
             }
 
-            bool canGrapple = Grappling;
             var jumpFactor = ActiveMaterial.MaximumJumpVelocity;
 
             _WallJumpReversal = 0;
             // Any airborne, grappling or clinging jump is a wall jump. Unless clinging, it is
             // refused when already rising faster than WallJumpVelocityThreshold (-5.5). Without a
             // clingable target it also needs a nearby wall.
-            if (Jumping || canGrapple || LedgeClinging) {
+            if (Jumping || Grappling || LedgeClinging) {
                 if (Velocity.Y < (float)WallJumpVelocityThreshold && !LedgeClinging)
                     return false;
                 if (!(_ClingTarget is IClingable) || !((IClingable)_ClingTarget).Clingable) {
@@ -1617,9 +1616,9 @@ namespace Labyrinth {
 
             if (AimDirection.Length() > 0) {
                 var origin = GrappleFrom;
-                AimPosition = origin + (Vector2)(AimDirection * (float)GrapplingHook.MaximumDistance);
-                Vector2 actualPosition;
-                AimLocked = Game.ResolveMotion(origin, AimPosition, ref AimPosition, this, out actualPosition);
+                AimPosition = origin + AimDirection * (float)GrapplingHook.MaximumDistance;
+                Vector2 surfaceNormal;
+                AimLocked = Game.ResolveMotion(origin, AimPosition, ref AimPosition, this, out surfaceNormal);
             } else
                 AimPosition = new Vector2(float.NaN, float.NaN);
         }
@@ -1734,7 +1733,7 @@ namespace Labyrinth {
               acceleration = (float)Labyrinth.Game.FallAcceleration / 3600,
               jumpThreshold = (float)JumpVelocityMax * material.MaximumJumpVelocity;
 
-            int stepCounter = 0;
+            int newFacing = 0;
             float basicSpeedMultiplier, deceleration;
 
             var accel = new Vector2(0, 0);
@@ -1809,7 +1808,7 @@ namespace Labyrinth {
                 // reports, gives no driven motion. The input direction is still kept so the
                 // character can turn to face it.
                 if (((!Jumping && (Crouching || Teleporting)) || ShouldDecelerate())) {
-                    stepCounter = direction;
+                    newFacing = direction;
                     motion = false;
 
                     if (Crouching)
@@ -1869,7 +1868,7 @@ namespace Labyrinth {
                 }
 
                 if (Jumping) {
-                    accel.Y += (float)acceleration;
+                    accel.Y += acceleration;
                 }
             }
 
@@ -1894,8 +1893,8 @@ namespace Labyrinth {
                 }
             }
 
-            var temp = accel + decel;
-            var desiredVelocity = Velocity + temp;
+            var velocityChange = accel + decel;
+            var desiredVelocity = Velocity + velocityChange;
 
             // The cap is the run (or swing) speed scaled by maxVelocity. On the ground maxVelocity
             // has already been scaled by the stick amount. Example: RunSpeed 8.5 with half stick
@@ -1919,8 +1918,8 @@ namespace Labyrinth {
                 }
             }
 
-            temp = accel + decel;
-            desiredVelocity = Velocity + temp;
+            velocityChange = accel + decel;
+            desiredVelocity = Velocity + velocityChange;
             // If the speed is still over the cap (for example after a backdash or slide force),
             // acceleration is dropped. The excess is then bled off by at most one frame's
             // deceleration.
@@ -1936,18 +1935,18 @@ namespace Labyrinth {
             } else if (desiredVelocity.Y < jumpThreshold) {
                 decel.Y -= Math.Max(deceleration, desiredVelocity.Y - jumpThreshold);
             } else {
-                decel.Y = Math.Sign(decel.Y) * Math.Min(Math.Abs(decel.Y), (float)(acceleration));
+                decel.Y = Math.Sign(decel.Y) * Math.Min(Math.Abs(decel.Y), acceleration);
             }
 
             // X deceleration never removes more than the frame's deceleration budget, whichever
             // pass produced it.
             decel.X = Math.Sign(decel.X) * Math.Min(Math.Abs(decel.X), deceleration);
 
-            temp = accel + decel;
+            velocityChange = accel + decel;
             // The combined vertical change per frame is limited to one gravity step in either
             // direction.
-            if (Math.Abs(temp.Y) > (float)acceleration) {
-                decel.Y -= (Math.Abs(temp.Y) - (float)acceleration) * Math.Sign(temp.Y);
+            if (Math.Abs(velocityChange.Y) > acceleration) {
+                decel.Y -= (Math.Abs(velocityChange.Y) - acceleration) * Math.Sign(velocityChange.Y);
             }
 
             // Traction scales acceleration only when it opposes the current motion or starts from
@@ -1957,24 +1956,24 @@ namespace Labyrinth {
             if (Math.Sign(accel.X) != Math.Sign(Velocity.X))
                 accel.X *= traction;
 
-            temp = accel + decel;
-            Motion = Math.Sign(temp.X);
-            Velocity += temp;
+            velocityChange = accel + decel;
+            Motion = Math.Sign(velocityChange.X);
+            Velocity += velocityChange;
 
             // With no explicit step direction, Facing follows the velocity. The 0.25 dead zone
             // stops tiny drift from flipping the sprite.
-            if ((stepCounter == 0) && (Math.Abs(Velocity.X) >= 0.25f))
-                stepCounter = Math.Sign(Velocity.X);
+            if ((newFacing == 0) && (Math.Abs(Velocity.X) >= 0.25f))
+                newFacing = Math.Sign(Velocity.X);
 
             // While interacting, the current facing is pinned. The switch and crank animations and
             // the tween targets depend on it.
             if (Interacting || InteractWindDown)
-                stepCounter = Facing;
+                newFacing = Facing;
 
-            if (stepCounter != 0)
-                Facing = stepCounter;
+            if (newFacing != 0)
+                Facing = newFacing;
 
-            var motionX = Math.Sign(temp.X);
+            var motionX = Math.Sign(velocityChange.X);
             // Slowing is true only when this frame's net change opposes the resulting velocity.
             Slowing = (motionX == -Math.Sign(Velocity.X)) && (motionX != 0);
         }
@@ -2143,7 +2142,7 @@ namespace Labyrinth {
 
                 // Landing prediction looks only at horizontal and upward motion. Downward velocity
                 // is dropped so the prediction is made from the current height.
-                var offsetVelocity = new Vector2(actualVelocity.X, (float)Math.Min(actualVelocity.Y, 0));
+                var offsetVelocity = new Vector2(actualVelocity.X, Math.Min(actualVelocity.Y, 0));
 
                 float? standingY = null;
                 if (Jumping)
@@ -2383,8 +2382,7 @@ namespace Labyrinth {
             if (Jumping)
                 return;
 
-            var location = ti.Location;
-            Dust(location, 12, 1);
+            Dust(ti.Location, 12, 1);
         }
 
         public void HitHead () {
@@ -2633,13 +2631,13 @@ namespace Labyrinth {
                     if (AttackChain.IsActive)
                         flashAlpha = 1 - MathHelper.Clamp((float)TimeSpan.FromTicks(LocalTime.Ticks - AttackChain.StartTime).TotalSeconds / (float)AttackChainFlashDuration, 0f, 1f);
 
-                    var xLocation = new BitmapDrawCall(
+                    var linkCall = new BitmapDrawCall(
                         chainImage.Texture, drawPosition,
                         new Bounds(Vector2.Zero, spriteSize)
                     );
-                    xLocation.ScaleF = hudScale;
-                    xLocation.Origin = new Vector2(0, 0);
-                    xLocation.MultiplyColor = new Color(attackChainDisplayAlpha, attackChainDisplayAlpha, attackChainDisplayAlpha, attackChainDisplayAlpha);
+                    linkCall.ScaleF = hudScale;
+                    linkCall.Origin = new Vector2(0, 0);
+                    linkCall.MultiplyColor = new Color(attackChainDisplayAlpha, attackChainDisplayAlpha, attackChainDisplayAlpha, attackChainDisplayAlpha);
                     // At most 16 links are drawn. The first and last links and the second link use
                     // special cells. The second link is pulled back by AttackChainStepOffset.
                     hits = Math.Min(hits, 16);
@@ -2656,12 +2654,12 @@ namespace Labyrinth {
                         }
 
                         if (i == (hits - 1))
-                            xLocation.AddColor = new Color(1.0f, 1.0f, 1.0f, flashAlpha);
+                            linkCall.AddColor = new Color(1.0f, 1.0f, 1.0f, flashAlpha);
 
-                        xLocation.Position = drawPosition;
-                        xLocation.TextureRegion.TopLeft = new Vector2(spriteSize.X * sprite, 0);
-                        xLocation.TextureRegion.BottomRight = xLocation.TextureRegion.TopLeft + spriteSize;
-                        batch.Add(ref xLocation);
+                        linkCall.Position = drawPosition;
+                        linkCall.TextureRegion.TopLeft = new Vector2(spriteSize.X * sprite, 0);
+                        linkCall.TextureRegion.BottomRight = linkCall.TextureRegion.TopLeft + spriteSize;
+                        batch.Add(ref linkCall);
                         drawPosition.X += separation;
                     }
                 }
@@ -2681,7 +2679,7 @@ namespace Labyrinth {
                 var buttonColor = botched ? Color.Red : Color.White;
                 // The inner ring's alpha follows the ratio, so it fades as it shrinks.
                 var baseColor = new Color(255, (byte)(255 * (botched ? 0 : 1)), (byte)(255 * (botched ? 0 : 1)), (byte)(ratio * 255));
-                var position = comboCenterPosition + ((Vector2)(comboSize * new Vector2(0.31f, 0.48f)));
+                var position = comboCenterPosition + (comboSize * new Vector2(0.31f, 0.48f));
                 Primitives.FilledRing(primBatch, position, 0f, radius, new Color(0.33f, 0.33f, 0.33f, 1.0f), new Color(0.33f, 0.33f, 0.33f, 0.0f));
 
                 if (radiusScaled > 0)
@@ -2946,8 +2944,8 @@ namespace Labyrinth {
         protected void DetachHook () {
             if (Hook != null) {
                 if (!Hook.Retracting && Hook.Stopped) {
-                    var oOne = false;
-                    Velocity = Hook.ComputeVelocity(GrappleFrom, Velocity, true, ref oOne, ref oOne);
+                    var ignored = false;
+                    Velocity = Hook.ComputeVelocity(GrappleFrom, Velocity, true, ref ignored, ref ignored);
 
                     // Grapple detachment increases your vertical speed significantly
                     if (_Velocity.Y < 0)
@@ -3050,19 +3048,19 @@ namespace Labyrinth {
 
         protected void DrawAiming () {
             using (var batch = Game.BeginBitmapBatch(true, (int)(HUDSortBases.Commonwealth), BlendModes.AlphaPremultiplied)) {
-                var timeDelta = (float)(Time.Seconds / 3.0 * Math.PI * 2.0);
+                var rotation = (float)(Time.Seconds / 3.0 * Math.PI * 2.0);
                 var position = AimPosition;
 
                 if (AimLocked) {
                     var origin = GrappleFrom;
-                    var color = (float)(Time.Seconds % 1.0) * 0.2f + 0.3f;
-                    GrapplingHook.DrawChain(batch, Game.ChainLink, origin, position, new Color(color, color, color, color));
+                    var brightness = (float)(Time.Seconds % 1.0) * 0.2f + 0.3f;
+                    GrapplingHook.DrawChain(batch, Game.ChainLink, origin, position, new Color(brightness, brightness, brightness, brightness));
                 }
 
                 var alpha = AimLocked ? 1f : 0.5f;
                 batch.Add(new BitmapDrawCall(
                     Game.Crosshair, position, new Bounds(Vector2.Zero, Vector2.One),
-                    new Color(alpha, alpha, alpha, alpha), Vector2.One, new Vector2(0.5f, 0.5f), timeDelta
+                    new Color(alpha, alpha, alpha, alpha), Vector2.One, new Vector2(0.5f, 0.5f), rotation
                 ));
             }
         }

@@ -77,7 +77,7 @@ namespace Labyrinth {
 
             // Ticks are 100 ns units, so dividing by 10,000,000 gives seconds. The factor 1.5
             // makes the fade last about 0.67 s. For example, after 0.4 s alpha is 1 - 0.6 = 0.4.
-            return 1.0f - (MathHelper.Clamp((LocalTime.Ticks - AcquiredWhen.Value) / 10000000f * 1.5f, 0.0f, 1.0f));
+            return 1.0f - (MathHelper.Clamp((LocalTime.Ticks - AcquiredWhen.Value) / (float)TimeSpan.TicksPerSecond * 1.5f, 0.0f, 1.0f));
         }
 
         protected bool Acquired {

@@ -78,8 +78,8 @@ namespace Labyrinth {
             } else {
                 var trialPosition = Position + Velocity;
                 Vector2 newPosition = trialPosition;
-                Vector2 seg;
-                var collided = Aram.Game.ResolveMotion(Position, trialPosition, ref newPosition, Aram, out seg);
+                Vector2 surfaceNormal;
+                var collided = Aram.Game.ResolveMotion(Position, trialPosition, ref newPosition, Aram, out surfaceNormal);
 
                 if (collided) {
                     // The obstruction is looked up using the pre-move Position, and the anchor
@@ -87,10 +87,9 @@ namespace Labyrinth {
                     Aram.Game.FindObstruction(Position, trialPosition, ref AttachedTo, Aram);
 
                     if (AttachedTo != null) {
-                        var anchorable = AttachedTo as IHasAnchor;
                         // The offset is stored relative to the anchor so that Update can rebuild
                         // Position as the object moves.
-                        AttachedPosition = Position - anchorable.Anchor;
+                        AttachedPosition = Position - AttachedTo.Anchor;
                     }
 
                     Stopped = true;

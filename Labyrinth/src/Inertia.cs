@@ -25,7 +25,7 @@ namespace Labyrinth {
             /// </summary>
             public Vector2 ComputeThrust (long now) {
                 // Ticks are 100ns units, so dividing by 10,000,000 gives seconds.
-                var elapsed = (now - Start) / 10000000f;
+                var elapsed = (now - Start) / (float)TimeSpan.TicksPerSecond;
 
                 if (elapsed < AttackTime)
                     return Thrust * (elapsed / AttackTime);

@@ -1,5 +1,6 @@
 using Microsoft.Xna.Framework;
 using Squared.Game;
+using Squared.Util;
 
 namespace Labyrinth {
     /// <summary>
@@ -12,7 +13,7 @@ namespace Labyrinth {
         protected string _Name;
 
         [IsGameState]
-        public long LastAttack = -99990000000L;
+        public long LastAttack = -9999 * Time.SecondInTicks;
 
         public Monster (RuntimeLevel runtimeLevel, T entity)
             : base(runtimeLevel, entity) {

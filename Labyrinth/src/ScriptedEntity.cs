@@ -281,16 +281,16 @@ namespace Labyrinth {
             _Targets.Clear();
 
             var forward = new Vector2(Facing * forwardDistance, 0);
-            var translation = Bounds.Translate(forward);
+            var searchBounds = Bounds.Translate(forward);
 
-            using (var e = RuntimeLevel.Entities.GetItemsFromBounds(translation)) {
+            using (var e = RuntimeLevel.Entities.GetItemsFromBounds(searchBounds)) {
                 while (e.MoveNext()) {
                     var item = e.Current.Item;
                     if (item == this)
                         continue;
 
                     var entityBounds = e.Current.Bounds;
-                    if (!entityBounds.Intersects(translation))
+                    if (!entityBounds.Intersects(searchBounds))
                         continue;
 
                     if (!ShouldAttackHit(item))
@@ -353,8 +353,8 @@ namespace Labyrinth {
 
         protected bool WillBeObstructed {
             get {
-                var tileBounds = FindObstructionAt(this.Position + this.Velocity, true);
-                return tileBounds != null;
+                var obstruction = FindObstructionAt(this.Position + this.Velocity, true);
+                return obstruction != null;
             }
         }
 

@@ -54,14 +54,14 @@ namespace Labyrinth.Monsters {
         /// Starts at 1 so the first ability, which wraps to the next id, is the tidal wave (id 0).
         /// </summary>
         private int _LastSpecialAbilityId = 1;
-        private long _LastChased = -99990000000;
-        private long _LastSpecialAbility = -99990000000;
+        private long _LastChased = -9999 * Time.SecondInTicks;
+        private long _LastSpecialAbility = -9999 * Time.SecondInTicks;
         /// <summary>
         /// Counts frames spent hiding; it rises every frame while hiding and falls every other
         /// frame otherwise.
         /// </summary>
         private long _HidingFrameCounter = 0;
-        private long _DeadSince = -99990000000;
+        private long _DeadSince = -9999 * Time.SecondInTicks;
         private SignalFuture _SpecialAbilityFuture;
         private EventSubscription _PlayerKilledSubscription;
 

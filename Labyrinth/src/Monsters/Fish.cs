@@ -1,5 +1,6 @@
 using Microsoft.Xna.Framework;
 using Squared.Game;
+using Squared.Util;
 using System;
 using System.Xml.Serialization;
 using Microsoft.Xna.Framework.Graphics;
@@ -38,7 +39,7 @@ namespace Labyrinth.Monsters {
         /// fish has died.
         /// </summary>
         [IsGameState]
-        public long DeadSince = -99990000000;
+        public long DeadSince = -9999 * Time.SecondInTicks;
 
         public Fish (RuntimeLevel runtimeLevel, LevelFish entity)
             : base (runtimeLevel, entity) {

@@ -14,17 +14,17 @@ namespace Labyrinth.Monsters {
     /// when hungry, live fish to heal.
     /// </summary>
     public class Stalker : Monster<LevelStalker> {
-        public static Constant<float> HealthMax = (Constant<float>)65f, 
-            WalkVelocity = 1.5f, RunVelocity = 2f, FallSpeed = (Constant<float>)6.7f,
-            ObstructionWidth = (Constant<float>)(34*2), ObstructionHeight = (Constant<float>)60f,
-            AttackDelay = (Constant<float>)2.25f, AttackDamageMin = (Constant<float>)25f, AttackDamageMax = (Constant<float>)30f,
-            AttackSearchDistance = (Constant<float>)50f, HungryDelay = (Constant<float>)60f,
-            EatDuration = (Constant<float>)2f, EatDistance = (Constant<float>)25f, 
-            EatHealthRecovery = (Constant<float>)15f, EatRecoveryDuration = (Constant<float>)2.5f,
-            FlinchSpeed = (Constant<float>)9f, FlinchHold = (Constant<float>)0.015f, FlinchDecay = (Constant<float>)0.2f,
-            BiteSpeed = (Constant<float>)6.25f, BiteHold = (Constant<float>)0.020f, BiteDecay = (Constant<float>)0.21f,
-            HealthPassiveRegen = (Constant<float>)0.1f, HealthRegenDelayTime = (Constant<float>)7f, HealthRegenRampTime = (Constant<float>)4.0f,
-            FlinchThreshold = (Constant<float>)15f, FlinchThresholdDecay = (Constant<float>)1.0f, ThreatMemoryTime = (Constant<float>)30f;
+        public static Constant<float> HealthMax = 65f, 
+            WalkVelocity = 1.5f, RunVelocity = 2f, FallSpeed = 6.7f,
+            ObstructionWidth = 34*2, ObstructionHeight = 60f,
+            AttackDelay = 2.25f, AttackDamageMin = 25f, AttackDamageMax = 30f,
+            AttackSearchDistance = 50f, HungryDelay = 60f,
+            EatDuration = 2f, EatDistance = 25f, 
+            EatHealthRecovery = 15f, EatRecoveryDuration = 2.5f,
+            FlinchSpeed = 9f, FlinchHold = 0.015f, FlinchDecay = 0.2f,
+            BiteSpeed = 6.25f, BiteHold = 0.020f, BiteDecay = 0.21f,
+            HealthPassiveRegen = 0.1f, HealthRegenDelayTime = 7f, HealthRegenRampTime = 4.0f,
+            FlinchThreshold = 15f, FlinchThresholdDecay = 1.0f, ThreatMemoryTime = 30f;
 
         [IsGameState]
         private int CurrentPathNode = 0;
@@ -33,15 +33,15 @@ namespace Labyrinth.Monsters {
         /// as expired from the first frame.
         /// </summary>
         [IsGameState]
-        public long LockFacingUntil = -99990000000L;
+        public long LockFacingUntil = -9999 * Time.SecondInTicks;
         [IsGameState]
         public bool Eating = false, Leaping = false;
         [IsGameState]
-        public long DeadSince = -99990000000L;
+        public long DeadSince = -9999 * Time.SecondInTicks;
         [IsGameState]
-        public long LastAte = -99990000000L;
+        public long LastAte = -9999 * Time.SecondInTicks;
         [IsGameState]
-        public long StandUntil = -99990000000L;
+        public long StandUntil = -9999 * Time.SecondInTicks;
         private RuntimeEntity EatingWhat = null;
 
         public Stalker (RuntimeLevel runtimeLevel, LevelStalker entity) : base(runtimeLevel, entity) {
@@ -220,7 +220,7 @@ namespace Labyrinth.Monsters {
             var now = LocalTime.Ticks;
             // 20,000,000 ticks is two seconds during which patrol steering cannot turn it away
             // from the attacker.
-            LockFacingUntil = now + 20000000;
+            LockFacingUntil = now + 2 * TimeSpan.TicksPerSecond;
             // Pulls the last attack back so the next bite comes at most half an AttackDelay after
             // being hit, about 1.125 s by default.
             LastAttack = Math.Min(LastAttack, now - (long)(TimeSpan.TicksPerSecond * AttackDelay * 0.5f));
