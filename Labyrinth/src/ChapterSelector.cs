@@ -14,10 +14,10 @@ using Labyrinth.Render;
 
 namespace Labyrinth {
     public class ChapterSelector : DrawableGameComponent, IEventSource {
-        public static Constant<float> MarginWidth = (Constant<float>)60f;
-        public static Constant<float> MarginHeight = (Constant<float>)60f;
-        public static Constant<float> FadeInTime = (Constant<float>)0.33f;
-        public static Constant<float> FadeOutTime = (Constant<float>)0.33f;
+        public static Constant<float> MarginWidth = 60f;
+        public static Constant<float> MarginHeight = 60f;
+        public static Constant<float> FadeInTime = 0.33f;
+        public static Constant<float> FadeOutTime = 0.33f;
 
         public ChapterInfo[] Chapters;
         public int SelectedChapter;
@@ -176,12 +176,12 @@ namespace Labyrinth {
                     continue;
 
                 var chapterBounds = bounds;
-                var chapterOpacity = textColor;
+                var chapterColor = textColor;
 
                 if (LastScroll.HasValue) {
                     // t runs from 1 down to 0 over 0.2 s after a scroll (the 5.0 factor). The
                     // panels start one slot over in the scroll direction and slide into place.
-                    var t = 1f - MathHelper.Clamp((float)((now - LastScroll.Value) * 5.0f), 0f, 1f);
+                    var t = 1f - MathHelper.Clamp((now - LastScroll.Value) * 5.0f, 0f, 1f);
                     float offset = (t * chapterBounds.Size.X * 1.05f) * LastScrollDirection;
                     chapterBounds = chapterBounds.Translate(new Vector2(offset, 0f));
 
@@ -189,7 +189,7 @@ namespace Labyrinth {
                         // Neighbouring panels start fully opaque and dim to 33% as the slide
                         // finishes; the selected panel keeps full opacity. Both follow the
                         // selector's own fade.
-                        chapterOpacity = new Color(textColor, opacity * (0.33f + (t * 0.67f)));
+                        chapterColor = new Color(textColor, opacity * (0.33f + (t * 0.67f)));
                     }
                 }
 
@@ -207,7 +207,7 @@ namespace Labyrinth {
                 // text never sorts under another chapter's background.
                 using (var bb1 = Game.BeginBitmapBatch(false, 4001 + (i * 2), BlendModes.AlphaPremultiplied))
                 using (var sb1 = Game.BeginStringBatch(4002 + (i * 2))) {
-                    var bitmap = new BitmapDrawCall(bgImage.Texture, chapterBounds.TopLeft, bgImage.TextureRegion, chapterOpacity.Premultiply());
+                    var bitmap = new BitmapDrawCall(bgImage.Texture, chapterBounds.TopLeft, bgImage.TextureRegion, chapterColor.Premultiply());
                     bitmap.ScaleF = bgScale;
                     bitmap.SortKey = -1;
                     bb1.Add(bitmap);
@@ -217,7 +217,7 @@ namespace Labyrinth {
                     var extBounds = chapterBounds.Expand(-MarginWidth * bgScale, -MarginHeight * bgScale);
                     sb1.SetScissorBounds(extBounds);
 
-                    using (var ss = chapter.Description.Measure(Game, new TextDrawParams(chapterOpacity, 1f))) {
+                    using (var ss = chapter.Description.Measure(Game, new TextDrawParams(chapterColor, 1f))) {
                         chapter.Description.Draw(
                             extBounds, chapterBounds, sb1, bb1, ss
                         );

@@ -179,7 +179,7 @@ namespace Labyrinth
             // clamped here.
             opacity = MathHelper.Clamp(opacity, 0, 1);
 
-            using (var pb = Game.BeginPrimitiveBatch(false, 4000, BlendModes.Alpha))
+            using (var pb = Game.BeginPrimitiveBatch(false, DrawLayers.Menus, BlendModes.Alpha))
             using (var bb = Game.BeginBitmapBatch(false, 4001, BlendModes.AlphaPremultiplied))
             using (var sb = Game.BeginStringBatch(4002)) {
                 // The bitmap batch uses premultiplied alpha, so every channel of the tint is the

@@ -62,7 +62,7 @@ namespace Labyrinth {
             var background = Game.HUDImages["player_experience_bg"];
             var foreground = Game.HUDImages["player_experience_fg"];
 
-            using (var bb = Game.BeginBitmapBatch(false, 1000, BlendModes.AlphaPremultiplied)) {
+            using (var bb = Game.BeginBitmapBatch(false, DrawLayers.HUD, BlendModes.AlphaPremultiplied)) {
                 var dc = new BitmapDrawCall(background.Texture, position, background.TextureRegion);
                 dc.ScaleF = scale;
                 bb.Add(dc);

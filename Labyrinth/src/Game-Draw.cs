@@ -156,7 +156,6 @@ namespace Labyrinth
 
             using (Tokens.DrawTiles.Start()) {
                 var layer = RuntimeLevel.Layers[index];
-                var ticks = GameTime.Ticks;
                 SpatialCollection<RuntimeTile>.ItemInfo item = null;
                 var bounds = Camera.Bounds;
 
@@ -168,11 +167,11 @@ namespace Labyrinth
                     // Layers 0 to 4 go into the 101+index range and layers 5 to 9 into the
                     // 301+index range. Layer 2 sorts at 103 and layer 7 at 308, which puts the
                     // upper layers after geometry, entities and other middle layers.
-                    int layerIndex = ((index <= 4) ? 100 : 300) + 1;
-                    using (var batch = BeginBitmapBatch(true, layerIndex + index, BlendModes.AlphaPremultiplied))
+                    int baseLayer = ((index <= 4) ? DrawLayers.Background : DrawLayers.Foreground) + 1;
+                    using (var batch = BeginBitmapBatch(true, baseLayer + index, BlendModes.AlphaPremultiplied))
                     using (var blurBatch = BitmapBatch.New(
-                        PendingFrame, layerIndex + index,
-                        (Material) Materials.BlurredTile
+                        PendingFrame, baseLayer + index,
+                        Materials.BlurredTile
                     ))
                     using (var e = layer.GetItemsFromBounds(bounds))
                     while (e.GetNext(ref item)) {
@@ -183,7 +182,6 @@ namespace Labyrinth
                             var ti = item.Item.TileInfo;
                             var lt = item.Item.LevelTile;
 
-                            var skipStrip = ti.Strip;
 
                             dc.Position = item.Bounds.TopLeft;
                             dc.TextureRegion = ti.GetBounds(item.Item.Variation, GameTime);
@@ -210,7 +208,7 @@ namespace Labyrinth
                 if (drawTileOutlines) {
                     var color = options.GetColor(Colors.White, 0.5f);
 
-                    using (var batch = BeginPrimitiveBatch(true, 500, BlendModes.Alpha))
+                    using (var batch = BeginPrimitiveBatch(true, DrawLayers.Debug, BlendModes.Alpha))
                     using (var e = layer.GetItemsFromBounds(Camera.Bounds))
                         while (e.GetNext(ref item))
                             Primitives.OutlinedQuad(batch, item.Bounds, color);
@@ -283,7 +281,7 @@ namespace Labyrinth
 
                 // The clear batch sits at -9999 and the backdrop at -9998, so both come before
                 // every other layer in the frame.
-                ClearBatch.AddNew(PendingFrame, -9999, Color.Black, Materials.Clear);
+                ClearBatch.AddNew(PendingFrame, DrawLayers.Clear, Color.Black, Materials.Clear);
 
                 if ((Backdrop != null) && (!GameRunning)) {
                     using (var batch = BitmapBatch.New(
@@ -409,7 +407,7 @@ namespace Labyrinth
                 // The fade or darkness overlay is drawn only when it has any alpha. It sits at
                 // 3000, above the game but below the text and prompt layers at 4000 and up.
                 if (screenColor.A > 0) {
-                    using (var batch = BeginPrimitiveBatch(false, 3000, BlendModes.Alpha))
+                    using (var batch = BeginPrimitiveBatch(false, DrawLayers.Fade, BlendModes.Alpha))
                         Primitives.FilledQuad(
                             batch,
                             Vector2.Zero,
@@ -589,7 +587,7 @@ namespace Labyrinth
 
         public void DrawText (Vector2 position, string text, Color textColor) {
             using (
-                var strings = BeginStringBatch(4000)
+                var strings = BeginStringBatch(DrawLayers.Menus)
             ) {
                 strings.Add(new StringDrawCall(
                     text, position, textColor
@@ -626,7 +624,7 @@ namespace Labyrinth
         public StringBatch BeginStringBatch (int layer) {
             return StringBatch.New(
                 PendingFrame, layer,
-                (Material)Materials.Text, SpriteBatch, Font,
+                Materials.Text, SpriteBatch, Font,
                 _SpriteBatchMatrix
             );
         }
@@ -640,7 +638,7 @@ namespace Labyrinth
 
         public void DrawOutlinedText (Vector2 position, string text, Color textColor, Color outlineColor) {
             using (
-                var strings = BeginStringBatch(4000)
+                var strings = BeginStringBatch(DrawLayers.Menus)
             ) {
                 const float outlineSize = 1f;
                 var diag = outlineSize * 1.2f;

@@ -75,7 +75,7 @@ namespace Labyrinth {
                 }
             };
             // This overload takes an explicit mip bias. Only the text material uses it.
-            Func<float, BlendModes, Action<DeviceManager>[]> getWSCallbacks2 = (bias, bm) => new Action<DeviceManager>[] {
+            Func<float, BlendModes, Action<DeviceManager>[]> getWSCallbacksWithBias = (bias, bm) => new Action<DeviceManager>[] {
                 (dm) => {
                     SetBlendMode(dm.Device.RenderState, bm);
                     SetMipBias(dm.Device, bias);
@@ -106,7 +106,7 @@ namespace Labyrinth {
 
             mat = new EffectMaterial(new VertexDeclaration(GraphicsDevice, BitmapVertex.Elements), textEffect, "ScreenSpaceTextTechnique");
             // A mip bias of -8 with alpha blending is applied to screen-space text.
-            ms.Text = new DelegateMaterial(mat, getWSCallbacks2(-8f, BlendModes.Alpha), null);
+            ms.Text = new DelegateMaterial(mat, getWSCallbacksWithBias(-8f, BlendModes.Alpha), null);
 
             var bitmapEffect = LoadEffect("bitmap");
 
@@ -176,12 +176,12 @@ namespace Labyrinth {
                 {
                     var f = loader.LoadContent<Texture2D>("progress_dot");
                     yield return f;
-                    Dot = f.Result as Texture2D;
+                    Dot = f.Result;
                 }
                 {
                     var f = loader.LoadContent<Texture2D>("backdrop");
                     yield return f;
-                    Backdrop = f.Result as Texture2D;
+                    Backdrop = f.Result;
                 }
 
                 yield return LoadAppropriateFont(loader);
@@ -189,25 +189,25 @@ namespace Labyrinth {
                 {
                     var f = loader.LoadContent<StringTable>("strings");
                     yield return f;
-                    Strings = f.Result as StringTable;
+                    Strings = f.Result;
                 }
 
                 {
                     var f = loader.LoadContent<StringTable>("pc_strings");
                     yield return f;
-                    PCStrings = f.Result as StringTable;
+                    PCStrings = f.Result;
                 }
 
                 {
                     var f = loader.LoadContent<StringTable>("gamepad_strings");
                     yield return f;
-                    GamepadStrings = f.Result as StringTable;
+                    GamepadStrings = f.Result;
                 }
 
                 {
                     var f = loader.LoadContent<ImageSet>("text_images");
                     yield return f;
-                    TextImages = f.Result as ImageSet;
+                    TextImages = f.Result;
                 }
 
                 // Settings load and the title music start in the background once the string tables
@@ -218,85 +218,85 @@ namespace Labyrinth {
                 {
                     var f = loader.LoadContent<Texture2D>("logo");
                     yield return f;
-                    Logo = f.Result as Texture2D;
+                    Logo = f.Result;
                 }
 
                 {
                     var f = loader.LoadContent<Texture2D>("fleur");
                     yield return f;
-                    Fleur = f.Result as Texture2D;
+                    Fleur = f.Result;
                 }
 
                 {
                     var f = loader.LoadContent<Texture2D>("check");
                     yield return f;
-                    Check = f.Result as Texture2D;
+                    Check = f.Result;
                 }
 
                 {
                     var f = loader.LoadContent<SpriteFont>("Tahoma");
                     yield return f;
-                    EditorFont = f.Result as SpriteFont;
+                    EditorFont = f.Result;
                 }
 
                 {
                     var f = loader.LoadContent<Texture2D>("crosshair");
                     yield return f;
-                    Crosshair = f.Result as Texture2D;
+                    Crosshair = f.Result;
                 }
 
                 {
                     var f = loader.LoadContent<Texture2D>("hook");
                     yield return f;
-                    Hook = f.Result as Texture2D;
+                    Hook = f.Result;
                 }
 
                 {
                     var f = loader.LoadContent<Texture2D>("potion");
                     yield return f;
-                    Potion = f.Result as Texture2D;
+                    Potion = f.Result;
                 }
 
                 {
                     var f = loader.LoadContent<Texture2D>("chain_link");
                     yield return f;
-                    ChainLink = f.Result as Texture2D;
+                    ChainLink = f.Result;
                 }
 
                 {
                     var f = loader.LoadContent<Texture2D>("glimmer");
                     yield return f;
-                    Glimmer = f.Result as Texture2D;
+                    Glimmer = f.Result;
                 }
 
                 {
                     var f = loader.LoadContent<ImageSet>("portraits");
                     yield return f;
-                    Portraits = f.Result as ImageSet;
+                    Portraits = f.Result;
                 }
 
                 {
                     var f = loader.LoadContent<ImageSet>("hud");
                     yield return f;
-                    HUDImages = f.Result as ImageSet;
+                    HUDImages = f.Result;
                 }
 
                 {
                     var f = loader.LoadContent<ImageSet>("particles");
                     yield return f;
-                    ParticleImages = f.Result as ImageSet;
+                    ParticleImages = f.Result;
                 }
 
                 {
                     var f = loader.LoadContent<ImageSet>("abilities");
                     yield return f;
-                    AbilityImages = f.Result as ImageSet;
+                    AbilityImages = f.Result;
                 }
 
                 {
                     var f = loader.LoadContent<ImageSet>("chapters");
                     yield return f;
-                    ChapterImages = f.Result as ImageSet;
+                    ChapterImages = f.Result;
                 }
 
                 // Smoke, spray, hit and ring particles use premultiplied alpha blending. Sparks,
@@ -705,7 +705,6 @@ namespace Labyrinth {
                 InputControls.Update(IsActive);
 
                 if (GameRunning && !Paused) {
-                    var cameraBounds = Camera.Bounds;
                     RuntimeLevel.Update(Camera);
                 }
 
@@ -753,8 +752,8 @@ namespace Labyrinth {
                 // With a 1280x720 view at zoom 1, the box runs from 128 to 1152 in x and from 108
                 // to 612 in y, relative to ViewportPosition. A point counts as on screen only
                 // inside this box.
-                var viewportCenter = new Vector2(Camera.ViewportPosition.X + (viewportWidth * 0.1f), Camera.ViewportPosition.Y + (viewportHeight * 0.15f));
-                var viewportOuterCenter = new Vector2(Camera.ViewportPosition.X + (viewportWidth * 0.9f), Camera.ViewportPosition.Y + (viewportHeight * 0.85f));
+                var innerTopLeft = new Vector2(Camera.ViewportPosition.X + (viewportWidth * 0.1f), Camera.ViewportPosition.Y + (viewportHeight * 0.15f));
+                var innerBottomRight = new Vector2(Camera.ViewportPosition.X + (viewportWidth * 0.9f), Camera.ViewportPosition.Y + (viewportHeight * 0.85f));
                 var min = new Vector2(float.MaxValue, float.MaxValue);
                 var max = new Vector2(float.MinValue, float.MinValue);
                 // The look-at duration is the longest one queued, and never less than 1.
@@ -771,10 +770,10 @@ namespace Labyrinth {
                     max.Y = Math.Max(max.Y, item.Position.Y);
 
                     if (
-                        (item.Position.X >= viewportCenter.X) &&
-                        (item.Position.Y >= viewportCenter.Y) &&
-                        (item.Position.X <= viewportOuterCenter.X) &&
-                        (item.Position.Y <= viewportOuterCenter.Y)
+                        (item.Position.X >= innerTopLeft.X) &&
+                        (item.Position.Y >= innerTopLeft.Y) &&
+                        (item.Position.X <= innerBottomRight.X) &&
+                        (item.Position.Y <= innerBottomRight.Y)
                     ) {
                         offScreenItems -= 1;
                     }
@@ -785,10 +784,10 @@ namespace Labyrinth {
                 // A look-at controller is pushed if the center of the points' bounding box lies
                 // outside the inner box, or if any single point does.
                 if (
-                    (center.X < viewportCenter.X) ||
-                    (center.Y < viewportCenter.Y) ||
-                    (center.X > viewportOuterCenter.X) ||
-                    (center.Y > viewportOuterCenter.Y) ||
+                    (center.X < innerTopLeft.X) ||
+                    (center.Y < innerTopLeft.Y) ||
+                    (center.X > innerBottomRight.X) ||
+                    (center.Y > innerBottomRight.Y) ||
                     (offScreenItems != 0)
                 ) {
                     CameraStack.Add(new LookAtCameraController(center, duration));

@@ -249,7 +249,6 @@ namespace Labyrinth
 
         internal void SpawnSparkle(Vector2 position, Vector2 vel, Color color)
         {
-            var sparkleParticles = SparkleParticles;
 
             Particle particle = new Particle();
 
@@ -262,7 +261,7 @@ namespace Labyrinth
             particle.Scale = RNG.NextFloat(0.35f, 0.5f);
             particle.Color = color;
 
-            sparkleParticles.Spawn(particle);
+            SparkleParticles.Spawn(particle);
         }
 
         internal void SpawnSparkle(Vector2 position, Vector2 vel)
@@ -272,7 +271,6 @@ namespace Labyrinth
 
         internal void SpawnSpark(Vector2 position, Vector2 direction)
         {
-            var sparkParticles = SparkParticles;
 
             Particle particle = new Particle();
 
@@ -283,12 +281,11 @@ namespace Labyrinth
             // tint.
             particle.Color = new Color(RNG.NextFloat(0.8f, 1.0f), RNG.NextFloat(0.45f, 0.65f), RNG.NextFloat(0.2f, 0.35f), 1);
             particle.Scale = RNG.NextFloat(0.275f, 0.35f);
-            sparkParticles.Spawn(particle);
+            SparkParticles.Spawn(particle);
         }
 
         internal void SpawnSpray(Vector2 position, Color color, Vector2 direction, float opacity)
         {
-            var sprayParticles = SprayParticles;
 
             Particle particle = new Particle();
 
@@ -299,12 +296,11 @@ namespace Labyrinth
             particle.Rotation = 0;
             particle.Velocity = direction * ThrownPotion.SprayFloatSpeed;
 
-            sprayParticles.Spawn(particle);
+            SprayParticles.Spawn(particle);
         }
 
         public void SpawnGlint(Vector2 position)
         {
-            var glintParticles = GlintParticles;
 
             Particle particle = new Particle();
 
@@ -314,12 +310,11 @@ namespace Labyrinth
             particle.Scale = RNG.NextFloat(0.17f, 0.22f);
             particle.Rotation = RNG.NextFloat(-MathHelper.Pi, MathHelper.Pi);
 
-            glintParticles.Spawn(particle);
+            GlintParticles.Spawn(particle);
         }
 
         public void SpawnRing(Vector2 position, Color color, float scale, int group)
         {
-            var ringParticles = RingParticles;
 
             Particle particle = new Particle();
 
@@ -329,7 +324,7 @@ namespace Labyrinth
             particle.Scale = RNG.NextFloat(0.9f, 1.0f) * scale;
             particle.Group = group;
 
-            ringParticles.Spawn(particle);
+            RingParticles.Spawn(particle);
         }
 
         public void SpawnSparks(Polygon polygon)
@@ -376,12 +371,12 @@ namespace Labyrinth
 
                             IRuntimeGeometry runtimeGeometry = temp.Item;
 
-                            foreach (DrawablePolygon polyRegion in ((ICollidable)runtimeGeometry).GetCollisionList())
+                            foreach (DrawablePolygon polyRegion in runtimeGeometry.GetCollisionList())
                             {
                                 if (dontSpawn)
                                     break;
 
-                                dontSpawn = Geometry.PointInPolygon(spawnPosition, (Polygon)polyRegion);
+                                dontSpawn = Geometry.PointInPolygon(spawnPosition, polyRegion);
                             }
                         }
                     }
@@ -424,12 +419,12 @@ namespace Labyrinth
 
                         IRuntimeGeometry runtimeGeometry = temp.Item;
 
-                        foreach (DrawablePolygon polyRegion in ((ICollidable)runtimeGeometry).GetCollisionList())
+                        foreach (DrawablePolygon polyRegion in runtimeGeometry.GetCollisionList())
                         {
                             if (dontSpawn)
                                 break;
 
-                            dontSpawn = Geometry.PointInPolygon(spawnPosition, (Polygon)polyRegion);
+                            dontSpawn = Geometry.PointInPolygon(spawnPosition, polyRegion);
                         }
                     }
                 }
@@ -443,18 +438,18 @@ namespace Labyrinth
         {
             float sprayRadius = ThrownPotion.SprayRadius;
             int particleCount = (int)ThrownPotion.SprayParticleCount;
-            Vector2 _offset = new Vector2();
+            Vector2 offset = new Vector2();
 
             for (int i = 0; i < particleCount; i++)
             {
-                _offset.X = RNG.NextFloat(-1f, 1f);
-                _offset.Y = RNG.NextFloat(-1f, 1f);
+                offset.X = RNG.NextFloat(-1f, 1f);
+                offset.Y = RNG.NextFloat(-1f, 1f);
                 // Normalising gives a unit direction, so particles land between 0.1 and
                 // SprayRadius from the centre and drift outward along that same direction.
-                _offset.Normalize();
+                offset.Normalize();
 
                 // Each particle picks a random blend between the two colours.
-                SpawnSpray(position + (_offset * RNG.NextFloat(0.1f, sprayRadius)), Color.Lerp(color1, color2, RNG.NextFloat(0f, 1f)), _offset, 1f);
+                SpawnSpray(position + (offset * RNG.NextFloat(0.1f, sprayRadius)), Color.Lerp(color1, color2, RNG.NextFloat(0f, 1f)), offset, 1f);
             }
         }
 
@@ -591,7 +586,7 @@ namespace Labyrinth
                 // Pulse maps the fading opacity into -125 to -35 degrees, so the ring drifts up
                 // and sways from side to side as it fades.
                 var angle = Arithmetic.Pulse(p.Opacity * 2, minAngle, maxAngle);
-                var litter = new Vector2((float)Math.Cos(angle) * 0.8f, (float)Math.Sin(angle) + -0.5f);
+                var drift = new Vector2((float)Math.Cos(angle) * 0.8f, (float)Math.Sin(angle) + -0.5f);
 
                 // Group data is looked up only when the group id changes; a run of particles from
                 // the same group reuses the last lookup.
@@ -609,10 +604,10 @@ namespace Labyrinth
                     // A particle sitting exactly on the attractor gives a zero vector, and
                     // normalising it yields NaN.
                     var direction = Vector2.Normalize((pg.AttractorLocation - p.Position)) * pg.AttractorStrength.Value;
-                    litter += direction;
+                    drift += direction;
                 }
                 
-                p.Position += litter;
+                p.Position += drift;
 
                 p.Opacity -= 0.015f;
                 p.Scale -= 0.001f;

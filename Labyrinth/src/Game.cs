@@ -315,7 +315,7 @@ namespace Labyrinth {
         private void _Graphics_DeviceResetting(object sender, EventArgs e) {
             Console.WriteLine("Device resetting");
 
-            // This flag is only ever set here; the shown code never clears it.
+            // EndDraw checks the device again and clears this flag once it is back.
             _DeviceLost = true;
 
             // Both locks are taken in create-then-use order and held across the whole reset, so
@@ -567,7 +567,7 @@ namespace Labyrinth {
             if (e.Type == InputEventType.Press) {
                 // The reload is only queued here, to be run later as a task rather than inside the
                 // input callback.
-                _PendingAction = (Func<IEnumerator<object>>)ReloadAssets;
+                _PendingAction = ReloadAssets;
                 return true;
             }
 

@@ -88,9 +88,9 @@ namespace Labyrinth {
         }
 
         public IEnumerator<object> LoadContentTask () {
-            var _progressDot = Game.ContentLoader.LoadContent<Microsoft.Xna.Framework.Graphics.Texture2D>("progress_dot");
-            yield return _progressDot;
-            _ProgressDot = _progressDot.Result;
+            var fProgressDot = Game.ContentLoader.LoadContent<Microsoft.Xna.Framework.Graphics.Texture2D>("progress_dot");
+            yield return fProgressDot;
+            _ProgressDot = fProgressDot.Result;
         }
 
         public void Show () {

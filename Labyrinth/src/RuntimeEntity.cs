@@ -244,8 +244,7 @@ namespace Labyrinth {
                 // once X has moved.
                 var newPosition = new Vector2(this.Position.X, StandingOn.Anchor.Y + offset.Y);
                 float worldLength;
-                var worldDiff = (this.Position - newPosition);
-                worldLength = worldDiff.Length ();
+                worldLength = (this.Position - newPosition).Length ();
                 if (
                     (worldLength > .05f) && 
                     (this.FindObstructionAt(newPosition, false) == null)
@@ -254,8 +253,7 @@ namespace Labyrinth {
                 }
 
                 newPosition = new Vector2(StandingOn.Anchor.X + offset.X, this.Position.Y);
-                var a = this.Position - newPosition;
-                worldLength = a.Length ();
+                worldLength = (this.Position - newPosition).Length ();
                 if (
                     (worldLength > .05f) && 
                     (this.FindObstructionAt(newPosition, false) == null)
@@ -339,11 +337,11 @@ namespace Labyrinth {
             // float.MaxValue marks that no surface was found. Taking the minimum keeps the
             // smallest Y among all candidate surfaces.
             float result = float.MaxValue;
-            var e = Position.Y;
+            var positionY = Position.Y;
             var left = bounds.TopLeft.X;
             var right = bounds.BottomRight.X;
             foreach (var item in _StandingSurfaceVisitor.Results) {
-                var y = item.ComputeStandingY(left, right, e);
+                var y = item.ComputeStandingY(left, right, positionY);
                 if (y.HasValue)
                     result = Math.Min(result, y.Value);
             }
@@ -417,11 +415,11 @@ namespace Labyrinth {
             // Every active region still overlapped is removed from _NewRegions, so only newly
             // entered regions remain for the loop below. Leave events always fire before enter
             // events.
-            RuntimeRegion region2 = null;
+            RuntimeRegion activeRegion = null;
             using (var e = _ActiveRegions.GetEnumerator()) {
-                while (e.GetNext(ref region2)) {
-                    if (!_NewRegions.Remove(region2)) {
-                        region2.OnEntityLeave(this);
+                while (e.GetNext(ref activeRegion)) {
+                    if (!_NewRegions.Remove(activeRegion)) {
+                        activeRegion.OnEntityLeave(this);
                         e.RemoveCurrent();
                     }
                 }
@@ -590,7 +588,7 @@ namespace Labyrinth {
 
         public virtual void Draw (DrawFlags flags) {
             if ((_AttackShape != null) && flags.Check(DrawFlags.DebugEntities)) {
-                using (var batch = Game.BeginPrimitiveBatch(true, 500, BlendModes.Alpha))
+                using (var batch = Game.BeginPrimitiveBatch(true, DrawLayers.Debug, BlendModes.Alpha))
                     _AttackShape.DrawOutline(batch, new DrawParams { Color = Color.Red });
             }
         }

@@ -20,11 +20,11 @@ namespace Labyrinth {
 
     public Color GetColor () {
       var now = Time.Ticks;
-      var remainder = (now - StartTime);
+      var elapsed = (now - StartTime);
       // Scales the elapsed ticks by 255 in long arithmetic before dividing, so the fraction keeps
       // 1/255 steps. For example, 5,000,000 of 10,000,000 ticks gives 127/255, about 0.498. A
       // fade of no length is already over.
-      var perc = (EndTime > StartTime) ? ((remainder * 255) / (EndTime - StartTime) / 255.0f) : 1.0f;
+      var perc = (EndTime > StartTime) ? ((elapsed * 255) / (EndTime - StartTime) / 255.0f) : 1.0f;
       // The clamp holds the colour at StartColor before the start and at EndColor once the fade
       // has run out.
       return Color.Lerp(StartColor, EndColor, MathHelper.Clamp(perc, 0.0f, 1.0f));

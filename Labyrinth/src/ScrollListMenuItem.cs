@@ -60,11 +60,11 @@ namespace Labyrinth {
             // Dot sits at index/(Length-1) of the menu width, e.g. index 2 of 5 items lands
             // halfway; a single item sits at the start.
             var dotPosition = itemPosition + new Vector2(menuSize.X * ((items.Length > 1) ? currentIndex / (float)(items.Length - 1) : 0f), itemSize.Y - 6);
-            using (var bb = game.BeginBitmapBatch(false, 4000, BlendModes.AlphaPremultiplied))
+            using (var bb = game.BeginBitmapBatch(false, DrawLayers.Menus, BlendModes.AlphaPremultiplied))
                 bb.Add(new Labyrinth.Render.BitmapDrawCall(game.Dot, dotPosition, new Squared.Game.Bounds(Vector2.Zero, Vector2.One),
                     selected ? Colors.White : new Color(127, 127, 127, 255), new Vector2(0.6f, 0.6f), new Vector2(0.5f, 0.5f)));
 
-            using (var pb = game.BeginPrimitiveBatch(false, 4000, BlendModes.Alpha)) {
+            using (var pb = game.BeginPrimitiveBatch(false, DrawLayers.Menus, BlendModes.Alpha)) {
                 Labyrinth.Render.Primitives.Line(pb,
                     new Vector2(itemPosition.X, itemPosition.Y + itemSize.Y - 6),
                     new Vector2(itemPosition.X + menuSize.X, itemPosition.Y + itemSize.Y - 6),

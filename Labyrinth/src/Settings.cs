@@ -47,8 +47,7 @@ namespace Labyrinth {
     public float MusicVolume = 0.5f;
     public bool VerticalSync = true;
     /// <summary>
-    /// Holds an int rather than a DisplayResolution, so this is a position in some list of
-    /// resolutions.
+    /// An index into Game.DisplayResolutions.
     /// </summary>
     public int DesiredDisplayResolution = 3;
   }

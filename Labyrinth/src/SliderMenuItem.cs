@@ -38,9 +38,8 @@ namespace Labyrinth {
 
                 Primitives.FilledQuad(pb, barBounds, Colors.Black);
 
-                // Despite its name this is the horizontal centre of the bar, where the middle
-                // marker line is drawn.
-                var middleY = barBounds.TopLeft.X + ((barBounds.BottomRight.X - barBounds.TopLeft.X - 1) * 0.5f);
+                // The horizontal centre of the bar, where the middle marker line is drawn.
+                var middleX = barBounds.TopLeft.X + ((barBounds.BottomRight.X - barBounds.TopLeft.X - 1) * 0.5f);
                 barBounds = barBounds.Expand(-2, -2);
                 // The filled part grows with the value, e.g. 0.5 fills half the inner width.
                 barBounds.BottomRight.X = barBounds.TopLeft.X + ((barBounds.BottomRight.X - barBounds.TopLeft.X - 1) * currentValue);
@@ -53,8 +52,8 @@ namespace Labyrinth {
                 Primitives.GradientFilledQuad(pb, barBounds.TopLeft, barBounds.BottomRight, leftColor, rightColor, leftColor, rightColor);
 
                 Primitives.Line(pb,
-                    new Vector2(middleY, barBounds.TopLeft.Y),
-                    new Vector2(middleY, barBounds.BottomRight.Y),
+                    new Vector2(middleX, barBounds.TopLeft.Y),
+                    new Vector2(middleX, barBounds.BottomRight.Y),
                     new Color(255, 255, 255, selected ? 127 : 63)
                 );
             }

@@ -34,7 +34,7 @@ namespace Labyrinth {
                 ? (selected ? (byte)255 : (byte)127)
                 : (selected ? (byte)31 : (byte)0);
 
-            using (var bb = game.BeginBitmapBatch(false, 4000, BlendModes.AlphaPremultiplied)) {
+            using (var bb = game.BeginBitmapBatch(false, DrawLayers.Menus, BlendModes.AlphaPremultiplied)) {
                 bb.Add(new Labyrinth.Render.BitmapDrawCall(
                     tex,
                     itemPosition + new Vector2(16, 12),
