@@ -44,14 +44,12 @@ namespace Labyrinth
             if (!clipboard.GetDataPresent(FormatName))
                 return null;
 
-            var result = clipboard.GetData(FormatName);
-
             var serializer = new XmlSerializer(typeof(ClipboardItemCollection));
             // With DTDs prohibited, pasted XML that contains one throws instead of being read.
             var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
             // The cast matches Serialize, which stores a MemoryStream; it is read from its start, since
             // the clipboard may hand back that same stream.
-            var stream = (Stream)result;
+            var stream = (Stream)clipboard.GetData(FormatName);
             stream.Position = 0;
             using (var reader = XmlReader.Create(stream, settings))
                 return serializer.Deserialize(reader) as ClipboardItemCollection;

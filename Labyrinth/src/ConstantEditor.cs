@@ -51,13 +51,13 @@ namespace Labyrinth
                 // The header cell holds the constant's key. The change and error handlers look the
                 // constant up by it.
                 dgConstants.Rows[i].HeaderCell.Value = key;
-                var value = ConstantManager.Constants[key];
+                var constant = ConstantManager.Constants[key];
                 // The cell's ValueType makes the grid parse typed text into the constant's type.
                 // Text that fails to parse goes to DataError.
-                dgConstants.Rows[i].Cells[0].ValueType = value.Type;
-                dgConstants.Rows[i].Cells[0].Value = value.Value;
+                dgConstants.Rows[i].Cells[0].ValueType = constant.Type;
+                dgConstants.Rows[i].Cells[0].Value = constant.Value;
                 // Shaded as the change handler shades an edited cell.
-                dgConstants.Rows[i].Cells[0].Style.BackColor = object.Equals(value.Value, value.DefaultValue) ?
+                dgConstants.Rows[i].Cells[0].Style.BackColor = object.Equals(constant.Value, constant.DefaultValue) ?
                     dgConstants.DefaultCellStyle.BackColor : System.Drawing.Color.Wheat;
                 i += 1;
             }
@@ -92,12 +92,12 @@ namespace Labyrinth
                 return;
 
             string key = (string)dgConstants.Rows[e.RowIndex].HeaderCell.Value;
-            INamedConstant baseValue = ConstantManager.Constants[key];
+            INamedConstant constant = ConstantManager.Constants[key];
             DataGridViewCell cell = dgConstants.Rows[e.RowIndex].Cells[0];
             object value = cell.Value;
-            object defValue = baseValue.DefaultValue;
+            object defValue = constant.DefaultValue;
 
-            baseValue.Value = value;
+            constant.Value = value;
             // Cells whose value differs from the default are shaded.
             if (!object.Equals(value, defValue))
                 cell.Style.BackColor = System.Drawing.Color.Wheat;

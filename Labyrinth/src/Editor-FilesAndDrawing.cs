@@ -137,42 +137,42 @@ namespace Labyrinth {
             // This checks the count of all highlighted objects but draws only the highlighted
             // tiles.
             if (HighlightedObjects.Count > 0) {
-                using (var batch = Game.BeginPrimitiveBatch(true, 5000, BlendModes.Alpha)) {
+                using (var batch = Game.BeginPrimitiveBatch(true, DrawLayers.Editor, BlendModes.Alpha)) {
                     foreach (var o in HighlightedTiles) {
                         var rect = o.GetRect(Game);
-                        var _ = new Vector2(rect.X, rect.Y);
-                        var __ = new Vector2(rect.Right, rect.Bottom);
-                        Primitives.FilledQuad(batch, _, __, new Color(XnaColor.White, opacity / 2));
-                        Primitives.OutlinedQuad(batch, _, __, new Color(XnaColor.White, opacity));
+                        var topLeft = new Vector2(rect.X, rect.Y);
+                        var bottomRight = new Vector2(rect.Right, rect.Bottom);
+                        Primitives.FilledQuad(batch, topLeft, bottomRight, new Color(XnaColor.White, opacity / 2));
+                        Primitives.OutlinedQuad(batch, topLeft, bottomRight, new Color(XnaColor.White, opacity));
                     }
                 }
             }
 
             if (tile != null) {
-                using (var batch = Game.BeginPrimitiveBatch(true, 5000, BlendModes.Alpha)) {
+                using (var batch = Game.BeginPrimitiveBatch(true, DrawLayers.Editor, BlendModes.Alpha)) {
                     var rect = tile.GetRect(Game);
-                    var _ = new Vector2(rect.X, rect.Y);
-                    var __ = new Vector2(rect.Right, rect.Bottom);
-                    Primitives.FilledQuad(batch, _, __, new Color(XnaColor.White, opacity / 2));
-                    Primitives.OutlinedQuad(batch, _, __, new Color(XnaColor.White, opacity));
+                    var topLeft = new Vector2(rect.X, rect.Y);
+                    var bottomRight = new Vector2(rect.Right, rect.Bottom);
+                    Primitives.FilledQuad(batch, topLeft, bottomRight, new Color(XnaColor.White, opacity / 2));
+                    Primitives.OutlinedQuad(batch, topLeft, bottomRight, new Color(XnaColor.White, opacity));
                 }
             } else if ((SelectedTileType != null) && (SelectedTileType != "Select")) {
                 pos = SelectTilePosition(pos, SelectedTileType);
                 var info = ResolveTile(SelectedTileType);
                 if (info != null) {
-                    using (var _ = Game.BeginBitmapBatch(true, 5000, BlendModes.AlphaPremultiplied))
-                        _.Add(new BitmapDrawCall(info.Texture, pos.ToVec2(), info.Bounds, new XnaColor(0.5f, 0.5f, 0.5f, 0.5f)));
+                    using (var bb = Game.BeginBitmapBatch(true, DrawLayers.Editor, BlendModes.AlphaPremultiplied))
+                        bb.Add(new BitmapDrawCall(info.Texture, pos.ToVec2(), info.Bounds, new XnaColor(0.5f, 0.5f, 0.5f, 0.5f)));
 
-                    using (var batch = Game.BeginPrimitiveBatch(true, 5000, BlendModes.Alpha)) {
-                        var _ = new Vector2(pos.X, pos.Y);
-                        var __ = _ + new Vector2(info.Width, info.Height);
-                        Primitives.OutlinedQuad(batch, _, __, new Color(XnaColor.White, 0.5f));
+                    using (var batch = Game.BeginPrimitiveBatch(true, DrawLayers.Editor, BlendModes.Alpha)) {
+                        var topLeft = new Vector2(pos.X, pos.Y);
+                        var bottomRight = topLeft + new Vector2(info.Width, info.Height);
+                        Primitives.OutlinedQuad(batch, topLeft, bottomRight, new Color(XnaColor.White, 0.5f));
                     }
                 }
             }
 
             if (_Highlight != null) {
-                using (var batch = Game.BeginPrimitiveBatch(true, 5000, BlendModes.Alpha)) {
+                using (var batch = Game.BeginPrimitiveBatch(true, DrawLayers.Editor, BlendModes.Alpha)) {
                     foreach (var poly in _Highlight)
                         this.DrawPolygon(batch, poly, new Color(XnaColor.Blue, opacity * 0.25f), new Color(XnaColor.Blue, opacity));
                 }
@@ -248,15 +248,15 @@ namespace Labyrinth {
             Game.RenderGeometry(DrawFlags.DebugHUD);
 
             if (HighlightedObjects.Count > 0) {
-                var batch = new DrawParams {
+                var drawParams = new DrawParams {
                     Color = Microsoft.Xna.Framework.Graphics.Color.White,
                     Opacity = opacity
                 };
-                foreach (var _ in HighlightedGeometries) {
-                    var rg = ResolveObject(_);
+                foreach (var lg in HighlightedGeometries) {
+                    var rg = ResolveObject(lg);
                     // Highlighted geometry is drawn with the Selected flag; the single object
                     // under the cursor, below, is drawn with the DebugHUD flag.
-                    rg.Draw(DrawFlags.Selected, batch);
+                    rg.Draw(DrawFlags.Selected, drawParams);
                 }
             }
 
@@ -269,7 +269,7 @@ namespace Labyrinth {
             }
 
             if (_Highlight != null) {
-                using (var batch = Game.BeginPrimitiveBatch(true, 5000, BlendModes.Alpha)) {
+                using (var batch = Game.BeginPrimitiveBatch(true, DrawLayers.Editor, BlendModes.Alpha)) {
                     foreach (var poly in _Highlight)
                         this.DrawPolygon(batch, poly, new Color(XnaColor.Blue, opacity * 0.25f), new Color(XnaColor.Blue, opacity));
                 }
@@ -283,10 +283,10 @@ namespace Labyrinth {
         }
 
         private void DrawCrosshair (Point pos) {
-            using (var _b = Game.BeginBitmapBatch(true, 5000, BlendModes.AlphaPremultiplied)) {
+            using (var bb = Game.BeginBitmapBatch(true, DrawLayers.Editor, BlendModes.AlphaPremultiplied)) {
                 // The crosshair is drawn at the grid-snapped mouse position, scaled to 0.4,
                 // centred on its origin (0.5, 0.5) and rotated 45 degrees.
-                _b.Add(new BitmapDrawCall(
+                bb.Add(new BitmapDrawCall(
                     Game.Crosshair, this.SnapToGrid(pos.ToVec2()), new Bounds(Vector2.Zero, Vector2.One), Microsoft.Xna.Framework.Graphics.Color.White, new Vector2(0.4f, 0.4f),
                     new Vector2(0.5f, 0.5f), (float)Math.PI / 4
                 ));
@@ -299,15 +299,15 @@ namespace Labyrinth {
             // Every entity gets a faint outline at 0.25 alpha. Highlighted entities are then
             // filled and outlined at the pulsing opacity in the same batch, so they draw over the
             // faint outlines.
-            using (var batch = Game.BeginPrimitiveBatch(true, 5000, BlendModes.Alpha)) {
-                foreach (var _ in Game.Level.Entities.Values) {
-                    var bounds = ResolveObject(_).Bounds;
+            using (var batch = Game.BeginPrimitiveBatch(true, DrawLayers.Editor, BlendModes.Alpha)) {
+                foreach (var entity in Game.Level.Entities.Values) {
+                    var bounds = ResolveObject(entity).Bounds;
                     Primitives.OutlinedQuad(batch, bounds, new Color(XnaColor.White, 0.25f));
                 }
 
                 if (HighlightedObjects.Count > 0) {
-                    foreach (var _ in HighlightedEntities) {
-                        var obj = ResolveObject(_);
+                    foreach (var entity in HighlightedEntities) {
+                        var obj = ResolveObject(entity);
                         var bounds = obj.Bounds;
                         Primitives.FilledQuad(batch, bounds, new Color(XnaColor.White, opacity * 0.5f));
                         Primitives.OutlinedQuad(batch, bounds, new Color(XnaColor.White, opacity));
@@ -316,7 +316,7 @@ namespace Labyrinth {
             }
 
             if (_Highlight != null) {
-                using (var batch = Game.BeginPrimitiveBatch(true, 5000, BlendModes.Alpha)) {
+                using (var batch = Game.BeginPrimitiveBatch(true, DrawLayers.Editor, BlendModes.Alpha)) {
                     foreach (var poly in _Highlight)
                         this.DrawPolygon(batch, poly, new Color(XnaColor.Blue, opacity * 0.25f), new Color(XnaColor.Blue, opacity));
                 }
@@ -330,9 +330,9 @@ namespace Labyrinth {
         /// for the dots, so the lines sit beneath the dots.
         /// </summary>
         public void DrawNodeMode (Point pos) {
-            using (var batch = Game.BeginPrimitiveBatch(true, 5000, BlendModes.Alpha)) {
-                foreach (var _ in Game.RuntimeLevel.Nodes.GetItemsFromBounds(Game.Camera.Bounds)) {
-                    var node = _.Item;
+            using (var batch = Game.BeginPrimitiveBatch(true, DrawLayers.Editor, BlendModes.Alpha)) {
+                foreach (var item in Game.RuntimeLevel.Nodes.GetItemsFromBounds(Game.Camera.Bounds)) {
+                    var node = item.Item;
 
                     foreach (var connection in node.Connections) {
                         // Each connection gets its own two-vertex line buffer. The buffer is
@@ -352,23 +352,23 @@ namespace Labyrinth {
 
             float opacity = AlphaPulse(0.50f, 1.0f);
 
-            using (var batch = Game.BeginBitmapBatch(true, 5000, BlendModes.AlphaPremultiplied)) {
+            using (var batch = Game.BeginBitmapBatch(true, DrawLayers.Editor, BlendModes.AlphaPremultiplied)) {
                 var call = new BitmapDrawCall(
                     Game.Dot, Vector2.Zero, new Bounds(Vector2.Zero, Vector2.One),
                     Colors.White, new Vector2(0.66f, 0.66f), new Vector2(0.5f, 0.5f)
                 );
                 var white = Microsoft.Xna.Framework.Graphics.Color.White;
-                // Despite the name, this colour is mostly blue. Highlighted nodes blend from white
-                // toward it by the pulsing opacity, which runs from 0.5 to 1.0.
-                var yellow = new Color(0.4f, 0.4f, 0.9f, 1.0f);
-                foreach (var _ in Game.RuntimeLevel.Nodes.GetItemsFromBounds(Game.Camera.Bounds)) {
-                    var node = _.Item;
+                // Highlighted nodes blend from white toward this blue by the pulsing opacity, which
+                // runs from 0.5 to 1.0.
+                var highlightColor = new Color(0.4f, 0.4f, 0.9f, 1.0f);
+                foreach (var item in Game.RuntimeLevel.Nodes.GetItemsFromBounds(Game.Camera.Bounds)) {
+                    var node = item.Item;
                     // One draw call value is reused for every node; only its position and colour
                     // change before each Add.
                     call.Position = node.Anchor;
                     var highlight = HighlightedObjects.ContainsKey(node);
                     if (highlight)
-                        call.Color = Microsoft.Xna.Framework.Graphics.Color.Lerp(white, yellow, opacity);
+                        call.Color = Microsoft.Xna.Framework.Graphics.Color.Lerp(white, highlightColor, opacity);
                     else
                         call.Color = Microsoft.Xna.Framework.Graphics.Color.White;
 
@@ -377,7 +377,7 @@ namespace Labyrinth {
             }
 
             if (_Highlight != null) {
-                using (var batch = Game.BeginPrimitiveBatch(true, 5000, BlendModes.Alpha)) {
+                using (var batch = Game.BeginPrimitiveBatch(true, DrawLayers.Editor, BlendModes.Alpha)) {
                     foreach (var poly in _Highlight)
                         this.DrawPolygon(batch, poly, new Color(XnaColor.Blue, opacity * 0.25f), new Color(XnaColor.Blue, opacity));
                 }
@@ -393,15 +393,15 @@ namespace Labyrinth {
 
             var region = this.FindRegion(pos);
 
-            using (var batch = Game.BeginPrimitiveBatch(true, 5000, BlendModes.Alpha)) {
+            using (var batch = Game.BeginPrimitiveBatch(true, DrawLayers.Editor, BlendModes.Alpha)) {
                 var fill = new Color(XnaColor.White, 0.33f);
                 var outline = new Color(XnaColor.White, 0.75f);
 
                 // All regions are drawn faintly first. Highlighted regions and the region under
                 // the cursor are then drawn again at the brighter pulsing colours on top.
-                foreach (var _ in Game.Level.Regions.Values) {
-                    Primitives.FilledQuad(batch, _.Bounds, fill);
-                    Primitives.OutlinedQuad(batch, _.Bounds, outline);
+                foreach (var rgn in Game.Level.Regions.Values) {
+                    Primitives.FilledQuad(batch, rgn.Bounds, fill);
+                    Primitives.OutlinedQuad(batch, rgn.Bounds, outline);
                 }
 
                 fill = new Color(XnaColor.White, opacity * 0.50f);
@@ -418,7 +418,7 @@ namespace Labyrinth {
             }
 
             if (_Highlight != null) {
-                using (var batch = Game.BeginPrimitiveBatch(true, 5000, BlendModes.Alpha)) {
+                using (var batch = Game.BeginPrimitiveBatch(true, DrawLayers.Editor, BlendModes.Alpha)) {
                     foreach (var poly in _Highlight)
                         this.DrawPolygon(batch, poly, new Color(XnaColor.Blue, opacity * 0.25f), new Color(XnaColor.Blue, opacity));
                 }
@@ -469,7 +469,7 @@ namespace Labyrinth {
                 // The HTML panel uses sort layer 5001, one above the 5000 used by the editor
                 // overlays, so it draws on top of them. Each call's sort key follows its list
                 // order, keeping the panel pieces in the order the render list gives them.
-                using (var batch = Game.BeginBitmapBatch(false, 5001, BlendModes.Alpha)) {
+                using (var batch = Game.BeginBitmapBatch(false, DrawLayers.Editor + 1, BlendModes.Alpha)) {
                     int i = 0;
                     foreach (var kvp in HTMLWindow.RenderList) {
                         var call = new BitmapDrawCall(
@@ -531,10 +531,6 @@ namespace Labyrinth {
                 return;
 
             this.UpdateClipboardState();
-
-            var keys = Keyboard.GetState();
-
-            var prevPos = GetMousePosition(false);
 
             // The wheel is forwarded to the HTML panel only while the last hit test found the
             // mouse over it. The delta is scaled by the system's scroll delta per notch.

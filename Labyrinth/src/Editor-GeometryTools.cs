@@ -14,7 +14,7 @@ namespace Labyrinth {
         /// Drag tool for a fluid region. The press point is the fixed corner, and the live cursor
         /// is the opposite corner until the capture ends.
         /// </summary>
-        System.Collections.Generic.IEnumerator<object> DrawAirblock() {
+        System.Collections.Generic.IEnumerator<object> DrawFluid() {
             var a = GetMousePosition(true);
 
             // The capture ends on either mouse button. Until then the preview is rebuilt from the
@@ -45,9 +45,9 @@ namespace Labyrinth {
         }
 
         /// <summary>
-        /// Same two-corner drag as DrawAirblock, but it builds falling fluid.
+        /// Same two-corner drag as DrawFluid, but it builds falling fluid.
         /// </summary>
-        System.Collections.Generic.IEnumerator<object> DrawWatertile() {
+        System.Collections.Generic.IEnumerator<object> DrawFallingFluid() {
             var a = GetMousePosition(true);
 
             using (var f = CaptureMouse(MouseButtons.Left | MouseButtons.Right)) {
@@ -72,7 +72,7 @@ namespace Labyrinth {
         /// <summary>
         /// Same two-corner drag, building a moving platform. The zero-length rule applies here too.
         /// </summary>
-        System.Collections.Generic.IEnumerator<object> DrawPlatform() {
+        System.Collections.Generic.IEnumerator<object> DrawMovingPlatform() {
             var a = GetMousePosition(true);
 
             using (var f = CaptureMouse(MouseButtons.Left | MouseButtons.Right)) {
@@ -132,9 +132,9 @@ namespace Labyrinth {
         }
 
         /// <summary>
-        /// Despite the name, this places a LevelSwitch at the snapped click point.
+        /// Places a LevelSwitch at the snapped click point.
         /// </summary>
-        System.Collections.Generic.IEnumerator<object> DrawPlatform2() {
+        System.Collections.Generic.IEnumerator<object> DrawSwitch() {
             var a = GetMousePosition(true);
             var anchor = SnapToGrid(a.ToVec2());
 
@@ -145,7 +145,7 @@ namespace Labyrinth {
             yield break;
         }
 
-        System.Collections.Generic.IEnumerator<object> DrawLever() {
+        System.Collections.Generic.IEnumerator<object> DrawCrank() {
             var a = GetMousePosition(true);
             var anchor = SnapToGrid(a.ToVec2());
 
@@ -188,7 +188,7 @@ namespace Labyrinth {
         /// Two-phase tool. The first drag sets the strip's extent. The second drag picks a facing
         /// direction relative to that extent, and the strip's end stays fixed at p1.
         /// </summary>
-        System.Collections.Generic.IEnumerator<object> DrawDeathFloor() {
+        System.Collections.Generic.IEnumerator<object> DrawSpikeStrip() {
             var a = GetMousePosition(true);
             // Starts at zero, so a direction that never resolves leaves the strip with a zero
             // facing instead of failing.
@@ -245,7 +245,7 @@ namespace Labyrinth {
         }
 
         /// <summary>
-        /// Same two-phase pattern as DrawDeathFloor, but the direction is passed as a "{x, y}"
+        /// Same two-phase pattern as DrawSpikeStrip, but the direction is passed as a "{x, y}"
         /// string. PickDirection is not guarded here, so an exception ends the tool.
         /// </summary>
         System.Collections.Generic.IEnumerator<object> DrawOneWayPlatform() {

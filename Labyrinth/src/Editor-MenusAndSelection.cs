@@ -382,15 +382,15 @@ namespace Labyrinth {
         protected IEnumerator<object> MoveTiles () {
             var startPos = GetMousePosition(true);
 
-            var originalPositions = new List<Point>();
+            var tileOffsets = new List<Point>();
 
             var tiles = HighlightedTiles.ToArray();
             foreach (var tile in tiles) {
                 tile.GetRect(Game);
                 // The offset is tile position minus start mouse position. A tile at (64, 32) with
                 // the mouse at (70, 40) stores (-6, -8).
-                var originalPosition = new Point(tile.Position.X - startPos.X, tile.Position.Y - startPos.Y);
-                originalPositions.Add(originalPosition);
+                var tileOffset = new Point(tile.Position.X - startPos.X, tile.Position.Y - startPos.Y);
+                tileOffsets.Add(tileOffset);
             }
 
             using (var f = CaptureMouse(MouseButtons.Left | MouseButtons.Right)) {
@@ -400,7 +400,7 @@ namespace Labyrinth {
                     for (int i = 0; i < tiles.Length; i++) {
                         var tile = tiles[i];
 
-                        var initialPosition = new Point((originalPositions[i].X) + mousePos.X, (originalPositions[i].Y) + mousePos.Y);
+                        var initialPosition = new Point((tileOffsets[i].X) + mousePos.X, (tileOffsets[i].Y) + mousePos.Y);
                         var position = SelectTilePosition(initialPosition, tile.TilesetId, tile.TileId, tiles, true);
 
                         var r = new Rectangle(position.X, position.Y, tile.GetRect(Game).Width, tile.GetRect(Game).Height);

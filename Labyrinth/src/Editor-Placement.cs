@@ -134,13 +134,13 @@ namespace Labyrinth {
 
             // Unlike geometry lookup, the break here ends the scan over all regions, so the first
             // region containing the point is the only one considered.
-            foreach (var geom in Game.Level.Regions.Values) {
-                if (geom.Bounds.Contains(posVec)) {
-                    var distance = (geom.Bounds.Center - posVec).LengthSquared();
+            foreach (var region in Game.Level.Regions.Values) {
+                if (region.Bounds.Contains(posVec)) {
+                    var distance = (region.Bounds.Center - posVec).LengthSquared();
                     if (distance >= bestDistance)
                         break;
 
-                    result = geom;
+                    result = region;
                     bestDistance = distance;
                     break;
                 }
@@ -199,11 +199,11 @@ namespace Labyrinth {
         /// 16, 11 becomes 8.
         /// </summary>
         protected Vector2 SnapToGrid (Vector2 position) {
-            var fx = position.X / 8f;
-            var fy = position.Y / 8f;
+            var fx = position.X / GridSize;
+            var fy = position.Y / GridSize;
             var tx = (float)Math.Round(fx);
             var ty = (float)Math.Round(fy);
-            return new Vector2(tx * 8, ty * 8);
+            return new Vector2(tx * GridSize, ty * GridSize);
         }
 
         /// <summary>
@@ -239,11 +239,11 @@ namespace Labyrinth {
                 return position;
             }
 
-            var tileX = (int)Math.Floor(position.X / 8f);
-            var tileY = (int)Math.Floor(position.Y / 8f);
+            var tileX = (int)Math.Floor(position.X / (float)GridSize);
+            var tileY = (int)Math.Floor(position.Y / (float)GridSize);
 
-            var originX = tileX * 8;
-            var originY = tileY * 8;
+            var originX = tileX * GridSize;
+            var originY = tileY * GridSize;
 
             var tileInfo = ResolveTile(tileset, tile);
             if (tileInfo == null) {
@@ -272,9 +272,8 @@ namespace Labyrinth {
                 if (distance >= bestDistance)
                     continue;
 
-                var choice = false;
+                var obstructed = false;
                 var candidate = result;
-                var candidateRect = sourceRect;
                 var deltaX = position.X - otherRect.Center.X;
                 var deltaY = position.Y - otherRect.Center.Y;
                 var signX = Math.Sign(deltaX);
@@ -290,12 +289,11 @@ namespace Labyrinth {
                     candidate.X = (signX < 0) ? otherRect.Left - tileInfo.Width : otherRect.Right;
                 }
 
-                candidateRect.Location = candidate;
                 // The candidate is rejected if it would overlap any other tile; index i is skipped
                 // because the tile being pushed away from is touched by construction at its edge.
-                choice = CheckTileObstruction(candidateRect.Location, tileset, tile, ignoreTiles, i);
+                obstructed = CheckTileObstruction(candidate, tileset, tile, ignoreTiles, i);
 
-                if (!choice) {
+                if (!obstructed) {
                     bestDistance = distance;
                     result = candidate;
                 }

@@ -21,8 +21,8 @@ namespace Labyrinth {
         /// boxed objects false instead of true.
         /// </summary>
         private IEnumerator<object> SelectObjectRegion<T, U> (Func<Bounds, IEnumerable<T>> getItems, Func<T, U> getBaseObject, float margin = 8) {
-            Point _a = GetMousePosition(true);
-            Point _b;
+            Point start = GetMousePosition(true);
+            Point end;
             var oldHighlight = HighlightedObjects.Keys.ToArray();
 
             // The highlight is rebuilt from scratch on every move, so shrinking the box drops
@@ -44,30 +44,30 @@ namespace Labyrinth {
                     )
                 };
 
-                foreach (var layer in getItems (area)) 
-                    HighlightedObjects[getBaseObject (layer)] = !IsAltHeld();
+                foreach (var item in getItems (area)) 
+                    HighlightedObjects[getBaseObject (item)] = !IsAltHeld();
 
                 RefreshObjectProperties();
             };
 
             using (var mf = CaptureMouse(MouseButtons.Left | MouseButtons.Right)) {
                 while (!mf.Completed) {
-                    _b = GetMousePosition(true);
-                    handleMouseMove(_a, _b);
+                    end = GetMousePosition(true);
+                    handleMouseMove(start, end);
                     yield return new WaitForNextStep();
                 }
             }
 
             // One last update at the release position, so the selection matches where the button
             // went up rather than the last frame.
-            _b = GetMousePosition(true);
-            handleMouseMove(_a, _b);
+            end = GetMousePosition(true);
+            handleMouseMove(start, end);
             _Highlight = null;
         }
 
         private IEnumerator<object> SelectObjectRegion () {
-            Point _a = GetMousePosition(true);
-            Point _b = default(Point);
+            Point start = GetMousePosition(true);
+            Point end = default(Point);
             var oldHighlight = HighlightedObjects.Keys.ToArray();
 
             Action<Point, Point> handleMouseMove = (a, b) => {
@@ -109,16 +109,16 @@ namespace Labyrinth {
 
             using (var mf = CaptureMouse(MouseButtons.Left | MouseButtons.Right)) {
                 while (!mf.Completed) {
-                    _b = GetMousePosition(true);
-                    handleMouseMove(_a, _b);
+                    end = GetMousePosition(true);
+                    handleMouseMove(start, end);
                     yield return new WaitForNextStep();
                 }
             }
 
             // One last update at the release position, so the selection matches where the button
             // went up.
-            _b = GetMousePosition(true);
-            handleMouseMove(_a, _b);
+            end = GetMousePosition(true);
+            handleMouseMove(start, end);
             _Highlight = null;
         }
 
@@ -175,23 +175,23 @@ namespace Labyrinth {
         }
 
         private IEnumerator<object> AddRegionTool (string regionType) {
-            var _a = GetMousePosition(true);
-            Point _b;
+            var start = GetMousePosition(true);
+            Point end;
             using (var mf = CaptureMouse(MouseButtons.Left | MouseButtons.Right)) {
                 while (!mf.Completed) {
-                    _b = GetMousePosition(true);
+                    end = GetMousePosition(true);
                     // The preview is snapped like the final shape, so what is shown matches what
                     // gets added.
-                    SetIncompleteGeometry(LevelRectangle.FromPair(SnapToGrid(_a.ToVec2()), SnapToGrid(_b.ToVec2())));
+                    SetIncompleteGeometry(LevelRectangle.FromPair(SnapToGrid(start.ToVec2()), SnapToGrid(end.ToVec2())));
                     yield return new WaitForNextStep();
                 }
             }
             // The preview is cleared before the real region is added.
             SetIncompleteGeometry(null);
 
-            _b = GetMousePosition(true);
-            var a = SnapToGrid(_a.ToVec2());
-            var b = SnapToGrid(_b.ToVec2());
+            end = GetMousePosition(true);
+            var a = SnapToGrid(start.ToVec2());
+            var b = SnapToGrid(end.ToVec2());
             // Both ends are snapped before comparing, so a drag shorter than one grid step
             // collapses to zero length and adds nothing.
             if ((b - a).Length() > 0) {
@@ -215,20 +215,20 @@ namespace Labyrinth {
         }
 
         private IEnumerator<object> AddTileTool () {
-            var _a = GetMousePosition(true);
-            Point _b;
+            var start = GetMousePosition(true);
+            Point end;
             using (var mf = CaptureMouse(MouseButtons.Left | MouseButtons.Right)) {
                 while (!mf.Completed) {
-                    _b = GetMousePosition(true);
-                    SetIncompleteGeometry(LevelRectangle.FromPair(SnapToGrid(_a.ToVec2()), SnapToGrid(_b.ToVec2())));
+                    end = GetMousePosition(true);
+                    SetIncompleteGeometry(LevelRectangle.FromPair(SnapToGrid(start.ToVec2()), SnapToGrid(end.ToVec2())));
                     yield return new WaitForNextStep();
                 }
             }
             SetIncompleteGeometry(null);
 
-            _b = GetMousePosition(true);
-            var a = SnapToGrid(_a.ToVec2());
-            var b = SnapToGrid(_b.ToVec2());
+            end = GetMousePosition(true);
+            var a = SnapToGrid(start.ToVec2());
+            var b = SnapToGrid(end.ToVec2());
             // A drag that snaps to zero length adds no tile.
             if ((b - a).Length() > 0) {
                 AddGeometry(LevelRectangle.FromPair(a, b), true);
@@ -236,20 +236,20 @@ namespace Labyrinth {
         }
 
         private IEnumerator<object> AddClingplateTool () {
-            var _a = GetMousePosition(true);
-            Point _b;
+            var start = GetMousePosition(true);
+            Point end;
             using (var mf = CaptureMouse(MouseButtons.Left | MouseButtons.Right)) {
                 while (!mf.Completed) {
-                    _b = GetMousePosition(true);
-                    SetIncompleteGeometry(LevelClingPlate.FromPair(SnapToGrid(_a.ToVec2()), SnapToGrid(_b.ToVec2())));
+                    end = GetMousePosition(true);
+                    SetIncompleteGeometry(LevelClingPlate.FromPair(SnapToGrid(start.ToVec2()), SnapToGrid(end.ToVec2())));
                     yield return new WaitForNextStep();
                 }
             }
             SetIncompleteGeometry(null);
 
-            _b = GetMousePosition(true);
-            var a = SnapToGrid(_a.ToVec2());
-            var b = SnapToGrid(_b.ToVec2());
+            end = GetMousePosition(true);
+            var a = SnapToGrid(start.ToVec2());
+            var b = SnapToGrid(end.ToVec2());
             // A drag that snaps to zero length adds no cling plate.
             if ((b - a).Length() > 0) {
                 AddGeometry(LevelClingPlate.FromPair(a, b), true);
@@ -257,20 +257,20 @@ namespace Labyrinth {
         }
 
         private IEnumerator<object> AddMaskTool () {
-            var _a = GetMousePosition(true);
-            Point _b;
+            var start = GetMousePosition(true);
+            Point end;
             using (var mf = CaptureMouse(MouseButtons.Left | MouseButtons.Right)) {
                 while (!mf.Completed) {
-                    _b = GetMousePosition(true);
-                    SetIncompleteGeometry(LevelMask.FromPair(SnapToGrid(_a.ToVec2()), SnapToGrid(_b.ToVec2())));
+                    end = GetMousePosition(true);
+                    SetIncompleteGeometry(LevelMask.FromPair(SnapToGrid(start.ToVec2()), SnapToGrid(end.ToVec2())));
                     yield return new WaitForNextStep();
                 }
             }
             SetIncompleteGeometry(null);
 
-            _b = GetMousePosition(true);
-            var a = SnapToGrid(_a.ToVec2());
-            var b = SnapToGrid(_b.ToVec2());
+            end = GetMousePosition(true);
+            var a = SnapToGrid(start.ToVec2());
+            var b = SnapToGrid(end.ToVec2());
             // A drag that snaps to zero length adds no mask.
             if ((b - a).Length() > 0) {
                 AddGeometry(LevelMask.FromPair(a, b), true);
@@ -278,20 +278,20 @@ namespace Labyrinth {
         }
 
         private IEnumerator<object> AddGradientMaskTool () {
-            var _a = GetMousePosition(true);
-            Point _b;
+            var start = GetMousePosition(true);
+            Point end;
             using (var mf = CaptureMouse(MouseButtons.Left | MouseButtons.Right)) {
                 while (!mf.Completed) {
-                    _b = GetMousePosition(true);
-                    SetIncompleteGeometry(LevelGradientMask.FromPair(SnapToGrid(_a.ToVec2()), SnapToGrid(_b.ToVec2())));
+                    end = GetMousePosition(true);
+                    SetIncompleteGeometry(LevelGradientMask.FromPair(SnapToGrid(start.ToVec2()), SnapToGrid(end.ToVec2())));
                     yield return new WaitForNextStep();
                 }
             }
             SetIncompleteGeometry(null);
 
-            _b = GetMousePosition(true);
-            var a = SnapToGrid(_a.ToVec2());
-            var b = SnapToGrid(_b.ToVec2());
+            end = GetMousePosition(true);
+            var a = SnapToGrid(start.ToVec2());
+            var b = SnapToGrid(end.ToVec2());
             // A drag that snaps to zero length adds no gradient mask.
             if ((b - a).Length() > 0) {
                 AddGeometry(LevelGradientMask.FromPair(a, b), true);

@@ -84,10 +84,10 @@ namespace Labyrinth {
                 return "";
 
             string result = null;
-            INamedObject boc = obj as INamedObject;
+            INamedObject named = obj as INamedObject;
 
-            if (boc != null)
-                result = boc.Name;
+            if (named != null)
+                result = named.Name;
 
             if (result == null)
                 result = obj.ToString();

@@ -174,11 +174,11 @@ namespace Labyrinth
                         totalColor1, color, totalColor1, color
                     );
 
-                    var maxElapsed = offset.X + (size.X * entry.MaxElapsed);
+                    var peakX = offset.X + (size.X * entry.MaxElapsed);
                     Primitives.Line(
                         pb,
-                        new Vector2(maxElapsed, offset.Y),
-                        new Vector2(maxElapsed, offset.Y + msize.Y),
+                        new Vector2(peakX, offset.Y),
+                        new Vector2(peakX, offset.Y + msize.Y),
                         Color.White
                     );
 
