@@ -44,17 +44,17 @@ namespace Labyrinth {
                     // Normalising by CurveSum makes the curve's samples add up to TotalDamage
                     // across the whole effect, e.g. a flat curve of 60 samples gives
                     // TotalDamage/60 per tick.
-                    var damagePerSecond = Effect.TotalDamage / Effect.CurveSum * increment;
+                    var tickDamage = Effect.TotalDamage / Effect.CurveSum * increment;
 
                     foreach (var hit in FindHits()) {
                         // 0 at or inside InnerRadius, 1 at or beyond OuterRadius, linear between;
                         // equal radii divide by zero here.
                         var cutoff = MathHelper.Clamp((hit.Distance - Effect.InnerRadius) / (Effect.OuterRadius - Effect.InnerRadius), 0, 1);
-                        var multiplier = damagePerSecond * MathHelper.Lerp(Effect.InnerMultiplier, Effect.OuterMultiplier, cutoff);
+                        var damage = tickDamage * MathHelper.Lerp(Effect.InnerMultiplier, Effect.OuterMultiplier, cutoff);
                         var hasHealth = hit.Entity as IHasHealth;
                         // Entities without health are found but take no damage.
                         if (hasHealth != null)
-                            hasHealth.Injure(this, multiplier);
+                            hasHealth.Injure(this, damage);
                     }
 
                     CurrentTime += 1f / 60f;
@@ -121,7 +121,7 @@ namespace Labyrinth {
 
             public override void Draw (DrawFlags flags) {
                 if (EnumExtensions.Check(flags, DrawFlags.DebugEntities)) {
-                    using (var pb = Game.BeginPrimitiveBatch(true, 500, BlendModes.Alpha)) {
+                    using (var pb = Game.BeginPrimitiveBatch(true, DrawLayers.Debug, BlendModes.Alpha)) {
                         var relativeTime = (float)LocalTime.Seconds - StartTime;
                         // Debug view only: ring opacity follows the curve at the current time,
                         // halved.

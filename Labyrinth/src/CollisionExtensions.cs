@@ -34,8 +34,7 @@ namespace Labyrinth {
         /// with it orders largest first.
         /// </summary>
         public static Int32 CompareSizes (this Squared.Game.IHasBounds lhs, Squared.Game.IHasBounds rhs) {
-            var lSize = lhs.Bounds.BottomRight - lhs.Bounds.TopLeft;
-            var lhsSize = lSize.LengthSquared();
+            var lhsSize = (lhs.Bounds.BottomRight - lhs.Bounds.TopLeft).LengthSquared();
             var rhsSize = (rhs.Bounds.BottomRight - rhs.Bounds.TopLeft).LengthSquared();
             return Math.Sign(rhsSize - lhsSize);
         }

@@ -110,7 +110,6 @@ namespace Labyrinth {
         }
 
         public static Vector2 GetDrawOrigin (SpriteGroup group, int frameIndex, int facing) {
-            var frame = group[frameIndex];
             var frameSize = group.FrameSizes[frameIndex];
 
             SpriteGroupMarker originMarker;
@@ -190,7 +189,6 @@ namespace Labyrinth {
             if (group == null)
                 return;
 
-            var frame = group.Frames[Animator.Frame];
             var position = GetDrawPosition();
             var origin = GetDrawOrigin(Animator.Frame);
 
@@ -198,14 +196,14 @@ namespace Labyrinth {
                 this.Draw(position, origin, Scale, MultiplyColor, AddColor);
 
             if (flags.Check(DrawFlags.DebugEntities)) {
-                using (var pb = Game.BeginPrimitiveBatch(true, 500, BlendModes.Alpha)) {
+                using (var pb = Game.BeginPrimitiveBatch(true, DrawLayers.Debug, BlendModes.Alpha)) {
                     Primitives.OutlinedQuad(pb, Bounds, Colors.White);
                 }
             }
 
             if (flags.Check(DrawFlags.DebugHUD)) {
                 var drawColor = new Color(255, 255, 255, 127);
-                using (var pb = Game.BeginPrimitiveBatch(true, 500, BlendModes.Alpha)) {
+                using (var pb = Game.BeginPrimitiveBatch(true, DrawLayers.Debug, BlendModes.Alpha)) {
                     foreach (var kvp in group.Markers) {
                         var worldSpaceMarker = ResolveMarker(kvp.Value);
                         if (worldSpaceMarker == null)

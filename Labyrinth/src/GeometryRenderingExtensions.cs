@@ -32,15 +32,15 @@ namespace Labyrinth {
         ) {
             // The shorter side is the thickness, so a 32x200 strip runs vertically and each tile
             // is scaled to 32 units wide.
-            var stripWidth = (float)Math.Min(bounds.Size.X, bounds.Size.Y);
+            var stripWidth = Math.Min(bounds.Size.X, bounds.Size.Y);
 
             var midScale = new Vector2(
-                (float)(stripWidth / (float)midTile.Rectangle.Width),
-                (float)(stripWidth / (float)midTile.Rectangle.Height)
+                stripWidth / (float)midTile.Rectangle.Width,
+                stripWidth / (float)midTile.Rectangle.Height
             );
 
-            var beginScale = (float)(stripWidth / (float)Math.Max(beginTile.Rectangle.Width, beginTile.Rectangle.Height));
-            var endScale = (float)(stripWidth / (float)Math.Max(endTile.Rectangle.Width, endTile.Rectangle.Height));
+            var beginScale = stripWidth / (float)Math.Max(beginTile.Rectangle.Width, beginTile.Rectangle.Height);
+            var endScale = stripWidth / (float)Math.Max(endTile.Rectangle.Width, endTile.Rectangle.Height);
 
             var axis = Vector2.Zero;
 

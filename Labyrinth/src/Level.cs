@@ -255,7 +255,7 @@ namespace Labyrinth {
             Filename = filename;
 
             // Older files with fewer layers get padding: each pass inserts at index 3 and appends
-            // one, presumably growing back and front halves evenly. With 8 layers one pass gives
+            // one, growing the back and front halves evenly. With 8 layers one pass gives
             // 10.
             while (Layers.Count < LayerNames.Length) {
                 Layers.Insert(3, new LevelLayer());

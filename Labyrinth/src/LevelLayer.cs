@@ -58,8 +58,8 @@ namespace Labyrinth {
             if (RuntimeTile == null)
                 throw new InvalidOperationException();
 
-            var runtimeTile = RuntimeTile.TileInfo;
-            return new Rectangle(Position.X, Position.Y, runtimeTile.Rectangle.Width, runtimeTile.Rectangle.Height);
+            var tileInfo = RuntimeTile.TileInfo;
+            return new Rectangle(Position.X, Position.Y, tileInfo.Rectangle.Width, tileInfo.Rectangle.Height);
         }
     }
 

@@ -33,9 +33,9 @@ namespace Labyrinth {
         /// <summary>
         /// Adds a one-way link with no duplicate check, unlike AddConnection.
         /// </summary>
-        void INode.AddChild (INode a) {
-            var b = (LevelNode)a;
-            Connections.Add(b);
+        void INode.AddChild (INode child) {
+            var node = (LevelNode)child;
+            Connections.Add(node);
         }
 
         /// <summary>

@@ -57,7 +57,7 @@ namespace Labyrinth
         /// <summary>
         /// Six indices per quad, for two triangles.
         /// </summary>
-        public const int IndexBatchSize = 256 * 6;
+        public const int IndexBatchSize = ParticleBatchSize * 6;
 
         static readonly short[] _IndexBatch;
 
@@ -190,8 +190,8 @@ namespace Labyrinth
         /// Only particles inside the camera bounds at spawn time are kept.
         /// </summary>
         public void Spawn (Particle particle) {
-            var pos = _Camera.Bounds;
-            if (!pos.Contains(particle.Position))
+            var cameraBounds = _Camera.Bounds;
+            if (!cameraBounds.Contains(particle.Position))
                 return;
 
             _Particles.Add(ref particle);

@@ -278,7 +278,6 @@ namespace Labyrinth
         Vector2 ISpriteContextTarget.ToWorldSpace (Vector2 markerPosition) {
             var group = (SpriteGroup)Animator.Group;
             var frameIndex = Animator.Frame;
-            var frame = group[frameIndex];
             var facing = LevelGeometry.Facing;
 
             var position = Anchor;
@@ -376,7 +375,7 @@ namespace Labyrinth
                 return;
 
             // We're riding on this door, so don't let it crush us
-            if ((entity != null) && (_Riders.ContainsKey((IRider)entity)))
+            if ((entity != null) && (_Riders.ContainsKey(entity)))
                 return;
 
             // Spray only appears when Injure reports success; entities without health take no
@@ -513,7 +512,6 @@ namespace Labyrinth
 
         public override void Draw (DrawFlags flags, DrawParams options) {
             var drawList = GetDrawList();
-            var localFlags = flags;
 
             // Tile strip drawing needs all three pieces; if any tile failed to resolve, the plain
             // polygon is drawn instead.
@@ -533,26 +531,26 @@ namespace Labyrinth
                 }
             }
             if (flags.Check(DrawFlags.DebugGeometry)) {
-                using (var batch = Game.BeginPrimitiveBatch(true, 500, BlendModes.Alpha))
+                using (var batch = Game.BeginPrimitiveBatch(true, DrawLayers.Debug, BlendModes.Alpha))
                     drawList[0].DrawOutline(batch, options);
             }
             if (flags.Check(DrawFlags.Selected)) {
-                using (var batch = Game.BeginPrimitiveBatch(true, 501, BlendModes.Alpha)) {
+                using (var batch = Game.BeginPrimitiveBatch(true, DrawLayers.Debug + 1, BlendModes.Alpha)) {
                     drawList[0].Draw(batch, options.MultiplyOpacity(0.5f));
                     drawList[0].DrawOutline(batch, options);
                 }
             }
             if (flags.Check(DrawFlags.DebugHUD)) {
-                using (var batch = Game.BeginPrimitiveBatch(true, 500, BlendModes.Alpha))
+                using (var batch = Game.BeginPrimitiveBatch(true, DrawLayers.Debug, BlendModes.Alpha))
                     drawList[0].DrawOutline(batch, options);
             }
 
             // Shows the fully open position as a red outline, then puts the polygon back so the
             // draw has no lasting effect on its position.
-            if (localFlags.Check(DrawFlags.DebugGeometry) && LevelGeometry.State.Specified) {
+            if (flags.Check(DrawFlags.DebugGeometry) && LevelGeometry.State.Specified) {
                 var oldPos = drawList[0].Position;
                 drawList[0].Position = ComputeOffset(1) + LevelGeometry.Anchor;
-                using (var batch = Game.BeginPrimitiveBatch(true, 500, BlendModes.Alpha))
+                using (var batch = Game.BeginPrimitiveBatch(true, DrawLayers.Debug, BlendModes.Alpha))
                     drawList[0].DrawOutline(batch, new DrawParams { Color = Color.Red });
                 drawList[0].Position = oldPos;
             }

@@ -117,7 +117,7 @@ namespace Labyrinth {
             if (elapsed > passiveDelay) {
                 // With a 2 s delay, a 4 s ramp and 4 s since injury, fraction is 0.5, giving half
                 // the passive regen per update.
-                var fraction = (float)MathHelper.Clamp((elapsed - passiveDelay) / passiveTime, 0, 1);
+                var fraction = MathHelper.Clamp((elapsed - passiveDelay) / passiveTime, 0, 1);
 
                 delta += HealthPassiveRegen * fraction;
 

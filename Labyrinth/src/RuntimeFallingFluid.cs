@@ -98,7 +98,7 @@ namespace Labyrinth {
             base.Draw(flags, options);
 
             if ((flags & DrawFlags.DebugHUD) == DrawFlags.DebugHUD) {
-                using (var pb = Game.BeginPrimitiveBatch(true, 500, BlendModes.Alpha))
+                using (var pb = Game.BeginPrimitiveBatch(true, DrawLayers.Debug, BlendModes.Alpha))
                     _DrawList[0].DrawOutline(pb, new DrawParams { Color = new Color(Color.R, Color.G, Color.B, (byte)(Color.A / 2)) });
             }
         }

@@ -224,13 +224,13 @@ namespace Labyrinth {
         private void DrawWater (Bounds bounds, Bounds clippedBounds) {
             var width = bounds.BottomRight.X - bounds.TopLeft.X;
             var height = bounds.BottomRight.Y - bounds.TopLeft.Y;
-            var texture = Tile.Rectangle;
+            var tileRect = Tile.Rectangle;
             var now = RuntimeLevel.LocalTime.Seconds;
             var flowOffset = (float)(now * LevelGeometry.FlowSpeed);
-            var flowU = (flowOffset / texture.Width);
+            var flowU = (flowOffset / tileRect.Width);
 
-            var tx = 1.0f / (float)texture.Width;
-            var ty = 1.0f / (float)texture.Height;
+            var tx = 1.0f / (float)tileRect.Width;
+            var ty = 1.0f / (float)tileRect.Height;
             var scaleX = tx * width;
             var scaleY = ty * height;
             var surfaceStep = (float)SurfaceRenderStep;
@@ -297,13 +297,13 @@ namespace Labyrinth {
         private void DrawFlowingWater (Bounds bounds, PrimitiveBatch<VertexPositionColorTexture> batch, int xSign) {
             var width = bounds.BottomRight.X - bounds.TopLeft.X;
             var height = bounds.BottomRight.Y - bounds.TopLeft.Y;
-            var texture = Tile.Rectangle;
+            var tileRect = Tile.Rectangle;
             var now = RuntimeLevel.LocalTime.Seconds;
             var flowOffset = (float)(now * LevelGeometry.FlowSpeed);
-            var flowU = (flowOffset / texture.Width);
+            var flowU = (flowOffset / tileRect.Width);
 
-            var tx = 1.0f / (float)texture.Width;
-            var ty = 1.0f / (float)texture.Height;
+            var tx = 1.0f / (float)tileRect.Width;
+            var ty = 1.0f / (float)tileRect.Height;
             var scaleX = tx * width;
             var scaleY = ty * height;
 
@@ -366,7 +366,7 @@ namespace Labyrinth {
                 // Steps the angle by a quarter turn divided into quarterCircleSteps parts, signed
                 // by xSign, so the arc sweeps from straight up over the edge and down on the side
                 // the water falls.
-                var findAngle = Math.Abs(angle / quarterCircleSteps) * xSign;
+                var angleStep = Math.Abs(angle / quarterCircleSteps) * xSign;
                 var uStep = 0.0f;
                 var uDelta = 1.0f / quarterCircleSteps;
                 var arcEnd = Vector2.Zero;
@@ -409,7 +409,7 @@ namespace Labyrinth {
                     vw.Write(circleStart, new VertexPositionColorTexture(new Vector3(arcStart, 0), Colors.White, new Vector2(up.X, scaleY)));
                     vw.Write(circleStart + 1, new VertexPositionColorTexture(new Vector3(arcEnd, 0), Colors.White, up));
 
-                    angle += findAngle;
+                    angle += angleStep;
                     uStep += uDelta;
                     circleStart += 2 * xSign;
                 }
@@ -452,7 +452,7 @@ namespace Labyrinth {
             base.Draw(flags, options);
 
             if (flags.Check(DrawFlags.DebugHUD)) {
-                using (var debugBatch = Game.BeginPrimitiveBatch(true, 500, BlendModes.Alpha)) {
+                using (var debugBatch = Game.BeginPrimitiveBatch(true, DrawLayers.Debug, BlendModes.Alpha)) {
                     _DrawList[0].DrawOutline(debugBatch, new DrawParams { Color = new Microsoft.Xna.Framework.Graphics.Color(Color.R, Color.G, Color.B, (byte)(Color.A / 2)) });
                 }
             }
@@ -518,8 +518,7 @@ namespace Labyrinth {
                         // bounds are still worked out without a ray cast, so the fall sound keeps
                         // a position.
                         if (bounds.Intersects(Game.Camera.Bounds)) {
-                            var emitterBounds = SpawnFlowParticles(waterBounds, -1);
-                            LeftFlowEmitter.Bounds = emitterBounds;
+                            LeftFlowEmitter.Bounds = SpawnFlowParticles(waterBounds, -1);
                         } else {
                             LeftFlowEmitter.Bounds = GetFlowBounds(waterBounds, -1);
                         }
@@ -527,8 +526,7 @@ namespace Labyrinth {
 
                     if (LevelGeometry.FlowDownRight) {
                         if (bounds.Intersects(Game.Camera.Bounds)) {
-                            var emitterBounds = SpawnFlowParticles(waterBounds, 1);
-                            RightFlowEmitter.Bounds = emitterBounds;
+                            RightFlowEmitter.Bounds = SpawnFlowParticles(waterBounds, 1);
                         } else {
                             RightFlowEmitter.Bounds = GetFlowBounds(waterBounds, 1);
                         }

@@ -248,18 +248,18 @@ namespace Labyrinth
         /// itself, so a held reference follows later moves.
         /// </summary>
         public virtual DrawablePolygon[] GetCollisionList () {
-            var center = this.Anchor;
+            var anchor = this.Anchor;
             for (int i = this._CollisionList.Length, j = 0; j < i; j++) {
-                this._CollisionList[j].Position = center;
+                this._CollisionList[j].Position = anchor;
             }
 
             return this._CollisionList;
         }
 
         public virtual DrawablePolygon[] GetDrawList () {
-            var center = this.Anchor;
+            var anchor = this.Anchor;
             for (int i = this._DrawList.Length, j = 0; j < i; j++) {
-                this._DrawList[j].Position = center;
+                this._DrawList[j].Position = anchor;
             }
 
             return this._DrawList;
@@ -299,13 +299,13 @@ namespace Labyrinth
 
         protected void OnAttachmentRecreated (EventInfo e) {
             var old = this._AttachedTo;
-            var _new = (IRuntimeGeometry)e.Arguments;
+            var replacement = (IRuntimeGeometry)e.Arguments;
 
             // The subscription moves to the replacement object so later recreations are still
             // followed, then this geometry snaps to the replacement's position.
             RuntimeLevel.EventBus.Unsubscribe(old, "Recreated", OnAttachmentRecreated);
-            this._AttachedTo = _new;
-            RuntimeLevel.EventBus.Subscribe(_new, "Recreated", OnAttachmentRecreated);
+            this._AttachedTo = replacement;
+            RuntimeLevel.EventBus.Subscribe(replacement, "Recreated", OnAttachmentRecreated);
 
             UpdateAttachment();
         }
@@ -400,7 +400,7 @@ namespace Labyrinth
 
         public virtual void Draw (DrawFlags flags, DrawParams options) {
             if (flags.Check(DrawFlags.DebugGeometry)) {
-                using (var primitives = this.Game.BeginPrimitiveBatch(true, 500, BlendModes.Alpha)) {
+                using (var primitives = this.Game.BeginPrimitiveBatch(true, DrawLayers.Debug, BlendModes.Alpha)) {
                     var drawList = GetDrawList();
                     for (int i = drawList.Length, j = 0; j < i; j++) {
                         drawList[j].Draw(primitives, options.MultiplyOpacity(0.5f));
@@ -414,7 +414,7 @@ namespace Labyrinth
 
             if (flags.Check(DrawFlags.Selected)) {
                 // Layer 501 draws the selection above the debug geometry at 500.
-                using (var primitives = this.Game.BeginPrimitiveBatch(true, 501, BlendModes.Alpha)) {
+                using (var primitives = this.Game.BeginPrimitiveBatch(true, DrawLayers.Debug + 1, BlendModes.Alpha)) {
                     var drawList = GetDrawList();
                     for (int i = drawList.Length, j = 0; j < i; j++) {
                         drawList[j].Draw(primitives, options.MultiplyOpacity(0.5f));

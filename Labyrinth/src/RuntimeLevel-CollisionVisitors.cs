@@ -100,8 +100,8 @@ namespace Labyrinth {
                 Results.Add(standable);
             }
 
-            // Second flag true presumably continues the scan so all surfaces are gathered;
-            // polygons are never visited, since VisitPolygon throws.
+            // An early-out with a false value skips the polygon tests and lets the scan go on, so
+            // every surface is gathered; polygons are never visited, since VisitPolygon throws.
             return new CollisionState(false, true);
         }
 
@@ -155,13 +155,13 @@ namespace Labyrinth {
 
             // Fluids skip the ShouldObstruct test so water is detected even though it does not
             // block.
-            var fluid = (obj as RuntimeFluid) != null;
-            if (!fluid && !obj.ShouldObstruct(this.Entity)) {
+            var isFluid = (obj as RuntimeFluid) != null;
+            if (!isFluid && !obj.ShouldObstruct(this.Entity)) {
                 return new CollisionState(false, false);
             }
 
             // Only the first fluid whose water bounds meet EntityBounds is kept.
-            if (fluid && this.Fluid == null) {
+            if (isFluid && this.Fluid == null) {
                 var rtf = (RuntimeFluid)obj;
                 var wb = rtf.GetWaterBounds();
 

@@ -166,12 +166,12 @@ namespace Labyrinth {
         public void RecreateLayers () {
             Layers.Clear();
 
-            foreach (LevelLayer level in Level.Layers) {
+            foreach (LevelLayer levelLayer in Level.Layers) {
                 var layer = new RuntimeLayer {
                     Level = this,
                 };
                 Layers.Add(layer);
-                foreach (var tile in level) {
+                foreach (var tile in levelLayer) {
                     var runtimeTile = RuntimeTile.FromLevelTile(Game, layer, tile);
                     if (runtimeTile != null)
                         layer.Add(runtimeTile);

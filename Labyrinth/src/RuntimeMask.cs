@@ -27,7 +27,7 @@ namespace Labyrinth
 
             if (flags.Check(DrawFlags.DebugHUD))
             {
-                using (var bb = Game.BeginPrimitiveBatch(true, 500, BlendModes.Alpha)) {
+                using (var bb = Game.BeginPrimitiveBatch(true, DrawLayers.Debug, BlendModes.Alpha)) {
                     _DrawList[0].DrawOutline(bb, new DrawParams {Color = Colors.White, Opacity = 0.5f});
                 }
             }

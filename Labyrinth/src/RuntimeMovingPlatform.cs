@@ -271,9 +271,8 @@ namespace Labyrinth
 
             if (flags.Check(DrawFlags.Geometry)) {
                 if (haveTiles) {
-                    var _descriptor = Bounds;
                     using (var bb = Game.BeginBitmapBatch(true, (int)LevelGeometry.Layer, BlendModes.AlphaPremultiplied)) {
-                        bb.DrawCappedBitmapStrip(_descriptor, null, BeginTile, MidTile, EndTile, 0, RuntimeLevel.LocalTime);
+                        bb.DrawCappedBitmapStrip(Bounds, null, BeginTile, MidTile, EndTile, 0, RuntimeLevel.LocalTime);
                     }
                 } else {
                     // Without all three tiles the platform is drawn as debug geometry so it stays
@@ -292,7 +291,7 @@ namespace Labyrinth
                 var pathPoints = new List<Microsoft.Xna.Framework.Graphics.VertexPositionColor>();
                 var color = new Color(Colors.White, flags.Check(DrawFlags.Selected) ? debugAlpha : 0.33f);
 
-                using (var sb = Render.StringBatch.New(Game.PendingFrame, drawOrder: 500, material: Game.Materials.ScreenSpaceBitmap[BlendModes.AlphaPremultiplied], sourceBatch: Game.SpriteBatch, defaultFont: Game.EditorFont)) {
+                using (var sb = Render.StringBatch.New(Game.PendingFrame, drawOrder: DrawLayers.Debug, material: Game.Materials.ScreenSpaceBitmap[BlendModes.AlphaPremultiplied], sourceBatch: Game.SpriteBatch, defaultFont: Game.EditorFont)) {
                     var count = LevelGeometry.Path.Count;
                     // On a path that does not repeat, the last node starts no segment, so it is
                     // labelled after the loop.
@@ -323,7 +322,7 @@ namespace Labyrinth
                         ));
                 }
 
-                using (var bb = Game.BeginPrimitiveBatch(true, 500, BlendModes.Alpha)) {
+                using (var bb = Game.BeginPrimitiveBatch(true, DrawLayers.Debug, BlendModes.Alpha)) {
                     bb.Add(Labyrinth.Render.PrimitiveDrawCall.New(PrimitiveType.LineStrip, pathPoints.ToArray()));
                 }
             }

@@ -142,8 +142,7 @@ namespace Labyrinth {
         public override bool ShouldObstruct (ICollidable obj) {
             if (obj is RuntimeEntity) {
                 var re = (RuntimeEntity)obj;
-                var cheese = re.Velocity;
-                var velocity = cheese;
+                var velocity = re.Velocity;
                 var dot = Vector2.Dot(_LastPassableAxis, Vector2.Normalize(velocity));
 
                 if (LevelGeometry.Inverse)

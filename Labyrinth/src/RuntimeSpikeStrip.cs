@@ -167,7 +167,7 @@ namespace Labyrinth
 
                 var texture = Tile.Texture;
                 var scale = Cache.scale;
-                var _descriptor = Tile.Bounds;
+                var textureRegion = Tile.Bounds;
                 var anchor = Anchor;
 
                 using (var bb = Game.BeginBitmapBatch(true, (int)LevelGeometry.Layer, BlendModes.AlphaPremultiplied))
@@ -176,7 +176,7 @@ namespace Labyrinth
                     {
                         bb.Add(new BitmapDrawCall(
                             texture, position + anchor,
-                            _descriptor,
+                            textureRegion,
                             Colors.White, scale, Cache.origin, Cache.rotation
                         ));
                     }
@@ -262,9 +262,9 @@ namespace Labyrinth
             if (bounded == null)
                 return;
 
-            var a = Bounds.FromPoints(Anchor, (Anchor + LevelGeometry.Size));
+            var stripBounds = Bounds.FromPoints(Anchor, (Anchor + LevelGeometry.Size));
             var otherBounds = bounded.Bounds;
-            var isect = Bounds.FromIntersection(ref a, ref otherBounds);
+            var isect = Bounds.FromIntersection(ref stripBounds, ref otherBounds);
 
             if (!isect.HasValue)
                 return;
@@ -297,7 +297,6 @@ namespace Labyrinth
         {
             var geo = LevelGeometry;
 
-            var texture = Tile.Texture;
             var direction = LevelGeometry.Direction;
 
             var size = Math.Min(Math.Abs(geo.Size.X), Math.Abs(geo.Size.Y));
@@ -331,8 +330,7 @@ namespace Labyrinth
             var scale = new Vector2(size / (float)Tile.Rectangle.Width, size / (float)Tile.Rectangle.Height);
             Vector2 origin;
 
-            var desc = Tile.Rectangle;
-            origin = new Vector2(desc.Left + (Tile.Rectangle.Width * 0.5f), Tile.Rectangle.Top + (Tile.Rectangle.Height * 0.5f));
+            origin = new Vector2(Tile.Rectangle.Left + (Tile.Rectangle.Width * 0.5f), Tile.Rectangle.Top + (Tile.Rectangle.Height * 0.5f));
 
             var positions = new Vector2[count];
 

@@ -63,7 +63,7 @@ namespace Labyrinth {
 
         public new Game Game {
             get {
-                return (Game)base.Game;
+                return base.Game;
             }
         }
 
@@ -118,7 +118,7 @@ namespace Labyrinth {
             base.Draw(flags, options);
 
             if ((flags & DrawFlags.DebugGeometry) == DrawFlags.DebugGeometry) {
-                using (var pb = Game.BeginPrimitiveBatch(true, 500, BlendModes.Alpha))
+                using (var pb = Game.BeginPrimitiveBatch(true, DrawLayers.Debug, BlendModes.Alpha))
                     Labyrinth.Render.Primitives.OutlinedQuad(pb, GetBounds(), Color.White);
             }
 
