@@ -61,8 +61,8 @@ namespace Labyrinth {
             _TokenMapping["pulse"] = _TokenMapping["@"] = new BinaryOperator<float>(
                 (lhs, rhs) => {
                     if (rhs.GetValueType() == tfloat) {
-                        var _r = rhs.AsFloat();
-                        return (lhs.AsFloat() % _r) / _r;
+                        var period = rhs.AsFloat();
+                        return (lhs.AsFloat() % period) / period;
                     } else if (rhs.GetValueType() == tv2) {
                         var r = rhs.As<Vector2>();
                         return lhs.AsFloat().Pulse(r.X, r.Y);
@@ -85,13 +85,13 @@ namespace Labyrinth {
             // A float counts as true from 0.5 upward, so 0.49 is false. An int counts as true when
             // nonzero; any other type throws.
             _TokenMapping["bool"] = new PrefixOperator<bool>((rhs) => {
-                var _rv = rhs.GetValue();
-                if (_rv is bool) {
-                    return (bool)_rv;
-                } else if (_rv is float) {
-                    return (float)_rv >= 0.5f;
-                } else if (_rv is int) {
-                    return (int)_rv != 0;
+                var value = rhs.GetValue();
+                if (value is bool) {
+                    return (bool)value;
+                } else if (value is float) {
+                    return (float)value >= 0.5f;
+                } else if (value is int) {
+                    return (int)value != 0;
                 } else {
                     throw new Exception("Unsupported operand type for bool operator");
                 }
@@ -202,11 +202,11 @@ namespace Labyrinth {
             // The target is unwrapped at each read, so nested proxies resolve to their current
             // value.
             var fn = new Func<object>(() => {
-                object _obj = obj;
-                while (_obj is IValueProxy)
-                    _obj = ((IValueProxy)_obj).GetValue();
+                object target = obj;
+                while (target is IValueProxy)
+                    target = ((IValueProxy)target).GetValue();
 
-                return field.GetValue(_obj);
+                return field.GetValue(target);
             });
 
             return new ValueProxy(fn);
@@ -335,22 +335,12 @@ namespace Labyrinth {
         /// Two to four elements make a Vector2, Vector3 or Vector4; any other count throws.
         /// </summary>
         internal static object MakeVector (IValueProxy[] elements) {
-            Func<Vector2> _MakeV2 = null;
-            Func<Vector3> _MakeV3 = null;
-            Func<Vector4> _MakeV4 = null;
-
             if (elements.Length == 2) {
-                if (_MakeV2 == null)
-                    _MakeV2 = () => new Vector2(elements[0].AsFloat(), elements[1].AsFloat());
-                return FoldTyped(_MakeV2, elements);
+                return FoldTyped(() => new Vector2(elements[0].AsFloat(), elements[1].AsFloat()), elements);
             } else if (elements.Length == 3) {
-                if (_MakeV3 == null)
-                    _MakeV3 = () => new Vector3(elements[0].AsFloat(), elements[1].AsFloat(), elements[2].AsFloat());
-                return FoldTyped(_MakeV3, elements);
+                return FoldTyped(() => new Vector3(elements[0].AsFloat(), elements[1].AsFloat(), elements[2].AsFloat()), elements);
             } else if (elements.Length == 4) {
-                if (_MakeV4 == null)
-                    _MakeV4 = () => new Vector4(elements[0].AsFloat(), elements[1].AsFloat(), elements[2].AsFloat(), elements[3].AsFloat());
-                return FoldTyped(_MakeV4, elements);
+                return FoldTyped(() => new Vector4(elements[0].AsFloat(), elements[1].AsFloat(), elements[2].AsFloat(), elements[3].AsFloat()), elements);
             } else {
                 throw new Exception(String.Format("Parse error: Got {0} vector element(s), expected 2-4.", elements.Length));
             }

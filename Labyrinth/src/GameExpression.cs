@@ -53,7 +53,7 @@ namespace Labyrinth {
             if (ovp != null)
                 return ovp.GetValue();
             else
-                return (T)vp.As<T>();
+                return vp.As<T>();
         }
 
         public override string ToString () {

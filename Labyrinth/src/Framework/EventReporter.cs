@@ -171,7 +171,7 @@ namespace Labyrinth.Framework {
             List<Event> eventsToSend = new List<Event>();
 
             var sleep = new Sleep(BatchDelay);
-            var sleep2 = new Sleep(SequentialBatchDelay);
+            var sequentialSleep = new Sleep(SequentialBatchDelay);
 
             // Without a player or a session the task exits. Events keep queuing but are never
             // sent.
@@ -256,7 +256,7 @@ namespace Labyrinth.Framework {
                     // stays at the front and is resent with the next batch.
                     eventsToSend.RemoveRange(0, responseFuture.Result.EventsStored);
 
-                    yield return sleep2;
+                    yield return sequentialSleep;
                 }
             }
 

@@ -33,7 +33,7 @@ namespace Labyrinth.Render
         {
             var result = MeasuredString.New();
             // X is the width of the current line so far, and Y is the top of the current line.
-            var lineWidth = Vector2.Zero;
+            var lineOffset = Vector2.Zero;
             var totalSize = Vector2.Zero;
             var lineHeight = (float)0;
 
@@ -53,7 +53,7 @@ namespace Labyrinth.Render
                 {
                     case ExtendedStringItemType.Text:
                         measured = measureText(item.Text) * textScale;
-                        lineHeight = (float)Math.Max(lineHeight, measured.Y);
+                        lineHeight = Math.Max(lineHeight, measured.Y);
                         break;
                     case ExtendedStringItemType.Image:
                         foreach (var imageKey in item.Images)
@@ -75,35 +75,35 @@ namespace Labyrinth.Render
                         if (item.Alignment != null)
                             measured = Vector2.Zero;
 
-                        lineHeight = (float)Math.Max(lineHeight, measured.Y);
+                        lineHeight = Math.Max(lineHeight, measured.Y);
                         break;
                     case ExtendedStringItemType.LineBreak:
-                        result.LineSizes.Add(new Vector2(lineWidth.X, lineHeight));
-                        lineWidth.X = 0;
-                        lineWidth.Y += lineHeight;
+                        result.LineSizes.Add(new Vector2(lineOffset.X, lineHeight));
+                        lineOffset.X = 0;
+                        lineOffset.Y += lineHeight;
                         lineHeight = 0;
                         break;
                     case ExtendedStringItemType.Space:
                         measured = measureText(" ") * textScale;
-                        lineHeight = (float)Math.Max(lineHeight, measured.Y);
+                        lineHeight = Math.Max(lineHeight, measured.Y);
                         break;
                     case ExtendedStringItemType.Tab:
                         measured = measureText("    ") * textScale;
-                        lineHeight = (float)Math.Max(lineHeight, measured.Y);
+                        lineHeight = Math.Max(lineHeight, measured.Y);
                         break;
                 }
 
                 // LineBreak leaves measured at zero, so the reset line width stays 0.
-                lineWidth.X += measured.X;
+                lineOffset.X += measured.X;
 
-                totalSize.X = Math.Max(totalSize.X, lineWidth.X);
-                totalSize.Y = Math.Max(totalSize.Y, lineWidth.Y);
+                totalSize.X = Math.Max(totalSize.X, lineOffset.X);
+                totalSize.Y = Math.Max(totalSize.Y, lineOffset.Y);
             }
 
             // The last line has no trailing LineBreak, so its height and size are added here. This
             // also means LineSizes is never empty.
             totalSize.Y += lineHeight;
-            result.LineSizes.Add(new Vector2(lineWidth.X, lineHeight));
+            result.LineSizes.Add(new Vector2(lineOffset.X, lineHeight));
             result.TotalSize = totalSize;
             return result;
         }
@@ -133,7 +133,7 @@ namespace Labyrinth.Render
             float leftWidth = 0, rightWidth = 0;
             var multiplyColor = measured.DrawParams.MultiplyColor;
             // Shadow colour: black with the caller's alpha.
-            var colorNoAlpha = new Color((byte)0, (byte)0, (byte)0, multiplyColor.A);
+            var blackWithAlpha = new Color((byte)0, (byte)0, (byte)0, multiplyColor.A);
             // Images take the premultiplied colour, while text takes the plain one.
             var premultiplied = multiplyColor.Premultiply();
             var textScale = measured.DrawParams.TextScale.GetValueOrDefault(1.0f);
@@ -178,32 +178,32 @@ namespace Labyrinth.Render
 
             foreach (var item in text.Items)
             {
-                var measured2 = Vector2.Zero;
+                var itemSize = Vector2.Zero;
                 switch (item.Type)
                 {
                     case ExtendedStringItemType.Text:
                     case ExtendedStringItemType.Tab:
                     case ExtendedStringItemType.Space:
-                        string _text = " ";
+                        string itemText = " ";
                         if (item.Type == ExtendedStringItemType.Text)
-                            _text = item.Text;
+                            itemText = item.Text;
                         else if (item.Type == ExtendedStringItemType.Tab)
-                            _text = "    ";
+                            itemText = "    ";
 
                         var call = new StringDrawCall(
-                            _text, lineOffset + textBounds.TopLeft, colorNoAlpha, textScale
+                            itemText, lineOffset + textBounds.TopLeft, blackWithAlpha, textScale
                         );
-                        measured2 = stringBatch.Measure(ref call);
+                        itemSize = stringBatch.Measure(ref call);
 
                         // Centres the item vertically in the line. With a line height of 20 and
                         // text height of 14, it moves down by 3.
-                        var nudge = new Vector2(0, (lineHeight - measured2.Y) * 0.5f);
+                        var nudge = new Vector2(0, (lineHeight - itemSize.Y) * 0.5f);
 
                         call.Position += nudge;
 
                         // Wrapping does not advance lineIndex, so later LineBreak items still line
                         // up with their LineSizes entries.
-                        if (call.Position.X + measured2.X > textBounds.BottomRight.X)
+                        if (call.Position.X + itemSize.X > textBounds.BottomRight.X)
                         {
                             lineOffset.X = 0;
                             lineOffset.Y += lineHeight;
@@ -234,8 +234,8 @@ namespace Labyrinth.Render
                                 continue;
 
                             var sz = imageRef.Size.ToVec2() * imageScale;
-                            measured2.X = Math.Max(measured2.X, sz.X);
-                            measured2.Y = Math.Max(measured2.Y, sz.Y);
+                            itemSize.X = Math.Max(itemSize.X, sz.X);
+                            itemSize.Y = Math.Max(itemSize.Y, sz.Y);
 
                             switch (alignment)
                             {
@@ -265,15 +265,15 @@ namespace Labyrinth.Render
                         // text puts the text 11 across and 12 down.
                         if (item.Text != null)
                         {
-                            var call2 = new StringDrawCall(item.Text, Vector2.Zero, colorNoAlpha);
-                            var size = stringBatch.Measure(ref call2);
-                            call2.Position = lineOffset + ((measured2 - size) * 0.5f) + textBounds.TopLeft;
-                            stringBatch.Add(ref call2);
+                            var labelCall = new StringDrawCall(item.Text, Vector2.Zero, blackWithAlpha);
+                            var size = stringBatch.Measure(ref labelCall);
+                            labelCall.Position = lineOffset + ((itemSize - size) * 0.5f) + textBounds.TopLeft;
+                            stringBatch.Add(ref labelCall);
                         }
 
                         // Matches Measure, where aligned items take no inline width.
                         if (alignment != null)
-                            measured2 = Vector2.Zero;
+                            itemSize = Vector2.Zero;
 
                         break;
                     case ExtendedStringItemType.LineBreak:
@@ -285,7 +285,7 @@ namespace Labyrinth.Render
                         break;
                 }
                 
-                lineOffset.X += measured2.X;
+                lineOffset.X += itemSize.X;
             }
         }
 
